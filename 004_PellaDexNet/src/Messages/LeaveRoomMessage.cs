@@ -1,0 +1,5 @@
+namespace PellaDex.Net.Messages
+{
+    // Lobby client → server: leave the room you joined.
+    public sealed record LeaveRoomMessage() : NetMessage;
+}

@@ -1,0 +1,5 @@
+namespace PellaDex.Net.Messages
+{
+    // Asks for the mod with this key.
+    public sealed record ModRequestMessage(string Key) : NetMessage;
+}

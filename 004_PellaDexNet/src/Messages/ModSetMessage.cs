@@ -1,0 +1,5 @@
+namespace PellaDex.Net.Messages
+{
+    // Server → client: the game's authoritative mod set.
+    public sealed record ModSetMessage(string Mods) : NetMessage;
+}

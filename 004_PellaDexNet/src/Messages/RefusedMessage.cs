@@ -1,0 +1,5 @@
+namespace PellaDex.Net.Messages
+{
+    // Server → client: no.
+    public sealed record RefusedMessage(string Reason) : NetMessage;
+}

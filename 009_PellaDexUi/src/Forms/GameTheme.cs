@@ -1,0 +1,101 @@
+using PellaDex.Data.Resources;
+using PellaDex.Data.Views;
+using PellaDex.Forms.Drawing;
+using PellaDex.Render;
+using PellaDex.Render.TrueColor;
+
+namespace PellaDex.Ui.Forms;
+
+// The interface's look, drawn out of the data it comes from. The colours
+// come out of the interface's own palette, the fonts out of the set the
+// game loaded, and the skins out of the picture views the stock interface
+// is made of.
+public static class GameTheme
+{
+    // The palette every Forms screen is built from.
+    public const int Palette = 5;
+
+    /// <summary>
+    /// The Need lookups throw when their picture is missing, so the theme cannot be built without
+    /// those pictures. A picture missing from a Get lookup only leaves its slot null.
+    /// </summary>
+    public static Theme Build(UiAssets assets)
+    {
+        var art = new GameArt(assets.Files);
+        var palette = assets.Palette(Palette);
+        // At(40, 160) below needs this picture to be at least 161 pixels high.
+        var argsPane = art.Need("Main:44300");
+        // This is also the CheckOn picture, and the store reads it only once.
+        var data = art.Need("Main:32133");
+        var save = ViewReader.Parse(assets.Views
+            .Get(ResourceType.View, 44300).Span)
+            .Find(44315)?.Details as LabelDetails;
+        // The heading colour is the one the label in view 44300 names.
+        var text = save?.Style.Color ?? 18;
+        // C(255) requires the palette to hold at least 256 colours.
+        Color C(int i) => Color.Of(palette.Colors[i]);
+        BitmapText F(int i) => assets.Fonts.ForIndex(i);
+        var t = new Theme
+        {
+            Fonts = F,
+            Art = art,
+            DefaultFont = 1,
+            Text = C(255),
+            DimText = C(9),
+            DisabledText = C(10),
+            Heading = C(text),
+            ButtonText = C(17),
+            ButtonPressedText = C(18),
+            Accent = data.At(data.Width / 2, data.Height / 2),
+            // A translucent copy of the accent, laid over the item's cell.
+            Selection = data.At(data.Width / 2, data.Height / 2)
+                .WithAlpha(90),
+            Light = argsPane.At(40, 160),
+            Shade = argsPane.At(44, 152)
+        };
+        // The 2x backdrop is preferred. With neither edition present, the backdrop stays null.
+        t.Backdrop = art.Get("Universe@2x:1") ?? art.Get("Universe:1");
+        t.Panel = Color.Rgb(18, 21, 32, 255);
+        t.PanelFrame = Color.Rgb(128, 136, 156, 255);
+        t.PanelShadow = Color.Rgb(0, 0, 0, 170);
+        t.Field = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3);
+        t.HeaderStrip = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3);
+        t.ListWell = new Skin(argsPane.Crop(45, 38, 232, 112), 3, 3, 3, 3);
+        t.Button = new Skin(art.Need("Main:44501"), 9, 4, 4, 4);
+        t.ButtonPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4);
+        // The basic tabs' own face
+        t.Tab = new Skin(art.Need("Main:44501"), 9, 4, 4, 4);
+        t.TabPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4);
+        t.CheckOff = art.Get("Main:32033");
+        t.CheckOn = art.Get("Main:32133");
+        // Radios and lights share the indicator pictures; the unlit light
+        // is the lit one turned red.
+        t.RadioOff = art.Get("Main:25004");
+        t.RadioOn = art.Get("Main:25104");
+        t.LightOn = art.Get("Main:25104");
+        // For a pixel 0xFF20C010, Red gives 0xFF2010C0: the top two bytes stay and the lowest two
+        // trade places.
+        t.LightOff = Red(art.Get("Main:25104"));
+        t.ArrowLeft = art.Get("Main:44502");
+        t.ArrowLeftPressed = art.Get("Main:44602");
+        t.ArrowRight = art.Get("Main:44504");
+        t.ArrowRightPressed = art.Get("Main:44604");
+        var spin = art.Get("Main:18011");
+        // Without picture 18011 the spin box has no skin.
+        t.SpinBox = spin is null ? null : new Skin(spin, 3, 3, 3, 3);
+        // The interface's own scroll arrows and bar.
+        t.ArrowUp = art.Get("Main:44312");
+        t.ArrowDown = art.Get("Main:44311");
+        t.ScrollTrack = new Skin(art.Need("Main:44313"), 0, 13, 0, 13);
+        t.ScrollThumb = new Skin(art.Need("Main:44310"), 0, 2, 0, 2);
+        return t;
+    }
+
+    // The red counterpart of a green indicator: its two lowest colour
+    // channels swapped. Null passes through, so an indicator the data
+    // lacks stays unset.
+    private static RgbaImage? Red(RgbaImage? green) =>
+        green is null ? null : new RgbaImage(green.Width, green.Height,
+            green.Pixels.Select(p => (p & 0xFFFF0000) | (p & 0xFF) << 8
+                | ((p >> 8) & 0xFF)).ToArray());
+}

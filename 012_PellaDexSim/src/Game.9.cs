@@ -1,0 +1,6 @@
+namespace PellaDex.Sim
+{
+    public sealed partial class Game
+    {
+    }
+}

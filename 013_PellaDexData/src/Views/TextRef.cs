@@ -1,0 +1,6 @@
+using System;
+
+namespace PellaDex.Data.Views;
+
+// A (list, index) string-table reference.
+public readonly record struct TextRef(int List, int Index);

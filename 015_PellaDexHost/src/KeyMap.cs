@@ -1,0 +1,86 @@
+using PellaDex.Ui;
+using static PellaDex.Ui.UiCommand;
+using static PellaDex.Ui.UiKey;
+
+namespace PellaDex.Host;
+
+/// <summary>
+/// Maps SDL's keycodes onto the screens' portable <see cref="UiKey"/> and <see cref="UiCommand"/> values.
+/// </summary>
+internal static class KeyMap
+{
+    /// <summary>
+    /// Modifier masks tested against the mod argument of ToCommand; either bit of a pair is enough
+    /// to count.
+    /// </summary>
+    private const ushort ctrl = 0x00C0;
+    private const ushort alt = 0x0300;
+
+    /// <summary>
+    /// Only editing and navigation keys map here; every other key gives null.
+    /// </summary>
+    public static UiKey? ToUiKey(uint key)
+        => key switch
+        {
+            1073741904 => CursorLeft,
+            1073741903 => CursorRight,
+            1073741906 => CursorUp,
+            1073741905 => CursorDown,
+            1073741898 => Home,
+            1073741901 => End,
+            8 => Backspace,
+            127 => Delete,
+            13 or 1073741912 => Enter,
+            9 => Tab,
+            27 => Escape,
+            _ => null,
+        };
+
+    public static UiCommand? ToCommand(uint key, ushort mod)
+    {
+        // Alt is tested before Ctrl, so a key held with both goes through the Alt table. An
+        // unlisted combination returns null instead of falling through to the plain keys.
+        if ((mod & alt) != 0)
+        {
+            // Character literals compare as their code against the keycode.
+            return key switch
+            {
+                'n' => DesignNew,
+                'x' => DesignDelete,
+                _ => null,
+            };
+        }
+
+        if ((mod & ctrl) != 0)
+        {
+            return key switch
+            {
+                1073741882 => CommandArrow0,
+                1073741883 => CommandArrow1,
+                1073741884 => CommandArrow2,
+                _ => null,
+            };
+        }
+
+        // Escape (27) becomes F10 here, while ToUiKey also maps it to Escape; one key can give
+        // both.
+        return key switch
+        {
+            1073741882 => F1,
+            1073741883 => F2,
+            1073741884 => F3,
+            1073741885 => F4,
+            1073741886 => F5,
+            1073741887 => F6,
+            1073741888 => F7,
+            1073741889 => F8,
+            1073741890 => F9,
+            '-' or 1073741891 => ZoomOut,
+            '=' or 1073741892 => ZoomIn,
+            '\\' or 1073741893 => CenterOnStar,
+            27 => F10,
+            '`' => Debug,
+            _ => null,
+        };
+    }
+}
