@@ -229,7 +229,7 @@ public static partial class Sdl
     [LibraryImport(LibraryName, StringMarshalling = StringMarshalling.Utf8)]
     private static unsafe partial byte* SDL_GetPrefPath(string? org, string? app);
     [LibraryImport(LibraryName, EntryPoint = "SDL_free")]
-    static unsafe partial void SDL_free(void* memory);
+    private static unsafe partial void SDL_free(void* memory);
 
     [LibraryImport(LibraryName, EntryPoint = "SDL_Quit")]
     public static partial void Quit();

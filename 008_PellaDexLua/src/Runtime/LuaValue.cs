@@ -266,7 +266,7 @@ internal static class Numbers
             return d > 0 ? "inf" : "-inf";
         }
 
-        string s = Format.G(d, 14);
+        string s = Format.G(d, 14, false, false);
         // Text with no '.', exponent or letters would read back as an integer, so ".0" is
         // appended: 3.0 formats as "3.0", not "3".
         return s.AsSpan().IndexOfAny(".enia") < 0 ? s + ".0" : s;

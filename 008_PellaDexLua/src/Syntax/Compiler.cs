@@ -702,7 +702,7 @@ internal sealed class Compiler
                     target = new Target(VarKind.Global, 0, "?", table, key);
                     var read = table;
                     var k = key;
-                    expression = Single(f => At(f, line).Index(read(f), k));
+                    expression = Single(f => At(f, line).Index(read(f), k(f)));
                     break;
                 }
 
