@@ -217,6 +217,38 @@ internal sealed class OutWindow
     }
 }
 
+// A match length: a choice of three ranges, the two short ones coded
+// under the position state, the long one shared.
+internal sealed class LengthDecoder
+{
+    private const int PosStatesMax = 1 << 4;
+    private const int LowBits = 3, MidBits = 3, HighBits = 8;
+
+    private ushort _choice;
+    private ushort _choice2;
+    private readonly ushort[] _low = new ushort[PosStatesMax << LowBits];
+    private readonly ushort[] _mid = new ushort[PosStatesMax << MidBits];
+    private readonly ushort[] _high = new ushort[1 << HighBits];
+
+    public void Reset()
+    {
+        _choice = _choice2 = RangeDecoder.Even;
+        Array.Fill(_low, RangeDecoder.Even);
+        Array.Fill(_mid, RangeDecoder.Even);
+        Array.Fill(_high, RangeDecoder.Even);
+    }
+
+    // 0..7 from the low table, 8..15 from the middle one, 16..271 from the high one.
+    public uint Decode(RangeDecoder range, int posState)
+    {
+        if (range.Bit(ref _choice) == 0)
+            return range.Tree(_low, posState << LowBits, LowBits);
+        if (range.Bit(ref _choice2) == 0)
+            return (1 << LowBits) + range.Tree(_mid, posState << MidBits, MidBits);
+        return (1 << LowBits) + (1 << MidBits) + range.Tree(_high, 0, HighBits);
+    }
+}
+
 // One stream of LZMA decoding: it keeps its probabilities and writes only
 // into the window it was handed.
 internal sealed class LzmaDecoder

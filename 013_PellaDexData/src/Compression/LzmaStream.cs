@@ -8,6 +8,28 @@ internal sealed class LzmaStream : Stream
 {
     private readonly LzmaDecoder _decoder;
 
+    /// <summary>
+    /// A stream as the installer packs one: the properties byte and the little-endian
+    /// dictionary size, then the range-coded data, read from <paramref name="input"/> as the
+    /// output is asked for.
+    /// </summary>
+    public LzmaStream(Stream input)
+    {
+        Span<byte> header = stackalloc byte[5];
+        try
+        {
+            input.ReadExactly(header);
+        }
+        catch (EndOfStreamException)
+        {
+            throw new InvalidDataException(Strings.LzmaTruncated);
+        }
+        _decoder = new LzmaDecoder(new OutWindow(System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(header[1..])));
+        _decoder.SetProperties(header[0]);
+        _decoder.ResetState();
+        _decoder.Range.Start(input);
+    }
+
     public override bool CanRead => true;
     public override bool CanSeek => false;
     public override bool CanWrite => false;

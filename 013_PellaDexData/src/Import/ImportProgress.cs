@@ -9,10 +9,9 @@ internal sealed class ScaledProgress(System.IProgress<ImportProgress>? whole, do
         {
             return;
         }
-        var scaled = value;
         // With start 0.4 and share 0.2, a step at 0.5 reports 0.5. Clamping keeps a step inside
         // its slice.
-        scaled.Fraction = start + share * System.Math.Clamp(value.Fraction, 0d, 1d);
+        var scaled = value with { Fraction = start + share * System.Math.Clamp(value.Fraction, 0d, 1d) };
         whole2.Report(scaled);
     }
 }

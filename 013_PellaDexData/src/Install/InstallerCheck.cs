@@ -40,7 +40,7 @@ public static class InstallerCheck {
             if (table is { } found && HasSetupData(file, found.SetupData))
                 return InstallerKind.Offline;
 
-            return head.AsSpan().IndexOf(_stubName) >= 0 ? InstallerKind.GogSetup : InstallerKind.Unknown;
+            return head.AsSpan().IndexOf(_stubName) >= 0 ? InstallerKind.GalaxyStub : InstallerKind.Unknown;
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
             // A file gone between choosing and reading it, or one without read access, is an installer this cannot take.
             return InstallerKind.Unknown;

@@ -178,25 +178,25 @@ internal sealed class SetupIndex {
         // Read as 32 bits and widened, so it can never be negative; the 64-bit fields that follow
         // can.
         ulong offset = r.U32();
-        long firstDisk = (long)r.U64();
+        long offsetInChunk = (long)r.U64();
+        long size = (long)r.U64();
         long chunkSize = (long)r.U64();
-        long fileSize = (long)r.U64();
-        byte[] md5 = r.Bytes(20);
+        byte[] sha1 = r.Bytes(20);
         r.Skip(16);
         ulong flags = r.Flags(DataFlagCount);
 
         // A 64-bit field above long.MaxValue turns negative through the cast, and this catches it.
-        if (chunkSize < 0 || firstDisk < 0 || fileSize < 0)
+        if (chunkSize < 0 || offsetInChunk < 0 || size < 0)
             throw new InvalidDataException("The installer is damaged: download it again from your GOG library.");
 
         return new DataEntry(
-            Offset: (long)offset,
-            FirstDisk: firstDisk,
+            ChunkOffset: (long)offset,
+            OffsetInChunk: offsetInChunk,
+            Size: size,
             ChunkSize: chunkSize,
-            FileSize: fileSize,
-            Md5: md5,
-            Encrypted: (flags & (1UL << 4)) != 0,
-            ChunkEncrypted: (flags & (1UL << 7)) != 0,
-            IsSolid: (flags & (1UL << 6)) != 0);
+            Sha1: sha1,
+            CallsFiltered: (flags & (1UL << 4)) != 0,
+            Compressed: (flags & (1UL << 7)) != 0,
+            Encrypted: (flags & (1UL << 6)) != 0);
     }
 }

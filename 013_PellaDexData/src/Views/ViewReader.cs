@@ -87,14 +87,14 @@ public static class ViewReader
         var id = r.Int32();
         var left = r.Int32();
         var top = r.Int32();
-        var right = r.Int32();
-        var bottom = r.Int32();
-        var zOrder = r.Int32();
-        var depressionType = r.Int32();
+        var width = r.Int32();
+        var height = r.Int32();
+        var visible = r.Int32();
+        var enabled = r.Int32();
 
         // 1 is treated the same as 2.
-        return new WidgetBase(id, left, top, right, bottom,
-            zOrder == 1 ? 2 : zOrder, depressionType);
+        return new WidgetBase(id, left, top, width, height,
+            visible == 1 ? 2 : visible, enabled);
     }
 
     private static List<ViewNode> ReadChildren(ref RecordReader r)
@@ -157,29 +157,29 @@ public static class ViewReader
     private static ButtonDetails ReadButton(ref RecordReader r, bool animated)
     {
         var align = r.Byte();
-        var pictureId = r.Int32();
+        var picture = r.Int32();
         var text = new TextRef(r.Int32(), r.Int32());
-        var fontId = r.Byte();
-        var colorId = r.Byte();
-        var colorHighlightId = r.Byte();
-        var invertForeground = r.Byte();
-        var invertBackground = r.Byte();
-        var makeSoundOnHighlight = r.Byte();
-        var makeSoundOnPress = r.Byte();
-        var pictureX = r.Int32();
-        var pictureY = r.Int32();
-        var width = r.Int32();
-        var height = r.Int32();
-        var dragdropXOffset = r.Int32();
+        var font = r.Byte();
+        var style = r.Byte();
+        var color = r.Byte();
+        var pressedColor = r.Byte();
+        var disabledColor = r.Byte();
+        var shadowColor = r.Byte();
+        var latching = r.Byte();
+        var textX = r.Int32();
+        var textY = r.Int32();
+        var pressX = r.Int32();
+        var pressY = r.Int32();
+        var sound = r.Int32();
 
-        // The first animation id is read before the second; the static variant reads neither and
-        // leaves both null.
-        int? firstAnimation = animated ? r.Int32() : null;
-        int? secondAnimation = animated ? r.Int32() : null;
+        // The animation's first picture is read before its frame count; the static variant reads
+        // neither and leaves both null.
+        int? animFirstPicture = animated ? r.Int32() : null;
+        int? animFrames = animated ? r.Int32() : null;
 
-        return new ButtonDetails(align, pictureId, text, fontId, colorId, colorHighlightId,
-            invertForeground, invertBackground, makeSoundOnHighlight, makeSoundOnPress,
-            pictureX, pictureY, width, height, dragdropXOffset, firstAnimation, secondAnimation);
+        return new ButtonDetails(align, picture, text, font, style, color, pressedColor,
+            disabledColor, shadowColor, latching,
+            textX, textY, pressX, pressY, sound, animFirstPicture, animFrames);
     }
 
     private static ValueRange ReadRange(ref RecordReader r)
