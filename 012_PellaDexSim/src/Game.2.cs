@@ -550,6 +550,7 @@ public sealed partial class Game
             hull.Add(Tables.Tech(owner.BestArmor), -1);
         }
         hull.Name = Tables.TransportName;
+        hull.Icon = 5;
         DesignBuilder.Build(this, 2, hull, owner);
         PlayerCreation.AddDesign(this, owner, hull);
         return Existing();

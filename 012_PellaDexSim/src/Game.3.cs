@@ -49,12 +49,28 @@ public sealed partial class Game
         // A fleet owned by the side itself counts as level 4, the same as a full-level treaty.
         int Rel(Player side, Fleet t) =>
             t.Owner != side ? side.Treaties[t.Owner.Index].Level() : 4;
+        // A fleet on the owner's side, free to fight, at the planet or within 50 of it: one the
+        // passes below would draw in to defend it.
+        bool Ace(Fleet f) => !f.InCombat && Rel(owner, f) == 4
+            && (f.OrbitCenter == planet || f.OrbitCenter == null && Distance(f.X, f.Y, planet.X, planet.Y) <= 50);
         var battle = new Battle(colony.Star) { Id = NextBattleId++ };
         AddPlanet(battle, planet);
         Hold(attacker);
         int[] defenderSlots = { 9, 0, 2, 8 };
         int[] attackerSlots = { 4, 6, 3, 7 };
         int defenders = 0, attackers = 0;
+        // Each side fills its slots in order; defenders face the attacker's point 5, attackers the
+        // point they are sent against.
+        void JoinDefenders(Fleet f)
+        {
+            var at = _points[defenderSlots[defenders++]];
+            AddFleet(battle, f, at, DirectionToPoint(at, 5));
+        }
+        void JoinAttackers(Fleet f, int toward)
+        {
+            var at = _points[attackerSlots[attackers++]];
+            AddFleet(battle, f, at, DirectionToPoint(at, toward));
+        }
         // Fleets join in four passes, each with a cap of 4 per side. The passes are: own fleets in
         // orbit, then other orbiting fleets at full relation, then nearby free fleets at full
         // relation, then nearby free fleets at partial relation. Each pass walks a snapshot, so

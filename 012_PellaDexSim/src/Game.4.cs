@@ -30,7 +30,7 @@ public sealed partial class Game
 				ship.State = 3; // fire
 				ship.Target = target;
 				break;
-			case BattleOrderKind.Attack when target is not null:
+			case BattleOrderKind.Attack or BattleOrderKind.Suicide when target is not null:
 				ship.State = 4; // kill — chase it until it is destroyed
 				ship.Target = target;
 				// Go firing directly at it rather than at the spot it is standing on when the

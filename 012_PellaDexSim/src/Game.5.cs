@@ -768,11 +768,12 @@ public sealed partial class Game
     private readonly StepEvents[] _events = new StepEvents[16];
     internal Game(Setup.GameSetup setup, Setup.GameTables tables, GameRandom random)
     {
-        Scheduler = Time.Scheduler.ForNewGame(setup.Difficulty);
+        Scheduler = Time.Scheduler.ForNewGame(setup.Difficulty, networked: setup.Humans.Count > 1);
         Setup = setup;
         Tables = tables;
         Random = random;
     }
+    /// <summary>The setup the game was started with.</summary>
     [ModApi]
     public Setup.GameSetup Setup { get; }
     [ModApi]

@@ -497,7 +497,7 @@ public sealed partial class Game
             foreach (Colony c in p.Colonies)
                 c.Improvements[ImprovementSlot(tech)] ??= new Improvement(tech);
         }
-        p.ResearchTotal += TechLevels.ResearchCost(tech);
+        p.ResearchTotal += TechLevels.ResearchCost(tech, p);
     }
 
     /// <summary>Learn a tech outright, clearing any slot that was researching it.</summary>
@@ -550,6 +550,9 @@ public sealed partial class Game
     /// <summary>Moves a structure's parts onto a newly learned tech where it is better.</summary>
     internal void FitStructure(Structure s, TechInfo t)
     {
+        // A tech is better than none, or than one of lower research cost to the owner.
+        bool Better(TechInfo? old, TechInfo t) => old is null
+            || TechLevels.ResearchCost(old, s.Colony.Owner) < TechLevels.ResearchCost(t, s.Colony.Owner);
         // Kind -2 techs never change structures.
         if (t.Kind == -2) return;
         int kind = s.Tech.Kind;

@@ -22,7 +22,7 @@ public sealed partial class Game
         for (int a = 0; a < f.Craft; a++)
         {
             (int a0, int a1) = _craftOffsets[a];
-            Launch(battle, NewShot(f.Owner, weapon, tracking: false, f.X + a0, f.Y + a1, target,
+            Launch(battle, NewShot(f.Owner, weapon, pointDefense: false, f.X + a0, f.Y + a1, target,
                 1, (short)f.Tech.FighterAccuracy, 50));
         }
     }
@@ -92,7 +92,7 @@ public sealed partial class Game
                 shot.Speed = 0;
             }
 
-            ShotDies(battle, shot, strand: false);
+            ShotDies(battle, shot, explode: false);
         }
 
         // The list is emptied only after the loop, since a foreach must not change the list it
@@ -676,7 +676,7 @@ public sealed partial class Game
                 shot.Speed = 0;
             }
 
-            ShotDies(battle, shot, strand: false);
+            ShotDies(battle, shot, explode: false);
         }
 
         mine.Incoming.Clear();

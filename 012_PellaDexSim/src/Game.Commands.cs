@@ -439,7 +439,7 @@ public sealed partial class Game
         if (Over)
         {
             foreach (var p in Players)
-                Raise(p, p.Eliminated ? StepEvents.GameOverLost : StepEvents.GameOverWon);
+                Raise(p, p.Eliminated ? StepEvents.Defeat : StepEvents.Victory);
         }
         else if (eliminate)
         {

@@ -82,11 +82,6 @@ public sealed partial class Game
     private const int ColonialField = 3;
     private const int AcademyKind = 6;
 
-    /// <summary>The setup the game was started with.</summary>
-    public GameSetup Setup { get; }
-    public GameTables Tables { get; }
-    public GameRandom Random { get; }
-
     /// <summary>Lets every player's governors grow in skill.</summary>
     private void RunAdvisorsTask()
     {
@@ -432,7 +427,7 @@ public sealed partial class Game
                 BuildAll(player, ref events);
                 break;
             case Cheat.KillPlayer:
-                CheckEliminationAndVictory(player, forceElimination: true, ref events);
+                CheckEliminationAndVictory(player, eliminate: true, ref events);
                 break;
             case Cheat.ResearchAll:
                 ResearchAll(player);
@@ -440,7 +435,7 @@ public sealed partial class Game
             case Cheat.EspionageSucceeded:
                 foreach (SpyMission mission in player.Missions.ToList())
                 {
-                    TryMission(mission, ref events, detected: true);
+                    TryMission(mission, ref events, forced: true);
                     player.Missions.Remove(mission);
                 }
                 break;
@@ -510,7 +505,7 @@ public sealed partial class Game
         }
         foreach (Fleet fleet in player.Fleets.ToList())
         {
-            FleetUpkeep(fleet, instantBuild: true);
+            FleetUpkeep(fleet, all: true);
         }
     }
 

@@ -3,7 +3,8 @@ using PellaDex.Sim.Galaxy;
 
 namespace PellaDex.Sim
 {
-    // What the game tells its players.
+    // What the game tells its players. Held out: NoticeKind.cs holds the one built copy, with the kinds used.
+#if NOTICEKIND_SHORT_COPY
     public enum NoticeKind
     {
         DiplomaticNews,
@@ -18,6 +19,7 @@ namespace PellaDex.Sim
         ConstructionReady,
         GrippingNews,
     }
+#endif
 
     /// <summary>
     /// Only Kind and Recipient are required; fields a notice leaves unset stay 0, false or null.

@@ -336,7 +336,7 @@ public sealed partial class Game
     /// <summary>The mod's own judgment of a colony, in place of the governor one.</summary>
     [ModApi]
     [field: NotSaved]
-    public Func<Game, Colony, ColonyRating>? RateColony { get; set; }
+    public Func<Game, Colony, ColonyRating?>? RateColony { get; set; }
 
     /// <summary>The mod's attack order, to hold off while a probe might still speak.</summary>
     [ModApi]
@@ -378,7 +378,7 @@ public sealed partial class Game
         // Entries look like "fID>pID" or "fID>fID" and are joined by ';'. A target that is neither
         // a Planet nor a Fleet fails the cast.
         string list = string.Join(';', fights.Select(f =>
-            "f" + Hex(f.Fleet.ObjectId) + ">" + (f.Target is Planet p ? "p" + Hex(p.ObjectId) : "f" + Hex(((Fleet)f.Target).ObjectId))));
+            "f" + FormatId(f.Fleet.ObjectId) + ">" + (f.Target is Planet p ? "p" + FormatId(p.ObjectId) : "f" + FormatId(((Fleet)f.Target).ObjectId))));
         // An empty list removes the key, so Fights then returns an empty list.
         if (list.Length == 0) ModState.Remove(FightsKey);
         else ModState[FightsKey] = list;
@@ -397,8 +397,8 @@ public sealed partial class Game
             // targets not found are all dropped quietly.
             string[] parts = entry.Split('>');
             if (parts.Length != 2) continue;
-            if (Find(parts[0], star) is not Fleet attacker || attacker.Ships.Count == 0) continue;
-            if (Find(parts[1], star) is { } target) fights.Add(new ModFight(attacker, target));
+            if (FindLayoutObject(parts[0], star) is not Fleet attacker || attacker.Ships.Count == 0) continue;
+            if (FindLayoutObject(parts[1], star) is { } target) fights.Add(new ModFight(attacker, target));
         }
         return fights;
     }

@@ -21,4 +21,6 @@ public enum BattleOrderKind
     RightDiagonal,
     LeftDiagonal,
     Retreat,
+    /// <summary>An attack by a ship that rams its target.</summary>
+    Suicide,
 }

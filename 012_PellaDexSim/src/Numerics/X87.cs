@@ -69,7 +69,7 @@ public static class X87
 	/// <summary>
 	/// Converts to int by truncation, after taking one off a negative value.
 	/// </summary>
-	public static int ToInt(double v) => (int)(v - (v < 0.0 ? 1.0 : 0.0));
+	public static int ToInt(this double v) => (int)(v - (v < 0.0 ? 1.0 : 0.0));
 
 	/// <summary>
 	/// Rounds <paramref name="v"/> to a 64-bit significand, half to even, as the x87's extended

@@ -100,6 +100,15 @@ public sealed class Colony
     public Structure? FirstOfKind(int kind)
         => Structures.FirstOrDefault(s => s.Tech.Kind == kind);
 
+    /// <summary>How many units of a kind of structure the colony holds.</summary>
+    public int Census(int kind) => Structures.Where(s => s.Tech.Kind == kind).Sum(s => s.Count);
+
+    /// <summary>How far built the first structure of a kind is, or 0 with none.</summary>
+    public double DefensePercent(int kind) => FirstOfKind(kind)?.Percent ?? 0;
+
+    /// <summary>How far built the colony's improvement of this tech is, or null with none.</summary>
+    public double? ImprovementPercent(TechInfo tech) => Improvements.FirstOrDefault(i => i?.Tech.Id == tech.Id)?.Percent;
+
     public void AddTo(StateHash hash)
     {
         // The hash depends on this order; reordering these calls changes every hash.

@@ -68,6 +68,9 @@ public sealed class Design
 	/// <summary>The design's display name.</summary>
 	public string Name { get; set; } = "";
 
+	/// <summary>The picture the design is listed with; 5 marks the evacuation transport.</summary>
+	public int Icon { get; internal set; }
+
 	/// <summary>The design's class name.</summary>
 	public string ClassName { get; internal set; } = "";
 

@@ -49,7 +49,7 @@ public sealed class Fleet(int objectId, string name, Player owner, int star) : I
     internal void MoveTo(int x, int y)
     { this.X = x; this.Y = y; }
 
-    internal void EnterOrbit(GameRandom random, ISpaceObject center)
+    internal void EnterOrbit(GameRandom random, ISpaceObject? center = null)
     {
         // The orbit is drawn around the origin and only its angle and speed are kept; X and Y stay
         // where they were until the next OrbitStep places the fleet around the center.

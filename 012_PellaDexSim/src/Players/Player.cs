@@ -1,5 +1,4 @@
 namespace PellaDex.Sim.Players;
-using PellaDex.Sim.Technology;
 
 /// <summary>One civilization: its tech, money, designs, colonies, fleets, and how it stands with others</summary>
 public sealed class Player(int index, bool isAi, string name, int flag, int fleetColor, Species species)

@@ -15,6 +15,17 @@ public sealed record Species(
     public const int Warrior = 0, Scientist = 1,
         Politician = 2, Spy = 3, Builder = 4,
         Nomad = 5, Merchant = 6;
+    /// <summary>The AkHo build their specials and improvements cheaper.</summary>
+    public const int AkHo = Builder;
+
+    /// <summary>Traits by their effect on a race's start and attitudes.</summary>
+    public static class Flag
+    {
+        public const int WarLike = Warrior, ImprovedBio = Scientist, Aerial = Politician,
+            Industrious = Builder, ImprovedPropulsion = Nomad, PacifistExpansionist = Merchant;
+        /// <summary>Read both as the physical Subterranean and the cultural Scientist.</summary>
+        public const int ExpensiveTech = Subterranean;
+    }
 
     /// <summary>
     /// Physical and cultural indices overlap, so a trait constant must go to Has or Is according to

@@ -24,6 +24,9 @@ public sealed class Treaty
 	/// </summary>
 	public bool Has(int state) => state == None ? _slots.All(s => s == Off) : _slots[state] == InForce;
 
+	/// <summary>What a partner gives in a state: 1 while it is in force, 0 otherwise.</summary>
+	public int ValueGiven(int state) => Has(state) ? 1 : 0;
+
 	/// <summary>The highest state in force, or <see cref="None"/>.</summary>
 	public int Level()
 	{

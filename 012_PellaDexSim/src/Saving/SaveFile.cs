@@ -28,12 +28,32 @@ public static class SaveFile
     }
 
     /// <summary>
+    /// The mods a game written by <see cref="Write"/> was played with, from its header alone - or
+    /// null for one saved before naming them. A stream that is no save throws InvalidDataException.
+    /// </summary>
+    public static IReadOnlyList<string>? ReadMods(Stream stream)
+    {
+        using var reader = new BinaryReader(stream, System.Text.Encoding.UTF8, leaveOpen: true);
+        if (reader.ReadUInt32() != Magic)
+            throw new InvalidDataException("Not a PellaDex saved game.");
+        if (reader.ReadInt32() < 2)
+            return null;
+        int count = reader.ReadInt32();
+        if (count is < 0 or > 1000)
+            throw new InvalidDataException("Not a PellaDex saved game.");
+        var mods = new List<string>(count);
+        for (int i = 0; i < count; i++)
+            mods.Add(reader.ReadString());
+        return mods;
+    }
+
+    /// <summary>
     /// Reads a game written by <see cref="Write"/>. Every computer-player field of the loaded game
-    /// is set to <paramref name="computerPlayers"/>; the saved types are looked up in
-    /// <paramref name="assemblies"/>.
+    /// is set to <paramref name="computerPlayers"/>, left null where none is given (a command, or
+    /// only the header wanted); the saved types are looked up in <paramref name="assemblies"/>.
     /// </summary>
     public static object Read(
-        Stream stream, GameTables tables, IComputerPlayer computerPlayers,
+        Stream stream, GameTables tables, IComputerPlayer? computerPlayers = null,
         params Assembly[] assemblies)
     {
         var reader = new SaveReader(stream, tables, computerPlayers, assemblies);

@@ -13,12 +13,12 @@ internal sealed class SaveReader
     private readonly BinaryReader _in;
     private readonly SaveTables _tables;
     private readonly SaveTypes _types;
-    private readonly IComputerPlayer _computerPlayers;
+    private readonly IComputerPlayer? _computerPlayers;
     private readonly SaveFields _fields = new();
     private readonly List<object?> _objects = new();
     private readonly List<string> _names = new();
 
-    public SaveReader(Stream stream, GameTables tables, IComputerPlayer computerPlayers, IEnumerable<Assembly> assemblies)
+    public SaveReader(Stream stream, GameTables tables, IComputerPlayer? computerPlayers, IEnumerable<Assembly> assemblies)
     {
         _in = new(stream, System.Text.Encoding.UTF8, leaveOpen: true);
         _tables = new(tables);

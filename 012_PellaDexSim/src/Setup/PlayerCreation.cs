@@ -112,7 +112,7 @@ internal static class PlayerCreation
         {
             var design = new Design(game.Tables.Hulls[d]) { Owner = player };
             if (player.BestArmor > 0)
-                design.Add(game.Tables.Tech(player.BestArmor));
+                design.Add(game.Tables.Tech(player.BestArmor), -1);
             design.Name = game.Tables.DesignNames[27 + d];
             DesignBuilder.Build(game, d, design, player);
             AddDesign(game, player, design);

@@ -41,7 +41,7 @@ internal static class StartingAssets
             AddFleet(game, player, star, planet, new[] { HumanScoutSlot });
         }
 
-        game.ConstructColony(colony, charge: true, ref none);
+        game.ConstructColony(colony, all: true, ref none);
         game.SetColonyResource(colony, 4, colony.MaxPopulation, ref none);
     }
 

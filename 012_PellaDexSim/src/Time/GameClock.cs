@@ -53,6 +53,35 @@ public sealed class GameClock {
   /// <summary>A pending single step.</summary>
   public bool StepNow { get; set; }
 
+  /// <summary>
+  /// Whether a step is due at <paramref name="now"/>, in milliseconds. A pending single step is due
+  /// at once, even while held; otherwise nothing is due while held, and a step is due once the
+  /// interval of the running timeline has passed: the combat one during a combat, the strategic one
+  /// else. A step taken restarts its timeline from now, so a late poll brings no burst of steps.
+  /// </summary>
+  public bool Poll(long now) {
+    if (StepNow) {
+      StepNow = false;
+      _lastStrategic = now;
+      return true;
+    }
+    if (Held) {
+      return false;
+    }
+    if (InCombat) {
+      if (now - _lastCombat < CombatInterval) {
+        return false;
+      }
+      _lastCombat = now;
+      return true;
+    }
+    if (now - _lastStrategic < Interval) {
+      return false;
+    }
+    _lastStrategic = now;
+    return true;
+  }
+
   /// <summary>Sets the speed. A value outside 0..6 leaves speed and interval unchanged.</summary>
   public void SetSpeed(int speed) {
     // The unsigned cast turns a negative speed into a huge value, so one compare rejects both
