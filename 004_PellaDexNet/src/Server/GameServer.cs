@@ -35,6 +35,8 @@ public sealed class GameServer : IDisposable {
     /// <summary>A proposed pause awaiting every connected human, tagged with the clock time at which it lapses.</summary>
     private (HashSet<int> Pending, long Due)? _vote;
     private long _now;
+    /// <summary>Whether a pause vote is open, so the host can say it is waiting on the table.</summary>
+    public bool Voting => _vote is not null;
     /// <summary>The host proposes a pause: at once solo, otherwise to the table for <see cref="PauseVoteTime"/>.</summary>
     public void RequestPause() {
         // Only live, seated remote players vote; the host's own proposal counts as its yes.
@@ -45,7 +47,7 @@ public sealed class GameServer : IDisposable {
         if (_vote is null) {
             // The window runs from the last Tick's time, not the moment of the request.
             _vote = (human, _now + PauseVoteTime);
-            Tell(new SessionNewsMessage(SessionNews.PauseVoteRequested, _host, 1), false);
+            Tell(new SessionNewsMessage(SessionNews.PauseVoteOpened, _host, 1), false);
         }
     }
 
@@ -58,10 +60,11 @@ public sealed class GameServer : IDisposable {
         Tell(new SessionNewsMessage(SessionNews.PauseVoteClosed, _host, passed ? 1 : 0), true);
     }
 
-    public GameServer(Game game, GameClock clock, int host, string mods = "") {
+    /// <param name="seat">The host's own seat, never offered to anyone; -1 for a server that plays no seat.</param>
+    public GameServer(Game game, GameClock clock, int seat, string mods = "") {
         Game = game;
         Clock = clock;
-        _host = host;
+        _host = seat;
         _mods = mods;
     }
 
@@ -117,8 +120,8 @@ public sealed class GameServer : IDisposable {
         // Leavers are announced before they are removed below; a connection that never got a seat
         // goes silently.
         foreach (RemotePlayer lost in _clients.Where(c => c.Connection.Closed && c.Player >= 0).ToList()) {
-            LeaveReason why = lost.Connection.Error is null ? LeaveReason.Left : LeaveReason.Lost;
-            Tell(new SessionNewsMessage(SessionNews.Left, lost.Player, (int)why), true);
+            LeaveReason why = lost.Connection.Error is null ? LeaveReason.Left : LeaveReason.TimedOut;
+            Tell(new SessionNewsMessage(SessionNews.PlayerLeft, lost.Player, (int)why), true);
         }
 
         _clients.RemoveAll(c => c.Connection.Closed);
@@ -133,7 +136,7 @@ public sealed class GameServer : IDisposable {
 
         // The first pass only records the speed; later changes go to remote players.
         if (_speedSent != Clock.Speed) {
-            if (_speedSent is not null) { Tell(new SessionNewsMessage(SessionNews.ClockSpeed, _host, Clock.Speed), false); }
+            if (_speedSent is not null) { Tell(new SessionNewsMessage(SessionNews.SpeedChanged, _host, Clock.Speed), false); }
 
             _speedSent = Clock.Speed;
         }

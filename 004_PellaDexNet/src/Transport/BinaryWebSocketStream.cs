@@ -14,6 +14,8 @@ public sealed class BinaryWebSocketStream : Stream
     private readonly Lock _writing = new();
     private bool _disposed;
 
+    public BinaryWebSocketStream(WebSocket socket) => _socket = socket;
+
     public override bool CanRead => true;
     public override bool CanWrite => true;
     public override bool CanSeek => false;

@@ -43,9 +43,9 @@ public static class WebSocketHandshake
             !header.TryGetValue("Upgrade", out string? upgrade) ||
             !upgrade.Equals("websocket", StringComparison.OrdinalIgnoreCase))
         {
-            // Content-Length 15 counts "PellaDex lobby" plus its CRLF. If the text changes, the
+            // Content-Length 16 counts "PellaDex lobby" plus its CRLF. If the text changes, the
             // length must change with it.
-            Answer(stream, "HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nConnection: close\r\nContent-Length: 15\r\n\r\nPellaDex lobby\r\n");
+            Answer(stream, "HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nConnection: close\r\nContent-Length: 16\r\n\r\nPellaDex lobby\r\n");
             return null;
         }
 
