@@ -17,4 +17,9 @@ public enum TextOutline
     /// Every letter drawn white.
     /// </summary>
     White,
+
+    /// <summary>
+    /// The letter keeps its colour over a black copy one pixel down and to the right.
+    /// </summary>
+    Shadow,
 }

@@ -1,5 +1,6 @@
 namespace PellaDex.Forms.Controls;
 
+using PellaDex.Forms.Drawing;
 using PellaDex.Render.TrueColor;
 
 /// <summary>A frame and the one element inside it.

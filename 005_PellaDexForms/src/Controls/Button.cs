@@ -1,3 +1,5 @@
+using PellaDex.Forms.Drawing;
+
 namespace PellaDex.Forms.Controls;
 
 /// <summary>A push button.</summary>

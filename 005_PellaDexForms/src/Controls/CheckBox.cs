@@ -1,5 +1,6 @@
 namespace PellaDex.Forms.Controls;
 
+using PellaDex.Forms.Drawing;
 using PellaDex.Render.TrueColor;
 
 /// <summary>A check box: the box with its state drawn, and its text beside it. The box

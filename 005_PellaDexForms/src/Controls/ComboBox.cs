@@ -1,3 +1,5 @@
+using PellaDex.Forms.Drawing;
+
 namespace PellaDex.Forms.Controls;
 
 /// <summary>A combo box: the bordered field with its current selection, its arrow button

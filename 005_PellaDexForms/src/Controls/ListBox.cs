@@ -67,7 +67,7 @@ public class ListBox : ItemsControl
 
     protected override void OnRender(DrawContext dc)
     {
-        dc.SkinOr(Theme.ListWell, Bounds, Theme.Well);
+        dc.SkinOr(Theme.ListWell, Bounds, Theme.Well, true);
         var inner = Inner;
         dc.PushClip(inner);
         var y = inner.Y - _bar.Value;

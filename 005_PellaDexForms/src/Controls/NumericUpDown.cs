@@ -43,7 +43,7 @@ public sealed class NumericUpDown : Element
         var left = new Rect(Bounds.X, top, ArrowWidth, frame);
         var right = new Rect(Bounds.Right - ArrowWidth, top, ArrowWidth, frame);
         var box = new Rect(left.Right, top, Math.Max(0, right.X - left.Right), frame);
-        dc.SkinOr(Theme.SpinBox, box, Theme.Well);
+        dc.SkinOr(Theme.SpinBox, box, Theme.Well, true);
         Arrow(dc, left, IsPressed && Pressing < 0 ? Theme.ArrowLeftPressed ?? Theme.ArrowLeft! : Theme.ArrowLeft!);
         Arrow(dc, right, IsPressed && Pressing > 0 ? Theme.ArrowRightPressed ?? Theme.ArrowRight! : Theme.ArrowRight!);
         var text = _value.ToString(CultureInfo.InvariantCulture);

@@ -19,7 +19,7 @@ public sealed class ProgressBar : Element
         dc.Bevel(Bounds, sunken: true);   // the well bevel is the sunken rim the fill sits in
         // The fill sits inside a 1 px rim. Example: width 100 gives inner 98, and Value 25 of 100
         // gives 98 * 25 / 100 = 24 px. A Maximum of 0 or less draws nothing.
-        var fill = Bounds.Deflate(new Thickness(1)); fill.Width = Maximum <= 0 ? 0 : fill.Width * Value / Maximum;
+        var fill = Bounds.Deflate(new Thickness(1)); fill = fill with { Width = Maximum <= 0 ? 0 : fill.Width * Value / Maximum };
         dc.Fill(fill, Theme.Accent);
     }
 }

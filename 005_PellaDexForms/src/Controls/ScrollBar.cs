@@ -51,8 +51,8 @@ public sealed class ScrollBar : Element
     protected override void OnRender(DrawContext dc)
     {
         if (Theme.ScrollTrack is { } track) dc.Skin(track, Bounds);
-        else { dc.Fill(Bounds, Theme.Shade); dc.Bevel(Bounds, raised: true); }
-        if (Maximum > 0) dc.SkinOr(Theme.ScrollThumb, Thumb, Theme.Accent);
+        else { dc.Fill(Bounds, Theme.Shade); dc.Bevel(Bounds, sunken: false); }
+        if (Maximum > 0) dc.SkinOr(Theme.ScrollThumb, Thumb, Theme.Accent, false);
     }
 
     int? _dragFrom;

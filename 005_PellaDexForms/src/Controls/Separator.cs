@@ -14,6 +14,6 @@ public sealed class Separator : Element
         var horizontal = Bounds.Width >= Bounds.Height;
         dc.Bevel(horizontal
             ? new Rect(Bounds.X, Bounds.Y + Bounds.Height / 2 - 1, Bounds.Width, 2)
-            : new Rect(Bounds.X + Bounds.Width / 2 - 1, Bounds.Y, 2, Bounds.Height), raised: true);
+            : new Rect(Bounds.X + Bounds.Width / 2 - 1, Bounds.Y, 2, Bounds.Height), sunken: false);
     }
 }

@@ -42,7 +42,7 @@ public sealed class Slider : Element
     {
         var track = new Rect(Bounds.X, Bounds.Y + Bounds.Height / 2 - 2, Bounds.Width, 4);
         dc.Fill(track, Theme.Well);
-        dc.Bevel(track, raised: true);
+        dc.Bevel(track, sunken: false);
         var span = Math.Max(1, Maximum - Minimum);
         // Example: width 108 with an 8-pixel handle gives room 100. With range 0 to 200 and value
         // 50, at is 25.

@@ -59,7 +59,7 @@ public sealed class TabControl : Element
     {
         var pane = new Rect(Bounds.X, Bounds.Y + TabHeight, Bounds.Width, Math.Max(0, Bounds.Height - TabHeight));
         dc.Panel(pane);
-        dc.Bevel(pane, raised: false);
+        dc.Bevel(pane, sunken: true);
         var x = Bounds.X;
         for (var i = 0; i < _pages.Count; i++)
         {

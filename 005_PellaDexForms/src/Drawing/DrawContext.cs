@@ -144,12 +144,14 @@ public sealed class DrawContext
     /// <summary>Resolves a font by index through the theme.</summary>
     public BitmapText Font(int index) => Theme.Fonts(index);
 
-    /// <summary>Draws text with its top-left at an unscaled position: the font's internal leading is compensated so lines sit on the intended row.</summary>
-    public void Text(string text, int x, int y, Color color, int font, bool bold = false)
+    /// <summary>Draws text with its top-left at an unscaled position: the font's internal leading is compensated so lines sit on the intended row. A shadow is a black copy one unit down and right, under the text.</summary>
+    public void Text(string text, int x, int y, Color color, int font, bool bold = false, bool shadow = false)
     {
         var f = Font(font);
+        int top = Y(y) + Theme.Ascent(font, bold) * Scale;
+        if (shadow) Canvas.DrawText(f, text, X(x) + Scale, top + Scale, Color.Black.WithAlpha(color.A), Scale, bold);
         // While Enabled is false, the passed color is ignored.
-        Canvas.DrawText(f, text, X(x), Y(y) + Theme.Ascent(font, bold) * Scale,
+        Canvas.DrawText(f, text, X(x), top,
             Enabled ? color : Theme.DisabledText, Scale, bold);
     }
 

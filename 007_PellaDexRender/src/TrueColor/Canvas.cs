@@ -149,7 +149,7 @@ public sealed class Canvas
         // Computed once and used by both the outline pass and the fill pass.
         var ink = font.Glyphs(text, x, y, scale, bold);
         var settings = font.Settings;
-        if (settings is not null && settings.Outline != TextOutline.Off && (settings.Outline != TextOutline.KeepColors || !BitmapText.IsDark(color.R, color.G, color.B)))
+        if (settings is not null && settings.Outline != TextOutline.None && (settings.Outline != TextOutline.KeepColors || !BitmapText.IsDark(color.R, color.G, color.B)))
         {
             // every glyph behind a black outline; under 'keep colours' a dark fill skips it,
             // and the white mode fills the glyphs in white
