@@ -21,6 +21,14 @@ public static class OriginalFolder
     /// <summary>The movies, by their names in _Movie.</summary>
     public static readonly string[] Movies = ["Mix_LOGOS.smk"];
 
+    /// <summary>The palette each picture file's placeholders are drawn for (its index among 1000..1014).</summary>
+    public static int PaletteOf(string imageFile) => imageFile switch
+    {
+        "Main" => 5, "Universe" => 0, "Combat" => CombatPalette, "Ships" => 7, "Tech" => 2, "Advisors" => 3, "Empire" => 4, _ => 6,
+    };
+
+    private const int CombatPalette = 7;
+
     /// <summary>The Main pictures GameTheme and the screens ask for, with their sizes.</summary>
     private static readonly (int Id, int Width, int Height)[] _mainPictures =
     [
@@ -85,32 +93,54 @@ public static class OriginalFolder
 
     /// <summary>
     /// Palette <paramref name="p"/>: index 0 black, 1 the transparent magenta, 255 white, and
-    /// between them a ramp each palette tints its own way, so the palettes differ and a picture drawn
-    /// in one of them measures best against it.
+    /// between them one smooth ramp of colours, laid over the indexes in an order of the palette's
+    /// own (a shuffle seeded with p). A picture drawn along the ramp in one palette's order jumps
+    /// between unlike colours in any other, so PaletteGuess can tell which palette it was drawn for.
     /// </summary>
     public static Rgb[] Palette(int p)
     {
         var colors = new Rgb[256];
         for (int i = 0; i < 256; i++)
-            colors[i] = new Rgb((byte)(i * (p + 1) % 256), (byte)((i * 3 + p * 17) % 256), (byte)((255 - i + p * 29) % 256));
+        {
+            int t = Order(p)[i];
+            colors[i] = new Rgb((byte)t, (byte)(t / 2 + p * 8), (byte)(255 - t));
+        }
         colors[0] = new Rgb(0, 0, 0);
         colors[1] = new Rgb(255, 0, 255);
         colors[255] = new Rgb(255, 255, 255);
         return colors;
     }
 
-    /// <summary>
-    /// A placeholder picture: a one-pixel frame in colour 255 around a fill in a colour of its own,
-    /// with a diagonal stripe so the placeholders can be told apart on screen.
-    /// </summary>
-    public static byte[] Placeholder(int id, int width, int height)
+    /// <summary>The index that holds ramp step <paramref name="t"/> in palette <paramref name="p"/>, never 0, 1 or 255.</summary>
+    public static byte RampIndex(int p, int t)
     {
+        int i = Array.IndexOf(Order(p), t & 255);
+        return i is 0 or 1 or 255 ? RampIndex(p, t + 1) : (byte)i;
+    }
+
+    /// <summary>The ramp step each index of palette <paramref name="p"/> holds: a fixed shuffle of 0 to 255.</summary>
+    private static int[] Order(int p)
+    {
+        var order = Enumerable.Range(0, 256).ToArray();
+        new Random(1000 + p).Shuffle(order);
+        return order;
+    }
+
+    /// <summary>
+    /// A placeholder picture drawn for palette <paramref name="palette"/>: a one-pixel frame in
+    /// colour 255 around a diagonal ramp starting at a step of its own, so the placeholders can be
+    /// told apart on screen.
+    /// </summary>
+    public static byte[] Placeholder(int id, int width, int height, int palette)
+    {
+        var order = Order(palette);
+        var steps = new byte[256];
+        for (int i = 255; i >= 0; i--) steps[order[i]] = (byte)(i is 0 or 1 or 255 ? 2 : i);
         var pixels = new byte[width * height];
-        byte fill = (byte)(16 + id % 200);
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
                 pixels[y * width + x] = x == 0 || y == 0 || x == width - 1 || y == height - 1 ? (byte)255
-                    : (x + y) % 16 == 0 ? (byte)(fill + 20) : fill;
+                    : steps[(id * 37 + (x + y) / 2) % 200 + 30];
         return pixels;
     }
 
@@ -123,7 +153,7 @@ public static class OriginalFolder
         var pixels = new byte[width * height];
         Array.Fill(pixels, Picture.Transparent);
         for (int y = Math.Max(1, lastRow - 3); y <= lastRow; y++)
-            for (int x = 2; x < width - 2; x++) pixels[y * width + x] = 40;
+            for (int x = 2; x < width - 2; x++) pixels[y * width + x] = RampIndex(CombatPalette, 60 + 4 * (x + y));
         return pixels;
     }
 
@@ -142,6 +172,8 @@ public static class OriginalFolder
     private static ContainerWriter Pictures(string name, IEnumerable<int> views)
     {
         var file = new ContainerWriter();
+        int palette = PaletteOf(name);
+        byte[] Placeholder(int id, int w, int h) => OriginalFolder.Placeholder(id, w, h, palette);
         void Add(int id, int w, int h, byte[] pixels, int part = 0) =>
             file.Add(ResourceType.Picture, id, Records.Picture(part, part, w, h, pixels));
         switch (name)
