@@ -15,6 +15,12 @@ internal static partial class Ffmpeg
 
 	#region libavformat functions
 
+	/// <summary>
+	/// Opens the file into a new context written through the pointer; no format or options forced.
+	/// </summary>
+	[LibraryImport(Avformat, StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial int avformat_open_input(nint* context, string url, nint format, nint options);
+
 	[LibraryImport(Avformat)]
 	public static partial int avformat_find_stream_info(nint context, nint options);
 
