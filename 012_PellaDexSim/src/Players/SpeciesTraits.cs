@@ -24,6 +24,6 @@ public static class SpeciesTrait
 /// <summary>Races named by the cultural trait that sets them apart.</summary>
 public static class Race
 {
-    public const int Maloril = Species.Scientist;
+    public const int Maloril = Species.Warrior;
     public const int Mrrshan = Species.Nomad;
 }

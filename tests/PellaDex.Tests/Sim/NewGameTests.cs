@@ -1,0 +1,32 @@
+using PellaDex.Sim;
+using PellaDex.Sim.Setup;
+
+namespace PellaDex.Tests.Sim;
+
+public class NewGameTests
+{
+    private static List<ulong> Hashes(uint seed, int ticks)
+    {
+        var tables = TestTables.Make();
+        Game game = NewGame.Create(TestTables.Setup(seed, tables), tables);
+        var hashes = new List<ulong> { game.Hash() };
+        for (int i = 0; i < ticks; i++)
+        {
+            game.Step();
+            hashes.Add(game.Hash());
+        }
+        return hashes;
+    }
+
+    /// <summary>A new game for a human and computer opponents steps tick by tick; the same setup and seed
+    /// give the same state hash at every tick, another seed a different one.</summary>
+    [Fact]
+    public void SameSeedSameHashesEveryTick()
+    {
+        List<ulong> first = Hashes(7, 300), again = Hashes(7, 300), other = Hashes(8, 300);
+        Assert.Equal(first, again);
+        Assert.NotEqual(first[0], other[0]);
+        // The game moves: the state is not the same from one stretch of ticks to the next.
+        Assert.True(first.Distinct().Count() > 10);
+    }
+}
