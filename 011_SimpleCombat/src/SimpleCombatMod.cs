@@ -471,11 +471,11 @@ public sealed class SimpleCombatMod : IMod
          && Math.Abs(fleet.Y - planet.Y) <= NearPlanet);
 
     /// <summary>
-    /// Players count as allied only when each has granted the other shared vision; one-sided vision
-    /// does not count.
+    /// Players count as allied only when each has granted the other shared information; a one-sided
+    /// grant does not count.
     /// </summary>
     private static bool Allied(Player a, Player b) =>
-        a.Treaties[b.Index].Has(Treaty.SharedVision) && b.Treaties[a.Index].Has(Treaty.SharedVision);
+        a.Treaties[b.Index].Has(Treaty.ShareInformation) && b.Treaties[a.Index].Has(Treaty.ShareInformation);
 
     /// <summary>Stored pairs: "first:second" joined by ';'.</summary>
     private static List<(int, int)> Pairs(Game game, string key)

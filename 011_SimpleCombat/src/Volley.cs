@@ -1,6 +1,6 @@
 namespace SimpleCombat
 {
-    public readonly record struct Volley(double Beam, double Missile, double Drones, double Bombs)
+    public record struct Volley(double Beam, double Missile, double Drones, double Bombs)
     {
         /// <summary>
         /// Bombs never count toward the total; only beam, missile and drone damage do.
