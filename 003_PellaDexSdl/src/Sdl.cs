@@ -156,6 +156,33 @@ public static partial class Sdl
             foreach (var p in owned.Where(p => p != 0)) Marshal.FreeCoTaskMem(p);
     }
 
+    /// <summary>Opens the native folder picker; its answer comes back through TakeDialogResult
+    /// under the request id returned here.</summary>
+    public static unsafe int ShowOpenFolderDialog(nint window, string? defaultLocation)
+    {
+        int request = Interlocked.Increment(ref _nextDialog);
+        nint location = defaultLocation is null ? 0 : Marshal.StringToCoTaskMemUTF8(defaultLocation);
+        _dialogMemory[request] = [location];
+        SDL_ShowOpenFolderDialog(&DialogDone, request, window, (byte*)location, false);
+        return request;
+    }
+
+    /// <summary>Opens the native file picker, showing files whose extension is
+    /// <paramref name="pattern"/> under the filter's <paramref name="name"/>.</summary>
+    public static unsafe int ShowOpenFileDialog(nint window, string name, string pattern, string? defaultLocation)
+    {
+        int request = Interlocked.Increment(ref _nextDialog);
+        // One SDL_DialogFileFilter: the name and the pattern, each a UTF-8 string.
+        nint filter = Marshal.AllocCoTaskMem(2 * sizeof(nint));
+        nint filterName = Marshal.StringToCoTaskMemUTF8(name), filterPattern = Marshal.StringToCoTaskMemUTF8(pattern);
+        ((nint*)filter)[0] = filterName;
+        ((nint*)filter)[1] = filterPattern;
+        nint location = defaultLocation is null ? 0 : Marshal.StringToCoTaskMemUTF8(defaultLocation);
+        _dialogMemory[request] = [filter, filterName, filterPattern, location];
+        SDL_ShowOpenFileDialog(&DialogDone, request, window, (void*)filter, 1, (byte*)location, false);
+        return request;
+    }
+
     [LibraryImport(LibraryName)]
     static unsafe partial void SDL_ShowOpenFolderDialog(
         delegate* unmanaged[Cdecl]<nint, byte**, int, void> callback,

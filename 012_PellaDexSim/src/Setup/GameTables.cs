@@ -26,9 +26,9 @@ public sealed record GameTables(
     public IReadOnlyDictionary<int, (int Width, int Height)> CombatPictureSizes { get; init; } =
         new Dictionary<int, (int Width, int Height)>();
 
-    public IReadOnlyList<PlanetKind> PlanetKinds { get; init; } = Array.Empty<PlanetKind>();
+    public IReadOnlyList<PlanetKind> PlanetKinds { get; set; } = Array.Empty<PlanetKind>();
 
-    public IReadOnlyList<DesignTemplate> Designs { get; init; } = Array.Empty<DesignTemplate>();
+    public IReadOnlyList<DesignTemplate> Designs { get; set; } = Array.Empty<DesignTemplate>();
 
     // The index of a tech among the techs of its kind, counted from the kind's first tech.
     public int IndexInKind(TechInfo tech) => OfKind(tech.Kind).TakeWhile(t => t.Id != tech.Id).Count();
