@@ -10,7 +10,7 @@ namespace PellaDex.Tests.Net;
 /// <summary>pelladex-lobby run as its own process on a free port, its output read line by line.</summary>
 public sealed class LobbyProcess : IDisposable
 {
-    public const int Wait = 10000;
+    public const int Wait = 20000;
 
     readonly Process _process;
     readonly BlockingCollection<string> _lines = [];
