@@ -22,7 +22,9 @@ public class RelayTests(SharedLobby shared) : IClassFixture<SharedLobby>
     [Fact]
     public void TheRelayCarriesAGameFromServerToClient()
     {
-        using LobbyClient host = new("127.0.0.1", shared.Port, "Relay Host"), guest = new("127.0.0.1", shared.Port, "Relay Guest");
+        // The guest comes through ws://, as a browser-hosted player would, so the relay joins a WebSocket to a TCP line.
+        Assert.True(LobbyAddress.TryParse($"ws://127.0.0.1:{shared.Port}/", out LobbyAddress web));
+        using LobbyClient host = new("127.0.0.1", shared.Port, "Relay Host"), guest = new(web, "Relay Guest");
         LobbyClient[] both = [host, guest];
         Until(() => host.Member > 0 && guest.Member > 0, both);
         host.CreateRoom("Relay", "", 2);
