@@ -218,4 +218,73 @@ public class FormTests
         form.MouseDown(190, 140, false);
         Assert.False(combo.IsDropDownOpen);
     }
+
+    public sealed class Counter
+    {
+        public int Count;
+        public void OnEvent() => Count++;
+    }
+
+    [Fact]
+    public void CollapsedHiddenAndDisabledElementsKeepOutOfTheWay()
+    {
+        var counter = new Counter();
+        var form = Read("""
+            <Form>
+              <StackPanel>
+                <Button Name="Gone" Text="A" Visibility="Collapsed" />
+                <Button Name="Ghost" Text="A" Visibility="Hidden" Click="OnEvent" />
+                <Button Name="Off" Text="A" IsEnabled="False" Click="OnEvent" />
+              </StackPanel>
+            </Form>
+            """, counter);
+        // Collapsed gives up its room; Hidden keeps it.
+        Assert.Equal(new Rect(0, 17, 200, 17), form.Get<Button>("Off")!.Bounds);
+        foreach (var (x, y) in new[] { (5, 5), (5, 20) })
+        {
+            form.MouseDown(x, y, false);
+            form.MouseUp(x, y);
+        }
+        Assert.Equal(0, counter.Count);
+        Assert.Null(form.Focused);
+        var canvas = new Canvas(200, 150);
+        Assert.Equal(0u, Draw(form, canvas, 5, 5).Packed);
+        // The disabled button's "A", centred 3 right, is drawn in the disabled colour.
+        Assert.Equal(form.Theme.DisabledText, Draw(form, canvas, 101, 24));
+    }
+
+    [Fact]
+    public void ASecondPressSoonAfterIsADoubleClickAndAThirdStartsAgain()
+    {
+        var counter = new Counter();
+        var form = Read("""
+            <Form><ListBox Name="List" ItemActivated="OnEvent"><Item>A</Item><Item>B</Item></ListBox></Form>
+            """, counter);
+        var list = form.Get<ListBox>("List")!;
+        void Click()
+        {
+            form.MouseDown(list.Bounds.X + 5, list.Bounds.Y + 5, false);
+            form.MouseUp(list.Bounds.X + 5, list.Bounds.Y + 5);
+        }
+        form.Tick(0);
+        Click(); Click();
+        Assert.Equal(1, counter.Count);
+        Click();
+        Assert.Equal(1, counter.Count);
+        form.Tick(1000);
+        Click();
+        Assert.Equal(1, counter.Count);
+        form.Tick(1300);
+        Click();
+        Assert.Equal(2, counter.Count);
+    }
+
+    [Fact]
+    public void MarkupFaultsNameTheirLine()
+    {
+        var reader = new FormReader();
+        Assert.Equal(2, Assert.Throws<MarkupException>(() => reader.Read("<Form>\n<Blob /></Form>")).Line);
+        Assert.Contains("Button.Width cannot be", Assert.Throws<MarkupException>(() => reader.Read("<Form><Button Width=\"wide\" /></Form>")).Message);
+        Assert.Contains("must be a Form", Assert.Throws<MarkupException>(() => reader.Read("<Button />")).Message);
+    }
 }

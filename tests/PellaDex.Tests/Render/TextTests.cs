@@ -90,4 +90,18 @@ public class TextTests
         Assert.Equal(Color.Black, new Color(canvas.Pixels[15 * 40 + 10]));
         Assert.Equal(0u, canvas.Pixels[15 * 40 + 8]);
     }
+
+    [Fact]
+    public void BitmapFontFallsBackWithoutTheModernFaceOrAGlyph()
+    {
+        var fonts = new FontLibrary(TestFonts.Sheets());
+        var font = fonts.ForIndex(0);
+        // No modern face is in the folder, so the modern mode keeps the bitmap glyphs.
+        fonts.Settings.Mode = TextMode.Modern;
+        Assert.Null(fonts.Settings.Modern);
+        Assert.Equal(8, font.Measure("AB"));
+        // A character past Windows-1252 is set as '?'; one the font lacks takes no room.
+        Assert.Equal(font.Measure("?"), font.Measure("\u4e00"));
+        Assert.Equal(0, font.Measure("\u00e9"));
+    }
 }
