@@ -22,15 +22,15 @@ internal static class KeyMap
     public static UiKey? ToUiKey(uint key)
         => key switch
         {
-            1073741904 => CursorLeft,
-            1073741903 => CursorRight,
-            1073741906 => CursorUp,
-            1073741905 => CursorDown,
+            1073741904 => Left,
+            1073741903 => Right,
+            1073741906 => Up,
+            1073741905 => Down,
             1073741898 => Home,
             1073741901 => End,
             8 => Backspace,
             127 => Delete,
-            13 or 1073741912 => Enter,
+            13 or 1073741912 => Return,
             9 => Tab,
             27 => Escape,
             _ => null,
@@ -45,8 +45,8 @@ internal static class KeyMap
             // Character literals compare as their code against the keycode.
             return key switch
             {
-                'n' => DesignNew,
-                'x' => DesignDelete,
+                'n' => NewGame,
+                'x' => Quit,
                 _ => null,
             };
         }
@@ -55,31 +55,31 @@ internal static class KeyMap
         {
             return key switch
             {
-                1073741882 => CommandArrow0,
-                1073741883 => CommandArrow1,
-                1073741884 => CommandArrow2,
+                1073741882 => QuickSave,
+                1073741883 => QuickLoad,
+                1073741884 => LoadAutoSave,
                 _ => null,
             };
         }
 
-        // Escape (27) becomes F10 here, while ToUiKey also maps it to Escape; one key can give
+        // Escape (27) becomes GameOptions here, while ToUiKey also maps it to Escape; one key can give
         // both.
         return key switch
         {
-            1073741882 => F1,
-            1073741883 => F2,
-            1073741884 => F3,
-            1073741885 => F4,
-            1073741886 => F5,
-            1073741887 => F6,
-            1073741888 => F7,
-            1073741889 => F8,
-            1073741890 => F9,
-            '-' or 1073741891 => ZoomOut,
-            '=' or 1073741892 => ZoomIn,
-            '\\' or 1073741893 => CenterOnStar,
-            27 => F10,
-            '`' => Debug,
+            1073741882 => Bridge,
+            1073741883 => SectorDisplay,
+            1073741884 => Research,
+            1073741885 => FleetCommand,
+            1073741886 => DomesticPolicy,
+            1073741887 => ForeignAffairs,
+            1073741888 => PlanetarySurface,
+            1073741889 => ShipDesign,
+            1073741890 => GameOptions,
+            '-' or 1073741891 => SlowDown,
+            '=' or 1073741892 => SpeedUp,
+            '\\' or 1073741893 => Pause,
+            27 => GameOptions,
+            '`' => UiCommand.Console,
             _ => null,
         };
     }

@@ -22,7 +22,7 @@ internal static class MoviePlayer
 
         using var movie = new MovieDecoder(path);
         Event e = default;
-        ulong epoch = Sdl.GetTicks();
+        ulong epoch = Sdl.Sdl.GetTicks();
 
         while (movie.Next() is { } part)
         {
@@ -43,7 +43,7 @@ internal static class MoviePlayer
             }
 
             audio?.Pump(mixer);
-            while (Sdl.PollEvent(ref e))
+            while (Sdl.Sdl.PollEvent(out e))
             {
                 switch (e.Type)
                 {
@@ -61,10 +61,10 @@ internal static class MoviePlayer
             // frame.Time is in seconds from the start; a frame at 2.5 is due 2500 ms after epoch.
             // A late frame is shown at once, never skipped.
             ulong due = epoch + (ulong)(frame.Time * 1000);
-            ulong now = Sdl.GetTicks();
+            ulong now = Sdl.Sdl.GetTicks();
             if (due > now)
             {
-                Sdl.Delay((uint)(due - now));
+                Sdl.Sdl.Delay((uint)(due - now));
                 audio?.Pump(mixer);
             }
 

@@ -123,9 +123,9 @@ static class DedicatedServer
         // non-negative, so the cast never wraps. The opponents count passed on is the AI opponents
         // plus the humans.
         var setup = new GameSetup(
-            seed: (uint)((clock.ElapsedTicks ^ Environment.TickCount64) % 25000),
-            stars: options.Stars,
-            opponents: options.Opponents + humans.Count,
+            Seed: (uint)((clock.ElapsedTicks ^ Environment.TickCount64) % 25000),
+            StarCount: options.Stars,
+            TotalPlayers: options.Opponents + humans.Count,
             options.Difficulty,
             humans);
         return (NewGame.Create(setup, tables, new ComputerPlayer()), setup);

@@ -5,7 +5,6 @@ using PellaDex.Data.Tables;
 using PellaDex.Sim;
 using PellaDex.Sim.Players;
 using PellaDex.Sim.Setup;
-using PellaDex.Sim.Simulation;
 
 namespace PellaDex.Host.Headless;
 
@@ -29,7 +28,7 @@ internal static class SoakRunner
 		GameTables tables = GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites);
 		Game game = NewGame.Create(new GameSetup(
 			settings.Seed, settings.Stars, settings.Players, settings.Difficulty,
-			HumanPlayers: Array.Empty<HumanPlayerSetup>()), tables, new ComputerPlayer());
+			Humans: Array.Empty<HumanPlayerSetup>()), tables, new ComputerPlayer());
 
 		int battles = 0;
 		bool inCombat = false;

@@ -65,7 +65,7 @@ internal static class FirstRun
             // clock.
             var now = (long)Sdl.Sdl.GetTicks();
 
-            while (Sdl.Sdl.PollEvent(ref ev))
+            while (Sdl.Sdl.PollEvent(out ev))
             {
                 switch (ev.Type)
                 {
@@ -118,7 +118,7 @@ internal static class FirstRun
             }
 
             // Every dialog result waiting this frame is handed over, not just the first.
-            while (Sdl.Sdl.TakeDialogResult(ref dialog, ref picked, ref accepted))
+            while (Sdl.Sdl.TakeDialogResult(out dialog, out picked, out accepted))
                 model.Picked(picked);
 
             // Checked after the dialog results, so a quit chosen in this frame takes effect before
