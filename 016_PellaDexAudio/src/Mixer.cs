@@ -73,7 +73,11 @@ public sealed class Mixer : ISoundPlayer
     {
         lock (_lock)
         {
-            _movie ??= new PcmStream(sampleRate, channels);
+            // A movie of another rate or layout starts afresh.
+            if (_movie?.SourceRate != sampleRate || _movie.SourceChannels != channels)
+            {
+                _movie = new PcmStream(sampleRate, channels);
+            }
             _movie.Add(samples);
         }
     }

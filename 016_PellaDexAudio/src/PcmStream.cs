@@ -18,9 +18,14 @@ internal sealed class PcmStream
 
     public PcmStream(int rate, int channels)
     {
+        SourceRate = rate;
         _channels = channels;
         _step = (double)rate / Rate;
     }
+
+    public int SourceRate { get; }
+
+    public int SourceChannels => _channels;
 
     /// <summary>No more input will come: the last frame is played out instead of waiting for the next.</summary>
     public bool Ended => _ended && _position >= _count - (_count > 0 ? 1 : 0);
@@ -32,7 +37,7 @@ internal sealed class PcmStream
     {
         int frames = samples.Length / _channels;
         // Frames already passed are dropped before growing.
-        int passed = Math.Max(0, (int)_position);
+        int passed = Math.Clamp((int)_position, 0, _count);
         if (passed > 0)
         {
             Array.Copy(_frames, passed * 2, _frames, 0, (_count - passed) * 2);

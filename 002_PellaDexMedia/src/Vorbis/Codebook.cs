@@ -129,6 +129,13 @@ internal sealed class Codebook
 	private void BuildCodes()
 	{
 		Array.Fill(_fast, -1);
+		// A book of one used entry decodes it whatever its bit says.
+		if (_lengths.Count(length => length > 0) == 1)
+		{
+			Array.Fill(_fast, Array.FindIndex(_lengths, length => length > 0));
+			return;
+		}
+
 		uint[] marker = new uint[33];
 		for (int i = 0; i < _lengths.Length; i++)
 		{
