@@ -8,7 +8,8 @@ namespace PellaDex.Data.Installer;
 /// block is left alone. An address is taken as one only when its high byte is 00 or FF; its
 /// low three bytes were given the position of the next instruction (counted from the file's
 /// start, modulo 2^24), and the high byte was inverted when bit 23 of the relative address is
-/// set, so forward and backward calls both pack as 00.</para>
+/// set, so forward and backward calls both pack as 00. Undoing decides on the bytes as they are
+/// stored, left to right.</para>
 /// </summary>
 internal static class CallFilter
 {
