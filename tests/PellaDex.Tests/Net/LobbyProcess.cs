@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using PellaDex.Net.Lobby;
 
 namespace PellaDex.Tests.Net;
@@ -63,7 +62,12 @@ public sealed class LobbyProcess : IDisposable
     }
 
     /// <summary>Ctrl+C, as a terminal sends it.</summary>
-    public void Interrupt() => Assert.Equal(0, kill(_process.Id, 2));
+    public void Interrupt()
+    {
+        using Process kill = Process.Start("kill", ["-INT", _process.Id.ToString()]);
+        kill.WaitForExit();
+        Assert.Equal(0, kill.ExitCode);
+    }
 
     public void Dispose()
     {
@@ -86,7 +90,4 @@ public sealed class LobbyProcess : IDisposable
             Thread.Sleep(5);
         }
     }
-
-    [DllImport("libc", SetLastError = true)]
-    static extern int kill(int pid, int signal);
 }
