@@ -25,17 +25,17 @@ public sealed class DevConsole(UiApp app)
   /// </summary>
   private static readonly Dictionary<string, Cheat> _cheats = new(StringComparer.OrdinalIgnoreCase)
   {
-    ["money"] = Cheat.Money,
+    ["money"] = Cheat.GiveLotsOfMoney,
     ["buildall"] = Cheat.BuildAll,
-    ["kill"] = Cheat.Kill,
-    ["research"] = Cheat.Research,
-    ["spies"] = Cheat.Spies,
-    ["ships"] = Cheat.Ships,
-    ["colonize"] = Cheat.Colonize,
-    ["explore"] = Cheat.Explore,
+    ["kill"] = Cheat.KillPlayer,
+    ["research"] = Cheat.ResearchAll,
+    ["spies"] = Cheat.EspionageSucceeded,
+    ["ships"] = Cheat.MoreShips,
+    ["colonize"] = Cheat.ColonizeSectors,
+    ["explore"] = Cheat.ExploreAll,
     ["planetcombat"] = Cheat.PlanetCombat,
     ["fleetcombat"] = Cheat.FleetCombat,
-    ["synctest"] = Cheat.SyncTest,
+    ["synctest"] = Cheat.SpecialTest,
   };
 
   /// <summary>
@@ -228,7 +228,7 @@ public sealed class DevConsole(UiApp app)
     app.GameEvents(session.Send(new Sim.Commands.CheatCommand(target.Index, _cheats[name])));
     Say(string.Format(CultureInfo.InvariantCulture, "{0} for {1}.", name, target.Name));
     // synctest also prints the game's digest.
-    if (_cheats[name] == Cheat.SyncTest)
+    if (_cheats[name] == Cheat.SpecialTest)
       Say(session.Game.Hash().ToString("x16", CultureInfo.InvariantCulture));
   }
 

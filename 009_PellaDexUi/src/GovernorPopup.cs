@@ -34,8 +34,8 @@ public sealed class GovernorPopup : IPopup
     // a 320 wide screen gets left 60.
     WidgetBase frame = ViewReader.Parse(app.Assets.Views.Get(ResourceType.View, ViewId).Span).Base;
     Window = new(app.Assets, ViewId, app.PaletteIndex, ViewId,
-      left: (app.ClassicWidth - frame.Width) / 2,
-      top: (app.ClassicHeight - frame.Height) / 2);
+      offsetX: (app.ClassicWidth - frame.Width) / 2,
+      offsetY: (app.ClassicHeight - frame.Height) / 2);
     Fill();
     ShowAdvisor();
   }

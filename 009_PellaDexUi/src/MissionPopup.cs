@@ -59,7 +59,7 @@ public sealed class MissionPopup : IPopup
             (app.ClassicWidth - geometry.Width) / 2, (app.ClassicHeight - geometry.Height) / 2);
 
         // Category picks both the title index (38..41) and the _subs row, so it must be 0..3.
-        Window.Get<TextLinePane>(Title).Text = app.Assets.Strings.Get(new(TextId: 15000, Index: 38 + category));
+        Window.Get<TextLinePane>(Title).Text = app.Assets.Strings.Get(new(List: 15000, Index: 38 + category));
         for (int i = 0; i < 3; i++)
         {
             var (kind, text) = _subs[category][i];
@@ -81,7 +81,7 @@ public sealed class MissionPopup : IPopup
     private Player Local => _session.Local;
 
     // Missions require diplomatic contact.
-    private bool Contact => !Local.Eliminated && !_target.Eliminated && Local.Treaties[_target.Index].Level() != Diplomacy.Attack;
+    private bool Contact => !Local.Eliminated && !_target.Eliminated && Local.Treaties[_target.Index].Level() != Treaty.None;
 
     public bool Handle(UiMessage message)
     {
@@ -112,7 +112,7 @@ public sealed class MissionPopup : IPopup
         // Cleared on every pick, so the list holds at most one row.
         rows.Clear();
         // The description is shown only once contact has been made.
-        if (Contact) rows.Add(new CaptionRow(_app.Assets.Strings.Get(new(TextId: 80, Index: _descriptions[Kind])), FontId.ArialNarrow10Bold, LayoutFlags.CenterX));
+        if (Contact) rows.Add(new CaptionRow(_app.Assets.Strings.Get(new(List: 80, Index: _descriptions[Kind])), 25, 22));
         ShowCost();
     }
 
@@ -125,11 +125,11 @@ public sealed class MissionPopup : IPopup
 
     private void ShowCost()
     {
-        var (createCost, cancelCost) = SpyMission.Preview(Kind, _level, Local.Species.Is(SpecialAbility.BeingGood));
+        var (createCost, cancelCost) = SpyMission.Preview(Kind, _level, Local.Species.Is(Species.Spy));
         var strings = _app.Assets.Strings;
         // Invariant culture keeps the numbers free of local separators, e.g. 1500 rather than
         // 1,500.
-        Window.Get<TextLinePane>(CostLine).Text = createCost.ToString(CultureInfo.InvariantCulture) + strings.Get(new(TextId: 104, Index: 7))
-            + cancelCost.ToString(CultureInfo.InvariantCulture) + strings.Get(new(TextId: 104, Index: 4)) + strings.Get(new(TextId: 104, Index: 8));
+        Window.Get<TextLinePane>(CostLine).Text = createCost.ToString(CultureInfo.InvariantCulture) + strings.Get(new(List: 104, Index: 7))
+            + cancelCost.ToString(CultureInfo.InvariantCulture) + strings.Get(new(List: 104, Index: 4)) + strings.Get(new(List: 104, Index: 8));
     }
 }

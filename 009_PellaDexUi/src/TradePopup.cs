@@ -147,22 +147,22 @@ public sealed class TradePopup : IPopup
                 // this package.
                 foreach (Design design in giver.Fleets.SelectMany(f => f.Ships))
                     if (!half.Ships.Contains(design.ShipId))
-                        rows.Add(new TradeItemRow(session.Game, TradeRow.Ship, design.ShipId));
+                        rows.Add(new TradeItemRow(session.Game, TradeItemRow.ShipItem, design.ShipId));
                 break;
             case Planets:
                 foreach (Colony colony in giver.Colonies)
                     if (!half.Planets.Contains(colony.Planet.ObjectId))
-                        rows.Add(new TradeItemRow(session.Game, TradeRow.Planet, colony.Planet.ObjectId));
+                        rows.Add(new TradeItemRow(session.Game, TradeItemRow.PlanetItem, colony.Planet.ObjectId));
                 break;
             case Techs:
                 foreach (TechInfo tech in session.Game.Tables.Techs)
                     if (giver.Knows(tech.Id) && !other.Knows(tech.Id) && !half.Techs.Contains(tech.Id))
-                        rows.Add(new TradeItemRow(session.Game, TradeRow.Tech, tech.Id));
+                        rows.Add(new TradeItemRow(session.Game, TradeItemRow.TechItem, tech.Id));
                 break;
             case Information:
                 // The map row is listed even after it is chosen; adding it again only sets the
                 // same flag.
-                rows.Add(new TradeItemRow(session.Game, TradeRow.Map, -1));
+                rows.Add(new TradeItemRow(session.Game, TradeItemRow.MapItem, -1));
                 break;
         }
         Fill(list, rows);
@@ -188,10 +188,10 @@ public sealed class TradePopup : IPopup
         {
             // The Contains checks keep a side free of duplicates even if the picker list is out of
             // date.
-            case TradeRow.Ship:   if (!half.Ships.Contains(item.Value)) half.Ships.Add(item.Value); break;
-            case TradeRow.Planet: if (!half.Planets.Contains(item.Value)) half.Planets.Add(item.Value); break;
-            case TradeRow.Tech:   if (!half.Techs.Contains(item.Value)) half.Techs.Add(item.Value); break;
-            case TradeRow.Map:   half.Map = true; break;
+            case TradeItemRow.ShipItem:   if (!half.Ships.Contains(item.Value)) half.Ships.Add(item.Value); break;
+            case TradeItemRow.PlanetItem: if (!half.Planets.Contains(item.Value)) half.Planets.Add(item.Value); break;
+            case TradeItemRow.TechItem:   if (!half.Techs.Contains(item.Value)) half.Techs.Add(item.Value); break;
+            case TradeItemRow.MapItem:   half.Map = true; break;
         }
         // Refilling removes the item just added, because the picker skips items already in the
         // package.
@@ -204,11 +204,11 @@ public sealed class TradePopup : IPopup
         GameSession session = _session;
         TradeHalf half = given ? _package.Offered : _package.Asked;
         var rows = new List<ListRow>();
-        rows.AddRange(half.Planets.Select(v => new TradeItemRow(session.Game, TradeRow.Planet, v)));
-        rows.AddRange(half.Techs.Select(v => new TradeItemRow(session.Game, TradeRow.Tech, v)));
-        rows.AddRange(half.Ships.Select(v => new TradeItemRow(session.Game, TradeRow.Ship, v)));
-        if (half.Credits > 0) rows.Add(new TradeItemRow(session.Game, TradeRow.Credits, half.Credits));
-        if (half.Map) rows.Add(new TradeItemRow(session.Game, TradeRow.Map, -1));
+        rows.AddRange(half.Planets.Select(v => new TradeItemRow(session.Game, TradeItemRow.PlanetItem, v)));
+        rows.AddRange(half.Techs.Select(v => new TradeItemRow(session.Game, TradeItemRow.TechItem, v)));
+        rows.AddRange(half.Ships.Select(v => new TradeItemRow(session.Game, TradeItemRow.ShipItem, v)));
+        if (half.Credits > 0) rows.Add(new TradeItemRow(session.Game, TradeItemRow.CreditsItem, half.Credits));
+        if (half.Map) rows.Add(new TradeItemRow(session.Game, TradeItemRow.MapItem, -1));
         Fill(Window.Get<ListBoxPane>(given ? GivenList : AskedList), rows);
     }
 
@@ -219,12 +219,12 @@ public sealed class TradePopup : IPopup
         if (Window.Get<ListBoxPane>(given ? GivenList : AskedList).Selected is not TradeItemRow item) return;
         switch (item.Kind)
         {
-            case TradeRow.Planet: half.Planets.Remove(item.Value); break;
-            case TradeRow.Tech:  half.Techs.Remove(item.Value); break;
-            case TradeRow.Ship:  half.Ships.Remove(item.Value); break;
+            case TradeItemRow.PlanetItem: half.Planets.Remove(item.Value); break;
+            case TradeItemRow.TechItem:  half.Techs.Remove(item.Value); break;
+            case TradeItemRow.ShipItem:  half.Ships.Remove(item.Value); break;
             // Zeroing the credits hides their row, since FillSide lists credits only when they are
             // above zero.
-            case TradeRow.Credits:   half.Credits = 0; break;
+            case TradeItemRow.CreditsItem:   half.Credits = 0; break;
             // Every kind except Map is handled above, so this branch clears the map flag.
             default:            half.Map = false; break;
         }

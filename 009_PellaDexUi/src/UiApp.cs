@@ -386,7 +386,7 @@ public sealed class UiApp
         if (Lobby?.Starting is not { } start)
             return;
         game.Fixes = Preferences.ChosenFixes();
-        var server = new Net.Server.GameServer(game, new(now));
+        var server = new Net.Server.GameServer(game, new(now), 0);
         foreach (var ticket in start.Tickets)
             server.Accept(Lobby.OpenRelay(ticket, true));
         // The host is always player 0 of the game it starts.
@@ -470,7 +470,7 @@ public sealed class UiApp
         UiKey.Up => PellaDex.Forms.Input.FormKey.Up, UiKey.Down => PellaDex.Forms.Input.FormKey.Down,
         UiKey.Home => PellaDex.Forms.Input.FormKey.Home, UiKey.End => PellaDex.Forms.Input.FormKey.End,
         UiKey.Backspace => PellaDex.Forms.Input.FormKey.Backspace, UiKey.Delete => PellaDex.Forms.Input.FormKey.Delete,
-        UiKey.Return => PellaDex.Forms.Input.FormKey.Enter,
+        UiKey.Return => PellaDex.Forms.Input.FormKey.Return,
         UiKey.Tab => PellaDex.Forms.Input.FormKey.Tab, UiKey.Escape => PellaDex.Forms.Input.FormKey.Escape,
         _ => null,
     };
@@ -688,13 +688,13 @@ public sealed class UiApp
         if (Console.Open) { if (command == UiCommand.GameOptions) Console.Close(); return; }
 
         // Quitting and loading work even with no game in progress, but not while a popup is open.
-        bool atGate = Popup == null && command is UiCommand.NewGame or UiCommand.Quit or UiCommand.QuickLoad or UiCommand.AutosaveLoad;
+        bool atGate = Popup == null && command is UiCommand.NewGame or UiCommand.Quit or UiCommand.QuickLoad or UiCommand.LoadAutoSave;
         if (atGate)
         {
             switch (command)
             {
                 case UiCommand.Quit: QuitGame(); break;
-                case UiCommand.QuickLoad or UiCommand.AutosaveLoad:
+                case UiCommand.QuickLoad or UiCommand.LoadAutoSave:
                     LoadGame(command == UiCommand.QuickLoad ? QuickSaveName : AutoSaveName, _now); break;
                 case UiCommand.NewGame: if (Session != null) NewGame(); break;
             }
@@ -739,7 +739,7 @@ public sealed class UiApp
                         // One step at a time, held within 0 to 6.
                         int to = Math.Clamp(game.Clock.Speed + (command == UiCommand.SpeedUp ? 1 : -1), 0, 6);
                         // Not saved: a speed changed from the keys lasts only this run.
-                        Preferences.Set("GameSpeed", to, save: false);
+                        Preferences.Set("GameSpeed", to, notify: false);
                         game.Clock.SetSpeed(to);
                         PostSpeed(to);
                     }
@@ -787,21 +787,21 @@ public sealed class UiApp
             {
                 // The speed announced over the link goes through the preference, and so reaches
                 // the clock through PreferenceChanged when that event fires.
-                case Net.Messages.SessionNews.Speed: Preferences.Set("GameSpeed", Math.Clamp(news.Value, 0, 6), save: true); break;
+                case Net.Messages.SessionNews.SpeedChanged: Preferences.Set("GameSpeed", Math.Clamp(news.Value, 0, 6), notify: true); break;
                 // Requests naming no known player are ignored.
-                case Net.Messages.SessionNews.PauseRequested when news.Player >= 0 && news.Player < session.Game.Players.Count:
+                case Net.Messages.SessionNews.PauseVoteOpened when news.Player >= 0 && news.Player < session.Game.Players.Count:
                     Confirm($"{session.Game.Players[news.Player].Name} asks to pause the game. Do you agree?",
                         () => link.VotePause(true), () => link.VotePause(false));
                     break;
-                case Net.Messages.SessionNews.PauseEnded:
+                case Net.Messages.SessionNews.PauseVoteClosed:
                     Post(news.Value == 1 ? Assets.Strings.Get(new(75, 17))
                         : "The game goes on: not everyone agreed to pause.");
                     // After a refused vote, the host's preference goes back to the speed kept,
                     // unsaved.
-                    if (news.Value == 0 && link.IsHost) Preferences.Set("GameSpeed", session.Clock.Speed, save: false); // The slider shows the speed kept.
+                    if (news.Value == 0 && link.IsHost) Preferences.Set("GameSpeed", session.Clock.Speed, notify: false); // The slider shows the speed kept.
                     break;
                 // The value is held to 1 through 3 before it picks the line.
-                case Net.Messages.SessionNews.Charm when news.Player >= 0 && news.Player < session.Game.Players.Count: Post(session.Game.Players[news.Player].Name + Assets.Strings.Get(new(86, Math.Clamp(news.Value, 1, 3)))); break;
+                case Net.Messages.SessionNews.PlayerLeft when news.Player >= 0 && news.Player < session.Game.Players.Count: Post(session.Game.Players[news.Player].Name + Assets.Strings.Get(new(86, Math.Clamp(news.Value, 1, 3)))); break;
             }
     }
 
@@ -952,7 +952,7 @@ public sealed class UiApp
     /// </summary>
     internal void GameEvents(PellaDex.Sim.StepEvents events)
 	{
-        if (((int)events & (int)StepEvents.NewTurn) != 0)
+        if (((int)events & (int)StepEvents.HistoryRecorded) != 0) // a year turned: its history is in
 		    Sound.Play(38000, false);
         if (((int)events & (int)StepEvents.Autosave) != 0 && Preferences.Flag("AutoSaveGame"))
         {
@@ -965,7 +965,7 @@ public sealed class UiApp
             Switch(ScreenMode.Victory);                  // Name and message first.
             Request(new(HostRequestKind.PlayMovie, ((StepEvents.Victory & events) != 0) ? "PlayerVictory.mp4" : "DefeatMovie.mp4"));
         }
-        else if ((StepEvents.Elimination & events) != 0)
+        else if ((StepEvents.PlayerEliminated & events) != 0)
             Request(new(HostRequestKind.PlayMovie, "OtherPlayerElim.mp4"));
     }
     public void Draw(PellaDex.Render.Framebuffer target)

@@ -178,9 +178,9 @@ public sealed class UiAssets
         // Not cached: each call loads the file and parses every template again.
         ResourceFile file = ResourceFile.Load(_gameData);
         // Every template gets the same default name and description.
-        string name = Strings.Get(new TextRef(RaceTemplate.DefaultNameString.List, RaceTemplate.DefaultNameString.Entry));
+        string name = Strings.Get(new TextRef(RaceTemplate.DefaultNameString.Table, RaceTemplate.DefaultNameString.Entry));
         string description = Strings.Get(new TextRef(
-            RaceTemplate.DefaultDescriptionString.List,
+            RaceTemplate.DefaultDescriptionString.Table,
             RaceTemplate.DefaultDescriptionString.Entry));
         return file.Entries(ResourceType.Race)
             .Select(e => RaceTemplate.Parse(file.Get(ResourceType.Race, e.Id).Span, name, description))

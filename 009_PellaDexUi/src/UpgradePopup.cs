@@ -35,9 +35,9 @@ public sealed class UpgradePopup : IPopup
         WidgetBase shape = ViewReader.Parse(app.Assets.Views.Get(ResourceType.View, ViewId).Span).Base;
         // Centred on the classic screen. A width of 400 on 640 gives x = 120; an odd leftover is
         // dropped by the integer division and goes to the right.
-        Window = new ViewWindow(app.Assets, ViewId, app.PaletteIndex, controlView: ViewId,
-            x: (app.ClassicWidth - shape.Width) / 2,
-            y: (app.ClassicHeight - shape.Height) / 2);
+        Window = new ViewWindow(app.Assets, ViewId, app.PaletteIndex, background: ViewId,
+            offsetX: (app.ClassicWidth - shape.Width) / 2,
+            offsetY: (app.ClassicHeight - shape.Height) / 2);
         FillShips();
         // Empty when the selection is not a fleet.
         Window.Get<TextLinePane>(Title).Text = (session.Selection as Fleet)?.Name ?? "";

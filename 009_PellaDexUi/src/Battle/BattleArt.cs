@@ -51,6 +51,16 @@ internal static class BattleArt
     /// </summary>
     public static int Ship(BattleShip ship, int fleetColor, bool engines) => (fleetColor + 1) * 1000 + ship.Ship.Type * 100 + ship.SpriteFrame + (engines ? EngineFrames : 0);
 
+    /// <summary>
+    /// The gate structures' kinds, numbered on after the ship components' (Armor is 24). Only the
+    /// kinds Sim gives an orbital point (5 to 9) enter a battle today, so these draw nothing yet.
+    /// </summary>
+    private static class Kind
+    {
+        public const int WormholeProjector = 25, StargateProjector = 26, MatterTransmitter = 27,
+            JumpGate = 28, WarpPoint = 29, Lighthouse = 30;
+    }
+
     public static int Orbital(Orbital orbital) => orbital.Structure.Tech.Kind switch
     {
         Kind.WormholeProjector => Math.Min((orbital.Count + 339) * EngineFrames, 17450),
@@ -114,8 +124,8 @@ internal static class BattleArt
     public static byte Relation(IReadOnlyList<Player> players, int local, int owner) => owner == local ? (byte)25 :
         (local < players.Count && owner >= 0 && owner < players.Count ? players[local].Treaties[owner].Level() : 200) switch
         {
-            >= 1 and <= 4 => 96,
-            0 => 18,
-            _ => 115
+            >= 1 and <= 4 => (byte)96,
+            0 => (byte)18,
+            _ => (byte)115
         };
 }

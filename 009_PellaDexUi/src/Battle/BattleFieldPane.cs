@@ -662,7 +662,7 @@ public sealed class BattleFieldPane : Pane
     {
 
         var combat = Assets.Pictures(ImageSet.Combat);
-        var clip = target.Clip;
+        (int Left, int Top, int Width, int Height) clip = target.Clip;
 
         void Clipped(int picture, int w, byte c)
         {

@@ -81,7 +81,7 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
         int LocalY = (int)(2065 * (y - Top) / 87 * Up + 0.5);
         // With no Send handler the order goes nowhere after the sound has played.
         field.Send?.Invoke(new PellaDex.Sim.Combat.BattleOrder(
-            PellaDex.Sim.Combat.BattleOrderKind.MoveAbs, battle.Id, -1, -1, LocalX, LocalY,
+            PellaDex.Sim.Combat.BattleOrderKind.Move, battle.Id, -1, -1, LocalX, LocalY,
             field.Selection.Select(s => s.Id).ToList()));
     }
     protected internal override void MouseMove(int x, int y, long now)

@@ -35,6 +35,7 @@ public static class GameTheme
         // C(255) requires the palette to hold at least 256 colours.
         Color C(int i) => Color.Of(palette.Colors[i]);
         BitmapText F(int i) => assets.Fonts.ForIndex(i);
+        var spin = art.Get("Main:18011");
         var t = new Theme
         {
             Fonts = F,
@@ -51,43 +52,42 @@ public static class GameTheme
             Selection = data.At(data.Width / 2, data.Height / 2)
                 .WithAlpha(90),
             Light = argsPane.At(40, 160),
-            Shade = argsPane.At(44, 152)
+            Shade = argsPane.At(44, 152),
+            // The 2x backdrop is preferred. With neither edition present, the backdrop stays null.
+            Backdrop = art.Get("Universe@2x:1") ?? art.Get("Universe:1"),
+            Panel = Color.Rgb(18, 21, 32, 255),
+            PanelFrame = Color.Rgb(128, 136, 156, 255),
+            PanelShadow = Color.Rgb(0, 0, 0, 170),
+            Field = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3),
+            HeaderStrip = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3),
+            ListWell = new Skin(argsPane.Crop(45, 38, 232, 112), 3, 3, 3, 3),
+            Button = new Skin(art.Need("Main:44501"), 9, 4, 4, 4),
+            ButtonPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4),
+            // The basic tabs' own face
+            Tab = new Skin(art.Need("Main:44501"), 9, 4, 4, 4),
+            TabPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4),
+            CheckOff = art.Get("Main:32033"),
+            CheckOn = art.Get("Main:32133"),
+            // Radios and lights share the indicator pictures; the unlit light
+            // is the lit one turned red.
+            RadioOff = art.Get("Main:25004"),
+            RadioOn = art.Get("Main:25104"),
+            LightOn = art.Get("Main:25104"),
+            // For a pixel 0xFF20C010, Red gives 0xFF2010C0: the top two bytes stay and the lowest two
+            // trade places.
+            LightOff = Red(art.Get("Main:25104")),
+            ArrowLeft = art.Get("Main:44502"),
+            ArrowLeftPressed = art.Get("Main:44602"),
+            ArrowRight = art.Get("Main:44504"),
+            ArrowRightPressed = art.Get("Main:44604"),
+            // Without picture 18011 the spin box has no skin.
+            SpinBox = spin is null ? null : new Skin(spin, 3, 3, 3, 3),
+            // The interface's own scroll arrows and bar.
+            ArrowUp = art.Get("Main:44312"),
+            ArrowDown = art.Get("Main:44311"),
+            ScrollTrack = new Skin(art.Need("Main:44313"), 0, 13, 0, 13),
+            ScrollThumb = new Skin(art.Need("Main:44310"), 0, 2, 0, 2)
         };
-        // The 2x backdrop is preferred. With neither edition present, the backdrop stays null.
-        t.Backdrop = art.Get("Universe@2x:1") ?? art.Get("Universe:1");
-        t.Panel = Color.Rgb(18, 21, 32, 255);
-        t.PanelFrame = Color.Rgb(128, 136, 156, 255);
-        t.PanelShadow = Color.Rgb(0, 0, 0, 170);
-        t.Field = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3);
-        t.HeaderStrip = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3);
-        t.ListWell = new Skin(argsPane.Crop(45, 38, 232, 112), 3, 3, 3, 3);
-        t.Button = new Skin(art.Need("Main:44501"), 9, 4, 4, 4);
-        t.ButtonPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4);
-        // The basic tabs' own face
-        t.Tab = new Skin(art.Need("Main:44501"), 9, 4, 4, 4);
-        t.TabPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4);
-        t.CheckOff = art.Get("Main:32033");
-        t.CheckOn = art.Get("Main:32133");
-        // Radios and lights share the indicator pictures; the unlit light
-        // is the lit one turned red.
-        t.RadioOff = art.Get("Main:25004");
-        t.RadioOn = art.Get("Main:25104");
-        t.LightOn = art.Get("Main:25104");
-        // For a pixel 0xFF20C010, Red gives 0xFF2010C0: the top two bytes stay and the lowest two
-        // trade places.
-        t.LightOff = Red(art.Get("Main:25104"));
-        t.ArrowLeft = art.Get("Main:44502");
-        t.ArrowLeftPressed = art.Get("Main:44602");
-        t.ArrowRight = art.Get("Main:44504");
-        t.ArrowRightPressed = art.Get("Main:44604");
-        var spin = art.Get("Main:18011");
-        // Without picture 18011 the spin box has no skin.
-        t.SpinBox = spin is null ? null : new Skin(spin, 3, 3, 3, 3);
-        // The interface's own scroll arrows and bar.
-        t.ArrowUp = art.Get("Main:44312");
-        t.ArrowDown = art.Get("Main:44311");
-        t.ScrollTrack = new Skin(art.Need("Main:44313"), 0, 13, 0, 13);
-        t.ScrollThumb = new Skin(art.Need("Main:44310"), 0, 2, 0, 2);
         return t;
     }
 

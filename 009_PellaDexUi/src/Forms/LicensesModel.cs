@@ -45,6 +45,6 @@ public sealed class LicensesModel(UiApp app) : Observable
     public string Text => Current.Text;
     public void OnDone()
     {
-        app.Switch(ScreenMode.GameStart, back: false);
+        app.Switch(ScreenMode.GameStart, push: false);
     }
 }

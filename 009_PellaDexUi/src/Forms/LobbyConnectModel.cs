@@ -131,7 +131,7 @@ public sealed class LobbyConnectModel : Observable, IDisposable
         _app.Lobby?.Dispose();
         _app.Lobby = null;
         _app.OpenMultiplayerMenu = true;
-        _app.Switch(ScreenMode.GameStart, back: false);
+        _app.Switch(ScreenMode.GameStart, push: false);
     }
 
     public void OnConnect()
@@ -204,7 +204,7 @@ public sealed class LobbyConnectModel : Observable, IDisposable
         {
             _app.LobbyStatus = null;
             Dispose();
-            _app.Switch(ScreenMode.LobbyRooms, back: false);
+            _app.Switch(ScreenMode.LobbyRooms, push: false);
         }
         else if (lobby.Refusal is not null || !lobby.Connected)
         {
@@ -310,7 +310,7 @@ internal static class LobbyFeed
             app.Lobby?.Dispose();
             app.Lobby = null;
             app.LobbyStatus = "The connection to the lobby was lost.";
-            app.Switch(ScreenMode.LobbyConnect, back: false);
+            app.Switch(ScreenMode.LobbyConnect, push: false);
             return null;
         }
         // On false, no chat is taken this pass.

@@ -254,7 +254,7 @@ public sealed class LobbyRoomModel : Observable
             }
             else if (_app.Tables?.Invoke() is { } tables)
             {
-                _client = new GameClient(lobby.OpenRelay(starting.Tickets[0]), tables, _app.PlayerName);
+                _client = new GameClient(lobby.OpenRelay(starting.Tickets[0], false), tables, _app.PlayerName);
             }
         }
         if (_client is { Game: { } game, Player: >= 0 } client)

@@ -39,10 +39,10 @@ public sealed class UpdateDialog : Observable
     /// <summary>
     /// Exactly one panel is shown at a time, chosen by the stage.
     /// </summary>
-    public Visibility OfferShown => _stage == UpdateStage.Offer ? Visibility.Normal : Visibility.Collapsed;
-    public Visibility WorkingShown => _stage == UpdateStage.Working ? Visibility.Normal : Visibility.Collapsed;
-    public Visibility DoneShown => _stage == UpdateStage.Done ? Visibility.Normal : Visibility.Collapsed;
-    public Visibility RestartShown => _stage == UpdateStage.Restart ? Visibility.Normal : Visibility.Collapsed;
+    public Visibility OfferShown => _stage == UpdateStage.Offer ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility WorkingShown => _stage == UpdateStage.Working ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility DoneShown => _stage == UpdateStage.Done ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility RestartShown => _stage == UpdateStage.Restart ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>Whether <see cref="UiApp"/> still has the dialog open.</summary>
     public bool IsOpen => _app.Forms.Contains(Form);

@@ -96,8 +96,8 @@ internal sealed class ModSync
         var downloads = lobby.Downloads;
         if (downloads.Count > 0)
         {
-            long done = downloads.Sum(d => d.Sent);
-            long total = downloads.Sum(d => d.Length);
+            long done = downloads.Sum(d => d.Received);
+            long total = downloads.Sum(d => d.Total);
             return string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "Fetching {0} mod(s) from the host: {1} of {2} KB",
                 downloads.Count, done / 1024, Math.Max(done, total) / 1024);

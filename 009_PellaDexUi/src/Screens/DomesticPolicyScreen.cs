@@ -61,6 +61,31 @@ public sealed class DomesticPolicyScreen : Screen
 
   public override WideLayout WideAt { get; }
 
+  public DomesticPolicyScreen(UiApp app)
+    : base(app, new ViewWindow(app.Assets, ViewId, PaletteIndex, ViewId, MakePanel))
+  {
+    app.Assets.Cursor.Show(50);
+    _session = app.Session ?? throw new InvalidOperationException("The Domestic Policy window needs a game.");
+    // The planet list and its caption strip stretch with the window; the map keeps its shape.
+    var list = Window.Get(Columns);
+    WideAt = new WideLayout(list.Left + list.Width / 2 - Window.Root.Left, 2);
+    // The plans' names are read once; a name the player typed wins over the built-in one.
+    _planNames = [.. Enumerable.Range(0, Local.PlanNames.Length).Select(slot => UiText.PlanName(app.Assets, Local, slot))];
+    var advisor = Window.Get<AdvisorPortraitPane>(Advisor);
+    advisor.Player = Local;
+    advisor.Role = AdvisorRole.Production;
+    for (int filter = 0; filter < Filters; filter++)
+      Window.Get<CheckBoxPane>(FirstFilter + filter).Set(_session.DomesticFilters[filter]);
+    Window.Get<HeaderBarPane>(Captions).Select(_session.DomesticSortColumn);
+    Window.Get<MapPane>(Map).Session = _session;
+    SyncSpinners();
+    ShowBudget();
+    _planetsKey = PlanetsKey();
+    Fill();
+    PlanArrows();
+    _period = _session.Game.Tick / PeriodTicks;
+  }
+
   protected override void Widened(int extra, int extraHeight)
   {
     // Held at its proportions horizontally too, else a 4:3 screen stretches the equator into a lens.
@@ -102,7 +127,7 @@ public sealed class DomesticPolicyScreen : Screen
     {
       // They keep the chosen column and return to the surface view.
       case ColumnActivated:
-        ColumnPicked(); App.Switch(ScreenMode.PlanetarySurface, cycle: true); break;
+        ColumnPicked(); App.Switch(ScreenMode.PlanetarySurface, push: true); break;
       // Filter ids 17003 to 17007 map to slots 0 to 4. Any nonzero value turns a filter on, and
       // the list is refilled at once.
       case >= FirstFilter and < FirstFilter + Filters:
@@ -120,7 +145,7 @@ public sealed class DomesticPolicyScreen : Screen
       case 1104:
         _session.DomesticSortColumn = Window.Get<HeaderBarPane>(Captions).Selected; break;
       // The orbit display relays it here, with the view it came from.
-      case Map when message.Value == 5: App.Switch(ScreenMode.SectorDisplay, cycle: true); break;
+      case Map when message.Value == 5: App.Switch(ScreenMode.SectorDisplay, push: true); break;
     }
   }
 

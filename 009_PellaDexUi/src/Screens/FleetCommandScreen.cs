@@ -63,8 +63,7 @@ public sealed class FleetCommandScreen : Screen
     private string? _fleetsKey, _shipsKey, _yardsKey;
 
     public override WideLayout? WideAt { get; } = new(
-        Canvases: [(70, 25)],
-        Blits:
+        [(70, 25)],
         [ // The stars and planets strips stretch with the map.
             (299, 311, 17),
             (445, 453, 17),
@@ -365,7 +364,7 @@ public sealed class FleetCommandScreen : Screen
         foreach (var colony in Local.Colonies)
         {
             // A colony without a starship yard gets no row.
-            if (colony.FirstOfKind(StructureNo.StarshipYard) is { } yard)
+            if (colony.FirstOfKind(StructureKind.Shipyard) is { } yard)
             {
                 var row = new YardRow(colony, yard);
                 list.Add(row);

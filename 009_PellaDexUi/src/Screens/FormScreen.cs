@@ -9,9 +9,9 @@ public abstract class FormScreen : Screen
     /// <summary>
     /// One full 640×480 background shared by every form screen.
     /// </summary>
-    private static readonly ViewNode _blank = new(8000, new WidgetBase(0, 0, 0, 640, 480, 2, 2), null, [], "");
+    private static readonly ViewNode _blank = new(8000, new WidgetBase(0, 0, 0, 640, 480, 2, 2), null, [], "", null);
 
-    protected FormScreen(UiApp app, Form form) : base(app, new ViewWindow(app.Assets, _blank, 5))
+    protected FormScreen(UiApp app, Form form) : base(app, new ViewWindow(app.Assets, _blank, 5, _blank.ClassId))
     {
         Form = form;
         app.Assets.Cursor.Show(50);

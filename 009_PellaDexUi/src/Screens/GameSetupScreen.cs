@@ -104,8 +104,8 @@ public sealed class GameSetupScreen : Screen
                             Seed: PreviewPane.Seed,
                             Stars: PreviewPane.Count,
                             Opponents: Window.Get<SpinnerPane>(Opponents).Value,
-                            Skill: Window.Get<SpinnerPane>(Difficulty).Value,
-                            EmpireName: Window.Get<TextEditPane>(EmpireName).Text,
+                            Difficulty: Window.Get<SpinnerPane>(Difficulty).Value,
+                            Name: Window.Get<TextEditPane>(EmpireName).Text,
                             Flag: Window.Get<FlagPane>(FlagPanel).Flag,
                             FleetColor: Window.Get<FleetColorPane>(Fleet).Color,
                             Species: species)));

@@ -52,7 +52,8 @@ public sealed class SectorDisplayScreen : Screen
     private int _state = NothingState;
 
     const int PanelLeft = 20, PanelTop = 27, PanelWidth = 150, PanelHeight = 422;
-    private readonly GridSky _panelSky = new();
+    // The panel's own sky, the same each time: a line every 25 pixels from its corner, in a dim green.
+    private readonly GridSky _panelSky = new(SystemSky.Seed("Sector Display"), 0, 0, 25, new(0, 96, 0));
 
     public SectorDisplayScreen(UiApp app) :
         base(app, new ViewWindow(app.Assets, ViewId, PaletteIndex, ViewId, MakePanel))
@@ -151,7 +152,7 @@ public sealed class SectorDisplayScreen : Screen
             case AttackButton: SetOrderMode(2); break;
             case ColonizeButton: SetOrderMode(3); break;
             case InterdictButton when Session.Selection is Fleet fleet:
-                Session.Send(new FleetOrderCommand(Session.Local.Index, fleet.ObjectId, FleetOrderKind.Interdict, -1));
+                Session.Send(new FleetOrderCommand(Session.Local.Index, fleet.ObjectId, FleetOrderKind.ToggleIntercept, -1, 0, 0, false));
                 SetOrderMode(0);
                 break;
             case ColonizePlanet: Colonize(); break;
@@ -231,7 +232,7 @@ public sealed class SectorDisplayScreen : Screen
         if (carrier is null) return;
         Session.SplitOff(carrier);
         Session.Send(new FleetOrderCommand(Session.Local.Index, carrier.ObjectId, FleetOrderKind.Colonize,
-            planet.ObjectId, settle: true));
+            planet.ObjectId, 0, 0, Replace: true));
     }
 
     private void AskToScrap(Planet planet, int kind)

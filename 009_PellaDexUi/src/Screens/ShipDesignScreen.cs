@@ -156,7 +156,7 @@ public sealed class ShipDesignScreen : Screen
         }
     }
 
-    public override WideLayout WideAt { get; } = new WideLayout(Extra: new[] { (289, 8) }, Lines: new[] { (22, 53, 8) });
+    public override WideLayout WideAt { get; } = new WideLayout(new[] { (289, 8) }, new[] { (22, 53, 8) });
     protected override void Widened(int extra, int extraHeight)
     {
         foreach (var (id, extended) in new[] { (Arcs, extra), (TechStats, extra), (Maintenance, 0) })

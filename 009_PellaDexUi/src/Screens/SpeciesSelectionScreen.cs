@@ -104,16 +104,16 @@ public sealed class SpeciesSelectionScreen : Screen
                 // -1.
                 if (_slot < 0) break;
                 App.DesignTemplate = Shown;
-                App.Switch(ScreenMode.PlayerDesign, showWindow: false);
+                App.Switch(ScreenMode.PlayerDesign, push: false);
                 break;
             case Accept:
                 if (_slot < 0) break;
                 App.Sound.Play(37100, loop: false);
                 App.ChosenSpecies = Shown;
-                App.Switch(ScreenMode.GameSetup, showWindow: false);
+                App.Switch(ScreenMode.GameSetup, push: false);
                 break;
             case Cancel:
-                App.Switch(ScreenMode.GameStart, showWindow: false);
+                App.Switch(ScreenMode.GameStart, push: false);
                 break;
         }
     }
@@ -138,7 +138,7 @@ public sealed class SpeciesSelectionScreen : Screen
             case Step.Open:
                 App.Sound.Play(20200 + Place(shown), loop: false);
                 _step = Step.LargeClosing;
-                Large.PlayBackward(from: 0, loop: false);
+                Large.PlayBackward(start: 0, loop: false);
                 ClearText();
                 break;
             // The same figure that is sliding back is chosen again, so it turns round from its
@@ -150,16 +150,16 @@ public sealed class SpeciesSelectionScreen : Screen
                 break;
             case Step.SmallOut:
                 _step = Step.SmallBack;
-                Small.PlayBackward(from: Small.Frame, loop: false);
+                Small.PlayBackward(start: Small.Frame, loop: false);
                 break;
             case Step.LargeOpening:
                 _step = Step.LargeClosing;
-                Large.PlayBackward(from: Large.Frame, loop: false);
+                Large.PlayBackward(start: Large.Frame, loop: false);
                 break;
             case Step.Idle:
                 _step = Step.SmallOut;
                 _small = Window.Get<AnimationPane>(FirstLineup + slot);
-                _small.Play(frame: 0, loop: false);
+                _small.Play(start: 0, loop: false);
                 // shown is -1 on the first choice, so Place is given 0.
                 App.Sound.Play(20000 + Place(Math.Max(shown, 0)), loop: false);
                 break;
@@ -178,7 +178,7 @@ public sealed class SpeciesSelectionScreen : Screen
                 break;
             case Step.LargeClosing:
                 _step = Step.SmallBack;
-                Small.PlayBackward(from: 0, loop: false);
+                Small.PlayBackward(start: 0, loop: false);
                 break;
             case Step.SmallBack:
                 // id is the lineup figure that has just returned.
@@ -188,7 +188,7 @@ public sealed class SpeciesSelectionScreen : Screen
                 if (custom) { _step = Step.Idle; ShowCustomFigure(on: true); break; }
                 _step = Step.SmallOut;
                 _small = Window.Get<AnimationPane>(FirstLineup + _slot);
-                _small.Play(frame: 0, loop: false);
+                _small.Play(start: 0, loop: false);
                 App.Sound.Play(20000 + Place(_slot), loop: false);
                 break;
             case Step.SmallOut:
@@ -242,22 +242,22 @@ public sealed class SpeciesSelectionScreen : Screen
                     break;
                 case Step.Open:
                     _step = Step.LargeClosing;
-                    Large.PlayBackward(from: 0, loop: false);
+                    Large.PlayBackward(start: 0, loop: false);
                     break;
                 case Step.LargeOpening:
                     _step = Step.LargeClosing;
-                    Large.PlayBackward(from: Large.Frame, loop: false);
+                    Large.PlayBackward(start: Large.Frame, loop: false);
                     break;
                 case Step.SmallOut:
                     _step = Step.SmallBack;
-                    Small.PlayBackward(from: Small.Frame, loop: false);
+                    Small.PlayBackward(start: Small.Frame, loop: false);
                     break;
             }
             return;
         }
 
-        if (_step == Step.CustomOpen) Large.PlayBackward(from: 0, loop: false);
-        else if (_step == Step.CustomOpening) Large.PlayBackward(from: Large.Frame, loop: false);
+        if (_step == Step.CustomOpen) Large.PlayBackward(start: 0, loop: false);
+        else if (_step == Step.CustomOpening) Large.PlayBackward(start: Large.Frame, loop: false);
         // Whatever the previous step, the next finished animation lowers the custom figure and
         // brings the lineup back.
         _step = Step.CustomClosing;
@@ -294,7 +294,7 @@ public sealed class SpeciesSelectionScreen : Screen
         if (_small is null) _step = Step.Idle;
         else
         {
-            _small.Play(frame: 0, loop: false);
+            _small.Play(start: 0, loop: false);
             _step = Step.SmallOut;
         }
 
@@ -308,7 +308,7 @@ public sealed class SpeciesSelectionScreen : Screen
         _large.Enabled = true;
         _large.Visible = true;
         _step = step;
-        _large.Play(frame: 0, loop: false);
+        _large.Play(start: 0, loop: false);
     }
 
     /// <summary>Returns the last large figure to the studio.</summary>
@@ -358,12 +358,12 @@ public sealed class SpeciesSelectionScreen : Screen
         if (_step == Step.CustomOpen)
         {
             _step = Step.CustomClosing;
-            Large.PlayBackward(from: 0, loop: false);
+            Large.PlayBackward(start: 0, loop: false);
         }
         else if (_step == Step.CustomOpening)
         {
             _step = Step.CustomClosing;
-            Large.PlayBackward(from: Large.Frame, loop: false);
+            Large.PlayBackward(start: Large.Frame, loop: false);
         }
     }
 

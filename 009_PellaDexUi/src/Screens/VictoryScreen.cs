@@ -65,7 +65,7 @@ public sealed class VictoryScreen : Screen
                 if (App.Session is GameSession session)
                 {
                     session.Send(new ObserveCommand(session.Local.Index));
-                    App.Switch(ScreenMode.MainControl, showWindow: false);
+                    App.Switch(ScreenMode.MainControl, push: false);
                 }
                 break;
         }

@@ -210,8 +210,8 @@ public sealed class SetupModel : Observable
     private static string? InstallerStatus(string path) =>
         InstallerCheck.Identify(path) switch
         {
-            InstallerKind.GogInstaller => null,
-            InstallerKind.GogStub => "That is GOG's small Galaxy installer, which only downloads the game and holds none of it. In your GOG library, download the offline backup installer (setup_pax_imperia_....exe) and pick that.",
+            InstallerKind.Offline => null,
+            InstallerKind.GalaxyStub => "That is GOG's small Galaxy installer, which only downloads the game and holds none of it. In your GOG library, download the offline backup installer (setup_pax_imperia_....exe) and pick that.",
             _ => "That is not GOG's offline installer for the game: pick setup_pax_imperia_....exe from your GOG library's offline backup downloads, or the installed game's folder.",
         };
 

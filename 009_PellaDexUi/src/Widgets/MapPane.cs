@@ -121,7 +121,7 @@ public sealed class MapPane : Pane
     var level = owner == viewer ? 6 : viewer.Treaties[owner.Index].Level();
     // Below 1 gives 18, 1 to 3 give 16, exactly 200 gives 255, and anything else gives 22,
     // including 6 for the viewer's own.
-    return level < 1 ? 18 : level <= 3 ? 16 : level == 200 ? 255 : 22;
+    return (byte)(level < 1 ? 18 : level <= 3 ? 16 : level == 200 ? 255 : 22);
   }
 
   /// <summary>Advances the clock, and shows the hovered name once it has been hovered long enough.</summary>
@@ -293,7 +293,7 @@ public sealed class MapPane : Pane
       // In the galaxy a click on a star routes there, except in attack and scout mode.
       var star = StarAt(x, y);
       var ours = star >= 0 && OrderMode is not (2 or 3);
-      var routed = ours && Route(session, from, star, FleetOrderKind.MoveThrusters);
+      var routed = ours && Route(session, from, star, FleetOrderKind.Move);
       if (routed && session.LeftOutFleet == from) session.LeftOut.Clear();
       Answer(routed);
     }
@@ -333,9 +333,9 @@ public sealed class MapPane : Pane
 
   FleetOrderKind Kind() => OrderMode switch
   {
-    3 => FleetOrderKind.MoveSight,
-    2 => FleetOrderKind.MovePlasma,
-    _ => FleetOrderKind.MoveThrusters,
+    3 => FleetOrderKind.Colonize,
+    2 => FleetOrderKind.Attack,
+    _ => FleetOrderKind.Move,
   };
 
   /// <summary>The galaxy view's command: a route to the star, with the fleets left out of the selected one.</summary>
@@ -367,35 +367,35 @@ public sealed class MapPane : Pane
       case Fleet other when other == fleet:
         return false;
       case Fleet other when OrderMode == 2 && other.Owner != fleet.Owner:
-        Give(FleetOrderKind.MovePlasma, FleetOrder.To(other));
+        Give(FleetOrderKind.Attack, FleetOrder.To(other));
         return true;
       case Fleet other when OrderMode is 2 or 3:
         return false;
       case Fleet other:
-        Give(FleetOrderKind.MoveThrusters, FleetOrder.To(other));
+        Give(FleetOrderKind.Move, FleetOrder.To(other));
         return true;
       case Planet planet when OrderMode == 3:
         if (planet.Colony is not null || planet.Class == 5) return false;
-        Give(FleetOrderKind.MoveSight, FleetOrder.To(planet));
+        Give(FleetOrderKind.Colonize, FleetOrder.To(planet));
         return true;
       case Planet planet when OrderMode == 2:
         // An unowned planet cannot be attacked.
         if (planet.Owner is not { } owner || owner == fleet.Owner) return false;
-        Give(FleetOrderKind.MovePlasma, FleetOrder.To(planet));
+        Give(FleetOrderKind.Attack, FleetOrder.To(planet));
         return true;
       case Planet planet:
-        Give(FleetOrderKind.MoveThrusters, FleetOrder.To(planet));
+        Give(FleetOrderKind.Move, FleetOrder.To(planet));
         return true;
       case Wormhole entry when OrderMode is 0 or 1:
         // A wormhole is refused when it has no exit or the exit's star is out of reach.
         if (entry.Partner is not { } exit || !game.CanReach(fleet, exit.Star)) return false;
-        Give(FleetOrderKind.MoveThrusters, FleetOrder.To(entry));
+        Give(FleetOrderKind.Move, FleetOrder.To(entry));
         return true;
       case Star star when OrderMode is 0 or 1:
-        Give(FleetOrderKind.MoveThrusters, FleetOrder.To(star.Center));
+        Give(FleetOrderKind.Move, FleetOrder.To(star.Center));
         return true;
       case null when OrderMode is 0 or 1:
-        Give(FleetOrderKind.MoveThrusters, FleetOrder.ToPoint(sx, sy));
+        Give(FleetOrderKind.Move, FleetOrder.ToPoint(sx, sy));
         return true;
     }
     return false;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using PellaDex.Data.Views;
 using PellaDex.Render;
-using PellaDex.Sim.Orders;
 using PellaDex.Sim.Players;
 
 namespace PellaDex.Ui.Widgets;
@@ -197,6 +196,9 @@ public sealed class ButtonPane : Pane
 
     /// <summary>Whether the button toggles rather than pulses.</summary>
     public bool Latching => Details.Latching != 0;
+
+    /// <summary>Whether the button is the animated kind (8039), an icon over its picture.</summary>
+    public bool Animated => Details.AnimFirstPicture != null;
 
     protected internal override void MouseDown(int x, int y, int clicks)
     {
@@ -483,7 +485,7 @@ public sealed class ColonyStatsPane : Pane
         int left = Left, top = Top, right = Left + Width;
 
         // The planet's class icon at the pane's right.
-        if (planet.Class != PellaDex.Sim.Galaxy.PlanetClass.Land)
+        if (planet.Class != PellaDex.Sim.Players.PlanetClass.Gas)
             MapPane.DrawCentered(target, Assets.Pictures(ImageSet.Main).Get(
                 14014 + PellaDex.Sim.Players.Colony.Habitability(player.Species, planet)), right - 18, top + 13);
 

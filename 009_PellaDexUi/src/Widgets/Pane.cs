@@ -156,19 +156,19 @@ public class Pane
             // span starting left of it is clamped to 0 but keeps its length: origin 40, span (30,
             // 20) gives (0, 20).
             columns.AddRange(from span in wide.Spans
-                             where span.Start < originLeft + originWidth && span.Start + span.Length > originLeft
-                             select (Math.Max(0, span.Start - originLeft), span.Length));
+                             where span.Column < originLeft + originWidth && span.Column + span.Span > originLeft
+                             select (Math.Max(0, span.Column - originLeft), span.Span));
             var bands = new List<(int From, int To, int Right)>();
             // Bands are not filtered, only shifted by the native top.
             bands.AddRange(
                 from band in wide.Tiled
-                select (band.From - originTop, band.To - originTop, band.Right));
+                select (band.Column - originTop, band.Start - originTop, band.Width));
             var rows = new List<(int Start, int Length)>();
             // Rows are filtered and rebased the same way as the columns, against the native top
             // and height.
             rows.AddRange(from row in wide.Rows
-                          where row.Start < originTop + originHeight && row.Start + row.Length > originTop
-                          select (Math.Max(0, row.Start - originTop), row.Length));
+                          where row.Row < originTop + originHeight && row.Row + row.Span > originTop
+                          select (Math.Max(0, row.Row - originTop), row.Span));
             var shifted = new WideLayout(columns, bands, rows, 2, wide.RepeatRows);
             WideDraw.Draw(target, sprite, Left, Top, shifted, Grown, GrownHeight);
         }

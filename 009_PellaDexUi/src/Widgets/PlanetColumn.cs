@@ -78,7 +78,7 @@ public sealed class PlanetColumn(Planet planet, Star star, Player viewer) : List
         {
             // An uncolonized or unseen planet shows only the viewer's possible maximum population;
             // no owner, income or resources follow.
-            Tu(Number(Colony.MaximumPopulation(_viewer, Planet)), 0, 133);
+            Tu(Number(Colony.MaximumPopulation(_viewer, Planet, null)), 0, 133);
             return;
         }
         // Growth is scaled by 10 and shown with one decimal.
@@ -137,7 +137,7 @@ public sealed class PlanetColumn(Planet planet, Star star, Player viewer) : List
                 // descending.
                 if ((p.Colony == null) != (o.Colony == null)) return p.Colony == null ? 1 : -1;
                 if (p.Colony is { } pc && o.Colony is { } oc) return oc.CurrentPopulation.CompareTo(pc.CurrentPopulation);
-                return Colony.MaximumPopulation(_viewer, o).CompareTo(Colony.MaximumPopulation(_viewer, p));
+                return Colony.MaximumPopulation(_viewer, o, null).CompareTo(Colony.MaximumPopulation(_viewer, p, null));
             }
             default:
                 // Colonies sort ahead of the colonyless and the viewer's ahead of others; two colonyless

@@ -76,7 +76,7 @@ internal sealed class SystemView
     /// Tests a 20-unit square, not a circle. The first battle in list order wins, not the nearest,
     /// and battles without a marker are skipped.
     /// </summary>
-    public Battle? MarkerAt(GameSession session, int px, int py) =>
+    public PellaDex.Sim.Combat.Battle? MarkerAt(GameSession session, int px, int py) =>
         session.Game.Battles.FirstOrDefault(b =>
             b.Star == session.CurrentStar &&
             b.Marker is (int x, int y) &&
@@ -309,7 +309,7 @@ internal sealed class SystemView
             if (assets.Pictures(ImageSet.Empire).Get(colony.Owner.Flag + 6_000)
                 is { } flag)
                 target.Draw(flag, x - 15, y - 15);
-            if (colony.FirstOfKind(ObjectKind.Ground) is not null &&
+            if (colony.FirstOfKind(TechInfo.MissileBaseKind) is not null && // its ground defence
                 assets.Pictures(ImageSet.Main).Get(1_100) is { } symbol)
                 target.Draw(symbol, x - 15, y + 15 - symbol.Height);
         }

@@ -9,7 +9,7 @@ namespace PellaDex.Ui.Widgets;
 /// messages, the back arrow (a right click goes to the Bridge) and the
 /// stardate; double-clicking a message runs its attached action.
 /// </summary>
-public sealed class TopBarPane(UiApp app) : Pane(_layout)
+public sealed class TopBarPane(UiApp app) : Pane(_layout, 0, 0)
 {
     private const int Lamp = 0, Back = 1, MessageRegion = 2, HistoryRegion = 3, None = 255;
     private const int BarHeight = 20;

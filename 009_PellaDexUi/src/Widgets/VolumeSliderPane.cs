@@ -84,7 +84,7 @@ public sealed class VolumeSliderPane : Pane
         };
         if (sound != 0)
         {
-            Window? window = Window;
+            ViewWindow? window = Window;
             // The demo is stopped first, so a release while it is still playing restarts it.
             window?.Assets.Sound.Stop(sound);
             PlaySound(sound);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using PellaDex.Data.Outcomes;
 using PellaDex.Data.Views;
 using PellaDex.Render;
 using PellaDex.Render.Fonts;
