@@ -61,14 +61,14 @@ public static class Executable
 
     /// <summary>
     /// The resource tree: RT_ICON (3) with three images and RT_GROUP_ICON (14) naming them. The
-    /// group lists a 16x16 4-bit, a 32x32 8-bit and a 48x48 32-bit image; the largest of at most
+    /// group lists a 16x16 8-bit, a 32x32 4-bit and a 48x48 32-bit image; the largest of at most
     /// 256 colours is the 32x32 one.
     /// </summary>
     private static byte[] Resources()
     {
-        byte[][] icons = [Dib(16, 4), Dib(32, 8), Dib(48, 32)];
+        byte[][] icons = [Dib(16, 8), Dib(32, 4), Dib(48, 32)];
         var group = new Bytes().I16(0).I16(1).I16(3);
-        (int Size, int Depth)[] shapes = [(16, 4), (32, 8), (48, 32)];
+        (int Size, int Depth)[] shapes = [(16, 8), (32, 4), (48, 32)];
         for (int i = 0; i < 3; i++)
             group.U8(shapes[i].Size).U8(shapes[i].Size).U8(shapes[i].Depth == 4 ? 16 : 0).U8(0).I16(1).I16(shapes[i].Depth)
                 .I32(icons[i].Length).I16(i + 1);

@@ -128,8 +128,8 @@ public static class OriginalFolder
 
     /// <summary>
     /// A placeholder picture drawn for palette <paramref name="palette"/>: a one-pixel frame in
-    /// colour 255 around a diagonal ramp starting at a step of its own, so the placeholders can be
-    /// told apart on screen.
+    /// colour 255 around a ramp starting at a step of its own, so the placeholders can be
+    /// told apart on screen. A large one changes along its rows only every 32 pixels, so its runs pack it small.
     /// </summary>
     public static byte[] Placeholder(int id, int width, int height, int palette)
     {
@@ -140,7 +140,7 @@ public static class OriginalFolder
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
                 pixels[y * width + x] = x == 0 || y == 0 || x == width - 1 || y == height - 1 ? (byte)255
-                    : steps[(id * 37 + (x + y) / 2) % 200 + 30];
+                    : steps[(id * 37 + x / (width > 64 ? 32 : 1) + y) % 200 + 30];
         return pixels;
     }
 
@@ -194,6 +194,8 @@ public static class OriginalFolder
             default:
                 // Twenty small pictures, ids 0 to 19 and 1000 up for advisors' portraits by species.
                 for (int id = 0; id < 20; id++) Add(id, 32, 32, Placeholder(id, 32, 32));
+                // Here too a second part under one id, which imports as 5.1.png.
+                if (name == "Tech") Add(5, 8, 8, Placeholder(99, 8, 8), part: 1);
                 if (name == "Advisors")
                     for (int s = 1; s <= 10; s++)
                         for (int v = 0; v < 10; v++) Add(s * 1000 + v, 48, 48, Placeholder(s * 10 + v, 48, 48));

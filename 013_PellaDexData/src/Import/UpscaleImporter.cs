@@ -29,8 +29,9 @@ public static class UpscaleImporter
                 PellaDex.Data.Png.PngWriter.Write(stream, new PellaDex.Data.Png.IndexedImage(
                     original.Width * 2, original.Height * 2, ToPalette(colors, original), original.Palette, original.Alpha));
                 // done runs on worker threads. Interlocked gives each call a distinct count, but
-                // calls may arrive out of order.
-                done?.Invoke(System.Threading.Interlocked.Increment(ref made), files.Length);
+                // calls may arrive out of order. The count is taken whether or not there is a done.
+                var count = System.Threading.Interlocked.Increment(ref made);
+                done?.Invoke(count, files.Length);
             });
         return made;
     }
