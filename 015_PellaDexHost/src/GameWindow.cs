@@ -90,6 +90,7 @@ internal static class GameWindow
 
         using var updater = new Updater(AppContext.BaseDirectory);
         using var watch = WatchInstall(app.Updates);
+        bool restartTried = false;
         if (app.Preferences.Flag(Preferences.CheckUpdates))
             updater.Check(app.Preferences.Flag(Preferences.UpdatePreReleases), say: false);
 
@@ -148,7 +149,14 @@ internal static class GameWindow
                             return Close(app, config, audio);
                         break;
                 }
-            updater.Follow(app.Updates);
+            // Once an update is in, the game restarts into it, as its dialog said it would.
+            if (updater.Follow(app.Updates) && !restartTried)
+            {
+                restartTried = true;
+                if (updater.Restart())
+                    return Close(app, config, audio);
+                app.Updates.Status = Strings.UpdateRestartYourself;
+            }
             if (audio is not null)
                 audio.Pump(runtime.Mixer);
 

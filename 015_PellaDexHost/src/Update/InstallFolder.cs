@@ -11,11 +11,13 @@ internal static class InstallFolder
     /// copy unpacked by hand.</summary>
     public static string? Packaged(string folder)
     {
-        if (File.Exists(Path.Combine(Root, ".flatpak-info")))
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
+        // Inside the sandbox the root has .flatpak-info; seen from outside, the copy lies in a
+        // Flatpak installation's app folder.
+        if (File.Exists(Path.Combine(Root, ".flatpak-info")) || full.Replace('\\', '/').Contains("/flatpak/app/"))
             return "Flatpak";
         // dpkg lists every file it installed; a folder it lists is the package's.
         var list = Path.Combine(Root, "var", "lib", "dpkg", "info", "pelladex.list");
-        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
         return File.Exists(list) && File.ReadLines(list).Any(line => line == full) ? "deb" : null;
     }
 

@@ -34,7 +34,16 @@ internal sealed record ReleaseVersion(int Major, int Minor, int Patch, string Ta
         // An untagged release is newer than its own pre-releases.
         if (Tag.Length == 0 || other.Tag.Length == 0)
             return (Tag.Length == 0).CompareTo(other.Tag.Length == 0);
-        return string.CompareOrdinal(Tag, other.Tag);
+        // Tags compare part by part, numbers as numbers, so beta.10 comes after beta.2.
+        string[] mine = Tag.Split('.'), theirs = other.Tag.Split('.');
+        for (int i = 0; i < Math.Min(mine.Length, theirs.Length); i++)
+        {
+            int part = int.TryParse(mine[i], out int a) && int.TryParse(theirs[i], out int b)
+                ? a.CompareTo(b) : string.CompareOrdinal(mine[i], theirs[i]);
+            if (part != 0)
+                return part;
+        }
+        return mine.Length.CompareTo(theirs.Length);
     }
 
     public static bool operator >(ReleaseVersion a, ReleaseVersion b) => a.CompareTo(b) > 0;

@@ -14,6 +14,8 @@ internal static class UpdateInstaller
 
     public static async Task<string> DownloadAsync(HttpClient http, ReleaseInfo release, string folder, DownloadProgress progress, CancellationToken cancel)
     {
+        // What an earlier update left (the old copies of its files) would be in Swap's way.
+        CleanUp(folder);
         var work = Directory.CreateDirectory(Path.Combine(folder, WorkFolder)).FullName;
         var path = Path.Combine(work, "bundle.zip");
         using var response = await http.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead, cancel).ConfigureAwait(false);
