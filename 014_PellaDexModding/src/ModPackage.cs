@@ -90,8 +90,8 @@ public static class ModPackage
                     entry.ExtractToFile(destination);
                 }
             // The hash is taken from the files on disk, so the check covers exactly what was
-            // extracted.
-            if (string.Equals(HashOf(folder), expectedHash, StringComparison.Ordinal))
+            // extracted. A mod is announced by its key, whose hash is the full one's first digits.
+            if (HashOf(folder).StartsWith(expectedHash, StringComparison.Ordinal))
                 return true;
         }
         catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException)
