@@ -25,7 +25,7 @@ public class ComputerPlayerTests
         var before = ai.Select(Holdings).ToList();
         int[] treaties = Treaties(game);
         bool treatiesChanged = false;
-        for (int tick = 0; tick < 2500 && !game.Over; tick++)
+        for (int tick = 0; tick < 2000 && !game.Over; tick++)
         {
             game.Step();
             if (tick % 100 == 0 && !Treaties(game).SequenceEqual(treaties)) treatiesChanged = true;

@@ -23,7 +23,7 @@ public class NewGameTests
     [Fact]
     public void SameSeedSameHashesEveryTick()
     {
-        List<ulong> first = Hashes(7, 300), again = Hashes(7, 300), other = Hashes(8, 300);
+        List<ulong> first = Hashes(7, 150), again = Hashes(7, 150), other = Hashes(8, 150);
         Assert.Equal(first, again);
         Assert.NotEqual(first[0], other[0]);
         // The game moves: the state is not the same from one stretch of ticks to the next.

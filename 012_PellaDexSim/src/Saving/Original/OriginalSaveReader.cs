@@ -308,7 +308,7 @@ internal sealed class OriginalSaveReader
         bool eliminated = _in.Bool();
         _in.End();
 
-        var dossier = new Player(id, isAi, name, color, flag, ReadSpecies());
+        var dossier = new Player(id, isAi, name, flag, color, ReadSpecies());
         for (int i = 0; i < 16; i++)
             for (int j = 0; j < 7; j++)
                 dossier.Treaties[i].Restore(j, treaties[i][j]);

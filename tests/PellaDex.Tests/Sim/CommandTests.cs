@@ -1,0 +1,48 @@
+using PellaDex.Sim;
+using PellaDex.Sim.Commands;
+using PellaDex.Sim.Players;
+using PellaDex.Sim.Setup;
+
+namespace PellaDex.Tests.Sim;
+
+public class CommandTests
+{
+    /// <summary>Commands applied through Game.Apply change the game as they say: a research allocation, a
+    /// fleet route, a new design and a colony plan.</summary>
+    [Fact]
+    public void CommandsChangeTheGame()
+    {
+        var tables = TestTables.Make();
+        Game game = NewGame.Create(TestTables.Setup(5, tables), tables);
+        Player human = game.Players.Single(p => !p.IsAi);
+
+        // The allocation takes what the other fields leave of the hundred.
+        int others = human.Research.Sum() - human.Research[0];
+        game.Apply(new AllocationCommand(human.Index, 0, 100));
+        Assert.Equal(100 - others, human.Research[0]);
+        game.Apply(new AllocationCommand(human.Index, 0, 3));
+        Assert.Equal(3, human.Research[0]);
+
+        // A design is saved into the first free slot, with the parts it names.
+        game.Apply(new SaveDesignCommand(human.Index, new DesignSpec(1, 0, "Picket",
+            [new DesignPart(1, -1, 1), new DesignPart(3, 0, 2)])));
+        Design picket = Assert.Single(human.Designs.OfType<Design>(), d => d.Name == "Picket");
+        Assert.Equal(2, picket.Weapons.Single().Count);
+        Assert.Same(tables.Tech(1), picket.StarDrive!.Tech);
+
+        // A colony takes another of its owner's plans.
+        Colony home = human.Colonies.Single();
+        int plan = home.Plan == 1 ? 2 : 1;
+        game.Apply(new ColonyPlanCommand(human.Index, home.Planet.ObjectId, plan));
+        Assert.Equal(plan, home.Plan);
+
+        // A fleet routed to the star beyond a jump point sets off and gets there.
+        Fleet fleet = human.Fleets.First();
+        int from = fleet.Star;
+        int to = game.Universe.Stars[from].Wormholes.First().Partner!.Star;
+        game.Apply(new FleetRouteCommand(human.Index, fleet.ObjectId, to, FleetOrderKind.Move, true, []));
+        Assert.NotEmpty(fleet.Orders);
+        for (int tick = 0; tick < 3000 && fleet.Star != to; tick++) game.Step();
+        Assert.Equal(to, fleet.Star);
+    }
+}
