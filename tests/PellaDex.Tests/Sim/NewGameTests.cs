@@ -29,4 +29,18 @@ public class NewGameTests
         // The game moves: the state is not the same from one stretch of ticks to the next.
         Assert.True(first.Distinct().Count() > 10);
     }
+
+    /// <summary>A setup outside what a game can hold is refused before anything is built: no players,
+    /// more humans than players, or a difficulty outside 1 to 5.</summary>
+    [Fact]
+    public void ImpossibleSetupsAreRefused()
+    {
+        var tables = TestTables.Make();
+        GameSetup fine = TestTables.Setup(1, tables);
+        Assert.Throws<ArgumentOutOfRangeException>(() => NewGame.Create(fine with { TotalPlayers = 0, Humans = [] }, tables));
+        Assert.Throws<ArgumentOutOfRangeException>(() => NewGame.Create(fine with { TotalPlayers = 17 }, tables));
+        Assert.Throws<ArgumentOutOfRangeException>(() => NewGame.Create(fine with { Humans = [.. fine.Humans, .. fine.Humans], TotalPlayers = 1 }, tables));
+        Assert.Throws<ArgumentOutOfRangeException>(() => NewGame.Create(fine with { Difficulty = 6 }, tables));
+        Assert.Equal(4, NewGame.Create(fine, tables).Players.Count);
+    }
 }

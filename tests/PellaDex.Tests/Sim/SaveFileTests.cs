@@ -32,9 +32,10 @@ public class SaveFileTests
         Assert.Equal(game.Hash(), loaded.Hash());
     }
 
-    /// <summary>A version 1 save names no mods: ReadMods gives null. Anything else is no save.</summary>
+    /// <summary>A version 1 save names no mods: ReadMods gives null. Anything else is no save, and a save
+    /// from a newer version is not read.</summary>
     [Fact]
-    public void ReadModsOfOldSaveAndOfNoSave()
+    public void OldSavesNoSavesAndNewerSaves()
     {
         var old = new MemoryStream();
         using (var writer = new BinaryWriter(old, System.Text.Encoding.UTF8, leaveOpen: true))
@@ -45,5 +46,11 @@ public class SaveFileTests
         old.Position = 0;
         Assert.Null(SaveFile.ReadMods(old));
         Assert.Throws<InvalidDataException>(() => SaveFile.ReadMods(new MemoryStream([1, 2, 3, 4, 2, 0, 0, 0])));
+        var newer = new MemoryStream();
+        SaveFile.Write(newer, 1, TestTables.Make());
+        newer.Position = 4;
+        newer.Write(BitConverter.GetBytes(SaveFile.Version + 1));
+        newer.Position = 0;
+        Assert.Throws<InvalidDataException>(() => SaveFile.Read(newer, TestTables.Make()));
     }
 }
