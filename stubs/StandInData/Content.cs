@@ -60,19 +60,21 @@ public static class Content
     /// <summary>
     /// The technologies, in id order (id = position + 1). Those with research cost 0 are known from
     /// the start; each kind TechKinds names has at least one, and each of the five fields has
-    /// something to research.
+    /// something to research. None has zero hit points: a component's condition divides by them.
     /// </summary>
     public static IReadOnlyList<TechSpec> Techs() =>
     [
-        // 1-3: what a computer player is handed at the start.
+        // 1-3: what a computer player is handed at the start; the rest of cost 0 every player
+        // knows from the start (a shipyard and a missile base among them, which the home colony
+        // is given).
         new(6001, 11, "Ion Drive", 0, 10, 10, 10, 5, 0, b => b.I32(2).U8(2)),
-        new(6008, 24, "Plate Armor", 0, 5, 5, 5, 0, 0, b => b.U8(5).F64(1.0)),
+        new(6008, 24, "Plate Armor", 0, 5, 5, 5, 8, 0, b => b.U8(5).F64(1.0)),
         new(6005, 15, "Pulse Laser", 0, 8, 8, 6, 4, 0, Weapon(4, 0)),
-        new(6010, -2, "Farm Domes", 0, 40, 40, 0, 0, 0, Improvement(4, 0.5, 0)),
-        new(6010, -2, "Trade Hall", 0, 40, 40, 0, 0, 0, Improvement(0, 0.5, 0)),
-        new(6010, -2, "Laboratory", 0, 40, 40, 0, 0, 0, Improvement(1, 0.5, 0)),
-        new(6010, -2, "Listening Post", 0, 40, 40, 0, 0, 0, Improvement(2, 0.5, 0)),
-        new(6010, -2, "Foundry", 0, 40, 40, 0, 0, 0, Improvement(3, 0.5, 2)),
+        new(6010, -2, "Farm Domes", 0, 40, 40, 0, 1, 0, Improvement(4, 0.5, 0)),
+        new(6010, -2, "Trade Hall", 0, 40, 40, 0, 1, 0, Improvement(0, 0.5, 0)),
+        new(6010, -2, "Laboratory", 0, 40, 40, 0, 1, 0, Improvement(1, 0.5, 0)),
+        new(6010, -2, "Listening Post", 0, 40, 40, 0, 1, 0, Improvement(2, 0.5, 0)),
+        new(6010, -2, "Foundry", 0, 40, 40, 0, 1, 0, Improvement(3, 0.5, 2)),
         new(6009, 5, "Orbital Yard", 0, 60, 60, 0, 50, 0, Installation(1, 10)),
         new(6009, 2, "Colony Pod", 0, 30, 30, 20, 5, 0, Installation(1, 0)),
         new(6002, 12, "Thrusters", 0, 6, 6, 5, 3, 0, b => b.I32(2).I16(1)),
@@ -90,20 +92,20 @@ public static class Content
         new(6006, 21, "Shield Lattice", 300, 12, 12, 8, 3, 21, b => b.I32(1).I32(20).I32(20).U8(0).I32(2)),
         new(6006, 22, "Damping Field", 450, 14, 14, 10, 3, 22, b => b.I32(2).I32(30).I32(25).U8(1).I32(3)),
         new(6007, 23, "Interceptor Wing", 350, 20, 20, 15, 5, 0, b => b.I16(4).I16(3).I16(3).I16(2).I16(5).I16(50).I16(1)),
-        new(6008, 24, "Laminate Armor", 240, 8, 8, 6, 0, 2, b => b.U8(5).F64(1.5)),
+        new(6008, 24, "Laminate Armor", 240, 8, 8, 6, 8, 2, b => b.U8(5).F64(1.5)),
         new(6009, 1, "Repair Drones", 200, 15, 15, 8, 3, 0, Installation(1, 5)),
         new(6009, 3, "Mine Sweeper", 220, 15, 15, 8, 3, 0, Installation(1, 5)),
         new(6009, 6, "Flight Academy", 260, 80, 80, 0, 40, 9, Installation(1, 10)),
-        new(6009, 7, "Missile Base", 280, 70, 70, 0, 60, 0, Installation(1, 20)),
+        new(6009, 7, "Missile Base", 0, 70, 70, 0, 60, 0, Installation(1, 20)),
         new(6009, 8, "Battle Station", 380, 120, 120, 0, 120, 0, Installation(2, 40)),
         new(6009, 9, "Fighter Base", 360, 90, 90, 0, 80, 24, Installation(2, 30)),
         new(6009, 10, "Mine Field", 300, 50, 50, 0, 30, 0, Installation(3, 12)),
-        new(6009, -1, "Unified Theory", 500, 0, 0, 0, 0, 0, Installation(0, 0)),
-        new(6010, -2, "Hydroponics", 180, 60, 60, 0, 0, 4, Improvement(4, 1.0, 0)),
-        new(6010, -2, "Exchange", 200, 60, 60, 0, 0, 5, Improvement(0, 1.0, 0)),
-        new(6010, -2, "Think Tank", 210, 60, 60, 0, 0, 6, Improvement(1, 1.0, 0)),
-        new(6010, -2, "Cipher Office", 190, 60, 60, 0, 0, 7, Improvement(2, 1.0, 0)),
-        new(6010, -2, "Assembly Plant", 230, 60, 60, 0, 0, 8, Improvement(3, 1.0, 4)),
+        new(6009, -1, "Unified Theory", 500, 0, 0, 0, 1, 0, Installation(0, 0)),
+        new(6010, -2, "Hydroponics", 180, 60, 60, 0, 1, 4, Improvement(4, 1.0, 0)),
+        new(6010, -2, "Exchange", 200, 60, 60, 0, 1, 5, Improvement(0, 1.0, 0)),
+        new(6010, -2, "Think Tank", 210, 60, 60, 0, 1, 6, Improvement(1, 1.0, 0)),
+        new(6010, -2, "Cipher Office", 190, 60, 60, 0, 1, 7, Improvement(2, 1.0, 0)),
+        new(6010, -2, "Assembly Plant", 230, 60, 60, 0, 1, 8, Improvement(3, 1.0, 4)),
         new(6005, 15, "Beam Lance", 420, 12, 12, 8, 4, 3, Weapon(10, 0)),
         new(6001, 11, "Warp Coil", 600, 20, 20, 14, 6, 13, b => b.I32(7).U8(5)),
     ];
@@ -129,6 +131,7 @@ public static class Content
         foreach (int id in Enumerable.Range(80, 36)) Put(id);
         foreach (int id in new[] { 15050, 15100, 18202, 20002, 21000, 25001, 25002 }) Put(id);
         foreach (int id in viewIds) Put(id);
+        foreach (int id in UiViews.Lists) Put(id);
         Put(100, "Empire", "Colony", "Transport", "New race", "Player");
         Put(85, "Good Guys", "A species of the stand-in data", "", "", "", "Custom species");
         Put(82, "", "", "", "", "", "", "Abandoned Fleet", "Traded Fleet");

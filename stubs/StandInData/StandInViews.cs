@@ -22,6 +22,7 @@ public static class StandInViews
         views[31000] = GameStart();
         views[44300] = Win(44300, 320, 180, "Arguments", Label(44315, 10, 4, 200, 14, 44300, 0, color: 18));
         views[18000] = Research();
+        UiViews.Add(views);
         return views;
     }
 
