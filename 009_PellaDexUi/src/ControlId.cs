@@ -7,7 +7,6 @@ namespace PellaDex.Ui;
 public static class ControlId
 {
     public const int Window = ViewReader.WindowClass;
-    /// <summary>The message field with the full-width style (its five style values read as Int32s);
-    /// the byte-styled 8024 is a single line.</summary>
-    public const int WrappedMessage = 8028;
+    /// <summary>The message field whose style is held in bytes; the Int32-styled 8028 is a single line.</summary>
+    public const int WrappedMessage = 8024;
 }
