@@ -4,6 +4,7 @@ using PellaDex.Modding;
 
 namespace PellaDex.Tests.Modding;
 
+[Collection("Mods")]
 public class ModLoadingTests
 {
 	/// <summary>The mods the game turns on by id (`--mods bounty,...`, the game's enabled mods): a
@@ -71,9 +72,10 @@ public class ModLoadingTests
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	static WeakReference LoadAndUnload(string folder)
 	{
+		var earlier = Bounties();
 		var host = ModHost.Load(folder, ["bounty"]);
 		Assert.Empty(host.Errors);
-		var bounty = AssemblyLoadContext.All.SelectMany(c => c.Assemblies).Single(a => a.GetName().Name == "Bounty");
+		var bounty = Bounties().Except(earlier).Single();
 		var context = AssemblyLoadContext.GetLoadContext(bounty)!;
 		Assert.True(context.IsCollectible);
 		Assert.NotSame(AssemblyLoadContext.Default, context);
@@ -82,6 +84,9 @@ public class ModLoadingTests
 		host.Unload();
 		return new WeakReference(context);
 	}
+
+	static List<System.Reflection.Assembly> Bounties() =>
+		[.. AssemblyLoadContext.All.SelectMany(c => c.Assemblies).Where(a => a.GetName().Name == "Bounty")];
 
 	/// <summary>A mod travels as a package (a save's or a network game's copy) and unpacks to the same
 	/// content hash, so the exact key finds it.</summary>
@@ -108,5 +113,32 @@ public class ModLoadingTests
 		Assert.Equal(bounty.Hash, again.Mods.Single().Hash);
 		host.Unload();
 		again.Unload();
+	}
+
+	/// <summary>A mod whose code cannot start is reported and left out of the game, its fingerprint
+	/// included: a script not in its folder, a script that fails, one reaching outside its folder,
+	/// an assembly that is not one.</summary>
+	[Fact]
+	public void ModsThatCannotStartAreLeftOut()
+	{
+		using var mods = new ModFolders();
+		File.WriteAllText(Path.Combine(mods.Root, "secret.toml"), "x = 1\n");
+		mods.Mod("none", ("mod.toml", "id = \"none\"\nscript = \"gone.lua\"\n"));
+		mods.Mod("fails", ("mod.toml", "id = \"fails\"\nscript = \"main.lua\"\n"), ("main.lua", "error('no luck')"));
+		mods.Mod("escapes", ("mod.toml", "id = \"escapes\"\nscript = \"main.lua\"\n"), ("main.lua", "mod.read_toml('../secret.toml')"));
+		mods.Mod("junk", ("mod.toml", "id = \"junk\"\nassembly = \"Junk.dll\"\n"), ("Junk.dll", "not an assembly"));
+		mods.Mod("fine", ("mod.toml", "id = \"fine\"\nscript = \"main.lua\"\n"), ("main.lua", "mod.log(mod.read_text('gone.txt') == nil)"));
+
+		var host = ModHost.Load(mods.Root, ["none", "fails", "escapes", "junk", "fine"]);
+
+		Assert.Equal(["fine"], host.Mods.Select(m => m.Manifest.Id));
+		Assert.StartsWith("fine@", host.Fingerprint);
+		Assert.Equal(["[fine] true"], host.Messages);
+		Assert.Equal(4, host.Errors.Count);
+		Assert.Contains("its script gone.lua is not in its folder", host.Errors[0]);
+		Assert.Contains("no luck", host.Errors[1]);
+		Assert.Contains("outside the mod's folder", host.Errors[2]);
+		Assert.Contains("Junk.dll could not be loaded", host.Errors[3]);
+		host.Unload();
 	}
 }
