@@ -1,6 +1,7 @@
 using PellaDex.Data.Import;
 using PellaDex.Host.Headless;
 using PellaDex.Host.Platform;
+using PellaDex.Modding;
 
 namespace PellaDex.Host;
 
@@ -49,12 +50,17 @@ internal static class Program
             return 1;
         }
         var settings = new Replay(options.Seed, options.Stars, options.Players, options.Difficulty, []);
-        if (options.VerifyReplay is { } replay)
-            return HeadlessRunner.Verify(data, replay, log);
-        if (options.HeadlessTicks is { } ticks)
-            return HeadlessRunner.Record(data, settings, ticks, options.ReplayOut!, log);
-        if (options.SoakTicks is { } soak)
-            return SoakRunner.Run(data, settings, soak, log);
+        if (console && options.Dedicated is null)
+        {
+            var mods = ModHost.Load(ModsFolders(folder), options.Mods);
+            foreach (var problem in mods.Errors)
+                log.WriteLine(problem);
+            if (options.VerifyReplay is { } replay)
+                return HeadlessRunner.Verify(data, replay, log, mods);
+            if (options.HeadlessTicks is { } ticks)
+                return HeadlessRunner.Record(data, settings, ticks, options.ReplayOut!, log, mods);
+            return SoakRunner.Run(data, settings, options.SoakTicks!.Value, log, mods);
+        }
         if (options.Dedicated is not null)
         {
             var runtime = ModRuntime.Own(data, ModsFolders(folder), options.Mods);

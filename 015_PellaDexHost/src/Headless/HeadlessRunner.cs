@@ -3,6 +3,7 @@ using System.Text;
 using PellaDex.Ai;
 using PellaDex.Data.Tables;
 using PellaDex.Data.Toml;
+using PellaDex.Modding;
 using PellaDex.Sim;
 using PellaDex.Sim.Commands;
 using PellaDex.Sim.Players;
@@ -18,21 +19,21 @@ namespace PellaDex.Host.Headless;
 /// </summary>
 internal static class HeadlessRunner
 {
-    public static int Record(string dataFolder, Replay settings, int ticks, string replayPath, TextWriter log)
+    public static int Record(string dataFolder, Replay settings, int ticks, string replayPath, TextWriter log, ModHost? mods = null)
     {
-        var hashes = Play(dataFolder, settings, ticks);
+        var hashes = Play(dataFolder, settings, ticks, mods);
         (settings with { Hashes = hashes }).Save(replayPath);
         // With zero ticks there is no hash, so 0 is printed.
         log.WriteLine($"Played {ticks} ticks, last state hash {(hashes.Count > 0 ? hashes[^1] : 0UL):x16}, replay written to {replayPath}");
         return 0;
     }
 
-    public static int Verify(string dataFolder, string replayPath, TextWriter log)
+    public static int Verify(string dataFolder, string replayPath, TextWriter log, ModHost? mods = null)
     {
         var replay = Replay.Load(replayPath);
         // Verify plays exactly as many ticks as there are stored hashes, so commands stored for
         // later ticks are never applied.
-        var hashes = Play(dataFolder, replay, replay.Hashes.Count);
+        var hashes = Play(dataFolder, replay, replay.Hashes.Count, mods);
         for (var i = 0; i < hashes.Count; i++)
         {
             if (hashes[i] == replay.Hashes[i])
@@ -48,17 +49,19 @@ internal static class HeadlessRunner
         return 0;
     }
 
-    private static List<ulong> Play(string dataFolder, Replay settings, int ticks)
+    private static List<ulong> Play(string dataFolder, Replay settings, int ticks, ModHost? mods)
     {
         var directions = DirectionTables.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "directions.toml")));
         var sprites = SpriteRows.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "combat-sprites.toml")));
-        return Play(GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites), settings, ticks);
+        mods ??= ModHost.None;
+        // The mods change the tables and see the new game, as GameLauncher has them.
+        return Play(mods.ChangeTables(GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites)), settings, ticks, mods);
     }
 
     /// <summary>
     /// One replay run against already-loaded tables.
     /// </summary>
-    internal static List<ulong> Play(GameTables tables, Replay settings, int ticks)
+    internal static List<ulong> Play(GameTables tables, Replay settings, int ticks, ModHost? mods = null)
     {
         // A stored species index wraps by the table size, so 7 with 5 species picks species 2. A
         // negative index still fails.
@@ -69,6 +72,7 @@ internal static class HeadlessRunner
             new GameSetup(settings.Seed, settings.Stars, settings.Players, settings.Difficulty, humans),
             tables,
             new ComputerPlayer());
+        mods?.NewGame(game);
 
         var byTick = settings.Commands.ToLookup(c => c.Tick, c => c.Bytes);
         var hashes = new List<ulong>(ticks);

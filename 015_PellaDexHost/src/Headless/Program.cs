@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using PellaDex.Ai;
 using PellaDex.Data.Tables;
+using PellaDex.Modding;
 using PellaDex.Sim;
 using PellaDex.Sim.Players;
 using PellaDex.Sim.Setup;
@@ -19,16 +20,18 @@ internal static class SoakRunner
 
 	/// <summary>Plays the game ticks at a time, reporting how things stand every <see cref="ReportEvery"/>: the wars and
 	/// alliances, how many battles so far, and what each empire is left with.</summary>
-	public static int Run(string dataFolder, Replay settings, int maxTicks, TextWriter log)
+	public static int Run(string dataFolder, Replay settings, int maxTicks, TextWriter log, ModHost? mods = null)
 	{
 		DirectionTables directions =
 			DirectionTables.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "directions.toml")));
 		CombatSprites sprites =
 			SpriteRows.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "combat-sprites.toml")));
-		GameTables tables = GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites);
+		mods ??= ModHost.None;
+		GameTables tables = mods.ChangeTables(GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites));
 		Game game = NewGame.Create(new GameSetup(
 			settings.Seed, settings.Stars, settings.Players, settings.Difficulty,
 			Humans: Array.Empty<HumanPlayerSetup>()), tables, new ComputerPlayer());
+		mods.NewGame(game);
 
 		int battles = 0;
 		bool inCombat = false;
@@ -65,6 +68,12 @@ internal static class SoakRunner
 		log.WriteLine(game.Over
 			? string.Format(Strings.SoakOver, game.Tick)
 			: string.Format(Strings.SoakNotOver, game.Tick));
+		// What the mods logged over the game, each line marked with its mod's id.
+		foreach (string line in mods.Messages)
+		{
+			log.WriteLine(line);
+		}
+
 		// Returns 0 whether or not the game ended.
 		return 0;
 	}
