@@ -58,7 +58,6 @@ public static class WeaponType
 public enum Field
 {
     Colonization = 3,
-    Space = 4,
 }
 
 /// <summary>The resources of a colony, by index into Colony.Resources.</summary>

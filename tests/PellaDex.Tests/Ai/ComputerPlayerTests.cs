@@ -19,6 +19,8 @@ public class ComputerPlayerTests
     [Fact]
     public void ComputerPlayersGrowAndTreat()
     {
+        // The invented tables, not the stand-in data's: on those no tech is learned in the few
+        // thousand ticks a test can take.
         var tables = TestTables.Make();
         Game game = NewGame.Create(TestTables.Setup(11, tables, players: 6, stars: 16), tables, new ComputerPlayer());
         var ai = game.Players.Where(p => p.IsAi).ToList();

@@ -12,7 +12,7 @@ public class CommandTests
     [Fact]
     public void CommandsChangeTheGame()
     {
-        var tables = TestTables.Make();
+        var tables = TestTables.Loaded;
         Game game = NewGame.Create(TestTables.Setup(5, tables), tables);
         Player human = game.Players.Single(p => !p.IsAi);
 

@@ -7,7 +7,7 @@ public class NewGameTests
 {
     private static List<ulong> Hashes(uint seed, int ticks)
     {
-        var tables = TestTables.Make();
+        var tables = TestTables.Loaded;
         Game game = NewGame.Create(TestTables.Setup(seed, tables), tables);
         var hashes = new List<ulong> { game.Hash() };
         for (int i = 0; i < ticks; i++)
@@ -35,7 +35,7 @@ public class NewGameTests
     [Fact]
     public void ImpossibleSetupsAreRefused()
     {
-        var tables = TestTables.Make();
+        var tables = TestTables.Loaded;
         GameSetup fine = TestTables.Setup(1, tables);
         Assert.Throws<ArgumentOutOfRangeException>(() => NewGame.Create(fine with { TotalPlayers = 0, Humans = [] }, tables));
         Assert.Throws<ArgumentOutOfRangeException>(() => NewGame.Create(fine with { TotalPlayers = 17 }, tables));

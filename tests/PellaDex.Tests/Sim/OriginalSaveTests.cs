@@ -14,7 +14,7 @@ public class OriginalSaveTests
     [Fact]
     public void OriginalSaveLoadsAndPlays()
     {
-        var tables = TestTables.Make();
+        var tables = TestTables.Loaded;
         byte[] bytes = OriginalSaveWriter.Write();
         Assert.True(OriginalSave.IsSave(new MemoryStream(bytes)));
         Assert.False(SaveFile.IsSave(new MemoryStream(bytes)));

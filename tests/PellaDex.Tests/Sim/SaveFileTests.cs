@@ -12,7 +12,7 @@ public class SaveFileTests
     [Fact]
     public void SavedGameReadsBackAndPlaysOn()
     {
-        var tables = TestTables.Make();
+        var tables = TestTables.Loaded;
         Game game = NewGame.Create(TestTables.Setup(9, tables), tables, new ComputerPlayer());
         for (int i = 0; i < 150; i++) game.Step();
 
@@ -47,10 +47,10 @@ public class SaveFileTests
         Assert.Null(SaveFile.ReadMods(old));
         Assert.Throws<InvalidDataException>(() => SaveFile.ReadMods(new MemoryStream([1, 2, 3, 4, 2, 0, 0, 0])));
         var newer = new MemoryStream();
-        SaveFile.Write(newer, 1, TestTables.Make());
+        SaveFile.Write(newer, 1, TestTables.Loaded);
         newer.Position = 4;
         newer.Write(BitConverter.GetBytes(SaveFile.Version + 1));
         newer.Position = 0;
-        Assert.Throws<InvalidDataException>(() => SaveFile.Read(newer, TestTables.Make()));
+        Assert.Throws<InvalidDataException>(() => SaveFile.Read(newer, TestTables.Loaded));
     }
 }

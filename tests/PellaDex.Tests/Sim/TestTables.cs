@@ -5,11 +5,24 @@ using PellaDex.Sim.Setup;
 namespace PellaDex.Tests.Sim;
 
 /// <summary>
-/// Small invented game tables, built the way GameTablesLoader builds them, for tests that run before
-/// the stand-in data folder and the loader are in the build. Nothing here is the original game's.
+/// The tables the jobs' tests play on: the stand-in data folder's (stubs/StandInData), loaded through
+/// GameTablesLoader as the game loads them; and small invented tables built the same way, whose
+/// research is cheap enough for computer players to learn techs within a short test. Nothing here is
+/// the original game's.
 /// </summary>
 internal static class TestTables
 {
+    private static readonly Lazy<GameTables> _loaded = new(() =>
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "pelladex-sim-tests-" + Environment.ProcessId);
+        if (!File.Exists(Path.Combine(folder, "import.toml")))
+            PellaDex.StandIn.DataFolder.Write(folder);
+        return new PellaDex.Host.GameLauncher(folder).Tables;
+    });
+
+    /// <summary>The stand-in data folder's tables, written once per test run.</summary>
+    public static GameTables Loaded => _loaded.Value;
+
     public static GameTables Make()
     {
         var species = Enumerable.Range(0, 9).Select(i =>
