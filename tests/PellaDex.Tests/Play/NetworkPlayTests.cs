@@ -1,0 +1,107 @@
+using System.Net;
+using PellaDex.Sim.Commands;
+using PellaDex.Tests.Net;
+using PellaDex.Ui;
+using PellaDex.Ui.Forms;
+using PellaDex.Ui.Network;
+using PellaDex.Ui.Screens;
+using static PellaDex.Tests.Play.Table;
+
+namespace PellaDex.Tests.Play;
+
+/// <summary>Two game instances meet at a pelladex-lobby through the multiplayer screens and play one game.</summary>
+public class NetworkPlayTests
+{
+    /// <summary>One by address, one found on the LAN; a room, chat, seats and species, ready, START:
+    /// the host's game is served and the guest's joins it through the relay.</summary>
+    [Fact]
+    public void TwoPlayersMeetInARoomAndStartOneGame()
+    {
+        var (lobby, port) = LobbyProcess.Started();
+        using var _ = lobby;
+        UiApp ann = App("Ann"), bob = App("Bob");
+        try
+        {
+            Connect(ann, $"127.0.0.1:{port}");
+            // The LAN panel asks this machine's lobby too, as LanScanAlso has it.
+            bob.LanScanAlso.Clear();
+            bob.LanScanAlso.Add(new IPEndPoint(IPAddress.Loopback, port));
+            bob.LobbyChoice = LobbyChoice.Lan;
+            bob.Switch(ScreenMode.LobbyConnect);
+            var scan = bob.Model<LobbyConnectModel>();
+            Until(() => scan.FoundLobbies.Any(l => l.Port == port), bob);
+            scan.Picked = scan.FoundLobbies.FindIndex(l => l.Port == port);
+            scan.OnConnect();
+            Until(() => bob.Mode == ScreenMode.LobbyRooms, bob);
+
+            Meet(ann, bob);
+            var annRoom = ann.Model<LobbyRoomModel>();
+            var bobRoom = bob.Model<LobbyRoomModel>();
+            bobRoom.Say = "hello Ann";
+            bobRoom.OnSay();
+            Until(() => annRoom.Chat.Contains("Bob: hello Ann"), ann, bob);
+            bobRoom.SpeciesIndex = 2;
+            bobRoom.Flag = 7;
+            string species = bobRoom.Species[2];
+            Until(() => annRoom.Members.Any(m => m.StartsWith("Bob") && m.EndsWith(species)), ann, bob);
+            Assert.False(annRoom.CanStart);
+
+            Start(ann, bob);
+            Assert.Equal(ScreenMode.MainControl, bob.Mode);
+            var game = ann.Session!.Game;
+            var seat = bob.Session!.Local;
+            Assert.Equal(("Bob", false, 6), (seat.Name, seat.IsAi, seat.Flag));
+            Assert.Equal(species, game.Players.Single(p => p.Name == "Bob").Species.Name);
+            Assert.Equal(game.Players.Count, bob.Session.Game.Players.Count);
+            Assert.IsType<HostLink>(ann.Session.Link);
+            Assert.IsType<ClientLink>(bob.Session.Link);
+        }
+        finally { Close(ann, bob); }
+    }
+
+    /// <summary>The started game is one game: the guest's command reaches the host and the state
+    /// follows on the guest, chat and a pause vote go both ways, and a guest leaving is reported.</summary>
+    [Fact]
+    public void HostAndGuestPlayTheSameGame()
+    {
+        var (lobby, port) = LobbyProcess.Started();
+        using var _ = lobby;
+        UiApp ann = App("Ann"), bob = App("Bob");
+        try
+        {
+            Connect(ann, $"127.0.0.1:{port}");
+            Connect(bob, $"127.0.0.1:{port}");
+            Meet(ann, bob);
+            Start(ann, bob);
+            var server = ((HostLink)ann.Session!.Link!).Server;
+            var guest = bob.Session!;
+
+            var command = new AllocationCommand(guest.Local.Index, 1, 40);
+            guest.Send(command);
+            Until(() => server.Log.Any(l => l.Command == command), ann, bob);
+            long tick = ann.Session.Game.Tick;
+            Until(() => guest.Game.Tick > tick, ann, bob);
+            Assert.Equal(0, ((ClientLink)guest.Link!).Client.Desyncs);
+
+            guest.Link!.Say("hi all");
+            ann.Session.Link!.Say("welcome");
+            Until(() => Said(ann, "Bob: hi all") && Said(bob, "Ann: welcome"), ann, bob);
+
+            // The host's speed set to zero, where zero pauses, asks the guest, who agrees.
+            ann.Preferences.Set("SpeedZeroPauses", 1);
+            ann.Preferences.Set("GameSpeed", 0);
+            Assert.True(server.Voting);
+            Until(() => bob.Popup is ConfirmPopup, ann, bob);
+            bob.Key(UiKey.Return, false, 0);
+            Until(() => !server.Voting, ann, bob);
+            Assert.Equal(0, server.Clock.Speed);
+
+            ((ClientLink)guest.Link).Client.Dispose();
+            // Whether the host's end sees a clean leave or a dropped line, the news names Bob.
+            Until(() => Enumerable.Range(1, 3).Any(why => Said(ann, "Bob" + ann.Assets.Strings.Get(new(86, why)))), ann);
+        }
+        finally { Close(ann, bob); }
+    }
+
+    static bool Said(UiApp app, string text) => app.Log.History.Concat(app.Log.Waiting).Any(n => n?.Text == text);
+}

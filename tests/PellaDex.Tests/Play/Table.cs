@@ -1,0 +1,95 @@
+using System.Diagnostics;
+using PellaDex.Forms;
+using PellaDex.Host;
+using PellaDex.Tests.Net;
+using PellaDex.Tests.Ui;
+using PellaDex.Ui;
+using PellaDex.Ui.Forms;
+using PellaDex.Ui.Screens;
+
+namespace PellaDex.Tests.Play;
+
+/// <summary>Game instances without windows on the stand-in data, ticked together the way the game
+/// window ticks one and answering its host's requests the way the window does, against a
+/// pelladex-lobby on a free port.</summary>
+public static class Table
+{
+    static readonly Lazy<GameLauncher> _launcher = new(() => new GameLauncher(PellaDex.Tests.Ui.StandIn.Folder));
+    static readonly Stopwatch _clock = Stopwatch.StartNew();
+
+    /// <summary>The stand-in data's tables, which every instance builds its games from.</summary>
+    internal static GameLauncher Launcher => _launcher.Value;
+
+    public static UiApp App(string name)
+    {
+        var app = PellaDex.Tests.Ui.StandIn.App();
+        app.Tables = () => Launcher.Tables;
+        app.PlayerName = name;
+        return app;
+    }
+
+    /// <summary>The model behind the form of the screen shown.</summary>
+    public static T Model<T>(this UiApp app) => (T)((FormScreen)app.Current).Form.DataContext!;
+
+    /// <summary>Ticks every app until <paramref name="done"/> holds, failing after <see cref="LobbyProcess.Wait"/>;
+    /// a host's StartNetworkGame is answered as the window answers it.</summary>
+    public static void Until(Func<bool> done, params UiApp[] apps)
+    {
+        long start = _clock.ElapsedMilliseconds;
+        while (!done())
+        {
+            Assert.True(_clock.ElapsedMilliseconds - start < LobbyProcess.Wait, "timed out");
+            foreach (var app in apps)
+            {
+                long now = _clock.ElapsedMilliseconds;
+                foreach (var request in app.Tick(now))
+                    if (request.Kind == HostRequestKind.StartNetworkGame)
+                        app.HostedGameReady(Launcher.StartNetwork(request.Network!), now);
+            }
+            Thread.Sleep(5);
+        }
+    }
+
+    /// <summary>From the multiplayer menu's private lobby: the address typed, CONNECT, on to the rooms.</summary>
+    public static void Connect(UiApp app, string address)
+    {
+        app.LobbyChoice = LobbyChoice.Private;
+        app.Switch(ScreenMode.LobbyConnect);
+        var connect = app.Model<LobbyConnectModel>();
+        connect.Address = address;
+        connect.OnConnect();
+        Until(() => app.Mode == ScreenMode.LobbyRooms, app);
+    }
+
+    /// <summary>The host makes a room, the guest picks it from the list and joins.</summary>
+    public static void Meet(UiApp host, UiApp guest)
+    {
+        host.Model<LobbyRoomsModel>().OnNewRoom();
+        Until(() => host.Mode == ScreenMode.LobbyRoom, host, guest);
+        Until(() => guest.Model<LobbyRoomsModel>().Rooms.Any(r => r.Room.Host == host.PlayerName), host, guest);
+        var rooms = guest.Model<LobbyRoomsModel>();
+        rooms.Picked = rooms.Rooms.ToList().FindIndex(r => r.Room.Host == host.PlayerName);
+        rooms.OnJoin();
+        Until(() => guest.Mode == ScreenMode.LobbyRoom && host.Model<LobbyRoomModel>().Members.Count == 2, host, guest);
+    }
+
+    /// <summary>The guest marks itself ready, the host presses START, and both games begin.</summary>
+    public static void Start(UiApp host, UiApp guest)
+    {
+        guest.Model<LobbyRoomModel>().Ready = true;
+        Until(() => host.Model<LobbyRoomModel>().CanStart, host, guest);
+        host.Model<LobbyRoomModel>().OnStart();
+        Until(() => host.Session is not null && guest.Session is not null, host, guest);
+    }
+
+    /// <summary>Leaves nothing connected behind a test.</summary>
+    public static void Close(params UiApp[] apps)
+    {
+        foreach (var app in apps)
+        {
+            app.Lobby?.Dispose();
+            (app.Session?.Link as PellaDex.Ui.Network.ClientLink)?.Client.Dispose();
+            (app.Session?.Link as PellaDex.Ui.Network.HostLink)?.Server.Dispose();
+        }
+    }
+}
