@@ -15,12 +15,14 @@ internal static class TestTables
     private static readonly Lazy<GameTables> _loaded = new(() =>
     {
         string folder = Path.Combine(Path.GetTempPath(), "pelladex-sim-tests-" + Environment.ProcessId);
-        if (!File.Exists(Path.Combine(folder, "import.toml")))
-            PellaDex.StandIn.DataFolder.Write(folder);
-        return new PellaDex.Host.GameLauncher(folder).Tables;
+        PellaDex.StandIn.DataFolder.Write(folder);
+        var tables = new PellaDex.Host.GameLauncher(folder).Tables;
+        // Everything is read by now, so the folder need not outlive the loading.
+        Directory.Delete(folder, true);
+        return tables;
     });
 
-    /// <summary>The stand-in data folder's tables, written once per test run.</summary>
+    /// <summary>The stand-in data folder's tables, written and loaded once per test run.</summary>
     public static GameTables Loaded => _loaded.Value;
 
     public static GameTables Make()
