@@ -114,9 +114,13 @@ internal static class GameWindow
                     app.Command(command);
                 else
                 {
-                    app.MouseMove(step.X, step.Y, now);
-                    app.MouseDown(step.X, step.Y, 1, now);
-                    app.MouseUp(step.X, step.Y);
+                    // A step's point is on the classic screen; the forms get its middle on the canvas.
+                    var classic = screen.Classic;
+                    int cx = classic.X + (2 * step.X + 1) * classic.Width / (2 * app.ClassicWidth);
+                    int cy = classic.Y + (2 * step.Y + 1) * classic.Height / (2 * app.ClassicHeight);
+                    Move(app, cx, cy, step.X, step.Y, now);
+                    Press(app, cx, cy, step.X, step.Y, 1, false, now);
+                    Release(app, cx, cy, step.X, step.Y);
                 }
             }
 
@@ -171,14 +175,17 @@ internal static class GameWindow
             app.DrawCanvas(canvas, screen.Classic);
             screen.Present(frame, app.Assets.Palette(app.PaletteIndex), canvas);
 
-            if (options.Screenshot is { } shot && script.Count == 0 && now >= nextStep)
+            // A bounded run ends at --exit-after-ms, or without it half a second after the last
+            // scripted step of a screenshot run; the screenshot is the last frame.
+            if (options.ExitAfterMilliseconds is { } end ? now >= end : options.Screenshot is not null && script.Count == 0 && now >= nextStep)
             {
-                using var stream = File.Create(shot);
-                PngWriter.WriteRgba(stream, canvas.Width, canvas.Height, ShotOf(frame, app, canvas, screen));
+                if (options.Screenshot is { } shot)
+                {
+                    using var stream = File.Create(shot);
+                    PngWriter.WriteRgba(stream, canvas.Width, canvas.Height, ShotOf(frame, app, canvas, screen));
+                }
                 return Close(app, config, audio);
             }
-            if (options.ExitAfterMilliseconds is { } end && now >= end)
-                return Close(app, config, audio);
             pacer.EndFrame(app.Preferences.Flag(Preferences.VSync));
         }
     }
@@ -195,27 +202,22 @@ internal static class GameWindow
             case EventType.MouseMotion:
             {
                 var (cx, cy) = screen.ToCanvas(ev.MouseX, ev.MouseY);
-                app.CursorOnCanvas = app.FormsMouseMove(cx, cy) || app.Forms.Top is not null;
                 var (x, y) = screen.ToScreen(ev.MouseX, ev.MouseY);
-                app.MouseMove(x, y, now);
+                Move(app, cx, cy, x, y, now);
                 break;
             }
             case EventType.MouseButtonDown:
             {
                 var (cx, cy) = screen.ToCanvas(ev.MouseX, ev.MouseY);
-                if (app.FormsMouseDown(cx, cy, ev.MouseButton == 3) || app.Forms.Top is not null)
-                    break;
                 var (x, y) = screen.ToScreen(ev.MouseX, ev.MouseY);
-                app.MouseDown(x, y, ev.MouseClicks, now, ev.MouseButton == 3);
+                Press(app, cx, cy, x, y, ev.MouseClicks, ev.MouseButton == 3, now);
                 break;
             }
             case EventType.MouseButtonUp:
             {
                 var (cx, cy) = screen.ToCanvas(ev.MouseX, ev.MouseY);
-                if (app.FormsMouseUp(cx, cy) || app.Forms.Top is not null)
-                    break;
                 var (x, y) = screen.ToScreen(ev.MouseX, ev.MouseY);
-                app.MouseUp(x, y);
+                Release(app, cx, cy, x, y);
                 break;
             }
             case EventType.MouseWheel:
@@ -233,6 +235,26 @@ internal static class GameWindow
                 break;
         }
         return true;
+    }
+
+    /// <summary>The mouse at a canvas point and its classic pixel: the forms see it first, and
+    /// while a form is up the classic screen under it gets no presses.</summary>
+    static void Move(UiApp app, int cx, int cy, int x, int y, long now)
+    {
+        app.CursorOnCanvas = app.FormsMouseMove(cx, cy) || app.Forms.Top is not null;
+        app.MouseMove(x, y, now);
+    }
+
+    static void Press(UiApp app, int cx, int cy, int x, int y, int clicks, bool right, long now)
+    {
+        if (!app.FormsMouseDown(cx, cy, right) && app.Forms.Top is null)
+            app.MouseDown(x, y, clicks, now, right);
+    }
+
+    static void Release(UiApp app, int cx, int cy, int x, int y)
+    {
+        if (!app.FormsMouseUp(cx, cy) && app.Forms.Top is null)
+            app.MouseUp(x, y);
     }
 
     /// <summary>The frame as the window shows it: the classic image scaled into its place, the

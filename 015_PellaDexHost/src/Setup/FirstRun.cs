@@ -136,8 +136,9 @@ internal static class FirstRun
             app.Draw(canvas);
             screen.Present(framebuffer, palette, canvas);
 
-            // Save one frame and stop, for checking the layout.
-            if (screenshot is not null && now >= ScreenshotAt)
+            // Save one frame and stop, for checking the layout: at the end of a bounded run, or
+            // a second in.
+            if (screenshot is not null && now >= (exitAfter ?? ScreenshotAt))
             {
                 using var stream = File.Create(screenshot);
                 PngWriter.WriteRgba(stream, canvas.Width, canvas.Height,
