@@ -1,4 +1,5 @@
 using PellaDex.Host.Update;
+using PellaDex.Host.Update.DBus;
 using PellaDex.StandIn.Feed;
 using PellaDex.Ui;
 
@@ -256,25 +257,36 @@ public sealed class UpdaterTests : IDisposable
         Feed(new Release("1.1.0", FeedServer.Generated("1.1.0")));
         File.WriteAllText(Path.Combine(InstallFolder.Root, ".flatpak-info"), "[Application]\nname=org.pelladex.PellaDex\n");
         var before = Files(_install);
-        using var bus = new PortalBus(Path.Combine(_temp, "bus"), DBusTests.Progress45, DBusTests.ProgressDone);
-        var session = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
-        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", bus.Address);
-        try
+        (bool, List<DBusMessage>) Portal(string socket, params string[] signals)
         {
-            var updater = Updater();
-            CheckAndInstall(updater);
-            Assert.True(Settle(updater));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", session);
+            using var bus = new PortalBus(Path.Combine(_temp, socket), signals);
+            var session = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
+            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", bus.Address);
+            try
+            {
+                var updater = Updater();
+                CheckAndInstall(updater);
+                return (Settle(updater), bus.Calls);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", session);
+            }
         }
 
+        var (installed, calls) = Portal("bus", DBusTests.Progress45, DBusTests.ProgressDone);
+        Assert.True(installed);
         Assert.Equal((1.0, "Downloading PellaDex 1.1.0... 100%"), (_state.Progress, _state.Status));
         Assert.Equal([("org.freedesktop.DBus", "Hello"), ("org.freedesktop.portal.Flatpak", "CreateUpdateMonitor"),
-            ("org.freedesktop.portal.Flatpak.UpdateMonitor", "Update")], bus.Calls.Select(c => (c.Interface, c.Member)));
-        Assert.Equal(DBusTests.Monitor, bus.Calls[2].Path);
-        Assert.Equal(["", new Dictionary<string, object>()], bus.Calls[2].Body);
+            ("org.freedesktop.portal.Flatpak.UpdateMonitor", "Update")], calls.Select(c => (c.Interface, c.Member)));
+        Assert.Equal(DBusTests.Monitor, calls[2].Path);
+        Assert.Equal(["", new Dictionary<string, object>()], calls[2].Body);
+
+        // The same signal with status 3: the portal could not put it in.
+        (installed, _) = Portal("bus2", DBusTests.Progress45, DBusTests.ProgressDone[..^8] + "03000000");
+        Assert.False(installed);
+        Assert.Equal("The update did not go in, and nothing changed: the Flatpak portal could not install it. Update PellaDex with your package manager instead: your software center's updates, or run flatpak update.",
+            _state.Status);
         // The portal puts the new version in; the game's own folder is left alone.
         Assert.Equal(before, Files(_install));
     }
