@@ -68,7 +68,9 @@ public sealed class UiApp
     public string LobbyAddress { get; set; } = "";
     public Forms.LobbyChoice LobbyChoice { get; set; } = PellaDex.Ui.Forms.LobbyChoice.Private;
     public List<string> LanHosts { get; } = [];
-    public List<System.Net.IPEndPoint> LanScanAlso { get; } = [];
+    /// <summary>What the LAN search asks besides the broadcasts: a lobby on this machine, which a
+    /// broadcast misses where the machine has no network up.</summary>
+    public List<System.Net.IPEndPoint> LanScanAlso { get; } = [new(System.Net.IPAddress.Loopback, PellaDex.Net.NetProtocol.DefaultLobbyPort)];
     public string PlayerName { get; set; } = "Commander";
     /// <summary>The player's own chat before the game begins.</summary>
     public List<string> LobbyChat { get; } = [];

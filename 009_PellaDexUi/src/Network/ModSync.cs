@@ -40,13 +40,15 @@ internal sealed class ModSync
         }
 
         var room = lobby.Room;
+        // Once the room's game has begun, the set it starts with stays until the room is left.
+        if (room is { InGame: true }) return;
         // Only a guest in a room whose game has not started follows the room's mods.
         string? wanted = room is { InGame: false } && !lobby.IsHost ? room.Mods : null;
 
         if (wanted is null)
         {
-            // Outside a room, in a room whose game runs, or hosting: go back to the stock
-            // game, and keep what is fetched for the next room's ask.
+            // Outside a room, or hosting: go back to the stock game, and keep what is fetched
+            // for the next room's ask.
             Status = "";
             // The stock game is reloaded only when a mod set is loaded.
             if (app.LoadedModSet is not null)

@@ -1,4 +1,6 @@
 using System.Net;
+using PellaDex.Host;
+using PellaDex.Host.Headless;
 using PellaDex.Sim.Commands;
 using PellaDex.Tests.Net;
 using PellaDex.Ui;
@@ -102,6 +104,100 @@ public class NetworkPlayTests
         }
         finally { Close(ann, bob); }
     }
+
+    /// <summary>The host plays a mod the guest lacks: the guest asks the lobby for it, the host's
+    /// package comes through, is installed in the guest's mods folder, and the game starts with it.</summary>
+    [Fact]
+    public void AGuestMissingTheHostsModGetsItAndTheGameStartsWithIt()
+    {
+        string root = Directory.CreateTempSubdirectory("pelladex-play-").FullName;
+        var (lobby, port) = LobbyProcess.Started();
+        using var _ = lobby;
+        string mod = Path.Combine(root, "ann", "mods", "hello");
+        Directory.CreateDirectory(mod);
+        File.WriteAllText(Path.Combine(mod, "mod.toml"), "id = \"hello\"\nversion = \"1.2\"\nscript = \"main.lua\"\n");
+        File.WriteAllText(Path.Combine(mod, "main.lua"), "mod.log('hello from', mod.id)");
+        UiApp ann = Modded("Ann", Path.Combine(root, "ann"), "hello"), bob = Modded("Bob", Path.Combine(root, "bob"));
+        try
+        {
+            string key = ann.ModFingerprint;
+            Assert.StartsWith("hello@1.2#", key);
+            Assert.Equal("", bob.ModFingerprint);
+            Connect(ann, $"127.0.0.1:{port}");
+            Connect(bob, $"127.0.0.1:{port}");
+            Meet(ann, bob);
+            Until(() => bob.ModFingerprint == key, ann, bob);
+            Assert.True(File.Exists(Path.Combine(root, "bob", "mods", "hello-1.2-" + key.Split('#')[1], "main.lua")));
+            Start(ann, bob);
+            Assert.Equal(key, bob.LoadedModSet);
+            Assert.Equal(key, bob.ModFingerprint);
+        }
+        finally
+        {
+            Close(ann, bob);
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>A dedicated server (--dedicated) opens a room on the lobby; a player joins it from
+    /// the game's menus, readies, and plays the game the server runs.</summary>
+    [Fact]
+    public void ADedicatedServersRoomIsJoinedFromTheMenus()
+    {
+        var (lobby, port) = LobbyProcess.Started();
+        using var _ = lobby;
+        var options = HostOptions.Parse(["--dedicated", $"127.0.0.1:{port}", "--name", "Hub", "--min-players", "1"], TextWriter.Null)!;
+        using var stop = new CancellationTokenSource();
+        var log = new StringWriter();
+        int code = -1;
+        var server = new Thread(() => code = DedicatedServer.Run(options, Launcher.Tables, TextWriter.Synchronized(log), stop.Token));
+        server.Start();
+        UiApp bob = App("Bob");
+        try
+        {
+            Connect(bob, $"127.0.0.1:{port}");
+            Until(() => bob.Model<LobbyRoomsModel>().Rooms.Any(r => r.Room.Host == "Hub"), bob);
+            var rooms = bob.Model<LobbyRoomsModel>();
+            rooms.Picked = rooms.Rooms.ToList().FindIndex(r => r.Room.Host == "Hub");
+            rooms.OnJoin();
+            Until(() => bob.Mode == ScreenMode.LobbyRoom, bob);
+            bob.Model<LobbyRoomModel>().Ready = true;
+            Until(() => bob.Session is not null, bob);
+            Assert.Equal("Bob", bob.Session!.Local.Name);
+            long tick = bob.Session.Game.Tick;
+            Until(() => bob.Session.Game.Tick > tick, bob);
+        }
+        finally
+        {
+            Close(bob);
+            stop.Cancel();
+            server.Join(LobbyProcess.Wait);
+        }
+        Assert.Equal(0, code);
+        Assert.Contains("The game has started: 1 players", log.ToString());
+    }
+
+    /// <summary>The LAN search also asks the peers Tailscale's command lists: with stubs/tailscale first
+    /// on PATH, naming this machine, the lobby here is found through it alone.</summary>
+    [Fact]
+    public void LanScanFindsTheLobbyThroughTailscalePeers()
+    {
+        var (lobby, port) = LobbyProcess.Started();
+        using var _ = lobby;
+        string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo(), "stubs", "tailscale") + Path.PathSeparator + path);
+        try
+        {
+            Assert.Contains(IPAddress.Loopback, PellaDex.Net.Lan.TailscalePeers.Find());
+            using var scan = new PellaDex.Net.Lan.LanScan(port, []);
+            scan.Send();
+            LobbyProcess.Until(() => scan.Found.Any(l => l.Address == $"127.0.0.1:{port}"));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    static string Repo([System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
     static bool Said(UiApp app, string text) => app.Log.History.Concat(app.Log.Waiting).Any(n => n?.Text == text);
 }

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using PellaDex.Forms;
+using System.Runtime.CompilerServices;
 using PellaDex.Host;
+using PellaDex.Modding;
 using PellaDex.Tests.Net;
 using PellaDex.Tests.Ui;
 using PellaDex.Ui;
@@ -20,11 +22,49 @@ public static class Table
     /// <summary>The stand-in data's tables, which every instance builds its games from.</summary>
     internal static GameLauncher Launcher => _launcher.Value;
 
+    /// <summary>An instance's own launcher, where its mods give it one.</summary>
+    static readonly ConditionalWeakTable<UiApp, Func<GameLauncher>> _launchers = [];
+
     public static UiApp App(string name)
     {
         var app = PellaDex.Tests.Ui.StandIn.App();
         app.Tables = () => Launcher.Tables;
         app.PlayerName = name;
+        return app;
+    }
+
+    /// <summary>An instance with a player folder of its own and the mods in its mods folder, wired as the
+    /// game window wires LoadMods, PackMod and InstallMod.</summary>
+    internal static UiApp Modded(string name, string folder, params string[] enabled)
+    {
+        var app = App(name);
+        string[] modsFolders = [Path.Combine(folder, Program.ModsFolderName)];
+        ModRuntime runtime = null!;
+        void Use(ModRuntime next, string? set)
+        {
+            runtime = next;
+            app.Tables = () => next.Launcher.Tables;
+            app.ModFingerprint = next.Mods.Fingerprint;
+            app.LoadedModSet = set;
+        }
+        app.EnabledMods.AddRange(enabled);
+        Use(ModRuntime.Own(PellaDex.Tests.Ui.StandIn.Folder, modsFolders, enabled), null);
+        _launchers.Add(app, () => runtime.Launcher);
+        app.LoadMods = set =>
+        {
+            runtime.Mods.Unload();
+            if (set is null)
+            {
+                Use(ModRuntime.Own(PellaDex.Tests.Ui.StandIn.Folder, modsFolders, app.EnabledMods), null);
+                return [];
+            }
+            Use(ModRuntime.ForKeys(PellaDex.Tests.Ui.StandIn.Folder, modsFolders, ModKey.ParseSet(set), out var missing), set);
+            return missing.Select(k => k.ToString()).ToList();
+        };
+        app.PackMod = key => ModCatalog.Find(modsFolders, []).FirstOrDefault(m => m.Key.ToString() == key) is { } mod
+            ? ModPackage.Pack(mod.Folder) : null!;
+        app.InstallMod = (key, bytes) => ModKey.Parse(key) is { } parsed
+            && ModPackage.Unpack(bytes, Path.Combine(folder, Program.ModsFolderName, $"{parsed.Id}-{parsed.Version}-{parsed.Hash}"), parsed.Hash);
         return app;
     }
 
@@ -44,7 +84,7 @@ public static class Table
                 long now = _clock.ElapsedMilliseconds;
                 foreach (var request in app.Tick(now))
                     if (request.Kind == HostRequestKind.StartNetworkGame)
-                        app.HostedGameReady(Launcher.StartNetwork(request.Network!), now);
+                        app.HostedGameReady((_launchers.TryGetValue(app, out var own) ? own() : Launcher).StartNetwork(request.Network!), now);
             }
             Thread.Sleep(5);
         }
