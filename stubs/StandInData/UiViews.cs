@@ -85,20 +85,21 @@ public static class UiViews
     /// </summary>
     private static Control GameOptions()
     {
+        // A group's children are placed in the window's frame, not the group's.
         var w = Win(32000, 640, 480, "Game Options");
         for (int i = 0; i < 6; i++) w.Add(Button(32001 + i, 10, 40 + 60 * i, 100, 50, 32000, i), Label(32007 + i, 10, 92 + 60 * i, 100, 12, 32000, 6 + i));
         w.Add(TextEdit(32013, 130, 10, 300, 20), TextEdit(32014, 130, 10, 300, 20), Text(32015, 540, 460, 90, 14));
-        w.Add(Grp(32020, 130, 40, 490, 400, ListBox(32021, 10, 10, 300, 300, 32021, 32121),
-            Button(32023, 320, 10, 80, 24), Button(32024, 320, 40, 80, 24), Button(32025, 320, 70, 80, 24),
-            Button(32026, 320, 100, 80, 24), Button(32027, 320, 130, 80, 24)));
-        w.Add(Grp(32030, 130, 40, 490, 400, VolumeSlider(32031, 10, 10, 300, 30, 0), VolumeSlider(32032, 10, 50, 300, 30, 1),
-            VolumeSlider(32033, 10, 90, 300, 30, 2)));
-        w.Add(Grp(32040, 130, 40, 490, 400, Button(32042, 320, 10, 80, 24), Button(32043, 320, 40, 80, 24),
-            ListBox(32044, 10, 10, 300, 300, 32044, 32144)));
-        w.Add(Grp(32045, 130, 40, 490, 400, Button(32047, 320, 10, 80, 24), ListBox(32048, 10, 40, 300, 300, 32048, 32148)));
-        var options = Grp(32050, 130, 40, 490, 400, Button(32051, 10, 10, 120, 24));
-        for (int i = 0; i < 3; i++) options.Add(CheckBox(32052 + i, 10, 40 + 30 * i, 200, 20, 32000, 20 + i));
-        for (int i = 0; i < 3; i++) options.Add(Spinner(32056 + i, 10, 140 + 30 * i, 100, 20, 6));
+        w.Add(Grp(32020, 130, 40, 490, 400, ListBox(32021, 140, 50, 300, 300, 32021, 32121),
+            Button(32023, 450, 50, 80, 24), Button(32024, 450, 80, 80, 24), Button(32025, 450, 110, 80, 24),
+            Button(32026, 450, 140, 80, 24), Button(32027, 450, 170, 80, 24)));
+        w.Add(Grp(32030, 130, 40, 490, 400, VolumeSlider(32031, 140, 50, 300, 30, 0), VolumeSlider(32032, 140, 90, 300, 30, 1),
+            VolumeSlider(32033, 140, 130, 300, 30, 2)));
+        w.Add(Grp(32040, 130, 40, 490, 400, Button(32042, 450, 50, 80, 24), Button(32043, 450, 80, 80, 24),
+            ListBox(32044, 140, 50, 300, 300, 32044, 32144)));
+        w.Add(Grp(32045, 130, 40, 490, 400, Button(32047, 450, 50, 80, 24), ListBox(32048, 140, 80, 300, 300, 32048, 32148)));
+        var options = Grp(32050, 130, 40, 490, 400, Button(32051, 140, 50, 120, 24));
+        for (int i = 0; i < 3; i++) options.Add(CheckBox(32052 + i, 140, 80 + 30 * i, 200, 20, 32000, 20 + i));
+        for (int i = 0; i < 3; i++) options.Add(Spinner(32056 + i, 140, 180 + 30 * i, 100, 20, 6));
         w.Add(options);
         return w;
     }

@@ -1,5 +1,4 @@
 using PellaDex.Data.Tables;
-using PellaDex.Sim.Setup;
 using PellaDex.Ui;
 using PellaDex.Ui.Screens;
 
@@ -28,17 +27,23 @@ public class NewGameTests
         Assert.Equal(ScreenMode.GameSetup, app.Mode);
         Assert.Same(shown, app.ChosenSpecies);
 
-        // More opponents by the spinner's own value, a name, then START asks the host for the game.
-        app.Current.Window.Get<PellaDex.Ui.Widgets.TextEditPane>(10005).Text = "Vega";
+        // Stars as the spinner reports them, opponents and difficulty as the spinners are set, a
+        // name, then START asks the host for the game.
+        var window = app.Current.Window;
+        app.Current.Handle(new UiMessage(10002, 30), 0);
+        window.Get<PellaDex.Ui.Widgets.SpinnerPane>(10003).Value = 3;
+        window.Get<PellaDex.Ui.Widgets.SpinnerPane>(10004).Value = 2;
+        app.Step();
+        window.Get<PellaDex.Ui.Widgets.TextEditPane>(10005).Text = "Vega";
         var start = Assert.Single(app.Click(10100), r => r.Kind == HostRequestKind.StartGame);
-        Assert.Equal("Vega", start.Choices!.Name);
+        Assert.Equal(("Vega", 30, 3, 2), (start.Choices!.Name, start.Choices.Stars, start.Choices.Opponents, start.Choices.Difficulty));
         Assert.Same(shown, start.Choices.Species);
 
         // The host's answer: the game it made.
-        var tables = app.Tables();
-        app.GameStarted(NewGame.Create(PellaDex.Tests.Sim.TestTables.Setup(start.Choices.Seed, tables), tables), 10);
+        app.GameStarted(StandIn.Launcher.Start(start.Choices), 10);
         Assert.Equal(ScreenMode.MainControl, app.Mode);
-        Assert.NotNull(app.Session);
+        Assert.Equal("Vega", app.Session!.Local.Name);
+        Assert.Equal(4, app.Session.Game.Players.Count);
     }
 
     [Fact]

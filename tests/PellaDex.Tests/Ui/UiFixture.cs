@@ -1,5 +1,4 @@
 using PellaDex.Sim;
-using PellaDex.Sim.Setup;
 using PellaDex.Ui;
 using PellaDex.Ui.Widgets;
 
@@ -19,21 +18,24 @@ public static class StandIn
 
     public static string Folder => _folder.Value;
 
-    /// <summary>A UiApp on the stand-in data, as the game makes one; its games are played on the Sim tests' tables
-    /// until the host's table loader is in the build.</summary>
+    private static readonly Lazy<PellaDex.Host.GameLauncher> _launcher = new(() => new PellaDex.Host.GameLauncher(Folder));
+
+    /// <summary>The host's maker of games, which answers the UI's StartGame requests.</summary>
+    internal static PellaDex.Host.GameLauncher Launcher => _launcher.Value;
+
+    /// <summary>A UiApp on the stand-in data, as the game makes one.</summary>
     public static UiApp App()
     {
         var app = new UiApp(new UiAssets(Folder));
-        app.Tables = PellaDex.Tests.Sim.TestTables.Make;
+        app.Tables = () => Launcher.Tables;
         return app;
     }
 
-    /// <summary>A UiApp with a game under way, on the main control screen.</summary>
+    /// <summary>A UiApp with a game under way, started as the host starts one, on the main control screen.</summary>
     public static UiApp InGame(uint seed = 3)
     {
         var app = App();
-        var tables = app.Tables();
-        app.GameStarted(NewGame.Create(PellaDex.Tests.Sim.TestTables.Setup(seed, tables), tables), 0);
+        app.GameStarted(Launcher.Start(new NewGameChoices(seed, 20, 2, 3, "Tester", 1, 1, app.StockSpecies[0])), 0);
         return app;
     }
 
@@ -66,6 +68,28 @@ public static class StandIn
         app.Press(x + 2, y + 2, 1, now);
         return app.Press(x + 2, y + 2, 2, now);
     }
+
+    /// <summary>Draws the forms onto a canvas of the classic size, laying them out, and gives the canvas.</summary>
+    public static PellaDex.Render.TrueColor.Canvas DrawForms(this UiApp app)
+    {
+        var canvas = new PellaDex.Render.TrueColor.Canvas(640, 480);
+        app.DrawCanvas(canvas, PellaDex.Render.ClassicPlacement.For(640, 480, 640, 480));
+        return canvas;
+    }
+
+    /// <summary>A click on a control of the topmost form, where the last drawing laid it out.</summary>
+    public static void ClickForm(this UiApp app, PellaDex.Forms.Element element, long now = 0)
+    {
+        var (x, y) = (element.Bounds.X + element.Bounds.Width / 2, element.Bounds.Y + element.Bounds.Height / 2);
+        app.Forms.MouseMove(x, y);
+        app.Forms.MouseDown(x, y, false);
+        app.Forms.MouseUp(x, y);
+        app.Step(now);
+    }
+
+    /// <summary>The topmost form's element of a type whose text is the given one.</summary>
+    public static T Find<T>(this UiApp app, string text) where T : PellaDex.Forms.Element =>
+        app.Forms.Top!.Descendants().OfType<T>().First(e => e.GetType().GetProperty("Text")?.GetValue(e) as string == text);
 
     /// <summary>Draws the app into a classic framebuffer and counts the pixels not left at zero.</summary>
     public static int Drawn(this UiApp app)
