@@ -20,7 +20,9 @@ internal static class MoviePlayer
             return true;
         }
 
-        using var movie = new MovieDecoder(path);
+        using var movie = Open(path);
+        if (movie is null)
+            return true;
         Event e = default;
         ulong epoch = Sdl.Sdl.GetTicks();
 
@@ -72,5 +74,20 @@ internal static class MoviePlayer
         }
 
         return true;
+    }
+
+    /// <summary>The movie's decoder, or null without ffmpeg's libraries at the majors it was
+    /// built for: the game goes on without movies, as it does for a missing one.</summary>
+    static MovieDecoder? Open(string path)
+    {
+        try
+        {
+            return new MovieDecoder(path);
+        }
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException)
+        {
+            Console.Error.WriteLine($"Movie not played, ffmpeg's libraries are missing ({error.Message}): {path}");
+            return null;
+        }
     }
 }
