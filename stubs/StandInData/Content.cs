@@ -127,9 +127,11 @@ public static class Content
         var lists = new SortedDictionary<int, IReadOnlyList<string>>();
         void Put(int id, params string[] first) => lists[id] = Pad(id, first, Math.Max(DefaultEntries, first.Length));
 
-        // The lists the code reads by number, from the first page of the UI and the tables' loader.
+        // The lists the code reads by number: the tables' loader's, the screens' and their panes'
+        // (help texts, the spinners' value names, the stats' captions).
         foreach (int id in Enumerable.Range(80, 36)) Put(id);
-        foreach (int id in new[] { 15050, 15100, 18202, 20002, 21000, 25001, 25002 }) Put(id);
+        foreach (int id in new[] { 70, 71, 75, 172, 203, 1001, 3500, 8000, 11301, 11302, 14001, 15050, 15100, 18002, 18202, 20002, 21000, 25001, 25002, 26300, 26301 })
+            Put(id);
         foreach (int id in viewIds) Put(id);
         foreach (int id in UiViews.Lists) Put(id);
         Put(100, "Empire", "Colony", "Transport", "New race", "Player");

@@ -94,8 +94,8 @@ public static class Views
         new(8021, id, l, t, w, h, b => b.I32(0).I32(0));
 
     /// <summary>8027: change message, value, min, max, three pictures, a sound and a colour.</summary>
-    public static Control Spinner(int id, int l, int t, int w, int h, int max = 100) =>
-        new(8027, id, l, t, w, h, b => b.I32(id).I32(0).I32(0).I32(max).I32(0).I32(0).I32(0).I32(0).U8(18));
+    public static Control Spinner(int id, int l, int t, int w, int h, int value = 0, int min = 0, int max = 100) =>
+        new(8027, id, l, t, w, h, b => b.I32(id).I32(value).I32(min).I32(max).I32(0).I32(0).I32(0).I32(0).U8(18));
 
     public static Control ScrollBar(int id, int l, int t, int w, int h, int target) =>
         new(8033, id, l, t, w, h, b => b.I32(0).I32(0).I32(0).I32(0).I32(0).U8(1).I32(target));
