@@ -56,7 +56,8 @@ internal sealed class LuaModScript
             lua._state.Run(lua._state.Load(File.ReadAllText(script), scriptFile), new LuaValue[0]);
             return true;
         }
-        catch (Exception e) when (e is LuaException or LuaBudgetException or IOException or UnauthorizedAccessException)
+        // FormatException: a TOML file of the mod's that read_toml cannot read.
+        catch (Exception e) when (e is LuaException or LuaBudgetException or IOException or UnauthorizedAccessException or FormatException)
         {
             errors.Add($"Mod \"{name}\": its script failed: {e.Message}");
             return false;
@@ -176,7 +177,7 @@ internal sealed class LuaModScript
         {
             _state.Run(function, args);
         }
-        catch (Exception e) when (e is LuaException or LuaBudgetException)
+        catch (Exception e) when (e is LuaException or LuaBudgetException or FormatException)
         {
             // One report per distinct error, not one per step.
             string report = $"Mod \"{_mod.Manifest.Name}\" hit an error and skipped that step: {e.Message}";

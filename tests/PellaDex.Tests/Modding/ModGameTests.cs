@@ -14,7 +14,7 @@ public class ModGameTests
 {
 	static (Game Game, GameTables Tables) NewGame(ModHost host, int players = 3)
 	{
-		var tables = TestTables.Make();
+		var tables = TestTables.Loaded;
 		var game = PellaDex.Sim.Setup.NewGame.Create(TestTables.Setup(5, tables, players), tables);
 		host.NewGame(game);
 		return (game, tables);

@@ -116,8 +116,8 @@ public class ModLoadingTests
 	}
 
 	/// <summary>A mod whose code cannot start is reported and left out of the game, its fingerprint
-	/// included: a script not in its folder, a script that fails, one reaching outside its folder,
-	/// an assembly that is not one.</summary>
+	/// included: a script not in its folder, a script that fails, one reaching outside its folder or
+	/// reading a broken TOML file, an assembly that is not one.</summary>
 	[Fact]
 	public void ModsThatCannotStartAreLeftOut()
 	{
@@ -126,19 +126,21 @@ public class ModLoadingTests
 		mods.Mod("none", ("mod.toml", "id = \"none\"\nscript = \"gone.lua\"\n"));
 		mods.Mod("fails", ("mod.toml", "id = \"fails\"\nscript = \"main.lua\"\n"), ("main.lua", "error('no luck')"));
 		mods.Mod("escapes", ("mod.toml", "id = \"escapes\"\nscript = \"main.lua\"\n"), ("main.lua", "mod.read_toml('../secret.toml')"));
+		mods.Mod("bad-toml", ("mod.toml", "id = \"bad-toml\"\nscript = \"main.lua\"\n"), ("main.lua", "mod.read_toml('bad.toml')"), ("bad.toml", "x = [1,"));
 		mods.Mod("junk", ("mod.toml", "id = \"junk\"\nassembly = \"Junk.dll\"\n"), ("Junk.dll", "not an assembly"));
 		mods.Mod("fine", ("mod.toml", "id = \"fine\"\nscript = \"main.lua\"\n"), ("main.lua", "mod.log(mod.read_text('gone.txt') == nil)"));
 
-		var host = ModHost.Load(mods.Root, ["none", "fails", "escapes", "junk", "fine"]);
+		var host = ModHost.Load(mods.Root, ["none", "fails", "escapes", "bad-toml", "junk", "fine"]);
 
 		Assert.Equal(["fine"], host.Mods.Select(m => m.Manifest.Id));
 		Assert.StartsWith("fine@", host.Fingerprint);
 		Assert.Equal(["[fine] true"], host.Messages);
-		Assert.Equal(4, host.Errors.Count);
+		Assert.Equal(5, host.Errors.Count);
 		Assert.Contains("its script gone.lua is not in its folder", host.Errors[0]);
 		Assert.Contains("no luck", host.Errors[1]);
 		Assert.Contains("outside the mod's folder", host.Errors[2]);
-		Assert.Contains("Junk.dll could not be loaded", host.Errors[3]);
+		Assert.StartsWith("Mod \"bad-toml\": its script failed", host.Errors[3]);
+		Assert.Contains("Junk.dll could not be loaded", host.Errors[4]);
 		host.Unload();
 	}
 }
