@@ -29,12 +29,19 @@ public static class OriginalFolder
 
     private const int CombatPalette = 7;
 
+    /// <summary>The palette a screen draws its view in, as the screens' PaletteIndex say; 5 for the rest.</summary>
+    public static int ScreenPalette(int view) => view switch
+    {
+        31000 => 1, 18000 => 2, 11000 => 3, 11300 or 25000 => 4, 14000 => 6, 22000 => 0, 26000 => 11, 32000 => 12, 16000 => 13,
+        _ => 5,
+    };
+
     /// <summary>The Main pictures GameTheme and the screens ask for, with their sizes.</summary>
     private static readonly (int Id, int Width, int Height)[] _mainPictures =
     [
         (44300, 320, 180), (32033, 12, 12), (32133, 12, 12), (25004, 10, 10), (25104, 10, 10),
         (44501, 40, 16), (44601, 40, 16), (44502, 12, 16), (44602, 12, 16), (44504, 12, 16), (44604, 12, 16),
-        (18011, 16, 16), (44310, 12, 8), (44311, 12, 12), (44312, 12, 12), (44313, 12, 40), (25000, 640, 480),
+        (18011, 16, 16), (44310, 12, 8), (44311, 12, 12), (44312, 12, 12), (44313, 12, 40),
     ];
 
     /// <summary>Writes the folder; <paramref name="ffmpeg"/>, when given, makes the movie and the music.</summary>
@@ -179,8 +186,11 @@ public static class OriginalFolder
         switch (name)
         {
             case "Main":
-                foreach (int id in views.Where(v => _mainPictures.All(m => m.Id != v))) Add(id, 640, 480, Placeholder(id, 640, 480));
+                // A screen's background drawn for the palette the screen shows it in.
+                foreach (int id in views.Where(v => _mainPictures.All(m => m.Id != v)))
+                    Add(id, 640, 480, OriginalFolder.Placeholder(id, 640, 480, ScreenPalette(id)));
                 foreach (var (id, w, h) in _mainPictures) Add(id, w, h, Placeholder(id, w, h));
+                Add(25000, 640, 480, OriginalFolder.Placeholder(25000, 640, 480, ScreenPalette(25000)));
                 // A repeated id: the second part is not reachable by its id and imports as 44300.1.png.
                 Add(44300, 8, 8, Placeholder(1, 8, 8), part: 1);
                 break;
@@ -204,10 +214,14 @@ public static class OriginalFolder
         return file;
     }
 
-    /// <summary>A few short sound effects as 8-bit mono PCM WAV files, at paths the game's Sound folder has.</summary>
+    /// <summary>A few short sound effects as 8-bit mono PCM WAV files, at paths the game's Sound folder has and SoundBank names.</summary>
     private static void Sounds(string folder)
     {
-        string[] names = ["ALERTS/ALERT_1.WAV", "BUTTONS/CLICKS/BTNIN.WAV", "BUTTONS/CLICKS/BTNOUT.WAV", "MISC/CHNGWIN.WAV", "Guns/Laser1.WAV"];
+        string[] names =
+        [
+            "ALERTS/ALERT_1.WAV", "BUTTONS/CLICKS/BTNIN.WAV", "BUTTONS/CLICKS/BTNOUT.WAV", "MISC/CHNGWIN.WAV", "Guns/Laser1.WAV",
+            "EXPLOSIO/SHIPS/EXP1.WAV", "SPECIES/SELECTS/FRNTLOCK.WAV", "Voices/BattleStations.WAV", "Voices/YesCommander.WAV",
+        ];
         for (int n = 0; n < names.Length; n++)
         {
             string path = Path.Combine(folder, "Sound", names[n]);
