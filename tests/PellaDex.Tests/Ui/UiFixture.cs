@@ -78,13 +78,13 @@ public static class StandIn
     }
 
     /// <summary>A click on a control of the topmost form, where the last drawing laid it out.</summary>
-    public static void ClickForm(this UiApp app, PellaDex.Forms.Element element, long now = 0)
+    public static List<HostRequest> ClickForm(this UiApp app, PellaDex.Forms.Element element, long now = 0)
     {
         var (x, y) = (element.Bounds.X + element.Bounds.Width / 2, element.Bounds.Y + element.Bounds.Height / 2);
         app.Forms.MouseMove(x, y);
         app.Forms.MouseDown(x, y, false);
         app.Forms.MouseUp(x, y);
-        app.Step(now);
+        return app.Step(now);
     }
 
     /// <summary>The topmost form's element of a type whose text is the given one.</summary>
