@@ -1,0 +1,110 @@
+using PellaDex.Sim.Players;
+using PellaDex.Ui;
+using PellaDex.Ui.Screens;
+using PellaDex.Ui.Widgets;
+
+namespace PellaDex.Tests.Ui;
+
+/// <summary>The game's screens past the bridge, each opened as the game opens it and used once.</summary>
+public class GameScreensTests
+{
+    private static void RightClick(UiApp app, int x, int y)
+    {
+        app.MouseMove(x, y, 0);
+        app.MouseDown(x, y, 1, 0, right: true);
+        app.MouseUp(x, y);
+        app.Step();
+    }
+
+    [Fact]
+    public void SectorMapSelectsAStarAndRoutesTheSelectedFleetByAClick()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.SectorDisplay);
+        Assert.Equal(ScreenMode.SectorDisplay, app.Mode);
+        var session = app.Session!;
+        var galaxy = app.Current.Window.Get<MapPane>(13101);
+        var stars = session.Game.Universe.Stars;
+        var fleet = session.Local.Fleets.First();
+        var home = stars[fleet.Star];
+        // The star nearest the fleet's, which its drive reaches.
+        var target = stars.Where(s => s != home && session.Game.CanReach(fleet, s.Index))
+            .MinBy(s => Math.Pow(s.X - home.X, 2) + Math.Pow(s.Y - home.Y, 2))!;
+
+        var (x, y) = galaxy.ToPane(target.X, target.Y);
+        app.Press(x, y, 1);
+        Assert.Equal(target.Index, session.CurrentStar);
+
+        session.Select(fleet);
+        RightClick(app, x, y);
+        Assert.NotEmpty(fleet.Orders);
+        Assert.True(app.Drawn() > 0);
+    }
+
+    [Fact]
+    public void DomesticPolicySpendsAndReplacesTheAdvisorThroughTheGovernorPopup()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.DomesticPolicy);
+        Assert.Equal(ScreenMode.DomesticPolicy, app.Mode);
+        var local = app.Session!.Local;
+        // The research spending spinner reports a new value; the budget follows.
+        app.Current.Handle(new UiMessage(17015, 40), 0);
+        Assert.Equal(40, local.Spending[0]);
+        Assert.NotEmpty(app.Current.Window.Get<ListBoxPane>(17001).Rows);
+        app.Click(17038);
+        Assert.IsType<GovernorPopup>(app.Popup);
+        app.Click(39002);
+        Assert.Null(app.Popup);
+    }
+
+    [Fact]
+    public void ForeignAffairsComparesTheEmpires()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.ForeignAffairs);
+        Assert.Equal(ScreenMode.ForeignAffairs, app.Mode);
+        app.Click(15003);
+        Assert.IsType<ComparePopup>(app.Popup);
+        Assert.True(app.Drawn() > 0);
+        app.Click(42004);
+        app.Click(42001);
+        Assert.Null(app.Popup);
+    }
+
+    [Fact]
+    public void VictoryTellsTheOutcomeAndObservesOrLeaves()
+    {
+        var app = StandIn.InGame();
+        app.Switch(ScreenMode.Victory);
+        Assert.True(app.Drawn() > 0);
+        // A player still in the game has won: entry 1 of the outcome list.
+        Assert.Equal(app.Assets.Strings.Get(new(110, 1)), app.Current.Window.Get<TextLinePane>(16001).Text);
+        app.Click(16004);
+        Assert.Equal(ScreenMode.MainControl, app.Mode);
+        app.Switch(ScreenMode.Victory);
+        app.Click(16003);
+        Assert.Equal(ScreenMode.GameStart, app.Mode);
+        Assert.Null(app.Session);
+    }
+
+    [Fact]
+    public void FleetCommandListsTheFleetsAndAPickedFleetsShips()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.FleetCommand);
+        Assert.Equal(ScreenMode.FleetCommand, app.Mode);
+        var local = app.Session!.Local;
+        var fleets = app.Current.Window.Get<ListBoxPane>(20041);
+        Assert.Equal(local.Fleets.Count, fleets.Rows.Count);
+        var (_, x, y) = fleets.VisibleRows().First();
+        app.Press(x + 2, y + 2, 1);
+        app.Press(x + 2, y + 2, 1);
+        var picked = ((FleetRow)fleets.Selected!).Fleet;
+        Assert.Equal(picked.Ships.Count, app.Current.Window.Get<ListBoxPane>(20043).Rows.Count);
+        // Activating the fleet shows it on the sector map.
+        app.Press(x + 2, y + 2, 2);
+        Assert.Equal(ScreenMode.SectorDisplay, app.Mode);
+        Assert.Same(picked, app.Session.Selection);
+    }
+}
