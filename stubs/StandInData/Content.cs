@@ -134,6 +134,8 @@ public static class Content
             Put(id);
         foreach (int id in viewIds) Put(id);
         foreach (int id in UiViews.Lists) Put(id);
+        // List 0 is empty: a control that shows no text names it.
+        lists[0] = [];
         Put(100, "Empire", "Colony", "Transport", "New race", "Player");
         Put(85, "Good Guys", "A species of the stand-in data", "", "", "", "Custom species");
         Put(82, "", "", "", "", "", "", "Abandoned Fleet", "Traded Fleet");

@@ -22,6 +22,8 @@ public static class StandInViews
         foreach (var (id, spec) in Specs) views[id] = FromSpec(id, spec);
         views[31000] = GameStart();
         views[44300] = Win(44300, 320, 180, "Arguments", Label(44315, 10, 4, 200, 14, 44300, 0, color: 18));
+        // The layouts the UI's tests were written against stand over the generated ones.
+        UiViews.Add(views);
         return views;
     }
 
