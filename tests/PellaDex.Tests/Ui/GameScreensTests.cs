@@ -107,4 +107,52 @@ public class GameScreensTests
         Assert.Equal(ScreenMode.SectorDisplay, app.Mode);
         Assert.Same(picked, app.Session.Selection);
     }
+
+    [Fact]
+    public void ShipDesignSavesANewDesignAndDeletesItOnConfirmation()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.ShipDesign);
+        Assert.Equal(ScreenMode.ShipDesign, app.Mode);
+        var designs = app.Session!.Local.Designs;
+        int before = designs.Count(d => d is not null);
+        // NEW starts a design from the one shown, CLEAR empties it, a tactical drive picked from the
+        // available list is fitted; ACCEPT saves it under its name.
+        app.Click(26004);
+        app.Click(26005);
+        app.Click(26014);
+        app.ActivateRow(26033, 0);
+        Assert.NotNull(((ShipDesignScreen)app.Current).Editing!.TacticalDrive);
+        app.Current.Window.Get<TextEditPane>(26036).Text = "Lancer";
+        app.Current.Handle(new UiMessage(1106, 26036), 0);
+        app.Click(26007);
+        Assert.Equal(before + 1, designs.Count(d => d is not null));
+        var saved = designs.First(d => d?.Name == "Lancer")!;
+
+        // DELETE asks first; YES removes the design shown.
+        app.Click(26003);
+        Assert.IsType<ConfirmPopup>(app.Popup);
+        app.Click(44002);
+        Assert.DoesNotContain(saved, designs);
+        Assert.True(app.Drawn() > 0);
+    }
+
+    [Fact]
+    public void PlanetarySurfaceStepsTheColonysPlanAndFundsIt()
+    {
+        var app = StandIn.InGame();
+        var colony = app.Session!.Local.Colonies[0];
+        app.Session.Select(colony.Planet);
+        app.Session.SetCurrentStar(app.Session.Game.Universe.Stars.First(s => s.Planets.Contains(colony.Planet)).Index);
+        app.Command(UiCommand.PlanetarySurface);
+        Assert.Equal(ScreenMode.PlanetarySurface, app.Mode);
+        Assert.Equal(colony.Planet.Name, app.Current.Window.Get<TextLinePane>(14004).Text);
+        int plan = colony.Plan;
+        app.Click(14033);
+        Assert.NotEqual(plan, colony.Plan);
+        Assert.NotEqual("", app.Current.Window.Get<TextLinePane>(14034).Text);
+        app.Current.Handle(new UiMessage(14029, 3), 0);
+        Assert.Equal(3, colony.Funding);
+        Assert.True(app.Drawn() > 0);
+    }
 }
