@@ -61,6 +61,32 @@ public class NetworkPlayTests
         finally { Close(ann, bob); }
     }
 
+    /// <summary>A lobby's refusal (a name already there, any case) stays on the connect panel with its
+    /// reason, and no lobby is kept; an address that will not parse is said so and connects nowhere.</summary>
+    [Fact]
+    public void ARefusedConnectionSaysWhyOnTheConnectPanel()
+    {
+        var (lobby, port) = LobbyProcess.Started();
+        using var _ = lobby;
+        UiApp ann = App("Ann"), twin = App("ANN");
+        try
+        {
+            Connect(ann, $"127.0.0.1:{port}");
+            twin.Switch(ScreenMode.LobbyConnect);
+            var connect = twin.Model<LobbyConnectModel>();
+            connect.Address = "127.0.0.1:port";
+            connect.OnConnect();
+            Assert.Equal("That is not an address.", connect.Status);
+            Assert.Null(twin.Lobby);
+            connect.Address = $"127.0.0.1:{port}";
+            connect.OnConnect();
+            Until(() => twin.Lobby is null, ann, twin);
+            Assert.Equal(PellaDex.Net.NetText.NameTaken, connect.Status);
+            Assert.Equal(ScreenMode.LobbyConnect, twin.Mode);
+        }
+        finally { Close(ann, twin); }
+    }
+
     /// <summary>The started game is one game: the guest's command reaches the host and the state
     /// follows on the guest, chat and a pause vote go both ways, and a guest leaving is reported.</summary>
     [Fact]
