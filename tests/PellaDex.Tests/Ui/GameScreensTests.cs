@@ -155,4 +155,20 @@ public class GameScreensTests
         Assert.Equal(3, colony.Funding);
         Assert.True(app.Drawn() > 0);
     }
+
+    [Fact]
+    public void CombatShowsTheBattleOnItsFieldAndMinimap()
+    {
+        var app = StandIn.InGame();
+        app.Console.Run("cheats on");
+        app.Console.Run("fleetcombat");
+        for (long now = 0; now < 60_000 && !app.Session!.Game.InCombat; now += 50) app.Step(now);
+        Assert.True(app.Session!.Game.InCombat);
+        app.Command(UiCommand.Mode20);
+        Assert.Equal(ScreenMode.Combat, app.Mode);
+        var field = app.Current.Window.Get<PellaDex.Ui.Battle.BattleFieldPane>(24001);
+        Assert.Same(app.Session.Game.Battles[0], field.Battle);
+        for (long now = 60_000; now < 62_000; now += 50) app.Step(now);
+        Assert.True(app.Drawn() > 0);
+    }
 }
