@@ -118,4 +118,22 @@ public class FormsTests
         app.Step(10);
         Assert.EndsWith(": greetings", app.Notice);
     }
+
+    [Fact]
+    public void LobbyConnectAsksForAPrivateAddressAndBackReturns()
+    {
+        var app = StandIn.App();
+        app.LobbyChoice = LobbyChoice.Private;
+        app.Switch(ScreenMode.LobbyConnect);
+        app.DrawForms();
+        var model = (LobbyConnectModel)app.Forms.Top!.DataContext!;
+        Assert.Equal("PRIVATE LOBBY", model.Heading);
+        // The address box is shown and bound; the LAN list is not.
+        var boxes = app.Forms.Top.Descendants().OfType<TextBox>().ToList();
+        boxes[0].Text = "127.0.0.1:1";
+        Assert.Equal("127.0.0.1:1", model.Address);
+        Assert.Equal(PellaDex.Forms.Layout.Visibility.Collapsed, app.Forms.Top.Descendants().OfType<ListBox>().Single().Visibility);
+        app.ClickForm(app.Find<PellaDex.Forms.Controls.Button>("BACK"));
+        Assert.Equal(ScreenMode.GameStart, app.Mode);
+    }
 }

@@ -171,4 +171,26 @@ public class GameScreensTests
         for (long now = 60_000; now < 62_000; now += 50) app.Step(now);
         Assert.True(app.Drawn() > 0);
     }
+
+    [Fact]
+    public void ForeignAffairsOpensTheTradeAndMissionPopupsOnThePickedEmpire()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.ForeignAffairs);
+        // The first empire of the strip is picked; the buttons' own messages open the popups.
+        app.Current.Handle(new UiMessage(15002, 0), 0);
+        var trade = Assert.IsType<TradePopup>(app.Popup);
+        Assert.Same(app.Session!.Local, trade.Package.Proposer);
+        app.Click(41203);
+        app.Click(41301);
+        Assert.True(app.Drawn() > 0);
+        app.Click(41202);
+        Assert.Null(app.Popup);
+
+        app.Current.Handle(new UiMessage(15004, 0), 0);
+        Assert.IsType<MissionPopup>(app.Popup);
+        Assert.True(app.Drawn() > 0);
+        app.Click(40002);
+        Assert.Null(app.Popup);
+    }
 }
