@@ -102,6 +102,12 @@ public class GameScreensTests
         app.Press(x + 2, y + 2, 1);
         var picked = ((FleetRow)fleets.Selected!).Fleet;
         Assert.Equal(picked.Ships.Count, app.Current.Window.Get<ListBoxPane>(20043).Rows.Count);
+        // UPGRADE offers the picked fleet's ships the designs they may be refitted to.
+        app.Current.Handle(new UiMessage(20005, 0), 0);
+        Assert.IsType<UpgradePopup>(app.Popup);
+        Assert.Equal(picked.Ships.Count, app.Popup!.Window.Get<ListBoxPane>(20703).Rows.Count);
+        app.Click(20702);
+        Assert.Null(app.Popup);
         // Activating the fleet shows it on the sector map.
         app.Press(x + 2, y + 2, 2);
         Assert.Equal(ScreenMode.SectorDisplay, app.Mode);
@@ -192,5 +198,24 @@ public class GameScreensTests
         Assert.True(app.Drawn() > 0);
         app.Click(40002);
         Assert.Null(app.Popup);
+    }
+
+    [Fact]
+    public void AnIncomingTreatyOfferIsAnsweredInTheOfferPopup()
+    {
+        var app = StandIn.InGame();
+        var game = app.Session!.Game;
+        var local = app.Session.Local;
+        var other = game.Players.First(p => p != local);
+        // The other empire proposes trade routes (state 2).
+        game.Apply(new PellaDex.Sim.Commands.TreatyClickCommand(other.Index, local.Index, 2));
+        Assert.Equal(3, local.Treaties[other.Index].Slot(2));
+        app.Command(UiCommand.ForeignAffairs);
+        Assert.IsType<TreatyOfferRow>(app.Current.Window.Get<ListBoxPane>(15033).Selected);
+        app.Current.Handle(new UiMessage(15009, 0), 0);
+        Assert.IsType<OfferPopup>(app.Popup);
+        app.Click(43002);
+        Assert.Null(app.Popup);
+        Assert.NotEqual(3, local.Treaties[other.Index].Slot(2));
     }
 }
