@@ -84,5 +84,15 @@ public class InGameTests
         Assert.Contains(app.Console.Output, line => line.EndsWith(" (you)"));
         app.Command(UiCommand.Console);
         Assert.False(app.Console.Open);
+
+        // The developer screen lists the players; its fourth button gives the picked one every
+        // technology.
+        app.Command(UiCommand.Console);
+        Run("devwindow");
+        Assert.Equal(ScreenMode.Developer, app.Mode);
+        Assert.Equal(app.Session.Game.Players.Count, app.Current.Window.Get<ListBoxPane>(27001).Rows.Count);
+        int known = app.Session.Game.Players[0].KnownTechs.Count;
+        app.Click(27006);
+        Assert.True(app.Session.Game.Players[0].KnownTechs.Count > known);
     }
 }
