@@ -9,7 +9,7 @@ public static class UiViews
 {
     /// <summary>The string lists the screens read by number, beyond those Content already writes.</summary>
     public static readonly int[] Lists =
-        [.. Enumerable.Range(60, 20), .. Enumerable.Range(101, 15), 172, 203, 3500, 8000, 14000, 14001, 20000, 26301];
+        [.. Enumerable.Range(60, 20), .. Enumerable.Range(101, 15), 172, 203, 3500, 8000, 13100, 14000, 14001, 20000, 26301];
 
     /// <summary>Puts the UI's layouts over the empty windows.</summary>
     public static void Add(SortedDictionary<int, Control> views)
