@@ -53,6 +53,24 @@ public class MoreScreensTests
         Assert.NotEmpty(fleet.Orders);
     }
 
+    [Fact]
+    public void SectorDisplaysColonizeButtonSendsTheColonyShipToThePlanetClicked()
+    {
+        var app = StandIn.InGame();
+        var session = app.Session!;
+        var fleet = session.Local.Fleets.First(f => PellaDex.Sim.Game.ColonyShips(f) > 0);
+        var planet = session.Game.Universe.Stars[fleet.Star].Planets.First(p => p.Colony is null && p.Class != 5);
+        session.SetCurrentStar(fleet.Star);
+        session.Select(fleet);
+        app.Command(UiCommand.SectorDisplay);
+        // COLONIZE, then a click on the free planet in the system view.
+        app.Click(13225);
+        var (x, y) = app.Current.Window.Get<MapPane>(13100).ToSystemPane(planet.X, planet.Y);
+        app.Press(x, y, 1);
+        Assert.Equal(FleetMode.Colonize, fleet.Mode);
+        Assert.Same(planet, Assert.Single(fleet.Orders).Target);
+    }
+
     /// <summary>Steps the game until the console's fleetcombat battle is on, then opens the combat
     /// screen with its order bar shown.</summary>
     private static UiApp InBattle()
