@@ -139,7 +139,7 @@ public static class Content
         Put(100, "Empire", "Colony", "Transport", "New race", "Player");
         Put(85, "Good Guys", "A species of the stand-in data", "", "", "", "Custom species");
         Put(82, "", "", "", "", "", "", "Abandoned Fleet", "Traded Fleet");
-        Put(108, "", "Fleet", "", "", "Fleet", "", "", "", "", "", "Fleet {0}");
+        Put(108, "", "Fleet", "", "", "Fleet", "", "", "", "", "", " Fleet ");
         Put(110, "", "", "Jump ");
         Put(111, "I", "II", "III", "IV", "V", "VI", "VII", "VIII", "IX", "X", "XI", "XII");
         Put(112, "", "", "", "", "", "", "Stolen Fleet");
