@@ -41,17 +41,17 @@ public class MixerTests
         new MusicPlayer(new OggMusicSource(track => Read("MUSIC", $"track{track:00}.ogg"))));
 
     /// <summary>The next seconds of the mix, left channel, as floats.</summary>
-    static float[] Take(Mixer mixer, double seconds)
+    internal static float[] Take(Mixer mixer, double seconds)
     {
         var samples = new short[(int)(seconds * Mixer.Rate) * 2];
         mixer.Mix(samples);
         return samples.Where((_, i) => i % 2 == 0).Select(s => s / 32768f).ToArray();
     }
 
-    static double Rms(float[] x) => Math.Sqrt(x.Sum(v => (double)v * v) / x.Length);
+    internal static double Rms(float[] x) => Math.Sqrt(x.Sum(v => (double)v * v) / x.Length);
 
     // The pitch by counting sign changes.
-    static double Pitch(float[] x, double seconds) => x.Zip(x.Skip(1), (a, b) => a < 0 != b < 0 ? 1 : 0).Sum() / 2.0 / seconds;
+    internal static double Pitch(float[] x, double seconds) => x.Zip(x.Skip(1), (a, b) => a < 0 != b < 0 ? 1 : 0).Sum() / 2.0 / seconds;
 
     [Fact]
     public void A_buttons_sound_plays_once()

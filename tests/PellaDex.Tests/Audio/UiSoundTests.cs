@@ -31,19 +31,6 @@ public class UiSoundTests
         return PellaDex.Host.SoundFiles.Load(new DataFiles(Stand.Folder, [over]));
     }
 
-    /// <summary>The next seconds of the mix, left channel, as floats.</summary>
-    static float[] Take(Mixer mixer, double seconds)
-    {
-        var samples = new short[(int)(seconds * Mixer.Rate) * 2];
-        mixer.Mix(samples);
-        return samples.Where((_, i) => i % 2 == 0).Select(s => s / 32768f).ToArray();
-    }
-
-    static double Rms(float[] x) => Math.Sqrt(x.Sum(v => (double)v * v) / x.Length);
-
-    // The pitch by counting sign changes.
-    static double Pitch(float[] x, double seconds) => x.Zip(x.Skip(1), (a, b) => a < 0 != b < 0 ? 1 : 0).Sum() / 2.0 / seconds;
-
     [Fact]
     public void A_title_buttons_click_is_heard()
     {
@@ -52,10 +39,10 @@ public class UiSoundTests
         app.Sound = mixer;
         // Single Player carries no sound and the title's track 2 is not in the data: nothing yet.
         app.Click(31100);
-        Assert.Equal(0, Rms(Take(mixer, 0.1)));
+        Assert.Equal(0, MixerTests.Rms(MixerTests.Take(mixer, 0.1)));
         // Previous Menu's press and release, BTNIN and the stand-in's BTNOUT, at the effects volume.
         app.Click(31107);
-        Assert.True(Rms(Take(mixer, 0.1)) > 0.02);
+        Assert.True(MixerTests.Rms(MixerTests.Take(mixer, 0.1)) > 0.02);
     }
 
     [Fact]
@@ -69,13 +56,13 @@ public class UiSoundTests
         app.Preferences.Set("SoundFXVolume", 0);
         app.Preferences.Set("VoiceVolume", 0);
         app.Sound = mixer;
-        Assert.InRange(Pitch(Take(mixer, 0.5), 0.5), 280, 320);
+        Assert.InRange(MixerTests.Pitch(MixerTests.Take(mixer, 0.5), 0.5), 280, 320);
         app.Click(31100);
         app.Click(31105);
         Assert.Equal(ScreenMode.SpeciesSelection, app.Mode);
-        Assert.InRange(Pitch(Take(mixer, 0.5), 0.5), 480, 520);
+        Assert.InRange(MixerTests.Pitch(MixerTests.Take(mixer, 0.5), 0.5), 480, 520);
         app.GameStarted(Stand.Launcher.Start(new NewGameChoices(3, 20, 2, 3, "Tester", 1, 1, app.StockSpecies[0])), 0);
-        Assert.InRange(Pitch(Take(mixer, 0.5), 0.5), 680, 720);
+        Assert.InRange(MixerTests.Pitch(MixerTests.Take(mixer, 0.5), 0.5), 680, 720);
 
         // The player's fleet sent at another's: the battle's start brings the battle track.
         app.Console.Run("cheats on");
@@ -83,10 +70,10 @@ public class UiSoundTests
         long now = 0;
         for (; now < 60_000 && !app.Session!.Game.InCombat; now += 50) app.Step(now);
         Assert.True(app.Session!.Game.InCombat);
-        Assert.InRange(Pitch(Take(mixer, 0.5), 0.5), 1450, 1550);
+        Assert.InRange(MixerTests.Pitch(MixerTests.Take(mixer, 0.5), 0.5), 1450, 1550);
         // Its end brings back the screen's track.
         for (; now < 600_000 && app.Session.Game.InCombat; now += 50) app.Step(now);
         Assert.False(app.Session.Game.InCombat);
-        Assert.InRange(Pitch(Take(mixer, 0.5), 0.5), 680, 720);
+        Assert.InRange(MixerTests.Pitch(MixerTests.Take(mixer, 0.5), 0.5), 680, 720);
     }
 }

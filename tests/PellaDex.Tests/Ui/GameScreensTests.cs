@@ -165,13 +165,7 @@ public class GameScreensTests
     [Fact]
     public void CombatShowsTheBattleOnItsFieldAndMinimap()
     {
-        var app = StandIn.InGame();
-        app.Console.Run("cheats on");
-        app.Console.Run("fleetcombat");
-        for (long now = 0; now < 60_000 && !app.Session!.Game.InCombat; now += 50) app.Step(now);
-        Assert.True(app.Session!.Game.InCombat);
-        app.Command(UiCommand.Mode20);
-        Assert.Equal(ScreenMode.Combat, app.Mode);
+        var app = MoreScreensTests.CombatScreen();
         var field = app.Current.Window.Get<PellaDex.Ui.Battle.BattleFieldPane>(24001);
         Assert.Same(app.Session.Game.Battles[0], field.Battle);
         for (long now = 60_000; now < 62_000; now += 50) app.Step(now);

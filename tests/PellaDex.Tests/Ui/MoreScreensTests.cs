@@ -72,8 +72,8 @@ public class MoreScreensTests
     }
 
     /// <summary>Steps the game until the console's fleetcombat battle is on, then opens the combat
-    /// screen with its order bar shown.</summary>
-    private static UiApp InBattle()
+    /// screen.</summary>
+    internal static UiApp CombatScreen()
     {
         var app = StandIn.InGame();
         app.Console.Run("cheats on");
@@ -82,7 +82,14 @@ public class MoreScreensTests
         Assert.True(app.Session!.Game.InCombat);
         app.Command(UiCommand.Mode20);
         Assert.Equal(ScreenMode.Combat, app.Mode);
-        if (!app.Session.CombatControls) app.Click(24151);
+        return app;
+    }
+
+    /// <summary>The combat screen with its order bar shown.</summary>
+    private static UiApp InBattle()
+    {
+        var app = CombatScreen();
+        if (!app.Session!.CombatControls) app.Click(24151);
         app.Step(60_000);
         return app;
     }
