@@ -9,7 +9,7 @@ namespace PellaDex.StandIn;
 
 public static class OriginalFolder
 {
-    public const string Executable = "Pax Imperia.exe";
+    public const string Executable = PellaDex.Data.Install.GameInstall.Executable;
 
     /// <summary>The picture files and the ids each holds; Main adds every view's background.</summary>
     public static readonly string[] ImageFiles =

@@ -37,7 +37,7 @@ public class InstallCheckTests
         Assert.Contains("Data/HullData", result.Different);
         Assert.Contains("Data/GameData", result.Missing);
         Assert.DoesNotContain("Data/HullData", result.Missing);
-        Assert.StartsWith($"{game} is not the GOG build of Pax Imperia: Eminent Domain (2.0.0.12).", result.Describe());
+        Assert.StartsWith(string.Format(PellaDex.Data.Strings.VerifyFailed, game), result.Describe());
     }
 
     /// <summary>An import from a folder that is not the supported build says so, returns false and
@@ -54,7 +54,7 @@ public class InstallCheckTests
         Assert.False(Importer.Run(Path.Combine(game, "Data"), output.Path, null, log));
 
         Assert.Contains("is not the GOG build", log.ToString());
-        Assert.Contains("No Pax Imperia: Eminent Domain install found in", log.ToString());
+        Assert.Contains(string.Format(PellaDex.Data.Strings.ImportNoGame, Path.Combine(game, "Data")), log.ToString());
         Assert.Equal(["old.txt"], Directory.GetFiles(output.Path).Select(Path.GetFileName));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(output.Path, "old.txt")));
         Assert.False(Directory.Exists(output.Path + ".importing"));

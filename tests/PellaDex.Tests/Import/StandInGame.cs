@@ -10,7 +10,7 @@ public sealed class StandInGame : IDisposable
 	{
 		Root = Path.Combine(Path.GetTempPath(), "pelladex-import-" + Guid.NewGuid().ToString("N"));
 		Ffmpeg = PellaDex.StandIn.Program.FindFfmpeg();
-		Folder = Path.Combine(Root, "Pax Imperia - Eminent Domain");
+		Folder = Path.Combine(Root, PellaDex.Data.Install.GameInstall.FolderName);
 		OriginalFolder.Write(Folder, Ffmpeg);
 	}
 
