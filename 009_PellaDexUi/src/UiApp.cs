@@ -819,6 +819,9 @@ public sealed class UiApp
         Forms.Theme.Warp = Preferences.Flag("MovingStars") ? _warp : null;
         // StarSpeed 50 gives 0.0125, 100 gives 0.025, and 0 stops the stars.
         _warp.Speed = 0.0125f * Math.Clamp(Preferences.Get("StarSpeed"), 0, 100) / 50;
+        // The text face and outline are stored as TextMode's and TextOutline's values in order.
+        Assets.Fonts.Settings.Mode = (PellaDex.Render.TextMode)Math.Clamp(Preferences.Get("TextFont"), 0, 2);
+        Assets.Fonts.Settings.Outline = (PellaDex.Render.TextOutline)Math.Clamp(Preferences.Get("TextOutline"), 0, 2);
         Forms.Tick(now);
         TakeChat();
         var events = Session?.Tick(now);

@@ -43,6 +43,8 @@ internal static class GameWindow
         var app = new UiApp(runtime.Assets);
         app.EnabledMods.AddRange(ConfigFile.EnabledMods(config));
         ConfigFile.Load(config, data, app, Console.Error);
+        // Options' full screen takes effect at once.
+        app.Preferences.Changed += name => { if (name == Preferences.Fullscreen) Sdl.Sdl.SetWindowFullscreen(window, app.Preferences.Flag(name)); };
         var (lobby, lanHosts, feed) = GameConfig.Read(Path.Combine(folder, GameConfig.FileName), Console.Error);
         ReleaseFeed.Address = feed;
         app.PublicLobbyAddress = lobby;
@@ -72,6 +74,7 @@ internal static class GameWindow
         }
         Use(runtime, null);
         app.OwnModsLoaded();
+        app.OfferFixes = true; // once the title screen is up, unless asked before
         app.LoadMods = set =>
         {
             runtime.Mods.Unload();
@@ -105,7 +108,7 @@ internal static class GameWindow
             long now = (long)Sdl.Sdl.GetTicks();
             while (Sdl.Sdl.PollEvent(out var ev))
                 if (!Input(app, screen, ev, now))
-                    return Close(app, config, audio);
+                    return Close(app, config, audio, window);
             // One scripted step every half second, so each screen has drawn before the next.
             if (now >= nextStep && script.TryDequeue(out var step))
             {
@@ -128,10 +131,10 @@ internal static class GameWindow
                 switch (request.Kind)
                 {
                     case HostRequestKind.Quit:
-                        return Close(app, config, audio);
+                        return Close(app, config, audio, window);
                     case HostRequestKind.PlayMovie when !options.NoMovies && app.Preferences.Flag(Preferences.PlayMovies):
                         if (!MoviePlayer.Play(screen, Path.Combine(data, MovieImporter.MovieFolder, request.Movie!), runtime.Mixer, audio))
-                            return Close(app, config, audio);
+                            return Close(app, config, audio, window);
                         break;
                     case HostRequestKind.StartGame:
                         app.GameStarted(runtime.Launcher.Start(request.Choices!), now);
@@ -150,7 +153,7 @@ internal static class GameWindow
                         break;
                     case HostRequestKind.RestartForUpdate:
                         if (updater.Restart())
-                            return Close(app, config, audio);
+                            return Close(app, config, audio, window);
                         break;
                 }
             // Once an update is in, the game restarts into it, as its dialog said it would.
@@ -158,7 +161,7 @@ internal static class GameWindow
             {
                 restartTried = true;
                 if (updater.Restart())
-                    return Close(app, config, audio);
+                    return Close(app, config, audio, window);
                 app.Updates.Status = Strings.UpdateRestartYourself;
             }
             if (audio is not null)
@@ -184,7 +187,7 @@ internal static class GameWindow
                     using var stream = File.Create(shot);
                     PngWriter.WriteRgba(stream, canvas.Width, canvas.Height, ShotOf(frame, app, canvas, screen));
                 }
-                return Close(app, config, audio);
+                return Close(app, config, audio, window);
             }
             pacer.EndFrame(app.Preferences.Flag(Preferences.VSync));
         }
@@ -303,9 +306,16 @@ internal static class GameWindow
         }
     }
 
-    /// <summary>Keeps the settings, lets the sound go and closes SDL.</summary>
-    static int Close(UiApp app, string config, AudioOutput? audio)
+    /// <summary>Keeps the settings, with the window's size, place and full screen, lets the sound
+    /// go and closes SDL.</summary>
+    static int Close(UiApp app, string config, AudioOutput? audio, nint window)
     {
+        bool full = (Sdl.Sdl.GetWindowFlags(window) & (ulong)WindowFlags.Fullscreen) != 0;
+        app.Preferences.Set(Preferences.Fullscreen, full ? 1 : 0, notify: false);
+        // Full screen's size is the display's; the window's own is kept for when it leaves it.
+        if (!full && Sdl.Sdl.WindowSize(window) is var (w, h) && Sdl.Sdl.WindowPosition(window) is var (x, y))
+            foreach (var (name, value) in new[] { (Preferences.WindowWidth, w), (Preferences.WindowHeight, h), (Preferences.WindowX, x), (Preferences.WindowY, y) })
+                app.Preferences.Set(name, value, notify: false);
         ConfigFile.Save(config, app);
         audio?.Dispose();
         Sdl.Sdl.Quit();

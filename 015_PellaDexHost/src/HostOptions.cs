@@ -160,11 +160,11 @@ internal sealed record HostOptions
 
 		if (text.StartsWith("Ctrl+", StringComparison.Ordinal))
 		{
-			if (ParseKey(text[5..]) is { } inner)
+			// The digits after "Ctrl+F" give the number, so "Ctrl+F5" yields n = 5, code
+			// 1073741881 + 5 = 1073741886, with modifier 192; "Ctrl+Escape" has none.
+			if (ParseKey(text[5..]) is { } inner
+				&& int.TryParse(text.AsSpan(6), CultureInfo.InvariantCulture, out var n))
 			{
-				// The digits after "Ctrl+F" give the number, so "Ctrl+F5" yields n = 5, code
-				// 1073741881 + 5 = 1073741886, with modifier 192.
-				var n = int.Parse(text.AsSpan(6), CultureInfo.InvariantCulture);
 				return KeyMap.ToCommand((uint)(1073741881 + n), 192);
 			}
 		}

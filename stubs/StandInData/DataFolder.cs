@@ -27,6 +27,8 @@ public static class DataFolder
             foreach (string img in Directory.GetFiles(Path.Combine(game, "Image"), "*.img").Order(StringComparer.Ordinal))
                 ArtImporter.ImportImageFile(img, folder, palettes);
             FontImporter.ImportAll(game, folder);
+            // The modern face shipped beside this program, where the game's import puts its own.
+            Copy(Path.Combine(AppContext.BaseDirectory, "fonts"), Path.Combine(folder, "fonts"));
             if (upscale) UpscaleImporter.UpscaleAll(folder);
 
             var exe = File.ReadAllBytes(Path.Combine(game, OriginalFolder.Executable));

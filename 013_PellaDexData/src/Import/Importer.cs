@@ -88,7 +88,7 @@ public static class Importer
         log.WriteLine($"Fonts: {FontImporter.ImportAll(folder, working)}");
         // Copied only when the folder exists; a path given but absent is skipped without a
         // message.
-        if (modernFonts is not null && Directory.Exists(modernFonts)) CopyTree(modernFonts, Path.Combine(working, "fonts", "modern"));
+        if (modernFonts is not null && Directory.Exists(modernFonts)) CopyTree(modernFonts, Path.Combine(working, "fonts"));
 
         // The pictures just written, drawn again at twice the size.
         log.WriteLine($"Pictures remade at 2x: {UpscaleImporter.UpscaleAll(working, (done, all) => Report(PicturesShare + UpscaleShare * done / Math.Max(1, all), "Drawing the pictures at twice the size"))}");

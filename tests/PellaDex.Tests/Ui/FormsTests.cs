@@ -21,6 +21,11 @@ public class FormsTests
         Assert.Equal(0, app.Preferences.Get("MovingStars"));
         app.Forms.Top!.Descendants().OfType<Slider>().First(s => s.Value == ((OptionsModel)app.Forms.Top.DataContext!).MasterVolume).Value = 50;
         Assert.Equal(64, app.Preferences.Get("MasterVolume"));
+        // The text face and outline follow their choices at once.
+        var options = (OptionsModel)app.Forms.Top.DataContext!;
+        (options.TextFont, options.TextOutline) = (0, 2);
+        _ = app.Tick(0).ToList();
+        Assert.Equal((PellaDex.Render.TextMode.Original, PellaDex.Render.TextOutline.White), (app.Assets.Fonts.Settings.Mode, app.Assets.Fonts.Settings.Outline));
         app.ClickForm(app.Find<PellaDex.Forms.Controls.Button>("DONE"));
         Assert.Equal(ScreenMode.GameStart, app.Mode);
         Assert.Null(app.Forms.Top);

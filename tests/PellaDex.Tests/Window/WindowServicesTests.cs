@@ -79,6 +79,7 @@ public class WindowServicesTests(HostFolder host) : IClassFixture<HostFolder>
 		var options = HostOptions.Parse(["--key", "Escape", "--key", "Ctrl+F1", "--key", "F3", "--click", "10,20"], TextWriter.Null)!;
 		Assert.Equal([UiCommand.GameOptions, UiCommand.QuickSave, UiCommand.Research, null], options.Script.Select(s => s.Command));
 		Assert.Equal((10, 20), (options.Script[3].X, options.Script[3].Y));
+		Assert.Null(HostOptions.Parse(["--key", "Ctrl+Escape"], TextWriter.Null));
 		Assert.Equal(UiKey.Escape, KeyMap.ToUiKey(27));
 		Assert.Equal(UiCommand.Quit, KeyMap.ToCommand('x', 0x0100));
 		Assert.Null(KeyMap.ToCommand('x', 0x0040));
