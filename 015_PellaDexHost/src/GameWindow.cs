@@ -306,14 +306,13 @@ internal static class GameWindow
         }
     }
 
-    /// <summary>Keeps the settings, with the window's size, place and full screen, lets the sound
-    /// go and closes SDL.</summary>
+    /// <summary>Keeps the settings, with the window's size and place, lets the sound go and closes
+    /// SDL.</summary>
     static int Close(UiApp app, string config, AudioOutput? audio, nint window)
     {
-        bool full = (Sdl.Sdl.GetWindowFlags(window) & (ulong)WindowFlags.Fullscreen) != 0;
-        app.Preferences.Set(Preferences.Fullscreen, full ? 1 : 0, notify: false);
         // Full screen's size is the display's; the window's own is kept for when it leaves it.
-        if (!full && Sdl.Sdl.WindowSize(window) is var (w, h) && Sdl.Sdl.WindowPosition(window) is var (x, y))
+        if ((Sdl.Sdl.GetWindowFlags(window) & (ulong)WindowFlags.Fullscreen) == 0
+            && Sdl.Sdl.WindowSize(window) is var (w, h) && Sdl.Sdl.WindowPosition(window) is var (x, y))
             foreach (var (name, value) in new[] { (Preferences.WindowWidth, w), (Preferences.WindowHeight, h), (Preferences.WindowX, x), (Preferences.WindowY, y) })
                 app.Preferences.Set(name, value, notify: false);
         ConfigFile.Save(config, app);
