@@ -82,6 +82,7 @@ internal static class Strings
     public const string ContentBadLike = "like must be an atmosphere class, 0 to 4";
     public const string ContentBadBreathable = "breathable must be like, all, none or anaerobic";
     public const string ContentNoName = "a design needs a name";
+    public const string ContentNoText = "a tech needs a name and a description, or a look or like of an existing tech to take them from; there is no tech {0}";
     /// <summary>
     /// The range decoder throws this one for data that cannot come from a sound stream, and
     /// LzmaTruncated when the input ends early.

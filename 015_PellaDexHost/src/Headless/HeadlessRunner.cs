@@ -21,7 +21,7 @@ internal static class HeadlessRunner
 {
     public static int Record(string dataFolder, Replay settings, int ticks, string replayPath, TextWriter log, ModHost? mods = null)
     {
-        var hashes = Play(dataFolder, settings, ticks, mods);
+        var hashes = Play(dataFolder, settings, ticks, mods, log);
         (settings with { Hashes = hashes }).Save(replayPath);
         // With zero ticks there is no hash, so 0 is printed.
         log.WriteLine($"Played {ticks} ticks, last state hash {(hashes.Count > 0 ? hashes[^1] : 0UL):x16}, replay written to {replayPath}");
@@ -33,7 +33,7 @@ internal static class HeadlessRunner
         var replay = Replay.Load(replayPath);
         // Verify plays exactly as many ticks as there are stored hashes, so commands stored for
         // later ticks are never applied.
-        var hashes = Play(dataFolder, replay, replay.Hashes.Count, mods);
+        var hashes = Play(dataFolder, replay, replay.Hashes.Count, mods, log);
         for (var i = 0; i < hashes.Count; i++)
         {
             if (hashes[i] == replay.Hashes[i])
@@ -49,13 +49,28 @@ internal static class HeadlessRunner
         return 0;
     }
 
-    private static List<ulong> Play(string dataFolder, Replay settings, int ticks, ModHost? mods)
+    private static List<ulong> Play(string dataFolder, Replay settings, int ticks, ModHost? mods, TextWriter log)
     {
-        var directions = DirectionTables.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "directions.toml")));
-        var sprites = SpriteRows.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "combat-sprites.toml")));
         mods ??= ModHost.None;
         // The mods change the tables and see the new game, as GameLauncher has them.
-        return Play(mods.ChangeTables(GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites)), settings, ticks, mods);
+        return Play(Tables(dataFolder, mods, log), settings, ticks, mods);
+    }
+
+    /// <summary>
+    /// The tables as the window and --dedicated load them, through GameLauncher: the mods' data
+    /// roots and content packs over the imported data, then the mods' changes. The content's
+    /// errors are logged.
+    /// </summary>
+    internal static GameTables Tables(string dataFolder, ModHost mods, TextWriter log)
+    {
+        var launcher = new GameLauncher(mods.Data(dataFolder), mods);
+        var tables = launcher.Tables;
+        foreach (var error in launcher.ContentErrors)
+        {
+            log.WriteLine(error);
+        }
+
+        return tables;
     }
 
     /// <summary>

@@ -22,12 +22,8 @@ internal static class SoakRunner
 	/// alliances, how many battles so far, and what each empire is left with.</summary>
 	public static int Run(string dataFolder, Replay settings, int maxTicks, TextWriter log, ModHost? mods = null)
 	{
-		DirectionTables directions =
-			DirectionTables.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "directions.toml")));
-		CombatSprites sprites =
-			SpriteRows.FromToml(File.ReadAllText(Path.Combine(dataFolder, "tables", "combat-sprites.toml")));
 		mods ??= ModHost.None;
-		GameTables tables = mods.ChangeTables(GameTablesLoader.Load(Path.Combine(dataFolder, "original", "Data"), directions, sprites));
+		GameTables tables = HeadlessRunner.Tables(dataFolder, mods, log);
 		Game game = NewGame.Create(new GameSetup(
 			settings.Seed, settings.Stars, settings.Players, settings.Difficulty,
 			Humans: Array.Empty<HumanPlayerSetup>()), tables, new ComputerPlayer());

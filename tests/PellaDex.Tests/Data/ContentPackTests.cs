@@ -78,6 +78,7 @@ public class ContentPackTests
             [[tech]]
             key = "b"
             class = "ecm"
+            look = 1
             colour = 3
             [[tech]]
             key = "b"
