@@ -12,11 +12,13 @@ public class StandInViewIdsTests
     {
         var app = StandIn.InGame();
         static IEnumerable<Pane> All(Pane pane) => pane.Children.SelectMany(All).Prepend(pane);
+        var opened = new HashSet<PellaDex.Ui.Screens.ScreenMode>();
         foreach (var key in new[] { UiCommand.Bridge, UiCommand.SectorDisplay, UiCommand.Research, UiCommand.FleetCommand,
             UiCommand.DomesticPolicy, UiCommand.ForeignAffairs, UiCommand.PlanetarySurface, UiCommand.ShipDesign, UiCommand.GameOptions })
         {
             app.Command(key);
             app.FitWindow(1600, 960);
+            opened.Add(app.Mode);
             foreach (var pane in All(app.Current.Window.Root).ToList())
             {
                 int x = pane.Left + pane.Width / 2, y = pane.Top + pane.Height / 2;
@@ -26,5 +28,6 @@ public class StandInViewIdsTests
                 app.DrawForms();
             }
         }
+        Assert.Equal(9, opened.Count);
     }
 }
