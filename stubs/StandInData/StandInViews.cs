@@ -157,5 +157,5 @@ public static class StandInViews
 
     /// <summary>A title button's details; its sound is 32000, the plain click SoundBank maps to BTNIN/BTNOUT.</summary>
     private static Action<Bytes> ButtonDetails(int list, int index) => b =>
-        b.U8(1).I32(0).I32(list).I32(index).U8(1).U8(17).U8(18).U8(0).U8(0).U8(0).U8(0).I32(0).I32(0).I32(160).I32(30).I32(32000);
+        b.U8(1).I32(0).I32(list).I32(index).U8(1).U8(17).U8(18).U8(0).U8(0).U8(0).U8(0).I32(80).I32(19).I32(1).I32(1).I32(32000);
 }

@@ -62,7 +62,7 @@ public static class Views
         new(animated ? 8039 : 8002, id, l, t, w, h, b =>
         {
             b.U8(1).I32(picture).I32(textList).I32(textIndex).U8(1).U8(17).U8(18).U8(0).U8(0).U8(0).U8(0)
-                .I32(0).I32(0).I32(w).I32(h).I32(0);
+                .I32(w / 2).I32(h / 2 + 4).I32(1).I32(1).I32(0); // the caption's baseline in the middle; pressed, one pixel down and right
             if (animated) b.I32(0).I32(0);
         });
 
