@@ -190,6 +190,7 @@ internal static class GameWindow
                 return Close(app, config, audio, window);
             }
             pacer.EndFrame(app.Preferences.Flag(Preferences.VSync));
+            app.FrameMs = pacer.LastFrameMs;
         }
     }
 
