@@ -68,7 +68,7 @@ public sealed class LobbyClient : IDisposable
     /// <summary>Asks the host of this member's room for one of its mods.</summary>
     public void RequestMod(string key)
     {
-        if (_receiving.ContainsKey(key))
+        if (_receiving.TryGetValue(key, out MemoryStream? pending) && pending.Length > 0)
         {
             return;
         }
