@@ -145,11 +145,11 @@ public sealed class LobbyClient : IDisposable
                     break;
 
                 // A large mod comes in pieces; a piece that does not line up with what has
-                // arrived so far is ignored.
+                // arrived so far, or runs past the package's total, is ignored.
                 case ModChunkMessage chunk:
                     if (_receiving.TryGetValue(chunk.Key, out MemoryStream? arriving))
                     {
-                        if (chunk.Offset == arriving.Length)
+                        if (chunk.Offset == arriving.Length && chunk.Offset + chunk.Data.Length <= chunk.Total)
                         {
                             arriving.Write(chunk.Data);
                             _totals[chunk.Key] = chunk.Total;

@@ -58,6 +58,7 @@ internal sealed class ModCache
             // through no longer is one either.
             || total > maxPackage
             || entry.Total >= 0 && entry.Total != total
+            || offset + data.Length > total
             || offset != entry.Collected.Length) return null;
 
         entry.Collected.Write(data);
