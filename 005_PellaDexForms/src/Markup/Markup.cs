@@ -363,7 +363,7 @@ public static class Values
         if (value is string s && TryConvert(s, type, out var converted)) return converted;
         // For example, a long 5 bound to an int becomes 5. Convert.ChangeType throws if the value
         // does not fit.
-        if (value is IConvertible && (inner.IsPrimitive || inner == typeof(decimal)))
+        if (value is IConvertible && value is not string && (inner.IsPrimitive || inner == typeof(decimal)))
             return Convert.ChangeType(value, inner, CultureInfo.InvariantCulture);
         return null;
     }

@@ -100,6 +100,7 @@ public class FormTests
             <Form>
               <StackPanel>
                 <TextBox Name="Box" Text="{Binding Name}" />
+                <TextBox Name="Number" Text="{Binding Count}" />
                 <TextBlock Name="Label" Text="{Binding Count}" />
                 <Slider Name="Slider" Value="{Binding Count, Mode=OneWay}" />
               </StackPanel>
@@ -116,6 +117,12 @@ public class FormTests
         Assert.Equal("BA", model.Name);
         slider.Value = 9;
         Assert.Equal(5, model.Count);
+        // Text that is no number gives the int no value, so it falls back to 0.
+        var number = form.Get<TextBox>("Number")!;
+        number.Text = "7";
+        Assert.Equal(7, model.Count);
+        number.Text = "x";
+        Assert.Equal(0, model.Count);
     }
 
     public sealed class Behind
