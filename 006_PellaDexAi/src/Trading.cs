@@ -92,8 +92,8 @@ internal static class Trading
         }
         double theirs = 0;
         foreach (Fleet fleet in them.Fleets) theirs = fleet.Strength + theirs;
-        // Veto when the ships asked total less than a quarter of the target's fleet strength.
-        if (asked < theirs * 0.25) return true;
+        // Veto when the ships asked total more than a quarter of the target's fleet strength.
+        if (asked > theirs * 0.25) return true;
 
         double given = 0;
         foreach (int planetId in package.Asked.Planets)
