@@ -202,12 +202,12 @@ internal static class WarFleets
     private static double HostileStrength(Game game, Player p, Galaxy.ISpaceObject place)
     {
         bool Hostile(Player who) => who != p && p.Treaties[who.Index].Level() < 1;
-        double AtCenter(Galaxy.ISpaceObject center, double sum)
+        double AtCenter(Galaxy.ISpaceObject center, double sum, Fleet skip)
         {
             if (center is Galaxy.Planet pp && pp.Colony is { } col && Hostile(col.Owner))
                 sum += game.ColonyStrength(col);
             foreach (Fleet f in game.Universe.Stars[Fleets.StarOf(game, center)].Fleets)
-                if (f.OrbitCenter == center && f.Orders.Count == 0 && Hostile(f.Owner))
+                if (f != skip && f.OrbitCenter == center && f.Orders.Count == 0 && Hostile(f.Owner))
                     sum += f.Strength;
             return sum;
         }
@@ -215,7 +215,7 @@ internal static class WarFleets
         if (place is Fleet fleet)
         {
             double fs = Hostile(fleet.Owner) ? fleet.Strength : 0;
-            return fleet.OrbitCenter is { } o ? AtCenter(o, fs) : fs;
+            return fleet.OrbitCenter is { } o ? AtCenter(o, fs, fleet) : fs;
         }
 
         double sum = 0;
