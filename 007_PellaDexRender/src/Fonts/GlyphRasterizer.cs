@@ -8,9 +8,8 @@ public static class GlyphRasterizer
 {
     public static byte[] Fill(IEnumerable<IReadOnlyList<(float X, float Y)>> contours, int w, int h)
     {
-        // Slack at the end: on the last row, a crossing at the right edge writes one cell past w *
-        // h.
-        var area = new float[w * h + 4];
+        // Each row has one slack cell at its end, where a crossing at the right edge writes.
+        var area = new float[(w + 1) * h + 4];
         foreach (var contour in contours)
             for (int i = 0; i < contour.Count; i++)
                 Line(area, w, h, contour[i], contour[(i + 1) % contour.Count]);
@@ -22,7 +21,7 @@ public static class GlyphRasterizer
             {
                 // The running sum is the signed winding coverage. Abs inks both winding
                 // directions, and the clamp caps overlapping contours at full.
-                sum += area[y * w + x];
+                sum += area[y * (w + 1) + x];
                 coverage[y * w + x] = (byte)Math.Min(255, (int)(Math.Abs(sum) * 255 + 0.5f));
             }
         }
@@ -42,7 +41,7 @@ public static class GlyphRasterizer
         float x = p0.X + (p0.Y < 0 ? -p0.Y * dx : 0);
         for (int y = Math.Max(0, (int)p0.Y); y < Math.Min(h, (int)Math.Ceiling(p1.Y)); y++)
         {
-            int row = y * w;
+            int row = y * (w + 1);
             // The edge's height inside this row. An edge starting at y 2.5 contributes dy 0.5 to
             // row 2.
             float dy = Math.Min(y + 1, p1.Y) - Math.Max((float)y, p0.Y);
