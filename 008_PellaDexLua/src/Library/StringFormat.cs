@@ -130,7 +130,8 @@ internal static class StringFormat
         if (zeroPad)
         {
             // The sign stays ahead of the zeros: "%05d" of -42 gives "-0042".
-            var sign = body.Length > 0 && body[0] is ' ' or '+' or '-' ? body[..1] : "";
+            var sign = body.Length > 0 && body[0] is ' ' or '+' or '-' ? body[..1]
+                : conversion is 'x' or 'X' && body.StartsWith("0" + conversion, StringComparison.Ordinal) ? body[..2] : "";
             return sign + body.Substring(sign.Length).PadLeft(width - sign.Length, '0');
         }
         return body.PadLeft(width);

@@ -29,6 +29,7 @@ public class LuaChunkTests
             print(acc:add(2):add(3).total)
             local ok, err = pcall(function() error("bad value " .. 3) end)
             print(ok, err)
+            print(string.format("%#08x", 255), string.rep("", 2^31) == "")
             """;
         var lines = new List<string>();
         var state = new LuaState { Output = lines.Add };
@@ -42,6 +43,7 @@ public class LuaChunkTests
             "5\t5",
             "5",
             "false\ttest.lua:19: bad value 3",
+            "0x0000ff\ttrue",
         }, lines);
     }
 
