@@ -34,9 +34,9 @@ internal static class StringLibrary
             var times = Args.Integer(a, 1, "rep");
             var separator = Args.OptString(a, 2, "rep") ?? "";
             // A count of zero or below gives "", even when a separator is given.
-            if (times <= 0) return Args.One("");
+            if (times <= 0 || text.Length + separator.Length == 0) return Args.One("");
             // Caps the result at about ten million chars, counting one separator per copy.
-            if ((text.Length + separator.Length) * times > 10_000_000)
+            if (times > 10_000_000 / (text.Length + separator.Length))
                 throw new LuaException("resulting string too large");
             return Args.One(string.Join(separator, Enumerable.Repeat(text, (int)times)));
         });
