@@ -88,7 +88,12 @@ public sealed class LuaState
         {
             var call = MetaOf(callee, "__call");
             // The callee itself is passed as the first argument, ahead of the caller's arguments.
-            if (!call.IsNil) return Call(call, [callee, .. args]);
+            if (!call.IsNil)
+            {
+                // A __call chain that leads back to itself would otherwise recurse without limit.
+                if (!RuntimeHelpers.TryEnsureSufficientExecutionStack()) throw Error("stack overflow");
+                return Call(call, [callee, .. args]);
+            }
             throw Error("attempt to call a " + TypeName(callee) + " value");
         }
 

@@ -54,4 +54,12 @@ public class LuaChunkTests
         var ex = Assert.Throws<LuaException>(() => state.Run(state.Load("local a = 1\nlocal b = a + {}\n", "mod.lua")));
         Assert.StartsWith("mod.lua:2:", ex.Message);
     }
+
+    [Fact]
+    public void CallableTableThatCallsItselfIsALuaError()
+    {
+        var state = new LuaState();
+        var ex = Assert.Throws<LuaException>(() => state.DoString("local t = setmetatable({}, {})\ngetmetatable(t).__call = t\nt()\n"));
+        Assert.Contains("stack overflow", ex.Message);
+    }
 }
