@@ -803,7 +803,10 @@ public sealed class BattleFieldPane : Pane
                 // orbital is tracked with no ship selected, yet 1 is still posted.
                 Selection.Clear();
                 if (Side(target) != LocalIndex)
+                {
+                    Post(SelectionMessage, 0);
                     return;
+                }
 
                 if (target is BattleShip ship)
                     Selection.Add(ship);
