@@ -41,8 +41,8 @@ public sealed class ClientLink(GameClient client) : IGameLink
     public void VotePause(bool yes) => Client.VotePause(yes);
 
     /// <summary>
-    /// The chat is copied into (From, Text) pairs.
+    /// The chat is copied into (Player, Text) pairs.
     /// </summary>
-    public IReadOnlyList<(int From, string Text)> TakeChat() => [.. Client.TakeChat()
+    public IReadOnlyList<(int Player, string Text)> TakeChat() => [.. Client.TakeChat()
         .Select(c => (c.From, c.Text))];
 }

@@ -23,5 +23,5 @@ public interface IGameLink
     /// <summary>
     /// Each chat entry pairs a player number with its text.
     /// </summary>
-    System.Collections.Generic.IReadOnlyList<(int From, string Text)> TakeChat();
+    System.Collections.Generic.IReadOnlyList<(int Player, string Text)> TakeChat();
 }

@@ -102,7 +102,7 @@ public class FormsTests
         public IReadOnlyList<PellaDex.Net.Messages.SessionNewsMessage> TakeNews() => [];
         public void VotePause(bool yes) { }
         public bool IsHost => false;
-        public IReadOnlyList<(int From, string Text)> TakeChat() { var lines = Incoming.ToList(); Incoming.Clear(); return lines; }
+        public IReadOnlyList<(int Player, string Text)> TakeChat() { var lines = Incoming.ToList(); Incoming.Clear(); return lines; }
     }
 
     [Fact]
