@@ -41,7 +41,7 @@ public sealed class HostLink(GameServer server) : IGameLink
     }
 
     /// <summary>
-    /// The chat is copied into (From, Text) pairs, the same as the client.
+    /// The chat is copied into (Player, Text) pairs, the same as the client.
     /// </summary>
-    public IReadOnlyList<(int From, string Text)> TakeChat() => [.. Server.TakeChat().Select(c => (c.From, c.Text))];
+    public IReadOnlyList<(int Player, string Text)> TakeChat() => [.. Server.TakeChat().Select(c => (c.From, c.Text))];
 }
