@@ -222,8 +222,9 @@ public sealed class CombatScreen : Screen
     /// <summary>Shows or hides the fighter-command or formation page in place of the order buttons.</summary>
     private void Page(int first, bool open)
     {
-        // Closing a page shows all sixteen buttons; opening one hides them all and shows just its
-        // four.
+        // Closing a page restores the buttons for the current selection; opening one hides them all
+        // and shows just its four.
+        if (!open) { Pages(_field.Selection.Count); return; }
         for (int id = FirstCommand; id <= LastCommand; id++) Show(id, !open);
         for (int id = first; id < first + 4; id++) Show(id, open);
     }
