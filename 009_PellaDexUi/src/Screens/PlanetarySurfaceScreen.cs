@@ -142,7 +142,7 @@ public sealed class PlanetarySurfaceScreen : Screen
             case Subsidy:
                 // A command goes out only when the spinner differs from the colony's funding, so
                 // echoes of SyncSubsidy's value send nothing.
-                if (_planet is { } planet && planet.Colony is { } colony && message.Value != colony.Funding)
+                if (_planet is { } planet && Own is { } colony && message.Value != colony.Funding)
                     _session.Send(new FundingCommand(Local.Index, planet.ObjectId, message.Value));
                 break;
             case Extend:
