@@ -224,6 +224,7 @@ public sealed class ResearchScreen : Screen
             _session.ResearchShowsKnown = false;
             Window.Get<ButtonPane>(Developed).Pressed = false;
             Window.Get<ButtonPane>(Theoretical).Pressed = true;
+            Refill();
         }
         var info = _session.Game.Tables.Tech(tech);
         ChooseField(info.ResearchField);
