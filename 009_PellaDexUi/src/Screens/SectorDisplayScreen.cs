@@ -75,7 +75,7 @@ public sealed class SectorDisplayScreen : Screen
         Window.Get<HeaderBarPane>(Headings).Select(app.Session?.BuildSortColumn ?? 0);
         // The build buttons arrive as messages too, but they belong to the build panel.
         Window.TakeMessages().ToList();
-        ShowPanels();
+        if (app.Session is not null) ShowPanels();
     }
 
     private static Pane? MakePanel(ViewNode node, int left, int top) => node.ClassId switch
