@@ -95,7 +95,7 @@ public sealed record WideLayout(
         for (int run = 0; run < spans.Count; run++)
         {
             var (column, span) = spans[run];
-            pieces.Add((source, column - source, destination, column - source));
+            pieces.Add((source, column - source, source + destination, column - source));
             // destination holds only the earlier runs' shares at this point, so the run lands
             // shifted by exactly those.
             pieces.Add((column, span, column + destination, span + shares[run]));
