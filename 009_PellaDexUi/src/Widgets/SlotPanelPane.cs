@@ -59,7 +59,7 @@ public sealed class SlotPanelPane : Pane
 
             TargetingSensor sensor => new[]
             {
-                (0, S(18002, sensor.Range < 501 ? 36 : sensor.Range < 751 ? 35 : 34)),
+                (4, S(18002, sensor.Range < 501 ? 36 : sensor.Range < 751 ? 35 : 34)),
                 (5, "+" + Number(sensor.AccuracyBonus) + "%"),
                 (6, Number(sensor.TargetsTracked)),
             },
