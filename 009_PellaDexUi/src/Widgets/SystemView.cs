@@ -69,7 +69,7 @@ internal sealed class SystemView
     /// The markers of the battles in the system on view.
     /// </summary>
     static IEnumerable<(int X, int Y)> Markers(GameSession session) =>
-        session.Game.Battles.Where(b => b.Star == session.CurrentStar)
+        session.Game.Battles.Where(b => b.Star == session.CurrentStar && b.Marker.HasValue)
                             .Select(b => b.Marker!.Value);
 
     /// <summary>
@@ -386,7 +386,7 @@ internal sealed class SystemView
             // 360 = 1.03, which is heading 1.
             heading = (int)((X87.DirectionDegrees(tx - fleet.X, ty - fleet.Y) + 6.625) * (32 / 360.0));
             if (heading < 0) heading += 32;
-            else if (heading > 32) heading -= 32;
+            else if (heading >= 32) heading -= 32;
         }
         MapPane.DrawCentered(target, assets.Pictures(ImageSet.Infra)
             .Get((fleet.Owner.FleetColor + 1) * 50 + heading), x, y);
