@@ -68,7 +68,7 @@ public sealed class TechStatsPane(ViewNode node, int left, int top) : Pane(node,
                 rows.Add((3, Plus(drive.DefenseBonus)));
                 break;
             case TargetingSensor sensor:
-                rows.Add((0,
+                rows.Add((4,
                     Caption(sensor.Range < 501 ? 36
                         : sensor.Range < 751 ? 35 : 34)));
                 rows.Add((5, Plus(sensor.AccuracyBonus)));
