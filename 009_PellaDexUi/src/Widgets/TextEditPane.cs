@@ -151,7 +151,7 @@ public sealed class TextEditPane(ViewNode node, int left, int top, TextEditDetai
                 {
                     Text = Text.Remove(Caret, 1);
                 }
-                Post(1106, 0);
+                Post(1106, Id);
                 break;
             case UiKey.Return:
             case UiKey.Tab:

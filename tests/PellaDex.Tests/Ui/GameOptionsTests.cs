@@ -65,6 +65,26 @@ public class GameOptionsTests
     }
 
     [Fact]
+    public void APlanCopiedIsRenamedAsItsNameIsTypedAndRubbedOut()
+    {
+        var app = StandIn.InGame();
+        app.Command(UiCommand.GameOptions);
+        // EDIT PROFILES, then COPY into the first free slot; its name box takes the new name.
+        app.Click(32051);
+        app.Click(32025);
+        var screen = (GameOptionsScreen)app.Current;
+        var local = app.Session!.Local;
+        app.Click(32013);
+        app.Typed("AB", 0);
+        app.Step();
+        string typed = local.PlanNames[screen.PlanSlot];
+        Assert.EndsWith("AB", typed);
+        app.Key(UiKey.Backspace, false, 0);
+        app.Step();
+        Assert.Equal(typed[..^1], local.PlanNames[screen.PlanSlot]);
+    }
+
+    [Fact]
     public void NewGameAndQuitLeaveTheGame()
     {
         var app = StandIn.InGame();
