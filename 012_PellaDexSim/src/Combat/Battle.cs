@@ -137,7 +137,7 @@ public sealed class Battle
         var (x0, y0, x1, y1) = Footprint(x, y, half);
         Fill(x0, y0, x1, y1, -1);
         // This must come after Fill, which would otherwise overwrite the id with -1.
-        Grid[x0 * GridSize + y0] = id;
+        Grid[x0 * (GridSize + 1) + y0] = id;
     }
 
     /// <summary>Clear a footprint to 0.</summary>
@@ -157,7 +157,7 @@ public sealed class Battle
             for (var cy = y0; cy <= y1; cy++)
             {
                 // Covered cells (-1) and corner ids count the same here.
-                if (Grid[cx * GridSize + cy] != 0)
+                if (Grid[cx * (GridSize + 1) + cy] != 0)
                 {
                     count++;
                 }
@@ -173,18 +173,18 @@ public sealed class Battle
         {
             for (var y = y0; y <= y1; y++)
             {
-                Grid[x * GridSize + y] = value;
+                Grid[x * (GridSize + 1) + y] = value;
             }
         }
     }
 
-    /// <summary>Cell(x, y): the index is x * GridSize + y.</summary>
-    public int Cell(int cx, int cy) => Grid[cx * GridSize + cy];
+    /// <summary>Cell(x, y): the index is x * (GridSize + 1) + y.</summary>
+    public int Cell(int cx, int cy) => Grid[cx * (GridSize + 1) + cy];
 
     /// <summary>An index out of range counts as free.</summary>
     internal bool Free(int cx, int cy)
     {
-        var i = cx * GridSize + cy;
+        var i = cx * (GridSize + 1) + cy;
         return i < 0 || i >= Grid.Length || Grid[i] == 0;
     }
 

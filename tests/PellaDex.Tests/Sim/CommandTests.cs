@@ -1,5 +1,7 @@
 using PellaDex.Sim;
+using PellaDex.Sim.Combat;
 using PellaDex.Sim.Commands;
+using PellaDex.Sim.Galaxy;
 using PellaDex.Sim.Players;
 using PellaDex.Sim.Setup;
 
@@ -44,5 +46,15 @@ public class CommandTests
         Assert.NotEmpty(fleet.Orders);
         for (int tick = 0; tick < 3000 && fleet.Star != to; tick++) game.Step();
         Assert.Equal(to, fleet.Star);
+    }
+
+    /// <summary>A footprint on the battle grid's far edge marks only its own cells: cell (3, 180) is
+    /// the last of its column, and marking it leaves (4, 0) free.</summary>
+    [Fact]
+    public void AFootprintOnTheGridsFarEdgeKeepsToItsCells()
+    {
+        var battle = new Battle(0);
+        battle.MarkFootprint(70, 3610, 5, 7);
+        Assert.Equal((7, 0), (battle.Cell(3, 180), battle.Cell(4, 0)));
     }
 }
