@@ -683,15 +683,15 @@ public sealed partial class Game
                     {
                         if (!taken[i])
                         {
-                            var gap = slot + signed;
+                            var gap = i - slot;
                             if (gap < 0)
                             {
-                                gap = best - slot;
+                                gap = slot - i;
                             }
-                            if (gap < best)
+                            if (gap < -signed)
                             {
                                 best = i;
-                                signed = -i;
+                                signed = -gap;
                             }
                         }
                     }
