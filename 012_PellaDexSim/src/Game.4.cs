@@ -284,7 +284,7 @@ public sealed partial class Game
 		{
 			if (o.Dead)
 				return;
-			if (pick is null) { pick = o; return; }
+			if (pick is null) { pick = o; best = Score(o, bonus); return; }
 			var score = Score(o, bonus);
 			if (score > best) { pick = o; best = score; }
 		}
@@ -479,8 +479,9 @@ public sealed partial class Game
 		var after = Standing(colony);
 		// Output follows the share of improvements still standing: 4 standing falling to 3 on a
 		// population of 12 gives 9.
-		SetColonyResource(colony, 4,
-			(double)after / before * colony.CurrentPopulation, ref events);
+		if (before != 0)
+			SetColonyResource(colony, 4,
+				(double)after / before * colony.CurrentPopulation, ref events);
 	}
 
 	/// <summary>A ship leaves the battle for good and its fleet retreats.</summary>
