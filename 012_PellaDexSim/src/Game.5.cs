@@ -663,7 +663,10 @@ public sealed partial class Game
         }
         int after = Standing(colony);
         // Population loyalty scales by the ratio of standing units after versus before the loss.
-        SetColonyResource(colony, ColonyResource.Loyalty, (double)after / before * colony.CurrentPopulation, ref events);
+        if (before > 0)
+        {
+            SetColonyResource(colony, ColonyResource.Loyalty, (double)after / before * colony.CurrentPopulation, ref events);
+        }
         return false;
     }
     private static int Standing(Colony colony)
