@@ -511,7 +511,6 @@ public sealed partial class Game
             if (slot.Tech == tech.Id)
             {
                 slot.Clear();
-                OnTechLearned(p, tech);
                 Notify(new GameNotice(NoticeKind.Breakthrough, p, tech.Id));
                 if (p.AutoResearch) PickResearch(p, tech.ResearchField, true);
             }
@@ -614,6 +613,13 @@ public sealed partial class Game
         GiveTech(p, chosen);
         OnTechLearned(p, chosen);
         Notify(new GameNotice(NoticeKind.Breakthrough, p, chosen.Id));
+        // A slot researching it is cleared and, under auto research, refilled, as on completion.
+        foreach (ResearchSlot slot in p.ResearchSlots)
+            if (slot.Tech == chosen.Id)
+            {
+                slot.Clear();
+                if (p.AutoResearch) PickResearch(p, chosen.ResearchField, true);
+            }
     }
 
     private static bool CanResearch(Player p, TechInfo tech) =>

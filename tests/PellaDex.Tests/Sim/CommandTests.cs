@@ -57,4 +57,21 @@ public class CommandTests
         battle.MarkFootprint(70, 3610, 5, 7);
         Assert.Equal((7, 0), (battle.Cell(3, 180), battle.Cell(4, 0)));
     }
+
+    /// <summary>A tech taught while a research slot works on it is learned once: one learned event, and
+    /// the slot is free.</summary>
+    [Fact]
+    public void TechTaughtWhileResearchedIsLearnedOnce()
+    {
+        var tables = TestTables.Loaded;
+        Game game = NewGame.Create(TestTables.Setup(5, tables), tables);
+        Player human = game.Players.Single(p => !p.IsAi);
+        ResearchSlot slot = human.ResearchSlots.First(s => s.Tech != -1);
+        int tech = slot.Tech, learned = 0;
+        game.Happened += (_, e) => learned += e.Kind == ModEventKind.TechLearned ? 1 : 0;
+        game.TeachTech(human, tables.Tech(tech));
+        Assert.Equal(1, learned);
+        Assert.True(human.Knows(tech));
+        Assert.NotEqual(tech, slot.Tech);
+    }
 }
