@@ -81,8 +81,8 @@ public sealed partial class Game
             foreach (Mine mine in battle.Mines[q].ToList()) PostStepMine(mine);
             foreach (Fighter fighter in battle.Fighters[q].ToList())
                 if (!fighter.Dead && battle.Fighters[q].Contains(fighter)) PostStepFighter(battle, fighter);
-            BlocksFall(battle);
         }
+        BlocksFall(battle);
         PostStepEffects(battle);
     }
 
@@ -150,7 +150,7 @@ public sealed partial class Game
             {
                 commander.StartMaxStructure += ship.Ship.MaxStructure;
                 commander.StartStructure += ship.Ship.Structure;
-                commander.StartStrength = ship.Ship.Strength(Tables.Tech);
+                commander.StartStrength += ship.Ship.Strength(Tables.Tech);
             }
             commander.StructureNow = commander.StartStructure;
             commander.Strength = commander.StartStrength;
@@ -165,7 +165,7 @@ public sealed partial class Game
         foreach (BattleShip ship in battle.Ships[c.Player])
         {
             c.StructureNow += ship.Ship.Structure;
-            c.Strength = ship.Ship.Strength(Tables.Tech);
+            c.Strength += ship.Ship.Strength(Tables.Tech);
         }
     }
 
@@ -297,7 +297,7 @@ public sealed partial class Game
     {
         double bearing = Direction(ship.X, ship.Y, o.X, o.Y) - ship.Facing;
         while (bearing < 0) bearing -= -360;
-        if (bearing <= PlanetStopDistance || bearing >= 330) return 0;
+        if (bearing <= 30 || bearing >= 330) return 0;
         return bearing <= 180 ? 1 : 2;
     }
 
