@@ -365,7 +365,7 @@ public sealed partial class Game
             // mirrored: n = 6 gives 100 and n = 7 gives -100.
             double sideways = (n % 5 + 1) / 2 * side * 100.0;
             int depth = (n / 5 * -100 * Tables.Cos[h] - Tables.Sin[h] * sideways - -0.5).ToInt();
-            int across = (depth * Tables.Sin[h] + Tables.Cos[h] * sideways - -0.5).ToInt();
+            int across = (n / 5 * -100 * Tables.Sin[h] + Tables.Cos[h] * sideways - -0.5).ToInt();
             // Slots are clamped to 100 to 3500 on both axes.
             slots[n] = (Math.Min(Math.Max(point.X + depth, 100), 3500),
                 Math.Min(Math.Max(point.Y + across, 100), 3500));
@@ -700,7 +700,7 @@ public sealed partial class Game
         battle.Mines[mine.Owner].Remove(mine);
 
         // a resting mine takes over the lost mine's home
-        if (mine.Level > 1 && battle.Mines.FirstOrDefault(l => l.Count > 0) is { } list &&
+        if (mine.Level > 1 && battle.Mines[mine.Owner] is { Count: > 0 } list &&
             list.FirstOrDefault(m => m.Speed == 0) is { } survivor)
         {
             survivor.HomeX = mine.HomeX;
