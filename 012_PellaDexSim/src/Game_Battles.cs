@@ -432,15 +432,15 @@ public sealed partial class Game
     public void ApplyBattleOrder(BattleOrder order)
     {
         var ships = new List<BattleShip>();
+        var battle = Battles.FirstOrDefault(b => b.Id == order.BattleId);
+        if (battle is null) return;
         if (Battles.Count > 0)
             foreach (int id in order.ShipIds)
             {
-                var ship = FindBattleShip(Battles[0], id);
+                var ship = FindBattleShip(battle, id);
                 if (ship is not null && ships.Count < 150)
                     ships.Insert(0, ship);
             }
-        var battle = Battles.FirstOrDefault(b => b.Id == order.BattleId);
-        if (battle is null) return;
         if (order.Kind is BattleOrderKind.Horizontal && ships.Count == 0)
         {
             var lineTarget = FindBattleShip(battle, order.TargetId);

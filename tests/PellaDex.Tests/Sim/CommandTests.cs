@@ -48,6 +48,30 @@ public class CommandTests
         Assert.Equal(to, fleet.Star);
     }
 
+    /// <summary>A battle order reaches the ships of the battle it names, also when another battle was
+    /// started after it.</summary>
+    [Fact]
+    public void BattleOrdersReachTheBattleTheyName()
+    {
+        var tables = TestTables.Loaded;
+        Game game = NewGame.Create(TestTables.Setup(5, tables), tables);
+        Player human = game.Players.Single(p => !p.IsAi), ai = game.Players.First(p => p.IsAi);
+        Fleet Armed(Player p, Star star)
+        {
+            Fleet fleet = game.CreateFleet(p, star, star.Planets[0]);
+            fleet.AddShip(game.NewShip(p.Designs.OfType<Design>().First()), tables.Tech);
+            return fleet;
+        }
+        Star[] stars = [.. game.Universe.Stars.Where(s => s.Planets.Count > 0).Take(2)];
+        game.StartFleetBattle(Armed(human, stars[0]), Armed(ai, stars[0]));
+        game.StartFleetBattle(Armed(human, stars[1]), Armed(ai, stars[1]));
+        Battle first = game.Battles[1];
+        List<BattleShip> own = first.Ships[human.Index];
+        game.Apply(new BattleOrderCommand(human.Index,
+            new BattleOrder(BattleOrderKind.Move, first.Id, -1, -1, 1800, 1800, [.. own.Select(s => s.Id)])));
+        Assert.All(own, s => Assert.NotNull(s.Goal));
+    }
+
     /// <summary>A footprint on the battle grid's far edge marks only its own cells: cell (3, 180) is
     /// the last of its column, and marking it leaves (4, 0) free.</summary>
     [Fact]
