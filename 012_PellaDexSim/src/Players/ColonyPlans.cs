@@ -67,12 +67,12 @@ internal static class ColonyPlans
             return 0;
         }
 
-        if (a.HasFlat)
+        if (a.HasFlat && !b.HasFlat)
         {
             return -1;
         }
 
-        return b.HasFlat ? 1 : 0;
+        return b.HasFlat && !a.HasFlat ? 1 : 0;
     }
 
     private static int CompareFavoring(Entry a, Entry b, int resource)
