@@ -62,7 +62,7 @@ public sealed class Component
     public int Operational => Count * Condition / 100;
 
     /// <summary>A copy with full ammunition, for stack modification.</summary>
-    public Component Copy() => new(Tech, Mode) { Count = Count, Damage = Damage, VolleyLeft = Count };
+    public Component Copy() => new(Tech, Mode) { Count = Count, Damage = Damage, VolleyLeft = Operational };
 
     public void AddTo(StateHash hash)
         => hash.Add(Tech.Id).Add(Mode).Add(Count).Add(Damage).Add(VolleyLeft);
