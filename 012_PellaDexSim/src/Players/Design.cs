@@ -372,7 +372,7 @@ public sealed class Design
 			// Weapons of WeaponType 1 contribute nothing. Each other weapon in the mode adds its
 			// damage in the given band times its count, scaled by condition.
 			if (weapon.Mode == mode && weapon.Tech.WeaponType != 1)
-				value += (weapon.Condition / 100) * (double)weapon.Tech.Damage[band] * weapon.Count;
+				value += (weapon.Condition / 100.0) * (double)weapon.Tech.Damage[band] * weapon.Count;
 		}
 		return X87.ToInt(value);
 	}
@@ -533,7 +533,7 @@ public sealed class Design
 	{
 		double speed = 0;
 		if (TacticalDrive is { } drive)
-			speed = (drive.Condition / 100) * (double)drive.Tech.CombatSpeed;
+			speed = (drive.Condition / 100.0) * (double)drive.Tech.CombatSpeed;
 		// Example: a drive speed of 10 at full condition becomes 12.0 with the bonus.
 		if (Owner?.Species.Has(Scope.Stealth) == true)
 			speed = (speed * 0.2) + speed;
@@ -722,7 +722,7 @@ public sealed class Design
 				foreach (var weapon in Weapons)
 				{
 					if (weapon.Mode == mode && weapon.Tech.WeaponType != 1)
-						value += (weapon.Condition / 100)
+						value += (weapon.Condition / 100.0)
 							* (double)weapon.Tech.Damage[band] * weapon.Count;
 				}
 
@@ -865,7 +865,7 @@ public sealed class Design
 			foreach (var weapon in Weapons)
 			{
 				if (weapon.Mode == mode && weapon.Tech.WeaponType != 1)
-					shots += (weapon.Condition / 100)
+					shots += (weapon.Condition / 100.0)
 						* (double)weapon.Tech.Damage[mode] * weapon.Count;
 			}
 
