@@ -172,8 +172,9 @@ internal sealed class SaveReader
 
         // Computer-player state is never in the file: every such field gets the computer players
         // this reader was given.
-        foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-            if (field.FieldType == typeof(IComputerPlayer))
-                field.SetValue(value, _computerPlayers);
+        for (var t = type; t != null; t = t.BaseType)
+            foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                if (field.FieldType == typeof(IComputerPlayer))
+                    field.SetValue(value, _computerPlayers);
     }
 }
