@@ -72,7 +72,7 @@ internal sealed class SaveTypes(IEnumerable<System.Reflection.Assembly> assembli
     public static string NameOf(Type type)
     {
         if (!type.IsGenericType)
-            return type.FullName ?? type.Name;
+            return type.IsSZArray ? NameOf(type.GetElementType()!) + "[]" : type.FullName ?? type.Name;
 
         var definition = type.GetGenericTypeDefinition();
         // Dictionary<int,string> becomes
@@ -119,7 +119,13 @@ internal sealed class SaveTypes(IEnumerable<System.Reflection.Assembly> assembli
                 pos++; // A comma between the arguments.
             }
             // MakeGenericType needs as many arguments as the arity in the definition's name.
-            return Lookup(name)?.MakeGenericType(arguments.ToArray());
+            var made = Lookup(name)?.MakeGenericType(arguments.ToArray());
+            while (pos + 1 < text.Length && text[pos] == '[' && text[pos + 1] == ']')
+            {
+                pos += 2;
+                made = made?.MakeArrayType();
+            }
+            return made;
         }
 
         return Lookup(name);
@@ -280,7 +286,7 @@ internal sealed class SaveWriter
             throw new NotSupportedException($"This kind of object cannot be saved: {type}.");
 
         // What the compiler builds to iterate with is turned into an array of what it yields.
-        if (type.Name.StartsWith("<>", StringComparison.Ordinal) && value is System.Collections.IEnumerable enumerable
+        if (type.Name.StartsWith("<", StringComparison.Ordinal) && value is System.Collections.IEnumerable enumerable
             && ElementOf(type) is { } element)
         {
             var elements = enumerable.Cast<object?>().ToArray();
@@ -316,10 +322,11 @@ internal sealed class SaveWriter
 
             // Only List, HashSet and SortedSet are written by count and items. Other collections
             // fall through and are written field by field.
-            case System.Collections.ICollection collection when SaveTypes.IsCollection(type):
+            case System.Collections.IEnumerable collection when SaveTypes.IsCollection(type):
                 Tag(SaveTag.Collection); TypeName(type);
-                _out.Write(collection.Count);
-                foreach (var item in collection) Value(item);
+                var items = collection.Cast<object?>().ToArray();
+                _out.Write(items.Length);
+                foreach (var item in items) Value(item);
                 return;
 
             default:

@@ -53,4 +53,22 @@ public class SaveFileTests
         newer.Position = 0;
         Assert.Throws<InvalidDataException>(() => SaveFile.Read(newer, TestTables.Loaded));
     }
+
+    /// <summary>A set reads back as a set that finds each of its items, and an array of arrays of a
+    /// generic type reads back.</summary>
+    [Fact]
+    public void SetsAndArraysOfGenericArraysReadBack()
+    {
+        var items = Enumerable.Range(0, 50).Select(_ => new Item()).ToList();
+        List<int>[][] jagged = [[[1, 2]]];
+        using var stream = new MemoryStream();
+        SaveFile.Write(stream, new object[] { items, items.ToHashSet(), jagged }, TestTables.Loaded);
+        stream.Position = 0;
+        var loaded = (object[])SaveFile.Read(stream, TestTables.Loaded, null, typeof(Item).Assembly);
+
+        Assert.True(((List<Item>)loaded[0]).All(((HashSet<Item>)loaded[1]).Contains));
+        Assert.Equal([1, 2], ((List<int>[][])loaded[2])[0][0]);
+    }
+
+    private sealed class Item { }
 }
