@@ -61,6 +61,15 @@ public static class StateMerge
                         dictionary[key!] = entry;
                     break;
                 }
+                case System.Collections.IEnumerable enumerable when AddMethod(item.GetType()) is { } add:
+                {
+                    // A set or queue keeps its items in storage of its own, so it is emptied and refilled.
+                    var values = enumerable.Cast<object?>().Select(v => Remap(v, Follow)).ToList();
+                    item.GetType().GetMethod("Clear", Type.EmptyTypes)!.Invoke(item, null);
+                    foreach (var value in values)
+                        add.Invoke(item, new object?[] { value });
+                    break;
+                }
                 default:
                     // Fields are read from the incoming object and set on its counterpart, or on
                     // itself when unmatched. This is where the copy happens.
@@ -212,6 +221,15 @@ public static class StateMerge
     private static bool IsLeafCollection(Type type) =>
         type.IsGenericType && type.GetGenericArguments().All(a => a.IsPrimitive || a.IsEnum || a == typeof(string))
         && type.GetGenericTypeDefinition() != typeof(List<>);
+
+    private static MethodInfo? AddMethod(Type type)
+    {
+        if (!type.IsGenericType || type.GetGenericArguments().Length != 1 || IsLeafCollection(type)
+            || type.GetMethod("Clear", Type.EmptyTypes) is null)
+            return null;
+        var element = type.GetGenericArguments()[0];
+        return type.GetMethod("Add", new[] { element }) ?? type.GetMethod("Enqueue", new[] { element });
+    }
 
     private static IEnumerable<FieldInfo> Fields(Type type)
     {
