@@ -51,7 +51,8 @@ public sealed class Picture
         int width = right - left, height = bottom - top;
         // The 4L keeps this bound check in long, so a huge height cannot overflow it.
         if (width < 0 || height < 0 || data < 0
-            || HeaderSize + 4L * height + data > body.Length)
+            || HeaderSize + 4L * height + data > body.Length
+            || (long)width * height > Array.MaxLength)
             throw new ResourceFormatException(Strings.BadPicture);
 
         var offsets = body.Slice(HeaderSize, 4 * height);
