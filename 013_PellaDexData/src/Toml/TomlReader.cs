@@ -72,7 +72,9 @@ public static class TomlReader
 		bool quoted = false;
 		for (int i = 0; i < value.Length; ++i)
 		{
-			if (value[i] == '"' && (i == 0 || value[i - 1] != '\\'))
+			if (quoted && value[i] == '\\')
+				++i;
+			else if (value[i] == '"')
 			{
 				quoted = !quoted;
 				continue;
@@ -207,9 +209,11 @@ public static class TomlReader
 		bool quoted = false;
 		for (int i = 0; i < line.Length; ++i)
 		{
-			// A '#' inside quotes is kept, and a quote preceded by a backslash does not toggle
-			// quoting.
-			if (line[i] == '"' && (i == 0 || line[i - 1] != '\\'))
+			// A '#' inside quotes is kept, and an escaped character inside quotes, such as \" or
+			// \\, is skipped.
+			if (quoted && line[i] == '\\')
+				++i;
+			else if (line[i] == '"')
 				quoted = !quoted;
 			else if (line[i] == '#' && !quoted)
 				return line[..i];

@@ -161,6 +161,7 @@ public class ReaderTests
     {
         var doc = TomlReader.Parse("""
             title = "a # not a comment" # a comment
+            dirs = ["C:\\", "a#b"]
             [table]
             n = -3
             list = [1, 2.5,
@@ -172,6 +173,8 @@ public class ReaderTests
             """);
 
         Assert.Equal("a # not a comment", TomlReader.String(doc, "title"));
+        // A string ending in an escaped backslash closes there, so the keys after it are read.
+        Assert.Equal([@"C:\", "a#b"], (List<object>)doc["dirs"]);
         var table = (Dictionary<string, object>)doc["table"];
         Assert.Equal(-3, TomlReader.Int(table, "n"));
         Assert.Equal([1L, 2.5, "x"], (List<object>)table["list"]);
