@@ -52,7 +52,7 @@ internal sealed class SaveFolder : ISaveGames
                     names.Add(Path.GetFileNameWithoutExtension(path));
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // A file on the way out, an unreadable one: not one of ours either way.
             }
