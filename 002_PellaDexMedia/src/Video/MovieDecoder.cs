@@ -32,13 +32,13 @@ public sealed unsafe class MovieDecoder : IDisposable
 		_format = context;
 		Check(avformat_find_stream_info(_format, 0));
 
-		(_videoStream, _video, _videoTimeBase) = OpenStream(0, required: true);     // video
-		(_audioStream, _audio, _audioTimeBase) = OpenStream(1, required: false);    // audio
+		(_videoStream, _video, _videoTimeBase) = OpenStream(FfmpegAbi.MediaVideo, required: true);     // video
+		(_audioStream, _audio, _audioTimeBase) = OpenStream(FfmpegAbi.MediaAudio, required: false);    // audio
 
 		// AVCodecParameters: width and height.
 		nint parameters = Parameters(_videoStream);
-		Width = Int32At(parameters, 72);
-		Height = Int32At(parameters, 76);
+		Width = Int32At(parameters, FfmpegAbi.ParWidth);
+		Height = Int32At(parameters, FfmpegAbi.ParHeight);
 
 		_packet = av_packet_alloc();
 		_frame = av_frame_alloc();
@@ -61,7 +61,7 @@ public sealed unsafe class MovieDecoder : IDisposable
 			if (_flushed) return null;
 
 			int reading = av_read_frame(_format, _packet);
-			if (reading == -541478725)                 // AVERROR_EOF
+			if (reading == FfmpegAbi.ErrorEof)                 // AVERROR_EOF
 			{
 				// Sending no packet flushes each codec so it returns the frames it still holds.
 				Drain(_video, video: true, packet: 0);
@@ -72,7 +72,7 @@ public sealed unsafe class MovieDecoder : IDisposable
 			{
 				Check(reading);
 				// Packets from streams other than the chosen two are dropped.
-				int stream = Int32At(_packet, 36);
+				int stream = Int32At(_packet, FfmpegAbi.PacketStreamIndex);
 				if (stream == _videoStream) Drain(_video, video: true, packet: _packet);
 				else if (stream == _audioStream) Drain(_audio, video: false, packet: _packet);
 				// The packet is released before the next read refills it.
@@ -116,7 +116,7 @@ public sealed unsafe class MovieDecoder : IDisposable
 		Check(avcodec_open2(context, decoder, 0));
 
 		nint stream = Stream(index);
-		int timeBaseNumerator = Int32At(stream, 32);
+		int timeBaseNumerator = Int32At(stream, FfmpegAbi.StreamTimeBase);
 		int timeBaseDenominator = Int32At(stream, 36);
 		// A zero denominator makes every timestamp 0. With 1/90000, a tick count of 180000 is 2
 		// seconds.
@@ -127,12 +127,12 @@ public sealed unsafe class MovieDecoder : IDisposable
 
 	private nint Stream(int index)
 	{
-		nint array = PointerAt(_format, 48);
+		nint array = PointerAt(_format, FfmpegAbi.FormatStreams);
 		// Streams is an array of pointers, one per stream index.
 		return PointerAt(array, index * sizeof(nint));
 	}
 
-	private nint Parameters(int index) => PointerAt(Stream(index), 16);
+	private nint Parameters(int index) => PointerAt(Stream(index), FfmpegAbi.StreamCodecpar);
 
 	private void Drain(nint context, bool video, nint packet)
 	{
@@ -141,7 +141,7 @@ public sealed unsafe class MovieDecoder : IDisposable
 		{
 			int received = avcodec_receive_frame(context, _frame);
 			// EAGAIN means the codec needs another packet; EOF comes only after a flush.
-			if (received == FfmpegErrors.Again || received == -541478725) return;   // AVERROR_EOF
+			if (received == FfmpegErrors.Again || received == FfmpegAbi.ErrorEof) return;   // AVERROR_EOF
 			Check(received);
 			// The frame is copied out before the unref releases its buffers.
 			_ready.Enqueue(video ? ToVideo() : ToAudio());
@@ -151,32 +151,32 @@ public sealed unsafe class MovieDecoder : IDisposable
 
 	private VideoFrame ToVideo()
 	{
-		int width = Int32At(_frame, 104);
-		int height = Int32At(_frame, 108);
-		int format = Int32At(_frame, 116);
+		int width = Int32At(_frame, FfmpegAbi.FrameWidth);
+		int height = Int32At(_frame, FfmpegAbi.FrameHeight);
+		int format = Int32At(_frame, FfmpegAbi.FrameFormat);
 		// Planar YUV 4:2:0 (0) or 4:4:4 (5).
-		if (format is not 0 and not 5)
+		if (format is not FfmpegAbi.PixYuv420p and not FfmpegAbi.PixYuv444p)
 			throw new InvalidDataException($"Movie uses an unsupported pixel format ({format})");
 
 		// Four bytes per pixel: 1920 x 1080 gives 8,294,400 bytes.
 		byte[] rgba = new byte[width * height * 4];
-		YuvConverter.ToRgba(_frame, width, height, fullChroma: format == 5, rgba);
+		YuvConverter.ToRgba(_frame, width, height, fullChroma: format == FfmpegAbi.PixYuv444p, rgba);
 
 		// Presentation timestamp in ticks, scaled to seconds.
-		double time = Int64At(_frame, 136) * _videoTimeBase;
+		double time = Int64At(_frame, FfmpegAbi.FramePts) * _videoTimeBase;
 		return new VideoFrame(time, width, height, rgba);
 	}
 
 	// Float samples, planar (8) or interleaved (3), into interleaved PCM.
 	private AudioChunk ToAudio()
 	{
-		int samples = Int32At(_frame, 112);
-		int channels = Int32At(_frame, 388);
-		int format = Int32At(_frame, 116);
+		int samples = Int32At(_frame, FfmpegAbi.FrameNbSamples);
+		int channels = Int32At(_frame, FfmpegAbi.FrameChannels);
+		int format = Int32At(_frame, FfmpegAbi.FrameFormat);
 		// For example, 1024 samples on 2 channels give 2048 floats.
 		var pcm = new float[samples * channels];
 
-		if (format == 8)
+		if (format == FfmpegAbi.SampleFltp)
 		{
 			for (int channel = 0; channel < channels; channel++)
 			{
@@ -186,15 +186,15 @@ public sealed unsafe class MovieDecoder : IDisposable
 				for (int i = 0; i < samples; i++) pcm[i * channels + channel] = plane[i];
 			}
 		}
-		else if (format == 3)
+		else if (format == FfmpegAbi.SampleFlt)
 		{
-			new ReadOnlySpan<float>((void*)PointerAt(_frame, 0), pcm.Length).CopyTo(pcm);
+			new ReadOnlySpan<float>((void*)PointerAt(_frame, FfmpegAbi.FrameData), pcm.Length).CopyTo(pcm);
 		}
 		else throw new InvalidDataException($"Movie uses an unsupported sample format ({format})");
 
 		// The sample rate comes from the stream parameters, not from the frame.
-		int rate = Int32At(Parameters(_audioStream), 152);
-		double time = Int64At(_frame, 136) * _audioTimeBase;
+		int rate = Int32At(Parameters(_audioStream), FfmpegAbi.ParSampleRate);
+		double time = Int64At(_frame, FfmpegAbi.FramePts) * _audioTimeBase;
 		return new AudioChunk(time, rate, channels, pcm);
 	}
 
