@@ -10,11 +10,11 @@ internal static unsafe class YuvConverter
 		byte* y = (byte*)Ffmpeg.PointerAt(frame, 0);
 		byte* u = (byte*)Ffmpeg.PointerAt(frame, sizeof(nint));
 		byte* v = (byte*)Ffmpeg.PointerAt(frame, 2 * sizeof(nint));
-		int luma = Ffmpeg.Int32At(frame, 64);
+		int luma = Ffmpeg.Int32At(frame, FfmpegAbi.FrameLinesize);
 		int chromaU = Ffmpeg.Int32At(frame, 68);
 		int chromaV = Ffmpeg.Int32At(frame, 72);
-		bool pc = Ffmpeg.Int32At(frame, 280) == 2;       // full (JPEG) range
-		bool bt709 = Ffmpeg.Int32At(frame, 292) == 1;
+		bool pc = Ffmpeg.Int32At(frame, FfmpegAbi.FrameColorRange) == FfmpegAbi.RangeFull;       // full (JPEG) range
+		bool bt709 = Ffmpeg.Int32At(frame, FfmpegAbi.FrameColorspace) == FfmpegAbi.SpaceBt709;
 
 		double kb = bt709 ? 0.0722 : 0.114;    // blue weight
 		double kr = bt709 ? 0.2126 : 0.299;    // red weight
