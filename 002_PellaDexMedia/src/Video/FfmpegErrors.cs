@@ -10,5 +10,5 @@ public static class FfmpegErrors
 	/// <summary>
 	/// Compared against codec results to tell "needs more input" from a failure.
 	/// </summary>
-	public static int Again => OperatingSystem.IsMacOS() ? DarwinAgain : -11;
+	public static int Again => OperatingSystem.IsMacOS() ? DarwinAgain : FfmpegAbi.ErrorAgain;
 }

@@ -15,9 +15,9 @@ public static class FfmpegLibraries
 	/// </summary>
 	public static int Major(string name) => name switch
 	{
-		Avutil => 61,
-		Avcodec => 63,
-		Avformat => 63,
+		Avutil => FfmpegAbi.AvutilMajor,
+		Avcodec => FfmpegAbi.AvcodecMajor,
+		Avformat => FfmpegAbi.AvformatMajor,
 		_ => throw new ArgumentException(name, nameof(name))
 	};
 
