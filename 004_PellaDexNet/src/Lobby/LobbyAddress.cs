@@ -40,7 +40,7 @@ public sealed record LobbyAddress(string Host, int Port, Uri? WebSocket = null)
 
         int colon = text.LastIndexOf(':');
         string host = text;
-        int port = 10421;
+        int port = NetProtocol.DefaultLobbyPort;
         if (colon > 0 && text.IndexOf(':') == colon)
         {
             host = text[..colon];
@@ -110,5 +110,5 @@ public sealed record LobbyAddress(string Host, int Port, Uri? WebSocket = null)
     }
 
     public override string ToString() => WebSocket?.ToString()
-        ?? (Port == 10421 ? Host : $"{Host}:{Port}");
+        ?? (Port == NetProtocol.DefaultLobbyPort ? Host : $"{Host}:{Port}");
 }

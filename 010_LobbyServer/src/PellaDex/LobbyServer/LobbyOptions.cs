@@ -10,7 +10,7 @@ namespace PellaDex.LobbyServer
         public static (LobbyOptions? Options, string? Problem) Parse(IReadOnlyList<string> args)
         {
             // Used when no --port is given; a repeated --port keeps the last value.
-            var port = 10421;
+            var port = PellaDex.Net.NetProtocol.DefaultLobbyPort;
             for (var i = 0; i < args.Count; i++)
             {
                 // NumberStyles.None rejects signs and whitespace ("-1", " 80"), and the range
