@@ -33,7 +33,7 @@ public sealed class LobbyClient : IDisposable
     {
         _address = address;
         _connection = new Connection(address.Open());
-        _connection.Send(new LobbyHelloMessage(4, name, mods));
+        _connection.Send(new LobbyHelloMessage(NetProtocol.Version, name, mods));
     }
 
     /// <summary>This member's lobby id, given by the server at welcome.</summary>

@@ -86,7 +86,7 @@ public sealed class LobbyServer : IDisposable
         // socket; the lobby only supplies what a passer-by deserves to see — its name, its port,
         // who is here, and which game it runs.
         _beacon = new LanBeacon(bound,
-            () => new LanLobby(Name, "", bound, 4, _memberCount));
+            () => new LanLobby(Name, "", bound, NetProtocol.Version, _memberCount));
 
         return bound;
     }
@@ -218,7 +218,7 @@ public sealed class LobbyServer : IDisposable
         // both pass. The first is given its id before the second is checked. The comparison
         // ignores case and only looks at welcomed members.
         string? refusal =
-            hello.Protocol != 4 ? "The lobby runs another version of the game."
+            hello.Protocol != NetProtocol.Version ? "The lobby runs another version of the game."
             : name.Length is 0 or > MaxName ? "Names are 1 to 24 characters."
             : _members.Any(m => m.Id > 0 && string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))
                 ? "That name is already in the lobby."

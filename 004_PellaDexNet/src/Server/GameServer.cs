@@ -212,7 +212,7 @@ public sealed class GameServer : IDisposable {
 
         // The first failing check gives the reason: protocol 4 only, then an exact mod string,
         // then a free seat.
-        string? refused = hello.Protocol != 4
+        string? refused = hello.Protocol != NetProtocol.Version
             ? "The server runs another version of the game."
             : hello.Mods != _mods
                 ? "The server runs another set of mods."
