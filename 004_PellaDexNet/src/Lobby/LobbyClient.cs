@@ -178,9 +178,9 @@ public sealed class LobbyClient : IDisposable
     /// <summary>Cut into chunks now so the pump only needs to send: an empty package is one empty chunk.</summary>
     void Queue(string key, byte[] package)
     {
-        for (int offset = 0; offset < package.Length || offset == 0; offset += 262144)
+        for (int offset = 0; offset < package.Length || offset == 0; offset += ModChunkMessage.MaxData)
         {
-            int taken = Math.Min(262144, package.Length - offset);
+            int taken = Math.Min(ModChunkMessage.MaxData, package.Length - offset);
             _sending.Enqueue(new ModChunkMessage(key, package.Length, offset, package.AsSpan(offset, taken).ToArray()));
             if (package.Length == 0)
             {

@@ -405,9 +405,9 @@ public sealed class LobbyServer : IDisposable
         // Packages go out in 256 KiB chunks. For example, 600000 bytes go as offsets 0, 262144 and
         // 524288, and the last chunk holds 75712 bytes. An empty package still sends one chunk, so
         // the receiver learns its total of 0.
-        for (int offset = 0; offset < package.Length || offset == 0; offset += 262144)
+        for (int offset = 0; offset < package.Length || offset == 0; offset += ModChunkMessage.MaxData)
         {
-            int take = Math.Min(262144, package.Length - offset);
+            int take = Math.Min(ModChunkMessage.MaxData, package.Length - offset);
             member.Connection.Send(new ModChunkMessage(key, package.Length, offset,
                 package.AsSpan(offset, take).ToArray()));
             if (package.Length == 0) break;
