@@ -33,7 +33,7 @@ public static class StateDiff
     /// </summary>
     public static byte[] Decode(byte[] payload, int length, ReadOnlySpan<byte> before)
     {
-        if (length < 0 || length > 64 * 1024 * 1024) throw new InvalidDataException("A message from the other end was too large.");
+        if (length < 0 || length > NetProtocol.MaxMessage) throw new InvalidDataException("A message from the other end was too large.");
         byte[] body = new byte[length];
         using (DeflateStream deflate = new(new MemoryStream(payload), CompressionMode.Decompress)) deflate.ReadExactly(body);
         int common = Math.Min(length, before.Length);

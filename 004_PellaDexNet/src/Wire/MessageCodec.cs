@@ -145,7 +145,7 @@ public static class MessageCodec
         int length = r.ReadInt32();
         // A negative length, or one over 64 MiB (67,108,864 bytes), is refused before anything is
         // allocated.
-        if (length < 0 || length > 64 * 1024 * 1024) throw new InvalidDataException("A message from the other end was too large.");
+        if (length < 0 || length > NetProtocol.MaxMessage) throw new InvalidDataException("A message from the other end was too large.");
         return r.ReadBytes(length);
     }
 }
