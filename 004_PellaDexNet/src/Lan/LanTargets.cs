@@ -55,9 +55,9 @@ internal static class LanTargets
     {
         List<IPAddress> all = [];
 
-        foreach ((IPAddress address, int prefix, bool virtual_) in Networks())
+        foreach ((IPAddress address, int prefix, bool tunnel) in Networks())
         {
-            if (virtual_)
+            if (tunnel)
             {
                 continue;
             }
@@ -110,7 +110,7 @@ internal static class LanTargets
         return all;
     }
 
-    private static List<(IPAddress Address, int Prefix, bool Virtual)> Networks()
+    private static List<(IPAddress Address, int Prefix, bool Tunnel)> Networks()
     {
         List<(IPAddress, int, bool)> all = [];
 
