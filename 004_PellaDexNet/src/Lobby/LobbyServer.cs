@@ -11,8 +11,8 @@ namespace PellaDex.Net.Lobby;
 /// <summary>
 /// The lobby: one TCP port on the host's machine. Every player connects to it first; WebSocket
 /// wrapping is per-connection and sensed from the bytes, so one listener serves the
-/// game client (§30.13), the website, and the relayed players. The lobby runs no game — it seats
-/// rooms, and when a host declares the game started its part is done (§30.2).
+/// game client, the website, and the relayed players. The lobby runs no game — it seats
+/// rooms, and when a host declares the game started its part is done.
 /// </summary>
 public sealed class LobbyServer : IDisposable
 {
@@ -82,7 +82,7 @@ public sealed class LobbyServer : IDisposable
         // and the caller.
         int bound = ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-        // The discovery beacon advertises this lobby on the LAN (§30.14). The beacon owns its
+        // The discovery beacon advertises this lobby on the LAN. The beacon owns its
         // socket; the lobby only supplies what a passer-by deserves to see — its name, its port,
         // who is here, and which game it runs.
         _beacon = new LanBeacon(bound,
@@ -194,7 +194,7 @@ public sealed class LobbyServer : IDisposable
             case RoomSettingsMessage settings when member.Room is { InGame: false } r
                 && r.Host == member:
                 // The host's numbers — clamped to what the class sizes permit. The opponent
-                // count itself leaves however many seats the humans do not fill (§25.1).
+                // count itself leaves however many seats the humans do not fill.
                 var asked = settings.Settings;
                 // For example, with room for 4 players the host may ask for 0 to 12 opponents.
                 // With 8 players the range is 0 to 8.
@@ -203,7 +203,7 @@ public sealed class LobbyServer : IDisposable
                     Math.Clamp(asked.Opponents, 0, 16 - r.MaxPlayers),
                     Math.Clamp(asked.Difficulty, 1, 5));
                 SendRoom(r);
-                RoomsChanged();   // the lobby's list shows the room's settings (§30.4)
+                RoomsChanged();   // the lobby's list shows the room's settings
                 break;
             case StartGameMessage when member.Room is { InGame: false } r && r.Host == member:
                 Start(r);
@@ -339,7 +339,7 @@ public sealed class LobbyServer : IDisposable
             return;
         }
 
-        // Every player runs the same catalogue (§30.13): a host who will start a game without
+        // Every player runs the same catalogue: a host who will start a game without
         // the room's mods gets that told, not a game that breaks.
         if (!room.ModsMatch)
         {
@@ -456,7 +456,7 @@ public sealed class LobbyServer : IDisposable
     /// <summary>
     /// Reads and wraps the new connection, then either queues it as a lobby connection (its hello
     /// follows) or — when its first message is a relay hello — files it as a game player's plaintext
-    /// stream (§30.2). A refused or unreadable stream is simply dropped.
+    /// stream. A refused or unreadable stream is simply dropped.
     /// </summary>
     private void Sort(TcpClient client)
     {

@@ -4,7 +4,7 @@ namespace PellaDex.Net.Lobby;
 
 /// <summary>
 /// Couples two connections byte for byte when the host and a game player both arrive at the
-/// host's lobby carrying the same ticket (§30.2). Once coupled, nothing inside changes: ordering,
+/// host's lobby carrying the same ticket. Once coupled, nothing inside changes: ordering,
 /// timers and deterministic results are untouched, which is the whole reason routing the game over
 /// the lobby's own port is safe. Ticket and pairing state is guarded so the game's lobby thread
 /// (which issues tickets) and the arrival threads (which couple arrivals) stay coherent.
