@@ -92,7 +92,6 @@ public sealed class LobbyClient : IDisposable
     public IReadOnlyList<RoomMember> Members => _members;
 
     /// <summary>Gets anything the lobby has sent, and says whether anything arrived.</summary>
-    /// <exception cref="ConnectionClosedException" />
     public bool Pump()
     {
         bool received = false;
