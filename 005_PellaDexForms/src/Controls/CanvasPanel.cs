@@ -11,7 +11,7 @@ public sealed class CanvasPanel : Panel
         {
             // Children get near-unbounded room. A quarter of int.MaxValue leaves headroom for
             // adding the offset.
-            var size = child.Measure(new Layout.Size(int.MaxValue / 4, int.MaxValue / 4));
+            var size = child.Measure(new Layout.Size(Layout.Size.Infinite, Layout.Size.Infinite));
             // The extent is the furthest right and bottom edge. An empty panel is 0x0.
             extent = new Layout.Size(Math.Max(extent.Width, child.CanvasLeft + size.Width), Math.Max(extent.Height, child.CanvasTop + size.Height));
         }

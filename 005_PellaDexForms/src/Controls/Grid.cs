@@ -20,15 +20,15 @@ public sealed class Grid : Panel
     protected override Size MeasureOverride(Size available)
     {
         var rows = Defs(RowDefinitions); var cols = Defs(ColumnDefinitions);
-        // 536870911 serves as "unbounded": Sizes sees it and gives star tracks their largest
+        // Size.Infinite serves as "unbounded": Sizes sees it and gives star tracks their largest
         // child's need instead of a share of free room.
-        foreach (var c in Shown) c.Measure(new Size(536870911, 536870911));
+        foreach (var c in Shown) c.Measure(new Size(Size.Infinite, Size.Infinite));
         // column widths resolved first so wrapping text can be measured against real widths
         _columns = Sizes(cols, available.Width, ColumnSpacing, c => c.GridColumn, c => c.GridColumnSpan, c => c.DesiredSize.Width);
         // Second pass re-measures each child at its resolved column span width, so row heights
         // reflect that width.
         foreach (var c in Shown)
-            c.Measure(new Size(Span(_columns, Math.Clamp(c.GridColumn, 0, _columns.Length - 1), c.GridColumnSpan, ColumnSpacing), 536870911));
+            c.Measure(new Size(Span(_columns, Math.Clamp(c.GridColumn, 0, _columns.Length - 1), c.GridColumnSpan, ColumnSpacing), Size.Infinite));
         _rows = Sizes(rows, available.Height, RowSpacing, c => c.GridRow, c => c.GridRowSpan, c => c.DesiredSize.Height);
         return new Size(Total(_columns, ColumnSpacing), Total(_rows, RowSpacing));
     }
@@ -76,19 +76,19 @@ public sealed class Grid : Panel
         {
             // Example: room 300, two 50 px tracks and one star with spacing 5 gives free = 300 -
             // 100 - 2*5 = 190.
-            var free = room >= 536870911 ? 0 : Math.Max(0, room - sizes.Sum() - spacing * Math.Max(0, defs.Count - 1));
+            var free = room >= Size.Infinite ? 0 : Math.Max(0, room - sizes.Sum() - spacing * Math.Max(0, defs.Count - 1));
             var given = 0; var lastStar = -1;
             for (var i = 0; i < defs.Count; i++)
                 if (defs[i].Unit == GridUnit.Star)
                 {
-                    sizes[i] = room >= 536870911
+                    sizes[i] = room >= Size.Infinite
                         ? Shown.Where(c => Math.Clamp(index(c), 0, defs.Count - 1) == i && span(c) == 1).Select(need).DefaultIfEmpty(0).Max()
                         : free * defs[i].Value / totalStar;
                     given += sizes[i]; lastStar = i;
                 }
             // In that example the leftover 1 goes to the last star, making it 67, so the tracks
             // fill the room exactly.
-            if (room < 536870911 && lastStar >= 0) sizes[lastStar] += free - given;   // rounding remainder to the last star
+            if (room < Size.Infinite && lastStar >= 0) sizes[lastStar] += free - given;   // rounding remainder to the last star
         }
         return sizes;
     }

@@ -31,7 +31,7 @@ public sealed class ScrollViewer : Element
     {
         // Content gets the width left beside the bar and an effectively unlimited height. The
         // value int.MaxValue / 4 leaves headroom so sums inside measure cannot overflow.
-        var content = _content?.Measure(new Size(Math.Max(0, available.Width - ScrollBar.Thickness), int.MaxValue / 4)) ?? default;
+        var content = _content?.Measure(new Size(Math.Max(0, available.Width - ScrollBar.Thickness), Size.Infinite)) ?? default;
         _bar.Measure(available);
         // The desired height is the content's, but never more than was offered.
         return new Size(content.Width + ScrollBar.Thickness, Math.Min(content.Height, available.Height));

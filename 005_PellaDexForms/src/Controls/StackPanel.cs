@@ -21,8 +21,8 @@ public sealed class StackPanel : Panel
         foreach (var child in Shown)
         {
             var size = child.Measure(vertical
-                ? available with { Height = int.MaxValue / 4 }     // unlimited along the stack, limited across
-                : available with { Width = int.MaxValue / 4 });    // measure never trusts int.MaxValue
+                ? available with { Height = Size.Infinite }     // unlimited along the stack, limited across
+                : available with { Width = Size.Infinite });    // measure never trusts int.MaxValue
             extent += vertical ? size.Height : size.Width;
             across = Math.Max(across, vertical ? size.Width : size.Height);
             count++;

@@ -33,7 +33,7 @@ public sealed class TextBlock : Element
     {
         int Width(string line) => Theme.Measure(FontIndex, line, Bold);
         // A limit of -1 means no wrapping: lines break only at newline characters.
-        var limit = TextWrapping && available.Width < int.MaxValue / 4 ? available.Width : -1; // measure may arrive unlimited
+        var limit = TextWrapping && available.Width < Size.Infinite ? available.Width : -1; // measure may arrive unlimited
         // The probe width goes into the cache key. A font whose metrics change under the same
         // index and scale then still forces a re-wrap.
         var probe = Theme.Measure(FontIndex, "Wg0", Bold);
