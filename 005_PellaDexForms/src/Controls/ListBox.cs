@@ -45,7 +45,7 @@ public class ListBox : ItemsControl
         var widest = Items.Count == 0 ? 40 : Items.Max(i => Theme.Measure(FontIndex, TextOf(i)) + TextIndent(i));
         // Width adds 10 px padding and the 13 px bar. Height is at least three rows plus a 6 px
         // border. An empty list is 40 px wide.
-        return new Size(widest + 10 + 13, Math.Max(3, Items.Count) * RowHeight + 6);
+        return new Size(widest + 10 + ScrollBar.Thickness, Math.Max(3, Items.Count) * RowHeight + 6);
     }
 
     protected override void ArrangeOverride(Rect bounds)
@@ -61,8 +61,8 @@ public class ListBox : ItemsControl
         // Visibility depends on Maximum, so it is set after Maximum and before the bar is
         // measured.
         _bar.Visibility = _bar.Maximum > 0 ? Visibility.Visible : Visibility.Collapsed;
-        _bar.Measure(new Size(13, bounds.Height));
-        _bar.Arrange(new Rect(bounds.Right - 13, bounds.Y, 13, bounds.Height));
+        _bar.Measure(new Size(ScrollBar.Thickness, bounds.Height));
+        _bar.Arrange(new Rect(bounds.Right - ScrollBar.Thickness, bounds.Y, ScrollBar.Thickness, bounds.Height));
     }
 
     protected override void OnRender(DrawContext dc)

@@ -65,8 +65,8 @@ public sealed class TreeView : Element
         _bar.SmallStep = RowHeight;
         _bar.Value = _bar.Value;
         _bar.Visibility = _bar.Maximum > 0 ? Visibility.Visible : Visibility.Collapsed;
-        _bar.Measure(new Size(13, bounds.Height));
-        _bar.Arrange(new Rect(bounds.Right - 13, bounds.Y, 13, bounds.Height));
+        _bar.Measure(new Size(ScrollBar.Thickness, bounds.Height));
+        _bar.Arrange(new Rect(bounds.Right - ScrollBar.Thickness, bounds.Y, ScrollBar.Thickness, bounds.Height));
     }
 
     protected override void OnRender(DrawContext dc)
