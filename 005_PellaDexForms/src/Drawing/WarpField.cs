@@ -48,13 +48,13 @@ public sealed class WarpField
         float vx = x + width / 2f, vy = y + height / 2f;
         // Focal is half the longer side. At 800x600 the focal is 400, so X/Z of ±1 reaches the
         // side edges and the Y spread of ±0.75 reaches the top and bottom.
-        float focal = Math.Max(width, height) / 2f, cx = vx, cy = vy;
+        float focal = Math.Max(width, height) / 2f;
         int dot = Math.Max(1, scale);
         for (int i = 0; i < _stars.Length; i++)
         {
             ref Star s = ref _stars[i];
             s.Z -= Speed * dt;
-            float sx = cx + s.X / s.Z * focal, sy = cy + s.Y / s.Z * focal;
+            float sx = vx + s.X / s.Z * focal, sy = vy + s.Y / s.Z * focal;
 
             // A star is recycled once it has crossed the near clip or left the window.
             if (s.Z <= 0.02f || sx < x - 4 || sx >= x + width + 4 || sy < y - 4 || sy >= y + height + 4)
@@ -68,7 +68,7 @@ public sealed class WarpField
             // A star is its dot and a trail pointing back towards the vanishing point,
             // capped in length; it brightens as it nears.
             float light = 0.35f + 0.65f * near;
-            float dx = sx - cx, dy = sy - cy;
+            float dx = sx - vx, dy = sy - vy;
             float screenDist = MathF.Sqrt(dx * dx + dy * dy);
             // The trail grows with distance from the centre and closeness, capped at 5 dots.
             float trail = Math.Min(MaxTrail * dot, screenDist * Speed * 0.5f / s.Z);
