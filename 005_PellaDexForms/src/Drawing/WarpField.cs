@@ -106,9 +106,9 @@ public sealed class WarpField
         // the whole depth instead.
         float z = far ? 1f : 0.05f + 0.95f * Next();
         // Spread across the window's aspect, so the cloud fills it on both axes.
-        float ratio = (float)_height / Math.Max(_width, _height);
-        float sight = (float)_width / Math.Max(_width, _height);
-        return new Star((Next() * 2 - 1) * sight * z, (Next() * 2 - 1) * ratio * z, z, _tints[(int)(Next() * _tints.Length) % _tints.Length]);
+        float heightShare = (float)_height / Math.Max(_width, _height);
+        float widthShare = (float)_width / Math.Max(_width, _height);
+        return new Star((Next() * 2 - 1) * widthShare * z, (Next() * 2 - 1) * heightShare * z, z, _tints[(int)(Next() * _tints.Length) % _tints.Length]);
     }
 
     private float Next()
