@@ -4,7 +4,7 @@ using PellaDex.Render.TrueColor;
 namespace PellaDex.Forms.Controls;
 
 /// <summary>Base for panels that hold ordered children, each panel one layout strategy:
-/// <see cref="StackPanel"/>, <see cref="Grid"/>, <see cref="Canvas"/>, <see cref="DockPanel"/>.</summary>
+/// <see cref="StackPanel"/>, <see cref="Grid"/>, <see cref="CanvasPanel"/>, <see cref="DockPanel"/>.</summary>
 public abstract class Panel : Element
 {
     private readonly List<Element> _items = [];
