@@ -72,7 +72,7 @@ public sealed class Framebuffer
                 var dstX = x + col;
                 var pixel = sprite.Pixels[row * sprite.Width + col];
                 // Index 1 is skipped so the pixel underneath shows through.
-                if (dstX >= _clipLeft && dstX < _clipRight && pixel != 1) Pixels[dstY * Width + dstX] = pixel;
+                if (dstX >= _clipLeft && dstX < _clipRight && pixel != Sprite.TransparentIndex) Pixels[dstY * Width + dstX] = pixel;
             }
         }
     }
@@ -88,7 +88,7 @@ public sealed class Framebuffer
             for (var col = 0; col < sprite.Width; col++)
             {
                 var dstX = x + col;
-                if (dstX >= _clipLeft && dstX < _clipRight && sprite.Pixels[row * sprite.Width + col] != 1)
+                if (dstX >= _clipLeft && dstX < _clipRight && sprite.Pixels[row * sprite.Width + col] != Sprite.TransparentIndex)
                     Pixels[dstY * Width + dstX] = color;
             }
         }
@@ -219,7 +219,7 @@ public sealed class Framebuffer
         for (var i = 0; i < palette.Count; i++)
         {
             // Index 1 is never chosen, so a blended edge can never become the transparency key.
-            if (i == 1) continue;
+            if (i == Sprite.TransparentIndex) continue;
             var e = palette[i];
             // The squared channel errors are weighted 2, 4 and 3, so green differences count the
             // most. The same weights are used in Nearest.
@@ -267,7 +267,7 @@ public sealed class Framebuffer
         var (best, bestError) = (0, int.MaxValue);
         for (var i = 0; i < colors.Count; i++)
         {
-            if (i == 1) continue;
+            if (i == Sprite.TransparentIndex) continue;
             var e = colors[i].R - r;
             var f = colors[i].G - g;
             var h = colors[i].B - b;
@@ -321,7 +321,7 @@ public sealed class Framebuffer
                 // Samples falling outside the source surface are skipped rather than wrapped.
                 if (sampleX < 0 || sampleX >= source.Width) continue;
                 var pixel = source.Pixels[rowSource + sampleX];
-                if (pixel != 1) Pixels[screenY * PixelWidth + screenX] = pixel;
+                if (pixel != Sprite.TransparentIndex) Pixels[screenY * PixelWidth + screenX] = pixel;
             }
         }
     }
@@ -371,7 +371,7 @@ public sealed class Framebuffer
             {
                 var dstX = x + col;
                 var pixel = source.Pixels[srcRow + col / step];
-                if (dstX < left || dstX >= right || pixel == 1) continue;
+                if (dstX < left || dstX >= right || pixel == Sprite.TransparentIndex) continue;
                 Pixels[rowOffset + dstX] = tint ?? pixel;
             }
         }
