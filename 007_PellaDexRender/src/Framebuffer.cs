@@ -55,7 +55,7 @@ public sealed class Framebuffer
 
     public (int, int, int, int) Clip => (_clipLeft, _clipTop, _clipRight - _clipLeft, _clipBottom - _clipTop);
 
-    public void ResetClip() { var (w, h) = (Width, Height); _clipLeft = 0; _clipTop = 0; _clipRight = w; _clipBottom = h; }
+    public void ResetClip() { _clipLeft = 0; _clipTop = 0; _clipRight = Width; _clipBottom = Height; }
 
     private int _clipLeft, _clipTop, _clipRight, _clipBottom;
 
