@@ -8,11 +8,11 @@ using PellaDex.Sdl;
 public sealed class Screen : IDisposable
 {
     // SDL's ABGR8888: bytes R, G, B, A in memory.
-    private const uint PixelFormatRgba32 = 0x16762004;
+    private const uint PixelFormatRgba32 = Sdl.PixelFormatRgba32;
     /// <summary>
     /// SDL's alpha blend mode, which lets the canvas's transparent pixels show the frame below.
     /// </summary>
-    private const uint BlendModeBlend = 1;
+    private const uint BlendModeBlend = Sdl.BlendModeBlend;
 
     private readonly nint _renderer;
 
@@ -30,7 +30,7 @@ public sealed class Screen : IDisposable
         if (renderer == 0) return null;
         // Logical presentation is off, so renderer coordinates are output pixels and
         // ClassicPlacement alone decides where the surface goes.
-        Sdl.SetRenderLogicalPresentation(renderer, 0, 0, 0);
+        Sdl.SetRenderLogicalPresentation(renderer, 0, 0, Sdl.LogicalPresentationDisabled);
         return new Screen(renderer, width, height);
     }
 
@@ -60,7 +60,7 @@ public sealed class Screen : IDisposable
         var placement = Classic;
         // Only the width is tested. For example, a 640-wide texture placed at 1280 uses
         // nearest-neighbour, while placed at 1000 it uses linear.
-        Sdl.SetTextureScaleMode(_texture, placement.Width % _textureWidth != 0 ? 1 : 0);
+        Sdl.SetTextureScaleMode(_texture, placement.Width % _textureWidth != 0 ? Sdl.ScaleModeLinear : Sdl.ScaleModeNearest);
         Sdl.RenderTexture(_renderer, _texture, placement.X, placement.Y, placement.Width, placement.Height);
         // The truecolour canvas lands over the framebuffer at its own size from the top-left corner.
         if (overlay is not null && UploadCanvas(overlay))
@@ -83,7 +83,7 @@ public sealed class Screen : IDisposable
         Sdl.RenderClear(_renderer);
         var placement = Classic;
         // Movie frames are always filtered linearly, whatever the placement.
-        Sdl.SetTextureScaleMode(_movieTexture, 1);
+        Sdl.SetTextureScaleMode(_movieTexture, Sdl.ScaleModeLinear);
         Sdl.RenderTexture(_renderer, _movieTexture, placement.X, placement.Y, placement.Width, placement.Height);
         Sdl.RenderPresent(_renderer);
     }
@@ -136,7 +136,7 @@ public sealed class Screen : IDisposable
             // retried on the next call.
             if (_canvasTexture == 0) return false;
             Sdl.SetTextureBlendMode(_canvasTexture, BlendModeBlend);
-            Sdl.SetTextureScaleMode(_canvasTexture, 0); // crisp pixel art on the scaled surface
+            Sdl.SetTextureScaleMode(_canvasTexture, Sdl.ScaleModeNearest); // crisp pixel art on the scaled surface
         }
         // The pitch is four bytes per canvas pixel, matching the texture's RGBA layout.
         Sdl.UpdateTexture(_canvasTexture, System.Runtime.InteropServices.MemoryMarshal.AsBytes(canvas.Pixels.AsSpan()), canvas.Width * 4);
