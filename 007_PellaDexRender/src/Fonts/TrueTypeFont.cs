@@ -38,7 +38,7 @@ public sealed class TrueTypeFont
         UnitsPerEm = U16(head + 18);
         // indexToLocFormat 1 means 32-bit loca entries. Otherwise entries are 16-bit and hold half
         // the offset.
-        bool long_ = I16(head + 50) == 1;
+        bool longOffsets = I16(head + 50) == 1;
         ushort glyphs = U16(Table("maxp") + 4);
 
         int hhea = Table("hhea");
@@ -56,7 +56,7 @@ public sealed class TrueTypeFont
         // mean no outline.
         _glyphOffsets = new int[glyphs + 1];
         for (int g = 0; g <= glyphs; g++)
-            _glyphOffsets[g] = long_ ? (int)U32(loca + g * 4) : U16(loca + g * 2) * 2;
+            _glyphOffsets[g] = longOffsets ? (int)U32(loca + g * 4) : U16(loca + g * 2) * 2;
         _glyf = Table("glyf");
 
         ReadCmap(Table("cmap"));
