@@ -6,12 +6,6 @@ namespace PellaDex.Ai;
 
 internal static class Building
 {
-    private const int ShipYardKind = 5;
-    private const int TrainingBaseKind = 6;
-    private const int FighterWeaponKind = 7;
-    private const int MissileBatteryKind = 8;
-    private const int FighterBaseKind = 9;
-    private const int MinefieldKind = 10;
     private const int SizeResource = 3;
     private const int MrrshanSpecies = 0;
 
@@ -46,7 +40,7 @@ internal static class Building
     /// </summary>
     private static bool BuildShipyard(Game game, Player p, Budget budget)
     {
-        int id = game.BestOfKind(p, ShipYardKind);
+        int id = game.BestOfKind(p, TechInfo.ShipyardKind);
         if (id < 0)
             return false;
 
@@ -57,7 +51,7 @@ internal static class Building
         Planet? planet = p.Colonies
                           .FirstOrDefault(c =>
                           {
-                              Structure? sy = c.FirstOfKind(ShipYardKind);
+                              Structure? sy = c.FirstOfKind(TechInfo.ShipyardKind);
                               // A yard is upgraded only while its count is below the best tech's
                               // installation level.
                               return sy is not null && sy.Count < tech.InstallationLevel && Game.Damaged(c) is null;
@@ -74,7 +68,7 @@ internal static class Building
                 Star star = game.Universe.Stars[here.Star];
                 // A star where the player already has a shipyard on any planet is skipped
                 // entirely.
-                if (star.Planets.Any(pl => pl.Colony?.Owner == p && pl.Colony.FirstOfKind(ShipYardKind) is not null))
+                if (star.Planets.Any(pl => pl.Colony?.Owner == p && pl.Colony.FirstOfKind(TechInfo.ShipyardKind) is not null))
                     continue;
 
                 // All the player's planets in this star are weighed, so a star with several
@@ -126,13 +120,13 @@ internal static class Building
 
             double other = 0;
             foreach (Structure st in c.Structures)
-                if (st.Tech.Kind is >= FighterWeaponKind and <= MinefieldKind)
+                if (st.Tech.Kind is >= TechInfo.MissileBaseKind and <= TechInfo.MineFieldKind)
                     other += st.Count;
 
             // The array is indexed by kind, so 11 slots reach kinds 7 to 10. The other slots stay
             // false.
             bool[] slots = new bool[11];
-            foreach (int kind in new[] { FighterBaseKind, FighterWeaponKind, MissileBatteryKind, MinefieldKind })
+            foreach (int kind in new[] { TechInfo.FighterBaseKind, TechInfo.MissileBaseKind, TechInfo.BattleStationKind, TechInfo.MineFieldKind })
                 slots[kind] = Wanted(kind);
 
             // Example: a population of 30 stops ordering at 15 defences of kinds 7 to 10.
@@ -147,7 +141,7 @@ internal static class Building
             int kind2;
             do
             {
-                kind2 = game.Random.Next(4) + FighterWeaponKind;
+                kind2 = game.Random.Next(4) + TechInfo.MissileBaseKind;
             } while (!slots[kind2]);
 
             int improvement = game.BestOfKind(p, kind2);
@@ -157,7 +151,7 @@ internal static class Building
 
     private static bool BuildTraining(Game game, Player p, Budget budget)
     {
-        int id = game.BestOfKind(p, TrainingBaseKind);
+        int id = game.BestOfKind(p, TechInfo.TrainingBaseKind);
         if (id < 0)
             return false;
 
@@ -168,7 +162,7 @@ internal static class Building
         Planet? target = p.Colonies
                           .FirstOrDefault(c =>
                           {
-                              Structure? t = c.FirstOfKind(TrainingBaseKind);
+                              Structure? t = c.FirstOfKind(TechInfo.TrainingBaseKind);
                               return t is not null && t.Count < tech.InstallationLevel && Game.Damaged(c) is null;
                           })?
                           .Planet;
@@ -177,13 +171,13 @@ internal static class Building
         {
             // A new training base is founded only when the player has none at all, even a damaged
             // or fully upgraded one.
-            if (p.Colonies.Any(c => c.FirstOfKind(TrainingBaseKind) is not null))
+            if (p.Colonies.Any(c => c.FirstOfKind(TechInfo.TrainingBaseKind) is not null))
                 return false;
 
             // The new base goes on the first undamaged colony with a shipyard.
             target = p.Colonies
-                      .FirstOrDefault(c => c.FirstOfKind(ShipYardKind) is not null
-                                       && c.FirstOfKind(TrainingBaseKind) is null
+                      .FirstOrDefault(c => c.FirstOfKind(TechInfo.ShipyardKind) is not null
+                                       && c.FirstOfKind(TechInfo.TrainingBaseKind) is null
                                        && Game.Damaged(c) is null)?
                       .Planet;
         }
