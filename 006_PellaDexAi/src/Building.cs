@@ -104,13 +104,13 @@ internal static class Building
     private static void BuildDefenses(Game game, Player p, Budget budget)
     {
         // Per-kind cap: difficulty 1 gives 2, 2 gives 3, 3 gives 4, anything else 5.
-        int numAux = game.Setup.Difficulty switch { 1 => 2, 2 => 3, 3 => 4, _ => 5 };
+        int perKindCap = game.Setup.Difficulty switch { 1 => 2, 2 => 3, 3 => 4, _ => 5 };
 
         foreach (Colony c in p.Colonies.ToList())
         {
             bool Wanted(int kind) => game.StructureAllowed(c, kind)
                                      && budget.CanAfford(kind)
-                                     && (c.FirstOfKind(kind) is not Structure st || st.Count < numAux);
+                                     && (c.FirstOfKind(kind) is not Structure st || st.Count < perKindCap);
 
             // A size under 100 means a size resource below 10.
             if (Game.Damaged(c) is not null || c.Resources[SizeResource] * 10 < 100)
@@ -138,13 +138,13 @@ internal static class Building
             if (!slots.Any(w => w))
                 continue;
 
-            int kind2;
+            int picked;
             do
             {
-                kind2 = game.Random.Next(4) + TechInfo.MissileBaseKind;
-            } while (!slots[kind2]);
+                picked = game.Random.Next(4) + TechInfo.MissileBaseKind;
+            } while (!slots[picked]);
 
-            int improvement = game.BestOfKind(p, kind2);
+            int improvement = game.BestOfKind(p, picked);
             game.OrderStructure(c.Planet, improvement);
         }
     }
