@@ -16,8 +16,6 @@ internal sealed class Budget
     public const int Training = 2;
     public const int Ships = 3;
 
-    private const int ShipYardKind = 5;
-    private const int TrainingBaseKind = 6;
     private const int SakkraSpecies = 5;
 
     /// <summary>
@@ -63,7 +61,7 @@ internal sealed class Budget
         double total = 0;
         foreach (Colony colony in _player.Colonies)
         {
-            Structure? yard = colony.FirstOfKind(ShipYardKind);
+            Structure? yard = colony.FirstOfKind(TechInfo.ShipyardKind);
             // A null queue makes this test false.
             if (yard is not null && yard.Queue?.Count > 0)
             {
@@ -86,8 +84,8 @@ internal sealed class Budget
         double spending = mode switch
         {
             Defenses => _player.StructureUpkeep[2] + extra,
-            Shipyards => KindCost(ShipYardKind, _player.StructureUpkeep[0]),
-            Training => KindCost(TrainingBaseKind, _player.StructureUpkeep[1]),
+            Shipyards => KindCost(TechInfo.ShipyardKind, _player.StructureUpkeep[0]),
+            Training => KindCost(TechInfo.TrainingBaseKind, _player.StructureUpkeep[1]),
             Ships => ShipQueue() + _player.Upkeep + extra,
             _ => _player.Funding * 20,
         };
