@@ -12,7 +12,6 @@ internal static class Fleets
 {
     private const int NoPeace = 1;            // treaty levels below this are war
     private const int Share = 3;              // treaty levels above this count as friendly
-    private const int IncursionUpkeep = 5;    // species flag for reduced upkeep
 
     /// <summary>The design carries a colonizing special.</summary>
     public static bool HasColonizer(Design? ship)
@@ -54,7 +53,7 @@ internal static class Fleets
         if (design is null) return 0;
         double k = design.Cost;
         // For example, a cost of 100 gives an upkeep of 80 for such a species.
-        if (p.Species.Is(IncursionUpkeep)) k *= 0.8;
+        if (p.Species.Is(Species.Nomad)) k *= 0.8;
         return k;
     }
 
