@@ -51,7 +51,7 @@ internal static class ShipBuilding
         else
         {
             double upkeep = Fleets.Upkeep(p, p.Designs[ColonyShipSlot]);
-            if (!budget.Afford(Simple, upkeep) || !budget.Spare(upkeep))
+            if (!budget.Afford(Budget.Ships, upkeep) || !budget.Spare(upkeep))
                 return false;
         }
 
@@ -87,7 +87,7 @@ internal static class ShipBuilding
         bool rich = Rich(game, p);
         double upkeepBill = Fleets.Upkeep(p, p.Designs[design]);
         // A rich empire skips both budget checks.
-        if (!budget.Afford(Simple, upkeepBill) && !rich) return false;
+        if (!budget.Afford(Budget.Ships, upkeepBill) && !rich) return false;
         // Free money less the reserve, queued ships, this ship's upkeep and one colony ship's
         // upkeep must not go below zero. With 100 free, 20 reserve, 30 queued and upkeeps of 40
         // and 15, the result is -5, so no ship is ordered.
@@ -132,7 +132,7 @@ internal static class ShipBuilding
                     double lose = Fleets.Upkeep(p, old);
                     // The refit is charged only the upkeep difference between the new and the old
                     // design.
-                    if (!budget.Afford(Simple, gain - lose) && !rich) continue;
+                    if (!budget.Afford(Budget.Ships, gain - lose) && !rich) continue;
                     if (budget.Free() - budget.Reserve - budget.ShipQueue() - gain + lose
                         - Fleets.Upkeep(p, p.Designs[ColonyShipSlot]) < 0 && !rich)
                         continue;
@@ -189,7 +189,4 @@ internal static class ShipBuilding
         }
         return bestColony;
     }
-
-    /// <summary>A budget line: a single number.</summary>
-    private const int Simple = 3;
 }
