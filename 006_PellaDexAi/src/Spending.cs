@@ -66,9 +66,9 @@ internal static class Spending
     public static void SetPercents(Game game, Player p)
     {
         // This is true once any other empire is met, whatever the treaty level.
-        bool war = game.Players.Any(o => o != p && p.Treaties[o.Index].Level() != Unmet);
+        bool metAnyone = game.Players.Any(o => o != p && p.Treaties[o.Index].Level() != Unmet);
 
-        Game.SetSpending(p, Forever, war ? 100 : 0);
+        Game.SetSpending(p, Forever, metAnyone ? 100 : 0);
         Game.SetSpending(p, Shipyards, 100);
         Game.SetSpending(p, Research, game.AnythingToResearch(p) ? 100 : 0);
     }
