@@ -68,7 +68,7 @@ internal static class WarFleets
         // but colony ships, every warfleet attacks.
         bool idle = Warfleets(p).All(f => f.Orders.Count == 0);
         bool settling = p.Colonies.Any(
-            c => c.FirstOfKind(5) is { Queue: { Count: > 0 } } yard && !Fleets.HasColonizer(yard.Queue[0]));
+            c => c.FirstOfKind(ComponentKind.Shipyard) is { Queue: { Count: > 0 } } yard && !Fleets.HasColonizer(yard.Queue[0]));
         if (idle && !settling) SendAll(game, p, targets);
     }
 
@@ -151,8 +151,8 @@ internal static class WarFleets
         if (SomeIdle(p))
         {
             Target[] bases = p.Colonies
-                .Where(c => c.FirstOfKind(6) is { } b && b.Percent >= 100d)
-                .Select(c => new Target(c.FirstOfKind(6)!.Count, c.Planet))
+                .Where(c => c.FirstOfKind(TechInfo.TrainingBaseKind) is { } b && b.Percent >= 100d)
+                .Select(c => new Target(c.FirstOfKind(TechInfo.TrainingBaseKind)!.Count, c.Planet))
                 .ToArray();
             MsvcSort.Sort(bases, Highest);
             SendIdle(game, p, bases,
@@ -163,9 +163,9 @@ internal static class WarFleets
         if (SomeIdle(p))
         {
             Target[] yards = p.Colonies
-                .Where(c => c.FirstOfKind(5) is { } y && y.Percent >= 100d)
+                .Where(c => c.FirstOfKind(ComponentKind.Shipyard) is { } y && y.Percent >= 100d)
                 .Select(c => new Target(
-                    Game.YardWork(c.FirstOfKind(5)!, c.Resources[3] * 10d), c.Planet))
+                    Game.YardWork(c.FirstOfKind(ComponentKind.Shipyard)!, c.Resources[3] * 10d), c.Planet))
                 .ToArray();
             MsvcSort.Sort(yards, Highest);
             SendIdle(game, p, yards, _ => true);
