@@ -60,9 +60,9 @@ public sealed class LuaState
     /// <exception cref="LuaException">The source does not parse.</exception>
     public LuaFunction Load(string source, string chunk)
     {
-        var block = new Syntax.Lexer(source, chunk).Read();
+        var tokens = new Syntax.Lexer(source, chunk).Read();
         // Loading spends no steps, and nothing runs until the function is called.
-        var proto = new Syntax.Compiler(block, chunk).CompileChunk();
+        var proto = new Syntax.Compiler(tokens, chunk).CompileChunk();
         return new LuaClosure(proto, []);
     }
 

@@ -32,7 +32,7 @@ internal sealed class Lexer
 
     public List<Token> Read()
     {
-        var ss = new List<Token>();
+        var tokens = new List<Token>();
         if (this._source.StartsWith('#')) // skip a shebang line
             while (_at < this._source.Length && this._source[_at] != '\n')
                 _at++;
@@ -40,11 +40,11 @@ internal sealed class Lexer
         {
             SkipSpaceAndComments();
             if (this._at >= this._source.Length) break;
-            ss.Add(Next());
+            tokens.Add(Next());
         }
         // The End token carries the last line so errors at end of input still report a position.
-        ss.Add(new Token(TokenKind.End, _line));
-        return ss;
+        tokens.Add(new Token(TokenKind.End, _line));
+        return tokens;
     }
 
     private char Peek(int ahead = 0) => _at + ahead < this._source.Length ? this._source[_at + ahead] : '\0';
