@@ -153,7 +153,7 @@ internal sealed class Lexer
 
     private Token Numeral()
     {
-        int start = this._line;
+        int line = this._line;
         int from = _at;
         // The pattern binds to Peek(1), so this reads as "0 then x or X".
         bool hex = Peek() == '0' && Peek(1) is 'x' or 'X';
@@ -178,9 +178,9 @@ internal sealed class Lexer
 
         LuaValue value = Numbers.Parse(text);
         return value.IsInteger
-            ? new Token(TokenKind.Integer, start, Text: text, Integer: value.AsInteger)
+            ? new Token(TokenKind.Integer, line, Text: text, Integer: value.AsInteger)
             : value.IsFloat
-                ? new Token(TokenKind.Float, start, Text: text, Float: value.AsFloat)
+                ? new Token(TokenKind.Float, line, Text: text, Float: value.AsFloat)
                 : throw Error($"malformed number near '{text}'");
     }
 
