@@ -684,9 +684,7 @@ internal sealed class Compiler
                     // For a field target, Kind and Index are placeholders; Assigner, Place and
                     // Read all look at Table first.
                     target = new Target(VarKind.Global, 0, field, table, f => key);
-                    var read = table;
-                    var k = key;
-                    expression = Single(f => At(f, line).Index(read(f), k), $"field '{field}'");
+                    expression = Single(f => At(f, line).Index(table(f), key), $"field '{field}'");
                     break;
                 }
 
@@ -700,9 +698,7 @@ internal sealed class Compiler
                     // set it: if the table is bad, the error has to point at this
                     // subscript and not at whatever statement came before it.
                     target = new Target(VarKind.Global, 0, "?", table, key);
-                    var read = table;
-                    var k = key;
-                    expression = Single(f => At(f, line).Index(read(f), k(f)));
+                    expression = Single(f => At(f, line).Index(table(f), key(f)));
                     break;
                 }
 
