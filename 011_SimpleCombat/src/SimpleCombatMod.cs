@@ -173,11 +173,11 @@ public sealed class SimpleCombatMod : IMod
         SortedDictionary<int, List<Fleet>> opponents = [];
         // This gets a fleet's foe list, creating it on first use. The SortedDictionary keeps
         // processing in ObjectId order.
-        List<Fleet> What(int id) => opponents.TryGetValue(id, out List<Fleet>? list) ? list : opponents[id] = [];
+        List<Fleet> FoesOf(int id) => opponents.TryGetValue(id, out List<Fleet>? list) ? list : opponents[id] = [];
         foreach ((int low, int high) in engaged)
         {
-            What(low).Add(fleets[high]);
-            What(high).Add(fleets[low]);
+            FoesOf(low).Add(fleets[high]);
+            FoesOf(high).Add(fleets[low]);
         }
         // Measure every engaged fleet's complement first — at round start — so ships a
         // weapon takes during the round still fire and take their share of the round.
@@ -244,7 +244,7 @@ public sealed class SimpleCombatMod : IMod
             List<Fleet> firing = [];
             foreach (Fleet besieger in besiegers)
             {
-                int rounds = approach.TryGetValue(besieger.ObjectId, out int spent) ? spent : Approach.Rounds(Orbitals(colony), besieger, _settings);
+                int rounds = approach.TryGetValue(besieger.ObjectId, out int roundsLeft) ? roundsLeft : Approach.Rounds(Orbitals(colony), besieger, _settings);
                 // This stores the rounds left after this round. For example, a new besieger whose
                 // approach takes 2 rounds stores 1, then 0, and first fires in its third siege
                 // round. One with 0 rounds fires at once.
@@ -295,7 +295,7 @@ public sealed class SimpleCombatMod : IMod
         // Only the minefields the besiegers can sweep take what is left of their gunfire.
         List<Structure> fields = Fields(colony).Where(f => attackers.HighestSweeper >= game.MineFieldLevel(f.Tech)).ToList();
         // Mine damage is measured, and the fields spent, before gunfire reaches the swept fields.
-        double minesweeping = Mines(game, colony, attackers);
+        double mineDamage = Mines(game, colony, attackers);
         // Gunfire falls on the defending ships first, then on the orbitals, then on the swept fields.
         Volley left = Fight.OnShips(game, defenders.SelectMany(f => f.Ships), gunfire, besiegers[0].Owner, out int shipExperience);
         left = Fight.OnStructures(game, Orbitals(colony), left, out int orbitalExperience);
@@ -314,7 +314,7 @@ public sealed class SimpleCombatMod : IMod
         }
         // Besiegers take defender and orbital fire, plus the mine damage carried in the second
         // Volley component.
-        Fight.OnShips(game, besiegers.SelectMany(f => f.Ships), firepower + new Volley(0, minesweeping, 0, 0), colony.Owner, out int besiegerExperience);
+        Fight.OnShips(game, besiegers.SelectMany(f => f.Ships), firepower + new Volley(0, mineDamage, 0, 0), colony.Owner, out int besiegerExperience);
         // Only ships and orbitals give experience; the call on the fields reads none.
         Fight.Experience(besiegers, shipExperience + orbitalExperience, _settings);
         Fight.Experience(defenders, besiegerExperience, _settings);
@@ -385,10 +385,10 @@ public sealed class SimpleCombatMod : IMod
         double groundFire = (colony is null ? 0 : Approach.Rounds(orbitals, fleet, _settings)) * Fight.Fire(orbitalFoes, attackFirepower, attackFirepower.SmallCraftDefense(_settings), _settings).Total;
         // Fire taken during the approach comes off the attackers' structure before the exchange
         // starts.
-        double raised = Math.Max(0, friends.SelectMany(f => f.Ships).Sum(s => s.Structure) - groundFire);
+        double standing = Math.Max(0, friends.SelectMany(f => f.Ships).Sum(s => s.Structure) - groundFire);
         // Minefields add to the attackers' losses but not to what they must destroy.
         double exposed = foes.SelectMany(f => f.Ships).Sum(s => s.Structure) + orbitals.Sum(o => o.HitPoints);
-        double defenseRounds = raised <= 0 ? 0 : defenseGuns > 0 ? raised / defenseGuns : double.PositiveInfinity;
+        double defenseRounds = standing <= 0 ? 0 : defenseGuns > 0 ? standing / defenseGuns : double.PositiveInfinity;
         double invasionRounds = attackGuns > 0 ? exposed / attackGuns : double.PositiveInfinity;
         if (colony is not null)
         {
@@ -450,13 +450,13 @@ public sealed class SimpleCombatMod : IMod
     /// </summary>
     private static (List<Fleet> Besiegers, List<Fleet> Defenders) Sides(Game game, Planet planet, Colony colony)
     {
-        List<Fleet> beings = game.Universe.Stars[colony.Star].Fleets
+        List<Fleet> present = game.Universe.Stars[colony.Star].Fleets
             .Where(f => f.Ships.Count > 0 && At(f, planet))
             .OrderBy(f => f.ObjectId)
             .ToList();
-        List<Fleet> besiegers = beings.Where(f => Game.AtWar(f.Owner, colony.Owner)).ToList();
+        List<Fleet> besiegers = present.Where(f => Game.AtWar(f.Owner, colony.Owner)).ToList();
         // Allies at war with no besieger stand aside and belong to neither side.
-        List<Fleet> protectors = beings
+        List<Fleet> protectors = present
             .Where(f => (f.Owner == colony.Owner || Allied(f.Owner, colony.Owner))
                      && besiegers.Any(b => Game.AtWar(b.Owner, f.Owner)))
             .ToList();
