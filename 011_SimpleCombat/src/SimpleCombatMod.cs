@@ -427,11 +427,11 @@ public sealed class SimpleCombatMod : IMod
 
     /// <summary>The colony's structures that fight from orbit.</summary>
     private static IEnumerable<Structure> Orbitals(Colony colony) =>
-        colony.Structures.Where(s => s.Tech.Kind is 7 or 8 or 9);
+        colony.Structures.Where(s => s.Tech.Kind is TechInfo.MissileBaseKind or TechInfo.BattleStationKind or TechInfo.FighterBaseKind);
 
     /// <summary>The colony's minefields.</summary>
     private static IEnumerable<Structure> Fields(Colony colony) =>
-        colony.Structures.Where(s => s.Tech.Kind == 10);
+        colony.Structures.Where(s => s.Tech.Kind == TechInfo.MineFieldKind);
 
     /// <summary>A colony's attack strength and durability, from its orbitals and minefields.</summary>
     private ColonyRating Rate(Game game, Colony colony)
