@@ -61,7 +61,7 @@ public sealed class Firepower
             var aim = ship.CombatAttack();
             foreach (var w in ship.Weapons)
                 f.AddWeapon(w.Tech, w.Count * w.Condition / 100.0, w.Mode == 3, aim);
-            foreach (var fight in ship.Fighters.Where(c => c.Tech.Kind == 23))
+            foreach (var fight in ship.Fighters.Where(c => c.Tech.Kind == TechInfo.FighterKind))
             {
                 var operational = fight.Operational;
                 flights += operational;
@@ -134,7 +134,7 @@ public sealed class Firepower
             PointDefense += tech.Damage[0] * count;
             return;
         }
-        if (tech.WeaponType == 2) Bombs += rolls;
+        if (tech.WeaponType == WeaponType.Pulse) Bombs += rolls;
         if (tech.Tracks)
         {
             Missile += rolls;
