@@ -8,7 +8,7 @@ using PellaDex.Sim.Players;
 namespace Bounty;
 
 /// <summary>
-/// Pays a prize when someone kills your ship. The bounty scales with the hull's size, and a small chance doubles it.
+/// Pays a prize to whoever destroys another player's ship. The bounty scales with the hull's size, and a small chance doubles it.
 /// </summary>
 public sealed class BountyMod : IMod
 {
