@@ -189,7 +189,7 @@ public static class ViewReader
 
     private static HeaderBarDetails ReadHeaderBar(ref RecordReader r)
     {
-        var position = r.Int32();
+        var target = r.Int32();
         // Unlike child counts, this count is an Int32.
         var count = r.Int32();
         if (count < 0)
@@ -200,24 +200,24 @@ public static class ViewReader
         {
             // Each cell is 29 bytes: an Int16 and a byte form its TextRef, followed by the
             // remaining fields.
-            var cs = r.Int16();
-            var staticTextIndex = r.Byte();
-            var type = r.Byte();
+            var list = r.Int16();
+            var index = r.Byte();
+            var align = r.Byte();
+            var left = r.Int32();
+            var top = r.Int32();
             var width = r.Int32();
-            var pictureX = r.Int32();
-            var pictureY = r.Int32();
-            var extraValue = r.Int32();
-            var justification = r.Byte();
-            var dragIconPicture = r.Int32();
+            var height = r.Int32();
+            var flag = r.Byte();
+            var code = r.Int32();
             var font = r.Byte();
-            var colorId = r.Byte();
-            var colorHighlightId = r.Byte();
-            var sortDirection = r.Byte();
+            var style = r.Byte();
+            var selectedColor = r.Byte();
+            var color = r.Byte();
 
-            headers.Add(new HeaderCell(new TextRef(cs, staticTextIndex), type, width, pictureX, pictureY,
-                extraValue, justification, dragIconPicture, font, colorId, colorHighlightId, sortDirection));
+            headers.Add(new HeaderCell(new TextRef(list, index), align, left, top, width,
+                height, flag, code, font, style, selectedColor, color));
         }
 
-        return new HeaderBarDetails(position, headers);
+        return new HeaderBarDetails(target, headers);
     }
 }
