@@ -152,7 +152,7 @@ internal sealed class SetupIndex {
     }
 
     /// <summary>
-    /// Only the destination, component, block number and whether the type byte is zero are kept;
+    /// Only the destination, check, block number and whether the type byte is zero are kept;
     /// the rest is read past.
     /// </summary>
     private static FileEntry ReadFile(IndexReader r) {
@@ -160,7 +160,7 @@ internal sealed class SetupIndex {
         string destination = r.Text();
         r.SkipTexts(2);
         r.SkipTexts(3);
-        string component = r.Text();
+        string check = r.Text();
         r.SkipTexts(2);
         r.SkipWindowsVersions();
         uint block = r.U32();
@@ -169,7 +169,7 @@ internal sealed class SetupIndex {
         r.Flags(FileFlagCount);
         byte type = r.U8();
 
-        return new FileEntry(destination, block, component, type == 0);
+        return new FileEntry(destination, block, check, type == 0);
     }
 
     private static DataEntry ReadData(IndexReader r) {
