@@ -179,7 +179,7 @@ public sealed class GogInstaller
       Skip(chunk, data.OffsetInChunk, buffer);
 
       using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
-      using (var target2 = System.IO.File.Create(target))
+      using (var output = System.IO.File.Create(target))
       {
         if (data.CallsFiltered)
         {
@@ -189,7 +189,7 @@ public sealed class GogInstaller
           chunk.ReadExactly(whole);
           CallFilter.Undo(whole);
           hash.AppendData(whole);
-          target2.Write(whole);
+          output.Write(whole);
           done += whole.Length;
         }
         else
@@ -200,7 +200,7 @@ public sealed class GogInstaller
             var want = (int)Math.Min(remaining, buffer.Length);
             chunk.ReadExactly(buffer, 0, want);
             hash.AppendData(buffer, 0, want);
-            target2.Write(buffer, 0, want);
+            output.Write(buffer, 0, want);
             remaining -= want;
             done += want;
             progress?.Report((double)done / total);
