@@ -5,14 +5,14 @@ internal sealed class ScaledProgress(System.IProgress<ImportProgress>? whole, do
 {
     public void Report(ImportProgress value)
     {
-        if (whole is not { } whole2)
+        if (whole is not { } progress)
         {
             return;
         }
         // With start 0.4 and share 0.2, a step at 0.5 reports 0.5. Clamping keeps a step inside
         // its slice.
         var scaled = value with { Fraction = start + share * System.Math.Clamp(value.Fraction, 0d, 1d) };
-        whole2.Report(scaled);
+        progress.Report(scaled);
     }
 }
 
