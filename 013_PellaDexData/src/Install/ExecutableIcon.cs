@@ -42,8 +42,8 @@ public static class ExecutableIcon {
             int size = e[0] is 0 ? 256 : e[0];
             // Offset 6 holds bits per pixel, so above 8 means more than 256 colours. With <= on
             // area, a tie keeps the earlier entry.
-            int colors = BinaryPrimitives.ReadUInt16LittleEndian(e[6..]);
-            if (colors > 8 || size * size <= bestArea)
+            int bitsPerPixel = BinaryPrimitives.ReadUInt16LittleEndian(e[6..]);
+            if (bitsPerPixel > 8 || size * size <= bestArea)
                 continue;
             // Offset 12 is the id of the matching icon resource.
             int id = BinaryPrimitives.ReadUInt16LittleEndian(e[12..]);
