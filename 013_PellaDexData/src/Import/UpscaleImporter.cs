@@ -44,7 +44,7 @@ public static class UpscaleImporter
         var width = source.Width * 2;
         var pixels = new byte[colors.Length];
         // A 3x3 block holds at most nine distinct indices.
-        Span<byte> colours = stackalloc byte[9];
+        Span<byte> candidates = stackalloc byte[9];
         for (var i = 0; i < colors.Length; i++)
         {
             var pixel = colors[i];
@@ -67,14 +67,14 @@ public static class UpscaleImporter
                     var nx = System.Math.Clamp(x + dx, 0, source.Width - 1);
                     var ny = System.Math.Clamp(y + dy, 0, source.Height - 1);
                     var o = source.Pixels[ny * source.Width + nx];
-                    if (o == Transparent || colours[..count].IndexOf(o) >= 0)
+                    if (o == Transparent || candidates[..count].IndexOf(o) >= 0)
                     {
                         continue;
                     }
-                    colours[count++] = o;
+                    candidates[count++] = o;
                 }
             }
-            pixels[i] = count == 0 ? Transparent : Nearest(pixel, source, colours[..count]);
+            pixels[i] = count == 0 ? Transparent : Nearest(pixel, source, candidates[..count]);
         }
         return pixels;
     }
