@@ -49,9 +49,9 @@ public sealed class BitmapFont
 	{
 		// The metrics are present even for a set that has no glyphs.
 		int first = ReadInt16(file, ref pos), last = ReadInt16(file, ref pos);
-		var widths = new int[metricCount];
+		var metrics = new int[metricCount];
 		for (int i = 0; i < metricCount; ++i)
-			widths[i] = ReadInt32(file, ref pos);
+			metrics[i] = ReadInt32(file, ref pos);
 		// A negative first code means no glyph entries follow, and the set is returned as null.
 		if (first < 0)
 			return null!;
@@ -79,7 +79,7 @@ public sealed class BitmapFont
 			pos += length;
 		}
 
-		return new GlyphSet(first, last, widths, glyphs);
+		return new GlyphSet(first, last, metrics, glyphs);
 	}
 
 	private static short ReadInt16(ReadOnlySpan<byte> file, ref int pos)
