@@ -7,7 +7,7 @@ using PellaDex.Data.Toml;
 
 namespace PellaDex.Data.Tables;
 
-/// <summary>A species record of Data.war — the players' own semantics, ported from Races.pas.</summary>
+/// <summary>A species record of Data.war — the players' own semantics.</summary>
 public sealed record RaceTemplate(int RaceId, string Name, string Description, int Picture,
     int PreferredTemperature, int TemperatureTolerance,
     IReadOnlyList<bool> Atmospheres,     // 0 Elwro, 1 Lithiel, 2 Quikjel, 3 Grench
@@ -23,7 +23,7 @@ public sealed record RaceTemplate(int RaceId, string Name, string Description, i
     private static readonly int[] _tolerances = [20, 40, 60];
     private static readonly int[] _physicalCost = [5, 5, 3, 2, 2];
 
-    // Data.war supplies the species' own text; Reinstate.pas:61-62 when it lacks them.
+    // Data.war supplies the species' own text; these stand in when it lacks them.
     public static (int Table, int Entry) DefaultNameString => (100, 3);         // "New race"
     public static (int Table, int Entry) DefaultDescriptionString => (85, 0);    // "Good Guys"
 
@@ -119,7 +119,7 @@ public sealed record RaceTemplate(int RaceId, string Name, string Description, i
         new sbyte[5],
         new sbyte[5]);
 
-    /// <summary>TraitPoints for a species, Player_Setup.pas:304-318: the point-free Elwro is
+    /// <summary>TraitPoints for a species: the point-free Elwro is
     /// priced by the atmospheres beyond the first.</summary>
     public int Points()
     {
@@ -215,7 +215,7 @@ public sealed record RaceTemplate(int RaceId, string Name, string Description, i
         w.Write(bytes);
     }
 
-    /// <summary>Exactly Races.pas:266-286 — the writes Mentor's result editor issues for ten points.</summary>
+    /// <summary>The writes Mentor's result editor issues for ten points.</summary>
     public void Write(Stream output)
     {
         // leaveOpen keeps the caller's stream usable, since a species file writes several records

@@ -5,13 +5,13 @@ using PellaDex.Data.Toml;
 namespace PellaDex.Data.Tables;
 
 /// <summary>Where each Image/Combat.img picture draws a combatant's sprite — a translation asset,
-/// not mechanics: the value is the last row with a visible pixel (Pictures.pas:759-764), measured
-/// off the war's own pixels by InitialiseCombatBackground's loop (Battle.pas:102-107).</summary>
+/// not mechanics: the value is the last row with a visible pixel, measured
+/// off the war's own pixels by InitialiseCombatBackground's loop.</summary>
 public static class SpriteRows
 {
     public const string FileName = "combat-sprites.toml";
 
-    /// <summary>Battle.pas's InitialiseCombatBackground loop, restricted to the sprite pictures.
+    /// <summary>InitialiseCombatBackground's loop, restricted to the sprite pictures.
     /// Also remembers each picture's dimensions: the source art is pinned to Map.dat's, so the
     /// committed atlas need not carry the images themselves.</summary>
     public static CombatSprites Measure(ResourceFile imageFile)

@@ -1,4 +1,4 @@
 namespace PellaDex.Data.Tables.Tech;
 
-/// <summary>Armor.pas's accessors; BuildableRows' Value3 is MaxHullClass.</summary>
+/// <summary>Armor's accessors; BuildableRows' Value3 is MaxHullClass.</summary>
 public sealed record Armor(byte MaxHullClass, double StructureMultiplier) : TechDetails;

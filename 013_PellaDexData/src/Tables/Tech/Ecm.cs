@@ -1,4 +1,4 @@
 namespace PellaDex.Data.Tables.Tech;
 
-/// <summary>ECM's accessors (ECM.pas:18-26): a single strength.</summary>
+/// <summary>ECM's accessors: a single strength.</summary>
 public sealed record Ecm(int Strength) : TechDetails;
