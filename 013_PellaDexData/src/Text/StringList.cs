@@ -17,7 +17,7 @@ public static class StringList
     public static IReadOnlyList<string> Parse(ReadOnlySpan<byte> body)
     {
         // The header is three 32-bit fields (12 bytes), and the first must be the kind 1005.
-        if (body.Length < 12 || BinaryPrimitives.ReadInt32LittleEndian(body) != 1005)
+        if (body.Length < 12 || BinaryPrimitives.ReadInt32LittleEndian(body) != ClassIds.StringList)
             throw new ResourceFormatException("Not a valid string list resource");
         int count = BinaryPrimitives.ReadInt32LittleEndian(body[4..]);
         int lengths = BinaryPrimitives.ReadInt32LittleEndian(body[8..]);
