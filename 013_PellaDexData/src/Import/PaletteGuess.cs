@@ -17,7 +17,6 @@ public static class PaletteGuess
     private const double OverrideRatio = 1.5;
     private const int MinPairsToOverride = 50;
     private const double LooksAlikeShare = 0.05;
-    private const byte Transparent = 1;
 
     // Near includes equal pairs, so identical colours cost nothing.
     public sealed record Measurement(double[] Near, double[] Far, int Pairs)
@@ -129,17 +128,17 @@ public static class PaletteGuess
         var step = System.Math.Max(1, pixels.Length / MaxPairs);
         for (var i = 0; i < pixels.Length; i += step)
         {
-            if (pixels[i] == Transparent)
+            if (pixels[i] == Picture.Transparent)
             {
                 continue;
             }
             drawn.Add(i);
             // Checks that the right neighbour is on the same row.
-            if (i % width + 1 < width && pixels[i + 1] != Transparent)
+            if (i % width + 1 < width && pixels[i + 1] != Picture.Transparent)
             {
                 near.Add((pixels[i], pixels[i + 1]));
             }
-            if (i + width < pixels.Length && pixels[i + width] != Transparent)
+            if (i + width < pixels.Length && pixels[i + width] != Picture.Transparent)
             {
                 near.Add((pixels[i], pixels[i + width]));
             }
@@ -178,7 +177,7 @@ public static class PaletteGuess
         var differ = 0;
         foreach (var index in picture.Pixels)
         {
-            if (index == Transparent)
+            if (index == Picture.Transparent)
             {
                 continue;
             }

@@ -7,7 +7,6 @@ namespace PellaDex.Data.Import;
 public static class UpscaleImporter
 {
     public const string Folder = "art2x";
-    private const byte Transparent = 1;
 
     // The pictures are scaled concurrently rather than one after another.
     public static int UpscaleAll(string outFolder, System.Action<int, int>? done = null)
@@ -51,7 +50,7 @@ public static class UpscaleImporter
             // Alpha is the top byte, as packed by ToRgba; below 128 is less than half opaque.
             if (pixel >> 24 < 128)
             {
-                pixels[i] = Transparent;
+                pixels[i] = Picture.Transparent;
                 continue;
             }
             // Each source pixel covers a 2x2 block, so output (5, 3) maps to source (2, 1).
@@ -67,14 +66,14 @@ public static class UpscaleImporter
                     var nx = System.Math.Clamp(x + dx, 0, source.Width - 1);
                     var ny = System.Math.Clamp(y + dy, 0, source.Height - 1);
                     var o = source.Pixels[ny * source.Width + nx];
-                    if (o == Transparent || candidates[..count].IndexOf(o) >= 0)
+                    if (o == Picture.Transparent || candidates[..count].IndexOf(o) >= 0)
                     {
                         continue;
                     }
                     candidates[count++] = o;
                 }
             }
-            pixels[i] = count == 0 ? Transparent : Nearest(pixel, source, candidates[..count]);
+            pixels[i] = count == 0 ? Picture.Transparent : Nearest(pixel, source, candidates[..count]);
         }
         return pixels;
     }

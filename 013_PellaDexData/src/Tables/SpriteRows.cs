@@ -41,7 +41,7 @@ public static class SpriteRows
         {
             for (var x = 0; x < picture.Width; x++)
             {
-                if (picture.Pixels[y * picture.Width + x] != 1)
+                if (picture.Pixels[y * picture.Width + x] != Picture.Transparent)
                 {
                     return y;
                 }
