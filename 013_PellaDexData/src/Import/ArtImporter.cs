@@ -57,9 +57,6 @@ public static class ArtImporter
     /// <param name="palettes">The palettes the measurement chooses between; any one picture draws with one of them.</param>
     public static ImageFileResult ImportImageFile(string imgPath, string outFolder, IReadOnlyList<Palette> palettes)
     {
-        // Ids are measured together in bands of this many.
-        const int GroupSize = 50;
-
         var file = ResourceFile.Load(imgPath);
         // Lowercased so the art folder's name does not depend on how the .img file's name is
         // cased.
@@ -68,7 +65,7 @@ public static class ArtImporter
 
         var toml = new StringBuilder();
         toml.Append(CultureInfo.InvariantCulture, $"# Pictures converted from Image/{Path.GetFileName(imgPath)}.\n");
-        toml.Append(CultureInfo.InvariantCulture, $"# palette: the Data/PalData palette embedded in the PNG, measured per group of {GroupSize} ids.\n");
+        toml.Append(CultureInfo.InvariantCulture, $"# palette: the Data/PalData palette embedded in the PNG, measured per group of {PaletteGuess.GroupSize} ids.\n");
         toml.Append("# At runtime pictures are drawn with their window's palette; see docs/formats/converted.md.\n\n");
 
         int uncertain = 0;
@@ -87,7 +84,7 @@ public static class ArtImporter
         // Ids are banded by integer division. With GroupSize 50, ids 0–49 form group 0 and ids
         // 50–99 form group 1, wherever they sit in the file.
         var groups = Enumerable.Range(0, entries.Count)
-            .GroupBy(i => entries[i].Id / GroupSize)
+            .GroupBy(i => entries[i].Id / PaletteGuess.GroupSize)
             .ToDictionary(
                 g => g.Key,
                 g => PaletteGuess.ChooseForGroup([.. g.Select(i => parsed[i])], palettes.Count));
@@ -104,7 +101,7 @@ public static class ArtImporter
 
             var picture = Picture.Parse(file.GetByIndex(ResourceType.Picture, i).Span);
             // The groups were keyed from these same entries, so this lookup always finds one.
-            var group = groups[entry.Id / GroupSize];
+            var group = groups[entry.Id / PaletteGuess.GroupSize];
             int chosen = PaletteGuess.ChooseForPicture(parsed[i], group);
             bool uncertainPicture = PaletteGuess.IsUncertain(picture, chosen, group, palettes);
             if (uncertainPicture) uncertain++;
