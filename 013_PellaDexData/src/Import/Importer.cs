@@ -42,9 +42,6 @@ public static class Importer
         IProgress<ImportProgress>? progress = null,
         string? modernFonts = null)
     {
-        const string DirectionsFile = "directions.toml";
-        const string CombatSpritesFile = "combat-sprites.toml";
-
         void Report(double fraction, string step) => progress?.Report(new ImportProgress(Math.Clamp(fraction, 0, 1), step));
 
         string? folder = GameInstall.Resolve(source);
@@ -88,29 +85,29 @@ public static class Importer
         log.WriteLine($"Fonts: {FontImporter.ImportAll(folder, working)}");
         // Copied only when the folder exists; a path given but absent is skipped without a
         // message.
-        if (modernFonts is not null && Directory.Exists(modernFonts)) CopyTree(modernFonts, Path.Combine(working, "fonts"));
+        if (modernFonts is not null && Directory.Exists(modernFonts)) CopyTree(modernFonts, Path.Combine(working, FontImporter.FontFolder));
 
         // The pictures just written, drawn again at twice the size.
         log.WriteLine($"Pictures remade at 2x: {UpscaleImporter.UpscaleAll(working, (done, all) => Report(PicturesShare + UpscaleShare * done / Math.Max(1, all), "Drawing the pictures at twice the size"))}");
 
-        var exeBytes = File.ReadAllBytes(Path.Combine(folder, "Pax Imperia.exe"));
+        var exeBytes = File.ReadAllBytes(Path.Combine(folder, GameInstall.Executable));
 
         // The executable's own icon as icon.png at the top level; left out when there is none.
         var exeIcon = ExecutableIcon.Read(exeBytes);
         if (exeIcon is not null)
         {
-            using (var stream = File.Create(Path.Combine(working, "icon.png")))
+            using (var stream = File.Create(Path.Combine(working, ExecutableIcon.FileName)))
                 Png.PngWriter.Write(stream, exeIcon);
             log.WriteLine("Icon: the executable's");
         }
 
         string tables = Directory.CreateDirectory(Path.Combine(working, "tables")).FullName;
-        File.WriteAllText(Path.Combine(tables, DirectionsFile), Tables.DirectionTables.FromExecutable(exeBytes).ToToml());
-        log.WriteLine($"Tables: {DirectionsFile}");
+        File.WriteAllText(Path.Combine(tables, Tables.DirectionTables.FileName), Tables.DirectionTables.FromExecutable(exeBytes).ToToml());
+        log.WriteLine($"Tables: {Tables.DirectionTables.FileName}");
 
         var combat = ResourceFile.Load(Path.Combine(folder, "Image", "Combat.img"));
-        File.WriteAllText(Path.Combine(tables, CombatSpritesFile), Tables.SpriteRows.ToToml(Tables.SpriteRows.Measure(combat)));
-        log.WriteLine($"Tables: {CombatSpritesFile}");
+        File.WriteAllText(Path.Combine(tables, Tables.SpriteRows.FileName), Tables.SpriteRows.ToToml(Tables.SpriteRows.Measure(combat)));
+        log.WriteLine($"Tables: {Tables.SpriteRows.FileName}");
 
         // Where the pictures' share ends and the movies' begins.
         double moviesAt = PicturesShare + UpscaleShare;
