@@ -11,7 +11,7 @@ public static class UpscaleImporter
     // The pictures are scaled concurrently rather than one after another.
     public static int UpscaleAll(string outFolder, System.Action<int, int>? done = null)
     {
-        var art = System.IO.Path.Combine(outFolder, "art");
+        var art = System.IO.Path.Combine(outFolder, ArtImporter.ArtFolder);
         var files = System.IO.Directory.GetFiles(art, "*.png", System.IO.SearchOption.AllDirectories);
         var made = 0;
         System.Threading.Tasks.Parallel.ForEach(
