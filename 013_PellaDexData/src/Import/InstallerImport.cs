@@ -1,3 +1,4 @@
+using PellaDex.Data.Install;
 using PellaDex.Data.Installer;
 
 namespace PellaDex.Data.Import;
@@ -28,7 +29,7 @@ public static class InstallerImport
             progress?.Report(new ImportProgress(0, "Unpacking GOG's installer"));
             var gog = GogInstaller.Open(installer);
             log.WriteLine($"Unpacking {gog.Files.Count()} files from {installer}");
-            string dirname = Path.Combine(working, "Pax Imperia - Eminent Domain");
+            string dirname = Path.Combine(working, GameInstall.FolderName);
             gog.Extract(dirname, new UnpackProgress(progress, UnpackShare));
 
             // Unpacking takes the first 0.15 of the progress and the import the remaining 0.85.

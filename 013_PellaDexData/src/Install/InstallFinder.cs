@@ -47,7 +47,7 @@ public static class InstallFinder
         // Each root is tried as-is and with the game folder appended, since either may be the
         // tree. Resolve returning null drops the entry via OfType.
         var candidates = roots
-            .SelectMany(r => new[] { r, Path.Combine(r, "Pax Imperia - Eminent Domain") })
+            .SelectMany(r => new[] { r, Path.Combine(r, GameInstall.FolderName) })
             .Where(Directory.Exists)
             .Select(GameInstall.Resolve)
             .OfType<string>();
