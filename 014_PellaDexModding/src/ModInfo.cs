@@ -8,7 +8,7 @@ public sealed record ModInfo(ModManifest Manifest, string Folder)
 	string? _hash;
 
 	/// <summary>The mod's data folder, if it has one.</summary>
-	public string? DataFolder => Directory.Exists(Path.Combine(Folder, "data")) ? Path.Combine(Folder, "data") : null;
+	public string? DataFolder => Directory.Exists(Path.Combine(Folder, ModManifest.DataFolder)) ? Path.Combine(Folder, ModManifest.DataFolder) : null;
 
 	/// <summary>The mod's assembly, from the manifest.</summary>
 	public string? AssemblyPath =>
