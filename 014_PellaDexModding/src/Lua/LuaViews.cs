@@ -67,7 +67,7 @@ internal sealed class LuaViews
             // Called only to insist on game:give_money(player, amount). The game itself is not
             // used, and the amount is checked before the player.
             GameOf(a, 0, "give_money");
-            double amount = Numbers(a, 2, "give_money");
+            double amount = NumberOf(a, 2, "give_money");
             Sim.Game.GiveMoney(PlayerOf(a, 1, "give_money"), amount);
             return [];
         });
@@ -226,7 +226,7 @@ internal sealed class LuaViews
             ? handle
             : throw new LuaException("call the store's functions with ':' (game.store:get(key))");
 
-    private static double Numbers(LuaValue[] a, int i, string function)
+    private static double NumberOf(LuaValue[] a, int i, string function)
     {
         if (i >= a.Length || !a[i].IsNumber)
             throw new LuaException($"bad argument #{i} to '{function}' (number expected)");
