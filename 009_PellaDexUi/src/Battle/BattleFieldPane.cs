@@ -757,7 +757,7 @@ public sealed class BattleFieldPane : Pane
     {
         // Anything else gets −1, so MouseDown treats a right click on it as on another side's
         // thing.
-        return o is BattleShip site ? site.Owner : o is Orbital rescue ? rescue.Owner : -1;
+        return o is BattleShip ship ? ship.Owner : o is Orbital orbital ? orbital.Owner : -1;
     }
  
     #endregion
