@@ -196,22 +196,22 @@ public sealed class PlayerDesignScreen : Screen
 
         // Atmosphere boxes and their costs show only while physical trait 0 is off. When it is on,
         // chosen counts as 0.
-        var er = !_physical[0];
-        var useful = !_physical[1];
-        var chosen = er ? _atmospheres.Count(a => a) : 0;
+        var showAtmospheres = !_physical[0];
+        var showTemperatures = !_physical[1];
+        var chosen = showAtmospheres ? _atmospheres.Count(a => a) : 0;
         for (var i = 0; i < _atmospheres.Length; i++)
         {
             var pane = Window.Get(FirstAtmosphere + i);
-            pane.Visible = er; pane.Enabled = er;
+            pane.Visible = showAtmospheres; pane.Enabled = showAtmospheres;
             var cost = Window.Get<LabelPane>(FirstAtmosphereCost + i);
             // The highlighted cost is at index chosen - 1, clamped to 0. Three atmospheres light
             // index 2; none lights index 0.
-            cost.Visible = er; cost.Color = i == Math.Max(chosen - 1, 0) ? CostHighlight : CostPlain;
+            cost.Visible = showAtmospheres; cost.Color = i == Math.Max(chosen - 1, 0) ? CostHighlight : CostPlain;
         }
-        Window.Get(CostCaption).Visible = er;
-        for (var i = 0; i < _temperatures.Length; i++) { var box = Window.Get(FirstTemperature + i); box.Visible = useful; box.Enabled = useful; }
+        Window.Get(CostCaption).Visible = showAtmospheres;
+        for (var i = 0; i < _temperatures.Length; i++) { var box = Window.Get(FirstTemperature + i); box.Visible = showTemperatures; box.Enabled = showTemperatures; }
         var marker = Window.Get(Marker);
-        marker.Visible = useful;
+        marker.Visible = showTemperatures;
         // x = 395 + (temperature + 75) * 0.6, truncated; a temperature of 100 puts the marker at
         // 500.
         marker.Place(395 + (int)((_temperature + 75d) * 0.6), marker.Top, marker.Width, marker.Height);
