@@ -111,44 +111,44 @@ public sealed class ShipDesignScreen : Screen
 
     private void Figures()
     {
-        var game = Editing ?? _shown;
+        var design = Editing ?? _shown;
         var specials = Window.Get<ListBoxPane>(SpecialList);
         specials.Clear();
-        if (game is not null)
-            foreach (var component in game.Specials.Concat(game.Fighters))
+        if (design is not null)
+            foreach (var component in design.Specials.Concat(design.Fighters))
                 specials.Add(ComponentRow.Special(App.Assets, component, Local));
         Window.Get(SpecialLabel).Visible = specials.Rows.Count > 0;
         var culture = System.Globalization.CultureInfo.InvariantCulture;
         Window.Get<TextLinePane>(ClassLine).Text =
             Editing is { } e ? Game.Tables.ClassNames[e.Type] + Local.DesignCounters[e.Type].ToString(culture) + ":"
             : _shown is { } s ? s.ClassName + ":" : "";
-        Window.Get<TextLinePane>(SlotsLine).Text = game is null ? ""
-            : game.UsedSpace.ToString(culture) + "/" + game.Hull.Capacity.ToString(culture);
-        Window.Get<TextLinePane>(BuildPoints).Text = game is null ? ""
-            : game.BuildCost().ToString("#,0", culture);
-        Window.Get<TextLinePane>(Maintenance).Text = game is null ? ""
-            : Sim.Numerics.X87.ToInt(game.Upkeep()).ToString("#,0", culture);
+        Window.Get<TextLinePane>(SlotsLine).Text = design is null ? ""
+            : design.UsedSpace.ToString(culture) + "/" + design.Hull.Capacity.ToString(culture);
+        Window.Get<TextLinePane>(BuildPoints).Text = design is null ? ""
+            : design.BuildCost().ToString("#,0", culture);
+        Window.Get<TextLinePane>(Maintenance).Text = design is null ? ""
+            : Sim.Numerics.X87.ToInt(design.Upkeep()).ToString("#,0", culture);
     }
 
     // Marks each category button that holds a component with another picture and colour.
     private void Marks()
     {
-        var game = Editing;
-        if (game is null) return;
+        var design = Editing;
+        if (design is null) return;
         // Star to Special covers 26013 to 26023, including the unnamed mount buttons 26016 and
         // 26017. Since the loop starts at Star, the default arm is reached only by Special.
         for (var button = Star; button <= Special; button++)
         {
             bool armed = button switch
             {
-                _ when button >= Primary && button <= Point => game.ArcArmed(button - Primary),
-                Star => game.StarDrive is not null,
-                Tactical => game.TacticalDrive is not null,
-                Targeting => game.Targeting is not null,
-                ArmorButton => game.Quality != 0,
-                EcmButton => game.Ecm is not null,
-                ShieldButton => game.Shield is not null,
-                _ => game.Specials.Count > 0 || game.Fighters.Count > 0,
+                _ when button >= Primary && button <= Point => design.ArcArmed(button - Primary),
+                Star => design.StarDrive is not null,
+                Tactical => design.TacticalDrive is not null,
+                Targeting => design.Targeting is not null,
+                ArmorButton => design.Quality != 0,
+                EcmButton => design.Ecm is not null,
+                ShieldButton => design.Shield is not null,
+                _ => design.Specials.Count > 0 || design.Fighters.Count > 0,
             };
             var latch = Window.Get<ButtonPane>(button);
             latch.Picture = armed ? Delete : 26016;
