@@ -702,10 +702,10 @@ public sealed class UiApp
             }
             return;
         }
-        var game = Session;
+        var session = Session;
         // Game commands need a session and a screen from MainControl onward. Under a popup only
         // the speed and pause keys pass.
-        if (game == null || (int)Mode < (int)ScreenMode.MainControl
+        if (session == null || (int)Mode < (int)ScreenMode.MainControl
             || (Popup != null && command is not (UiCommand.SpeedUp or UiCommand.SlowDown or UiCommand.Pause)))
             return;
         switch (command)
@@ -729,20 +729,20 @@ public sealed class UiApp
             case UiCommand.SpeedUp or UiCommand.SlowDown or UiCommand.Pause:
                 // In a network game the speed belongs to the link, so these keys do nothing
                 // locally.
-                if (game.Link == null)
+                if (session.Link == null)
                 {
                     if (command == UiCommand.Pause) // Toggling: the timer keeps the speed it had.
                     {
-                        game.Clock.Paused = !game.Clock.Paused;
-                        Post(Assets.Strings.Get(new(75, game.Clock.Paused ? 17 : 18)));
+                        session.Clock.Paused = !session.Clock.Paused;
+                        Post(Assets.Strings.Get(new(75, session.Clock.Paused ? 17 : 18)));
                     }
                     else
                     {
                         // One step at a time, held within 0 to 6.
-                        int to = Math.Clamp(game.Clock.Speed + (command == UiCommand.SpeedUp ? 1 : -1), 0, 6);
+                        int to = Math.Clamp(session.Clock.Speed + (command == UiCommand.SpeedUp ? 1 : -1), 0, 6);
                         // Not saved: a speed changed from the keys lasts only this run.
                         Preferences.Set("GameSpeed", to, notify: false);
-                        game.Clock.SetSpeed(to);
+                        session.Clock.SetSpeed(to);
                         PostSpeed(to);
                     }
                 }
