@@ -190,14 +190,14 @@ public sealed class MapPane : Pane
   {
     if (OrderMode != 2 || session.Selection is not Fleet from ||
       from.Owner != session.Local || session.Game.RateAttack is not { } rate) return;
-    ISpaceObject? target2 = hoverObject switch
+    ISpaceObject? attacked = hoverObject switch
     {
       Fleet f when f.Owner != from.Owner => f,
       Planet { Colony: { } colony } planet when colony.Owner != from.Owner => planet,
       _ => null,
     };
     // No odds are drawn when the rating yields none.
-    if (target2 is null || rate(session.Game, from, target2) is not { } odds) return;
+    if (attacked is null || rate(session.Game, from, attacked) is not { } odds) return;
     // Example: odds 0.666 show as "67%". The colour below uses the unclamped odds.
     var text = string.Format(CultureInfo.InvariantCulture, "{0}%", Math.Round(Math.Clamp(odds, 0, 1) * 100));
     var color = odds >= 0.66 ? 22 : odds >= 0.33 ? 16 : 18;
