@@ -76,12 +76,12 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
         // Only a right click, with a battle and a selected ship, gives an order.
         if (Window?.RightButton != true || Field is not { Battle: { } battle } field || field.Selection.Count == 0) return;
         PlaySound(PellaDex.Audio.SoundIds.BattleAccepted[Random.Shared.Next(PellaDex.Audio.SoundIds.BattleAccepted.Length)]);
-        int LocalX = 3600 * (x - Left) / 150;
+        int worldX = 3600 * (x - Left) / 150;
         // A click 87 rows down gives field 2065, then world 3600.
-        int LocalY = (int)(2065 * (y - Top) / 87 * Up + 0.5);
+        int worldY = (int)(2065 * (y - Top) / 87 * Up + 0.5);
         // With no Send handler the order goes nowhere after the sound has played.
         field.Send?.Invoke(new PellaDex.Sim.Combat.BattleOrder(
-            PellaDex.Sim.Combat.BattleOrderKind.Move, battle.Id, -1, -1, LocalX, LocalY,
+            PellaDex.Sim.Combat.BattleOrderKind.Move, battle.Id, -1, -1, worldX, worldY,
             field.Selection.Select(s => s.Id).ToList()));
     }
     protected internal override void MouseMove(int x, int y, long now)
