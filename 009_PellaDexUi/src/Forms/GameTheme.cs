@@ -24,14 +24,14 @@ public static class GameTheme
         var art = new GameArt(assets.Files);
         var palette = assets.Palette(Palette);
         // At(40, 160) below needs this picture to be at least 161 pixels high.
-        var argsPane = art.Need("Main:44300");
+        var panel = art.Need("Main:44300");
         // This is also the CheckOn picture, and the store reads it only once.
-        var data = art.Need("Main:32133");
-        var save = ViewReader.Parse(assets.Views
+        var checkOn = art.Need("Main:32133");
+        var label = ViewReader.Parse(assets.Views
             .Get(ResourceType.View, 44300).Span)
             .Find(44315)?.Details as LabelDetails;
         // The heading colour is the one the label in view 44300 names.
-        var text = save?.Style.Color ?? 18;
+        var text = label?.Style.Color ?? 18;
         // C(255) requires the palette to hold at least 256 colours.
         Color C(int i) => Color.Of(palette.Colors[i]);
         BitmapText F(int i) => assets.Fonts.ForIndex(i);
@@ -47,20 +47,20 @@ public static class GameTheme
             Heading = C(text),
             ButtonText = C(17),
             ButtonPressedText = C(18),
-            Accent = data.At(data.Width / 2, data.Height / 2),
+            Accent = checkOn.At(checkOn.Width / 2, checkOn.Height / 2),
             // A translucent copy of the accent, laid over the item's cell.
-            Selection = data.At(data.Width / 2, data.Height / 2)
+            Selection = checkOn.At(checkOn.Width / 2, checkOn.Height / 2)
                 .WithAlpha(90),
-            Light = argsPane.At(40, 160),
-            Shade = argsPane.At(44, 152),
+            Light = panel.At(40, 160),
+            Shade = panel.At(44, 152),
             // The 2x backdrop is preferred. With neither edition present, the backdrop stays null.
             Backdrop = art.Get("Universe@2x:1") ?? art.Get("Universe:1"),
             Panel = Color.Rgb(18, 21, 32, 255),
             PanelFrame = Color.Rgb(128, 136, 156, 255),
             PanelShadow = Color.Rgb(0, 0, 0, 170),
-            Field = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3),
-            HeaderStrip = new Skin(argsPane.Crop(43, 15, 250, 18), 8, 3, 8, 3),
-            ListWell = new Skin(argsPane.Crop(45, 38, 232, 112), 3, 3, 3, 3),
+            Field = new Skin(panel.Crop(43, 15, 250, 18), 8, 3, 8, 3),
+            HeaderStrip = new Skin(panel.Crop(43, 15, 250, 18), 8, 3, 8, 3),
+            ListWell = new Skin(panel.Crop(45, 38, 232, 112), 3, 3, 3, 3),
             Button = new Skin(art.Need("Main:44501"), 9, 4, 4, 4),
             ButtonPressed = new Skin(art.Need("Main:44601"), 9, 4, 4, 4),
             // The basic tabs' own face
