@@ -34,15 +34,15 @@ public sealed class GameArt(DataFiles files) : IArtSource
         if (parts.Length == 2 && dir.Length > 0
             && dir.All(char.IsLetter) && parts[1].All(char.IsDigit))
         {
-            var atDefault = files.RootIndex(
+            var artRoot = files.RootIndex(
                 "art", dir.ToLowerInvariant(), parts[1] + ".png");
-            var atRequired = files.RootIndex(
+            var art2xRoot = files.RootIndex(
                 "art2x", dir.ToLowerInvariant(), parts[1] + ".png");
-            var args = atDefault;
+            var args = artRoot;
             // A 2x name finds nothing when no root holds the picture in
             // art2x, or when the root that does comes after the one holding
             // the ordinary picture.
-            var source = twoX && (atRequired < 0 || atRequired > args)
+            var source = twoX && (art2xRoot < 0 || art2xRoot > args)
                 ? ""
                 : files.Path(
                     twoX ? "art2x" : "art",
