@@ -38,11 +38,10 @@ public sealed class GameArt(DataFiles files) : IArtSource
                 "art", dir.ToLowerInvariant(), parts[1] + ".png");
             var art2xRoot = files.RootIndex(
                 "art2x", dir.ToLowerInvariant(), parts[1] + ".png");
-            var args = artRoot;
             // A 2x name finds nothing when no root holds the picture in
             // art2x, or when the root that does comes after the one holding
             // the ordinary picture.
-            var source = twoX && (art2xRoot < 0 || art2xRoot > args)
+            var source = twoX && (art2xRoot < 0 || art2xRoot > artRoot)
                 ? ""
                 : files.Path(
                     twoX ? "art2x" : "art",
