@@ -57,14 +57,12 @@ public sealed class ViewWindow
         // Negative growth is treated as none, so the window never shrinks below its base layout.
         int extraWidth = System.Math.Max(0, extra);
         int tallBy = System.Math.Max(0, extraHeight);
-        WideLayout stretch = layout;
         Extra = extraWidth;
         ExtraHeight = tallBy;
-        Stretch = stretch;
+        Stretch = layout;
         foreach (Pane pane in Panes(Root))
         {
-            Pane current = pane;
-            (int left, int top, int width, int height) = current.Original ??= (pane.Left, pane.Top, pane.Width, pane.Height);
+            (int left, int top, int width, int height) = pane.Original ??= (pane.Left, pane.Top, pane.Width, pane.Height);
             WideLayout panelayout = LayoutFor(pane) ?? layout;
             (int, int) offset = layout.For(left - Root.Left, width, Extra);
             int shift = offset.Item1;
