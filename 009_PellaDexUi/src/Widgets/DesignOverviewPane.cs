@@ -40,7 +40,6 @@ public sealed class DesignOverviewPane : Pane
         int ox = Left, oy = Top;
         var small = Assets.Fonts.ForIndex(1);   // DESIGN_OVERVIEW_FONT
         var big = Assets.Fonts.ForIndex(3);   // DESIGN_TITLE_FONT
-        var invariant = _invariant;
 
         void Text(string text, int x, int line) => small.Draw(
             target, text, ox + x, oy + line, 0, TextAlign.Left, ValueColor);
@@ -67,9 +66,9 @@ public sealed class DesignOverviewPane : Pane
         big.Draw(target, S(26000, design.Type + 27), ox + 70, oy + 13,
                  1, TextAlign.Left, ValueColor);
         // Without a catalogue the strength cannot be summed and reads "0".
-        small.Draw(target, TechById is { } catalogue ? design.Strength(catalogue).ToString(invariant) : "0",
+        small.Draw(target, TechById is { } catalogue ? design.Strength(catalogue).ToString(_invariant) : "0",
                    ox + 245, oy + 13, 0, TextAlign.Left, ValueColor);
-        small.Draw(target, design.MaxStructure.ToString(invariant), ox + 70, oy + 49, 0, TextAlign.Left, ValueColor);
+        small.Draw(target, design.MaxStructure.ToString(_invariant), ox + 70, oy + 49, 0, TextAlign.Left, ValueColor);
 
         // Interstellar drive — its rating.
         string suffix = S(109, 2);
@@ -77,7 +76,7 @@ public sealed class DesignOverviewPane : Pane
         if (star is not null)
         {
             Text(S(OverviewList, 20), 15, 86);
-            Text(star.Tech.DriveRating.ToString(invariant), 70, 86);
+            Text(star.Tech.DriveRating.ToString(_invariant), 70, 86);
         }
         else
         {
@@ -93,9 +92,9 @@ public sealed class DesignOverviewPane : Pane
         if (tactical is not null)
         {
             Text(S(OverviewList, 22), 15, 123);
-            Text(tactical.Tech.CombatSpeed.ToString(invariant), 70, 123);
+            Text(tactical.Tech.CombatSpeed.ToString(_invariant), 70, 123);
             Text(S(OverviewList, 23), 15, 138);
-            Text("+" + tactical.Tech.DefenseBonus.ToString(invariant) + suffix, 70, 138);
+            Text("+" + tactical.Tech.DefenseBonus.ToString(_invariant) + suffix, 70, 138);
         }
         else
         {
@@ -112,8 +111,8 @@ public sealed class DesignOverviewPane : Pane
             // A shield with zero capacity shows its percentage behind caption 1 of list 70. Any
             // other shield shows its capacity behind caption 2.
             string percentage = shield.Tech.ShieldCapacity == 0
-                ? S(70, 1) + shield.Tech.ShieldPercent.ToString(invariant) + suffix
-                : S(70, 2) + shield.Tech.ShieldCapacity.ToString(invariant);
+                ? S(70, 1) + shield.Tech.ShieldPercent.ToString(_invariant) + suffix
+                : S(70, 2) + shield.Tech.ShieldCapacity.ToString(_invariant);
             Text(percentage, 180, 49);
         }
         else
@@ -126,7 +125,7 @@ public sealed class DesignOverviewPane : Pane
         // ECM computer.
         var ecm = design.Ecm;
         Text(ecm is null ? Empty
-            : S(OverviewList, 23) + " +" + ecm.Tech.EcmStrength.ToString(invariant) + suffix,
+            : S(OverviewList, 23) + " +" + ecm.Tech.EcmStrength.ToString(_invariant) + suffix,
             179, 86);
         Caption(29, 169, 71, design.Ecm is not null);
 
@@ -136,9 +135,9 @@ public sealed class DesignOverviewPane : Pane
         {
             Text(S(OverviewList, 27), 179, 123);
             Text(S(OverviewList, 28), 179, 138);
-            Text("+" + targeting.Tech.SensorAccuracy.ToString(invariant) + suffix, 228, 123);
+            Text("+" + targeting.Tech.SensorAccuracy.ToString(_invariant) + suffix, 228, 123);
             int tracked = Tracked(targeting.Tech);
-            Text(tracked.ToString(invariant), 228, 138);
+            Text(tracked.ToString(_invariant), 228, 138);
         }
         else
         {
