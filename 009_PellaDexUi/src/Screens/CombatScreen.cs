@@ -212,7 +212,7 @@ public sealed class CombatScreen : Screen
                 Show(id, id != FighterControls && (count > 1 || id != FormationControls));
 
         // Only the low byte of the total counts, so 256 operational fighters read as 0.
-        int fighters = Enumerable.Sum(_field.Selection, s => s.Ship.Fighters.Sum(b => (int)b.Operational)) & 0xff;
+        int fighters = Enumerable.Sum(_field.Selection, s => s.Ship.Fighters.Sum(b => b.Operational)) & 0xff;
         Show(FighterControls, fighters != 0);                     // One fighter bay is enough to command
         Window.Get<WrappedTextPane>(Prompt).Text = "";
     }
