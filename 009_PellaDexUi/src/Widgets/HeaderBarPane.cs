@@ -85,7 +85,7 @@ public sealed class HeaderBarPane : Pane
             bool lit = index == Selected; 
             if (lit) 
             target.FillRect(tx, cell.Top, tw, cell.Height, cell.Color); 
-            BitmapText font = Assets.Fonts.ForIndex((int)cell.Font);
+            BitmapText font = Assets.Fonts.ForIndex(cell.Font);
             // Align 1 centres, align 2 right-aligns with a 2 pixel inset, and anything else
             // left-aligns with a 2 pixel inset.
             int x = cell.Align switch { 
@@ -95,7 +95,7 @@ public sealed class HeaderBarPane : Pane
             }; 
             int baseline = TextPlacement.Baseline(font, cell.Style, cell.Top + cell.Height);
             font.Draw(target, Assets.Strings.Get(cell.Text), x, baseline,
-                (int)cell.Style, (int)cell.Align, lit ? cell.SelectedColor : cell.Color, 0); 
+                cell.Style, cell.Align, lit ? cell.SelectedColor : cell.Color, 0); 
         } 
     } 
 } 

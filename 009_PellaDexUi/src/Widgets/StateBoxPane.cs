@@ -83,6 +83,6 @@ public sealed class StateBoxPane : Pane
         var font = Assets.Fonts.ForIndex(1);
         var baseline = TextPlacement.Baseline(font, Details.Style, Top + Height);
         font.Draw(target, Assets.Strings.Get(Details.Text), Left + 20, baseline,
-            (int)Details.Style, 0, Enabled ? Details.Color : Details.DisabledColor);
+            Details.Style, 0, Enabled ? Details.Color : Details.DisabledColor);
     }
 }
