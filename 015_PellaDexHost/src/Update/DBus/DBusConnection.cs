@@ -44,7 +44,7 @@ internal sealed class DBusConnection : IDisposable
         // the connection owns it.
         try
         {
-            await socket.ConnectAsync((System.Net.EndPoint)EndPoint(address), cancel).ConfigureAwait(false);
+            await socket.ConnectAsync(EndPoint(address), cancel).ConfigureAwait(false);
 
             var connection = new DBusConnection(socket);
             await connection.AuthenticateAsync(cancel).ConfigureAwait(false);
