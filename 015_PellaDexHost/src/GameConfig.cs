@@ -28,7 +28,7 @@ internal static class GameConfig
             });
             var root = document.RootElement;
             // A missing, non-string or blank address counts as none.
-            var card = root.TryGetProperty("publicLobby", out var lobby) && lobby.ValueKind == JsonValueKind.String
+            var publicLobby = root.TryGetProperty("publicLobby", out var lobby) && lobby.ValueKind == JsonValueKind.String
                 && lobby.GetString() is { } text && text.Trim().Length > 0
                 ? text.Trim() : null;
             var hosts = root.TryGetProperty("lanHosts", out var networks) && networks.ValueKind == JsonValueKind.Array
@@ -39,7 +39,7 @@ internal static class GameConfig
                 ? address.GetString() : null;
             // The check runs after trimming, so the old default with spaces around it is also read
             // as none.
-            return (card == OldDefaultLobby ? null : card, hosts, feed);
+            return (publicLobby == OldDefaultLobby ? null : publicLobby, hosts, feed);
         }
         catch (Exception error) when (error is JsonException or IOException)
         {
