@@ -101,7 +101,7 @@ internal sealed class Updater : IDisposable
             _installing = Task.Run(async () =>
             {
                 await FlatpakPortal.UpdateAsync(
-                    path => Downloaded(release, path),
+                    percent => Downloaded(release, percent),
                     token).ConfigureAwait(false);
 
                 // Under _gate because Follow reads _installed on the frame thread.
@@ -146,10 +146,10 @@ internal sealed class Updater : IDisposable
         CancellationToken cancel = _cancel.Token;
         _progress = 0;
         SetStatus($"Downloading PellaDex {release.Version}... {0}%");
-        var country = new DownloadProgress(percent => Downloaded(release, percent));
+        var progress = new DownloadProgress(percent => Downloaded(release, percent));
         _installing = Task.Run(async () =>
         {
-            string downloaded = await UpdateInstaller.DownloadAsync(_http, release, _folder, country, cancel).ConfigureAwait(false);
+            string downloaded = await UpdateInstaller.DownloadAsync(_http, release, _folder, progress, cancel).ConfigureAwait(false);
             // Checked between steps so that a cancel arriving during the download stops before
             // Swap touches the install folder.
             cancel.ThrowIfCancellationRequested();
