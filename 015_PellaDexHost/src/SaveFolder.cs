@@ -81,9 +81,9 @@ internal sealed class SaveFolder : ISaveGames
             using (FileStream stream = File.OpenRead(path))
             {
                 // A mods chunk answers directly and is never cached.
-                if (SaveFile.ReadMods(stream) is { } incompatible)
+                if (SaveFile.ReadMods(stream) is { } mods)
                 {
-                    return incompatible;
+                    return mods;
                 }
             }
 
@@ -183,17 +183,17 @@ internal sealed class SaveFolder : ISaveGames
     /// <summary>An original save, brought in as a session: the game, its current star and its selection.</summary>
     private SavedSession FromOriginal(Stream file)
     {
-        (Game game, int star, int selectionId) reachedAt;
+        (Game game, int star, int selectionId) loaded;
         try
         {
-            reachedAt = OriginalSave.Load(file, launcher.Tables, new ComputerPlayer());
+            loaded = OriginalSave.Load(file, launcher.Tables, new ComputerPlayer());
         }
         catch (Exception e) when (e is not OutOfMemoryException and not InvalidDataException)
         {
             throw new InvalidDataException(e.Message, e);
         }
 
-        Game game = reachedAt.game;
+        Game game = loaded.game;
         launcher.Mods.Resume(game);
 
         // Find the selection by its id, in whatever group the game kept it: a star, a planet beside one,
@@ -203,16 +203,16 @@ internal sealed class SaveFolder : ISaveGames
         // and earlier stars win.
         foreach (Star star in game.Universe.Stars)
         {
-            selection ??= star.ObjectId == reachedAt.selectionId ? star : null;
-            selection ??= star.Planets.FirstOrDefault(p => p.ObjectId == reachedAt.selectionId);
-            selection ??= star.Fleets.FirstOrDefault(f => f.ObjectId == reachedAt.selectionId);
-            selection ??= star.Wormholes.FirstOrDefault(w => w.ObjectId == reachedAt.selectionId);
+            selection ??= star.ObjectId == loaded.selectionId ? star : null;
+            selection ??= star.Planets.FirstOrDefault(p => p.ObjectId == loaded.selectionId);
+            selection ??= star.Fleets.FirstOrDefault(f => f.ObjectId == loaded.selectionId);
+            selection ??= star.Wormholes.FirstOrDefault(w => w.ObjectId == loaded.selectionId);
         }
 
         return new SavedSession()
         {
             Game = game,
-            CurrentStar = Math.Clamp(reachedAt.star, 0, game.Universe.Stars.Count - 1),
+            CurrentStar = Math.Clamp(loaded.star, 0, game.Universe.Stars.Count - 1),
             Selection = selection,
             LastDesignSlot = -1,
             DomesticFilters = [true, true, true, true, true],
