@@ -266,7 +266,7 @@ public sealed class BattleFieldPane : Pane
         foreach (var effect in battle.ShipEffects)
             DrawEffect(target, effect);
 
-        for (int side = 0; side < 16; side++)
+        for (int side = 0; side < PellaDex.Sim.Combat.Battle.Players; side++)
         {
             // The count check skips the visibility query for sides with no mines. Mines the local
             // side cannot see are still drawn, tinted with colour 0.
@@ -298,7 +298,7 @@ public sealed class BattleFieldPane : Pane
  
         // Then the orbitals and the fighters of each side.
 
-        for (int side = 0; side < 16; side++)
+        for (int side = 0; side < PellaDex.Sim.Combat.Battle.Players; side++)
         {
             foreach (var orbital in battle.Orbitals[side])
                 DrawOrbital(target, orbital);
@@ -590,7 +590,7 @@ public sealed class BattleFieldPane : Pane
     {
         // ToDictionary throws on a repeated Id, so ship Ids must be unique across all sixteen
         // sides.
-        var byID = Enumerable.Range(0, 16).SelectMany(p => b.Ships[p]).ToDictionary(s => s.Id);
+        var byID = Enumerable.Range(0, PellaDex.Sim.Combat.Battle.Players).SelectMany(p => b.Ships[p]).ToDictionary(s => s.Id);
 
         // Ships are drawn cell by cell, column after column, over the visible columns.
 
@@ -730,7 +730,7 @@ public sealed class BattleFieldPane : Pane
  
         // Sides are searched 0 to 15, ships before orbitals, and the first hit wins. A hit needs a
         // distance below half the radius or size.
-        for (int side = 0; side < 16; side++)
+        for (int side = 0; side < PellaDex.Sim.Combat.Battle.Players; side++)
         {
             foreach (var ship in battle.Ships[side])
                 if (!ship.Dead && Distance(ship, at) < ship.Radius >> 1)

@@ -27,7 +27,7 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
         {
             var pip = Assets.Pictures(PellaDex.Ui.ImageSet.Combat).Get(20000);
             // Owners 0 to 15 are read, so Ships, Orbitals and Fighters each need 16 lists.
-            for (int owner = 0; owner < 16; owner++)
+            for (int owner = 0; owner < PellaDex.Sim.Combat.Battle.Players; owner++)
             {
                 var relation = BattleArt.Relation(session.Game.Players, session.Local.Index, owner);
                 // Dead ships are skipped, but every orbital is drawn.
