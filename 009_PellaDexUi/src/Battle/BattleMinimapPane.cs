@@ -14,7 +14,7 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
     const double Up = 1.743446795;
     public PellaDex.Ui.GameSession? Session { get; set; }
     public BattleFieldPane? Field { get; set; }
-    (int mx, int my) ToMap(int fx, int fy) => (150 * fx / 3600 + Left, 87 * fy / 2065 + Top);
+    (int mx, int my) ToMap(int fx, int fy) => (150 * fx / BattleFieldPane.FieldWidth + Left, 87 * fy / BattleFieldPane.FieldHeight + Top);
     (int mx, int my) ToMapWorld(int x, int y) => ToMap(x, (int)(y * 0.573576436351046 + 0.5));
     protected override void Draw(PellaDex.Render.Framebuffer target)
     {
@@ -59,7 +59,7 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
             var (ix, iy) = ToMap(Field.ScrollX, Field.ScrollY);
             // A 423-high field gives 87 * 423 / 2065 = 17 rows, and any other height gives 14.
             // MouseMove must use the same rule.
-            var indicatorH = 87 * (Field.Height == 423 ? 423 : 334) / 2065;
+            var indicatorH = 87 * (Field.Height == BattleFieldPane.FullHeight ? BattleFieldPane.FullHeight : 334) / BattleFieldPane.FieldHeight;
             const int indicatorW = 25;
             // Edges end at size - 1, so the box is exactly 25 by indicatorH.
             target.DrawLine(ix, iy, ix + indicatorW - 1, iy, 18);
@@ -76,9 +76,9 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
         // Only a right click, with a battle and a selected ship, gives an order.
         if (Window?.RightButton != true || Field is not { Battle: { } battle } field || field.Selection.Count == 0) return;
         PlaySound(PellaDex.Audio.SoundIds.BattleAccepted[Random.Shared.Next(PellaDex.Audio.SoundIds.BattleAccepted.Length)]);
-        int worldX = 3600 * (x - Left) / 150;
+        int worldX = BattleFieldPane.FieldWidth * (x - Left) / 150;
         // A click 87 rows down gives field 2065, then world 3600.
-        int worldY = (int)(2065 * (y - Top) / 87 * Up + 0.5);
+        int worldY = (int)(BattleFieldPane.FieldHeight * (y - Top) / 87 * Up + 0.5);
         // With no Send handler the order goes nowhere after the sound has played.
         field.Send?.Invoke(new PellaDex.Sim.Combat.BattleOrder(
             PellaDex.Sim.Combat.BattleOrderKind.Move, battle.Id, -1, -1, worldX, worldY,
@@ -88,11 +88,11 @@ public sealed class BattleMinimapPane(PellaDex.Data.Views.ViewNode node, int lef
     {
         if (Window?.RightButton == true || Field is not { } field) return;
         var indicatorW = 25;
-        var indicatorH = 87 * (field.Height == 423 ? 423 : 334) / 2065;
+        var indicatorH = 87 * (field.Height == BattleFieldPane.FullHeight ? BattleFieldPane.FullHeight : 334) / BattleFieldPane.FieldHeight;
         // This centres the box on the cursor, 25 / 2 = 12 columns left.
         var boxX = x - Left - indicatorW / 2;
         var boxY = y - Top - indicatorH / 2;
         // These are field coordinates, so no Up factor applies here.
-        field.ScrollTo(3600 * boxX / 150, 2065 * boxY / 87);
+        field.ScrollTo(BattleFieldPane.FieldWidth * boxX / 150, BattleFieldPane.FieldHeight * boxY / 87);
     }
 }
