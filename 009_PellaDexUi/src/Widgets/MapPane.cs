@@ -179,7 +179,7 @@ public sealed class MapPane : Pane
       case 3:
         // Fits the same planets the scout order in SystemOrder accepts: uncolonised and not class
         // 5.
-        cursor.Show(hoverObject is Planet scout && scout.Colony is null && scout.Class != 5
+        cursor.Show(hoverObject is Planet scout && scout.Colony is null && scout.Class != PlanetClass.Gas
           ? 230 : 290);
         break;
     }
@@ -375,7 +375,7 @@ public sealed class MapPane : Pane
         Give(FleetOrderKind.Move, FleetOrder.To(other));
         return true;
       case Planet planet when OrderMode == 3:
-        if (planet.Colony is not null || planet.Class == 5) return false;
+        if (planet.Colony is not null || planet.Class == PlanetClass.Gas) return false;
         Give(FleetOrderKind.Colonize, FleetOrder.To(planet));
         return true;
       case Planet planet when OrderMode == 2:
