@@ -22,17 +22,17 @@ internal static class KeyMap
     public static UiKey? ToUiKey(uint key)
         => key switch
         {
-            1073741904 => Left,
-            1073741903 => Right,
-            1073741906 => Up,
-            1073741905 => Down,
-            1073741898 => Home,
-            1073741901 => End,
-            8 => Backspace,
-            127 => Delete,
-            13 or 1073741912 => Return,
-            9 => Tab,
-            27 => Escape,
+            Sdl.Sdl.KeyLeft => Left,
+            Sdl.Sdl.KeyRight => Right,
+            Sdl.Sdl.KeyUp => Up,
+            Sdl.Sdl.KeyDown => Down,
+            Sdl.Sdl.KeyHome => Home,
+            Sdl.Sdl.KeyEnd => End,
+            Sdl.Sdl.KeyBackspace => Backspace,
+            Sdl.Sdl.KeyDelete => Delete,
+            Sdl.Sdl.KeyReturn or Sdl.Sdl.KeyPadEnter => Return,
+            Sdl.Sdl.KeyTab => Tab,
+            Sdl.Sdl.KeyEscape => Escape,
             _ => null,
         };
 
@@ -78,7 +78,7 @@ internal static class KeyMap
             '-' or 1073741891 => SlowDown,
             '=' or 1073741892 => SpeedUp,
             '\\' or 1073741893 => Pause,
-            27 => GameOptions,
+            Sdl.Sdl.KeyEscape => GameOptions,
             '`' => UiCommand.Console,
             _ => null,
         };
