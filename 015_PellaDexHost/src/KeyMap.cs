@@ -10,13 +10,6 @@ namespace PellaDex.Host;
 internal static class KeyMap
 {
     /// <summary>
-    /// Modifier masks tested against the mod argument of ToCommand; either bit of a pair is enough
-    /// to count.
-    /// </summary>
-    private const ushort ctrl = 0x00C0;
-    private const ushort alt = 0x0300;
-
-    /// <summary>
     /// Only editing and navigation keys map here; every other key gives null.
     /// </summary>
     public static UiKey? ToUiKey(uint key)
@@ -40,7 +33,7 @@ internal static class KeyMap
     {
         // Alt is tested before Ctrl, so a key held with both goes through the Alt table. An
         // unlisted combination returns null instead of falling through to the plain keys.
-        if ((mod & alt) != 0)
+        if ((mod & Sdl.Sdl.ModAlt) != 0)
         {
             // Character literals compare as their code against the keycode.
             return key switch
@@ -51,7 +44,7 @@ internal static class KeyMap
             };
         }
 
-        if ((mod & ctrl) != 0)
+        if ((mod & Sdl.Sdl.ModCtrl) != 0)
         {
             return key switch
             {
