@@ -155,7 +155,7 @@ internal sealed record HostOptions
 	{
 		if (text == "Escape")
 		{
-			return KeyMap.ToCommand(27, 0);
+			return KeyMap.ToCommand(Sdl.Sdl.KeyEscape, 0);
 		}
 
 		if (text.StartsWith("Ctrl+", StringComparison.Ordinal))
@@ -165,7 +165,7 @@ internal sealed record HostOptions
 			if (ParseKey(text[5..]) is { } inner
 				&& int.TryParse(text.AsSpan(6), CultureInfo.InvariantCulture, out var n))
 			{
-				return KeyMap.ToCommand((uint)(1073741881 + n), 192);
+				return KeyMap.ToCommand((uint)(1073741881 + n), Sdl.Sdl.ModCtrl);
 			}
 		}
 
