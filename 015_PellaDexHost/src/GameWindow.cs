@@ -232,7 +232,7 @@ internal static class GameWindow
                 if (!app.FormsHaveFocus && KeyMap.ToCommand(ev.Key, ev.KeyMod) is { } command)
                     app.Command(command);
                 if (KeyMap.ToUiKey(ev.Key) is { } key)
-                    app.Key(key, (ev.KeyMod & 3) != 0, now);
+                    app.Key(key, (ev.KeyMod & Sdl.Sdl.ModShift) != 0, now);
                 break;
             case EventType.TextInput:
                 app.Typed(Sdl.Sdl.TextOf(in ev), now);

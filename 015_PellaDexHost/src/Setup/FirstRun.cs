@@ -108,7 +108,7 @@ internal static class FirstRun
 
                     case EventType.KeyDown:
                         if (KeyMap.ToUiKey(ev.Key) is { } key)
-                            app.Key(key, (ev.KeyMod & 3) != 0); // either shift key
+                            app.Key(key, (ev.KeyMod & Sdl.Sdl.ModShift) != 0); // either shift key
                         break;
 
                     case EventType.TextInput:
