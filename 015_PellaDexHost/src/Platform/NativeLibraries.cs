@@ -27,7 +27,7 @@ internal static class NativeLibraries
     }
 
     private static nint ResolveSdl(string name, Assembly assembly, DllImportSearchPath? searchPath)
-        => name == "SDL3" ? Load(SdlFileName()) : 0;
+        => name == Sdl.Sdl.LibraryName ? Load(SdlFileName()) : 0;
 
     private static nint ResolveFfmpeg(string name, Assembly assembly, DllImportSearchPath? searchPath)
     {
