@@ -164,12 +164,12 @@ public sealed partial class Game
 			bucket.Clear();
 		for (var step = 0; ; step++)
 		{
-			for (var i = 0; i < ThinkingSubSteps; i++)
+			for (var i = 0; i < Battle.Players; i++)
 			{
 				if (battle.Commanders[i] is { } commander)
 					ForceThink(battle, commander);
 			}
-			for (var p = 0; p < ThinkingSubSteps; p++)
+			for (var p = 0; p < Battle.Players; p++)
 			{
 				// The list is copied because Leave and ShipDies remove ships from this same bucket
 				// while it is walked.
@@ -218,7 +218,7 @@ public sealed partial class Game
 		// Effects still playing out mean the battle is not settled yet.
 		if (battle.OrbitalEffects.Count > 0 || battle.ShipEffects.Count > 0)
 			return false;
-		for (var p = 0; p < ThinkingSubSteps; p++)
+		for (var p = 0; p < Battle.Players; p++)
 		{
 			foreach (var ship in battle.Ships[p])
 			{
@@ -236,7 +236,7 @@ public sealed partial class Game
 			{
 				// An orbital keeps the fight going only while it can do damage and some side at
 				// war with it still has ships.
-				if (Enumerable.Range(0, ThinkingSubSteps).Any(i => AtWar(p, i) && battle.Ships[i].Count > 0)
+				if (Enumerable.Range(0, Battle.Players).Any(i => AtWar(p, i) && battle.Ships[i].Count > 0)
 					&& orbital.Damage(Tables.Tech) > 0)
 					return false;
 			}
@@ -252,7 +252,7 @@ public sealed partial class Game
 	/// <summary>Ends a battle that cannot be won by bringing both sides off alive.</summary>
 	private void WithdrawAll(Battle battle)
 	{
-		for (var p = 0; p < ThinkingSubSteps; p++)
+		for (var p = 0; p < Battle.Players; p++)
 		{
 			foreach (var ship in battle.Ships[p].ToList())
 				Leave(battle, ship);
@@ -288,13 +288,13 @@ public sealed partial class Game
 			var score = Score(o, bonus);
 			if (score > best) { pick = o; best = score; }
 		}
-		for (int i = 0; i < ThinkingSubSteps; i++)
+		for (int i = 0; i < Battle.Players; i++)
 		{
 			if (i != p && AtWar(p, i))
 				foreach (var ship in battle.Ships[i])
 					Consider(ship, ship.Dead ? 0 : 2 * ship.Ship.Strength(Tables.Tech));
 		}
-		for (int i = 0; i < ThinkingSubSteps; i++)
+		for (int i = 0; i < Battle.Players; i++)
 		{
 			if (i != p && AtWar(p, i))
 				foreach (var o in battle.Orbitals[i])
@@ -343,7 +343,7 @@ public sealed partial class Game
 	/// <summary>An orbital fires at the first ship of the first side it is at war with.</summary>
 	private void OrbitalStep(Battle battle, Orbital orbital)
 	{
-		for (int i = 0; i < ThinkingSubSteps; i++)
+		for (int i = 0; i < Battle.Players; i++)
 		{
 			if (AtWar(orbital.Owner, i) && battle.Ships[i].Count > 0)
 			{
@@ -504,7 +504,7 @@ public sealed partial class Game
 	/// above the colony's bands fall.</summary>
 	private void PostStep(Battle battle)
 	{
-		for (int i = 0; i < ThinkingSubSteps; i++)
+		for (int i = 0; i < Battle.Players; i++)
 		{
 			// A target that is gone ends the action toward it.
 			foreach (var ship in battle.Ships[i])
@@ -549,7 +549,7 @@ public sealed partial class Game
 	/// <summary>All the ships gone: finish. Otherwise finish when only one side is left.</summary>
 	private bool BattleOver(Battle battle)
 	{
-		if (Enumerable.Range(0, ThinkingSubSteps).All(p => battle.Ships[p].Count == 0))
+		if (Enumerable.Range(0, Battle.Players).All(p => battle.Ships[p].Count == 0))
 			return true;
 		return OneSideLeft(battle);
 	}
@@ -564,14 +564,14 @@ public sealed partial class Game
 		var bands = Bands(battle.Planet?.Colony);
 		// The planet's owner still counts as a side while it has bands left, even with nothing
 		// else in the fight.
-		if (Enumerable.Range(0, ThinkingSubSteps).Count(p =>
+		if (Enumerable.Range(0, Battle.Players).Count(p =>
 			(owner == p && bands >= 0)
 				|| battle.Ships[p].Count > 0 || battle.Orbitals[p].Count > 0
 				|| battle.Shots[p].Count > 0 || battle.Missiles[p].Count > 0
 				|| battle.Fighters[p].Count > 0) >= 2)
 			return false;
 		GiveExperience(battle);
-		foreach (var ship in Enumerable.Range(0, ThinkingSubSteps).SelectMany(p => battle.Ships[p]))
+		foreach (var ship in Enumerable.Range(0, Battle.Players).SelectMany(p => battle.Ships[p]))
 		{
 			ship.Fleet.Retreating = false;
 			Release(ship.Fleet);
@@ -582,7 +582,7 @@ public sealed partial class Game
 	/// <summary>Every surviving ship of a side with a commander shares that side's kills.</summary>
 	private static void GiveExperience(Battle battle)
 	{
-		for (var p = 0; p < ThinkingSubSteps; p++)
+		for (var p = 0; p < Battle.Players; p++)
 			if (battle.Commanders[p] is { } commander)
 			{
 				var ships = battle.Ships[p].Count;
@@ -613,7 +613,7 @@ public sealed partial class Game
 			ship.Ship.InBattle = false;
 		}
 		// A battle that is cut off gets this far with its ships still in their buckets.
-		foreach (var ship in Enumerable.Range(0, ThinkingSubSteps).SelectMany(p => battle.Ships[p]))
+		foreach (var ship in Enumerable.Range(0, Battle.Players).SelectMany(p => battle.Ships[p]))
 		{
 			if (ship.Fleet.InCombat)
 				Release(ship.Fleet);

@@ -207,7 +207,7 @@ public sealed partial class Game
         {
             Spread(X87.ToInt(Orbit.Wrap(Direction(ship.X, ship.Y, MineFieldCorner, MineFieldCorner) + 15.0) * 0.03333333333333333 + 0.5) % 12, 10, 5, 3, 3);
         }
-        for (int player = 0; player < ThinkingSubSteps; player++)
+        for (int player = 0; player < Battle.Players; player++)
         {
             if (player == ship.Owner || !AtWar(ship.Owner, player)) continue;
             foreach (var enemy in battle.Ships[player].Where(e => !e.Dead)) Weigh(enemy.X, enemy.Y, enemy.Ship.Type + 2);
@@ -251,7 +251,7 @@ public sealed partial class Game
     {
         if (!OrbitalActs(orbital) || orbital.Tracked.Count == orbital.TrackLimit || orbital.Dead) return;
         BattleShip? best = null; int bestScore = 0;
-        for (int p = 0; p < ThinkingSubSteps; p++) if (AtWar(orbital.Owner, p))
+        for (int p = 0; p < Battle.Players; p++) if (AtWar(orbital.Owner, p))
             foreach (var ship in battle.Ships[p])
             {
                 if (orbital.Tracked.Contains(ship) || ship.Dead) continue;
@@ -272,7 +272,7 @@ public sealed partial class Game
             if (structure.Reload[2] <= 0)
             {
                 BattleObject? target = null; int best = 0;
-                for (int p = 0; p < ThinkingSubSteps; p++)
+                for (int p = 0; p < Battle.Players; p++)
                     if (AtWar(orbital.Owner, p))
                         foreach (var o in battle.Missiles[p].Cast<BattleObject>().Concat(battle.Fighters[p]))
                         {
@@ -450,10 +450,10 @@ public sealed partial class Game
         // A target id maps back to a ship or an orbital only.
         BattleObject? target = order.TargetId == -1 ? null
             : (BattleObject?)FindBattleShip(battle, order.TargetId)
-              ?? Enumerable.Range(0, ThinkingSubSteps).SelectMany(p => battle.Orbitals[p]).FirstOrDefault(o => o.Id == order.TargetId);
+              ?? Enumerable.Range(0, Battle.Players).SelectMany(p => battle.Orbitals[p]).FirstOrDefault(o => o.Id == order.TargetId);
         if (order.OrbitalId != -1)
         {
-            var orbital = Enumerable.Range(0, ThinkingSubSteps).SelectMany(p => battle.Orbitals[p]).FirstOrDefault(o => o.Id == order.OrbitalId);
+            var orbital = Enumerable.Range(0, Battle.Players).SelectMany(p => battle.Orbitals[p]).FirstOrDefault(o => o.Id == order.OrbitalId);
             if (orbital is not null && (order.TargetId == -1 || target is not null))
                 OrderOrbital(battle, orbital, (int)order.Kind, target);
             return;
@@ -500,7 +500,7 @@ public sealed partial class Game
 
     private static BattleShip? FindBattleShip(Battle battle, int id)
     {
-        for (int p = 0; p < ThinkingSubSteps; p++)
+        for (int p = 0; p < Battle.Players; p++)
         {
             var ship = battle.Ships[p].FirstOrDefault(s => s.Id == id);
             if (ship is not null) return ship;

@@ -259,7 +259,7 @@ public sealed partial class Game
     /// </summary>
     private static void CarrierGone(Battle battle, BattleObject carrier)
     {
-        for (int o = 0; o < ThinkingSubSteps; o++)
+        for (int o = 0; o < Battle.Players; o++)
         {
             // Docked craft are removed first, so the loop below only unlinks craft in flight.
             battle.Fighters[o].RemoveAll(f => f.Carrier == carrier && f.Docked);
@@ -538,7 +538,7 @@ public sealed partial class Game
             return;
         }
 
-        for (int p = 0; p < ThinkingSubSteps; p++)
+        for (int p = 0; p < Battle.Players; p++)
         {
             if (p == ship.Owner || !AtWar(ship.Owner, p) || !MinesVisible(battle, p, ship.Owner))
             {
@@ -572,7 +572,7 @@ public sealed partial class Game
             mine.Target = null;
         }
 
-        for (int p = 0; p < ThinkingSubSteps; p++)
+        for (int p = 0; p < Battle.Players; p++)
         {
             if (!AtWar(mine.Owner, p))
             {
@@ -726,7 +726,7 @@ public sealed partial class Game
         while (!ship.Dead)
         {
             Mine? mine = null;
-            for (int p = 0; p < ThinkingSubSteps && mine == null; p++)
+            for (int p = 0; p < Battle.Players && mine == null; p++)
             {
                 if (!AtWar(ship.Owner, p))
                 {

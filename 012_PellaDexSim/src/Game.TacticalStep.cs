@@ -13,7 +13,7 @@ public sealed partial class Game
         int sub = battle.SubStep;
         if (sub % HitFlash == 0)
         {
-            for (int quadrant = 0; quadrant < ThinkingSubSteps; quadrant++)
+            for (int quadrant = 0; quadrant < Battle.Players; quadrant++)
             {
                 // Every pass iterates a copy so that callees may add to or remove from the
                 // quadrant lists.
@@ -25,7 +25,7 @@ public sealed partial class Game
 
         foreach (List<Shot>[] families in new[] { battle.Shots, battle.Missiles })
         {
-            for (int q = 0; q < ThinkingSubSteps; q++)
+            for (int q = 0; q < Battle.Players; q++)
                 foreach (Shot shot in families[q].ToList())
                 {
                     // Moving an earlier shot can remove a later one from its list. The snapshot
@@ -34,11 +34,11 @@ public sealed partial class Game
                     MoveShot(battle, shot, families[q], ref events);
                 }
         }
-        for (int q = 0; q < ThinkingSubSteps; q++)
+        for (int q = 0; q < Battle.Players; q++)
             foreach (BattleShip ship in battle.Ships[q].ToList()) if (!ship.Dead) MoveShip(battle, ship);
-        for (int q = 0; q < ThinkingSubSteps; q++)
+        for (int q = 0; q < Battle.Players; q++)
             foreach (Mine mine in battle.Mines[q].ToList()) if (!mine.Dead) MoveMine(battle, mine);
-        for (int q = 0; q < ThinkingSubSteps; q++)
+        for (int q = 0; q < Battle.Players; q++)
             foreach (Fighter fighter in battle.Fighters[q].ToList())
                 if (!fighter.Dead && battle.Fighters[q].Contains(fighter)) MoveFighter(battle, fighter);
         MoveEffects(battle);
@@ -46,7 +46,7 @@ public sealed partial class Game
         // Weapons fire only on substeps 0, 5, 10 and 15.
         if (sub % 5 == 0)
         {
-            for (int q = 0; q < ThinkingSubSteps; q++)
+            for (int q = 0; q < Battle.Players; q++)
             {
                 foreach (BattleShip ship in battle.Ships[q].ToList()) FireShip(battle, ship);
                 foreach (Orbital orbital in battle.Orbitals[q].ToList()) FireOrbital(battle, orbital);
@@ -55,11 +55,11 @@ public sealed partial class Game
             }
         }
 
-        for (int q = 0; q < ThinkingSubSteps; q++) foreach (BattleShip ship in battle.Ships[q].ToList()) ResolveShipHits(battle, ship, ref events);
-        for (int q = 0; q < ThinkingSubSteps; q++) foreach (Orbital orbital in battle.Orbitals[q].ToList()) ResolveOrbitalHits(battle, orbital, ref events);
-        for (int q = 0; q < ThinkingSubSteps; q++) foreach (Shot missile in battle.Missiles[q].ToList()) InterceptMissile(battle, missile);
-        for (int q = 0; q < ThinkingSubSteps; q++) foreach (Mine mine in battle.Mines[q].ToList()) ResolveMineHits(battle, mine, ref events);
-        for (int q = 0; q < ThinkingSubSteps; q++) foreach (Fighter fighter in battle.Fighters[q].ToList()) ResolveFighterHits(battle, fighter);
+        for (int q = 0; q < Battle.Players; q++) foreach (BattleShip ship in battle.Ships[q].ToList()) ResolveShipHits(battle, ship, ref events);
+        for (int q = 0; q < Battle.Players; q++) foreach (Orbital orbital in battle.Orbitals[q].ToList()) ResolveOrbitalHits(battle, orbital, ref events);
+        for (int q = 0; q < Battle.Players; q++) foreach (Shot missile in battle.Missiles[q].ToList()) InterceptMissile(battle, missile);
+        for (int q = 0; q < Battle.Players; q++) foreach (Mine mine in battle.Mines[q].ToList()) ResolveMineHits(battle, mine, ref events);
+        for (int q = 0; q < Battle.Players; q++) foreach (Fighter fighter in battle.Fighters[q].ToList()) ResolveFighterHits(battle, fighter);
         foreach (PlanetBlock block in battle.Blocks) ResolveBlockHits(battle, block, ref events);
 
         TacticalPostStep(battle);
@@ -72,7 +72,7 @@ public sealed partial class Game
 
     private void TacticalPostStep(Battle battle)
     {
-        for (int q = 0; q < ThinkingSubSteps; q++)
+        for (int q = 0; q < Battle.Players; q++)
         {
             foreach (BattleShip ship in battle.Ships[q].ToList()) PostStepShip(battle, ship);
             foreach (Orbital orbital in battle.Orbitals[q]) PostStepOrbital(orbital);
@@ -118,7 +118,7 @@ public sealed partial class Game
         if (Quiet(battle))
         {
             GiveExperience(battle);
-            foreach (BattleShip ship in Enumerable.Range(0, ThinkingSubSteps).SelectMany(q => battle.Ships[q]).ToList())
+            foreach (BattleShip ship in Enumerable.Range(0, Battle.Players).SelectMany(q => battle.Ships[q]).ToList())
                 Release(ship.Fleet);
             return true;
         }
@@ -127,7 +127,7 @@ public sealed partial class Game
 
     private static bool Quiet(Battle battle)
     {
-        var ships = Enumerable.Range(0, ThinkingSubSteps).SelectMany(q => battle.Ships[q]).ToList();
+        var ships = Enumerable.Range(0, Battle.Players).SelectMany(q => battle.Ships[q]).ToList();
         // Within QuietSteps of the last hit, the battle is quiet only if no ship can move faster
         // than CanMove, nothing fired in the last StillSteps and every fighter is in state 0.
         // After that window it is quiet once all ships have stopped.
@@ -142,7 +142,7 @@ public sealed partial class Game
 
     private void PrimeCommanders(Battle battle)
     {
-        for (int p = 0; p < ThinkingSubSteps; p++)
+        for (int p = 0; p < Battle.Players; p++)
         {
             Commander? commander = battle.Commanders[p];
             if (commander is null) continue;
@@ -174,7 +174,7 @@ public sealed partial class Game
         int player = c.Player;
         int enemyStart = 0;
         int enemyNow = 0;
-        for (int other = 0; other < ThinkingSubSteps; other++)
+        for (int other = 0; other < Battle.Players; other++)
         {
             if (other == player || !AtWar(player, other)) continue;
             Commander? foe = battle.Commanders[other];
@@ -207,7 +207,7 @@ public sealed partial class Game
         // The commander leaves when no enemy at war still has ships or orbitals. It stays if it
         // owns the planet, or if the planet belongs to an enemy and one of its ships can attack
         // planets.
-        bool leaving = !Enumerable.Range(0, ThinkingSubSteps).Any(q =>
+        bool leaving = !Enumerable.Range(0, Battle.Players).Any(q =>
             q != player && AtWar(player, q) && (battle.Ships[q].Count > 0 || battle.Orbitals[q].Count > 0));
         int planetOwner = PlanetOwner(battle);
         if (planetOwner == player) leaving = false;
@@ -282,8 +282,8 @@ public sealed partial class Game
             int score = BattleMath.DistanceScore(o.PosX, o.PosY, ship.PosX, ship.PosY);
             if (score <= ship.SensorRange && score > bestScore && !ship.Tracked.Contains(o)) { best = o; bestScore = score; }
         }
-        for (int p = 0; p < ThinkingSubSteps; p++) if (p != ship.Owner && AtWar(ship.Owner, p)) battle.Ships[p].ForEach(Score);
-        for (int p = 0; p < ThinkingSubSteps; p++) if (p != ship.Owner && AtWar(ship.Owner, p)) battle.Orbitals[p].ForEach(Score);
+        for (int p = 0; p < Battle.Players; p++) if (p != ship.Owner && AtWar(ship.Owner, p)) battle.Ships[p].ForEach(Score);
+        for (int p = 0; p < Battle.Players; p++) if (p != ship.Owner && AtWar(ship.Owner, p)) battle.Orbitals[p].ForEach(Score);
         if (best is not null)
         {
             BattleObject found = best;
@@ -355,7 +355,7 @@ public sealed partial class Game
         {
             // Starting at 1 means a hazard scoring 0 (missed, or beyond 370) is never picked.
             int best = 1;
-            for (int p = 0; p < ThinkingSubSteps; p++)
+            for (int p = 0; p < Battle.Players; p++)
             {
                 if (p == ship.Owner || !AtWar(ship.Owner, p)) continue;
                 IEnumerable<BattleObject> hazards = new[]{
