@@ -316,8 +316,8 @@ public sealed partial class Game
     static double OthersSum(double[] values, int skip)
     {
         var sum = 0.0;
-        // Both receipt arrays must hold at least ThinkingSubSteps entries.
-        for (var q = 0; q < ThinkingSubSteps; q++) if (q != skip) sum += values[q];
+        // Both receipt arrays must hold at least Player.MaxPlayers entries.
+        for (var q = 0; q < Player.MaxPlayers; q++) if (q != skip) sum += values[q];
         return sum;
     }
 
@@ -370,7 +370,7 @@ public sealed partial class Game
 
         // PAYRECVS/MONEY: only TRADE income above the total trade received pays
         // for treaties - research and espionage receipts do not pool as money.
-        for (var q = 0; q < ThinkingSubSteps; q++)
+        for (var q = 0; q < Player.MaxPlayers; q++)
             if (q != p.Index) p.Income += p.TradeReceipts[q];
 
         // The treasury is fixed-16 (REAL(4,16)); the tax budget later reads
@@ -441,7 +441,7 @@ public sealed partial class Game
         // research their treaty partners have received (research receipts
         // only, unlike the treasury), then pools that into research before
         // the loop below runs any player's spending.
-        for (var q = 0; q < ThinkingSubSteps; q++)
+        for (var q = 0; q < Player.MaxPlayers; q++)
             if (q != p.Index) p.ResearchPoints = Math.Max(0, p.ResearchReceipts[q] + p.ResearchPoints);
 
         // PIKRESPP/PIKRESST: THIS player's own spending - who gets the
