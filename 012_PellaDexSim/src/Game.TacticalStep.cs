@@ -13,53 +13,53 @@ public sealed partial class Game
         int sub = battle.SubStep;
         if (sub % HitFlash == 0)
         {
-            for (int quadrant = 0; quadrant < Battle.Players; quadrant++)
+            for (int side = 0; side < Battle.Players; side++)
             {
                 // Every pass iterates a copy so that callees may add to or remove from the
-                // quadrant lists.
-                foreach (BattleShip ship in battle.Ships[quadrant].ToList()) Scan(battle, ship);
-                foreach (Orbital orbital in battle.Orbitals[quadrant].ToList()) ScanOrbital(battle, orbital);
-                foreach (Mine mine in battle.Mines[quadrant].ToList()) ScanMine(battle, mine);
+                // side lists.
+                foreach (BattleShip ship in battle.Ships[side].ToList()) Scan(battle, ship);
+                foreach (Orbital orbital in battle.Orbitals[side].ToList()) ScanOrbital(battle, orbital);
+                foreach (Mine mine in battle.Mines[side].ToList()) ScanMine(battle, mine);
             }
         }
 
         foreach (List<Shot>[] families in new[] { battle.Shots, battle.Missiles })
         {
-            for (int q = 0; q < Battle.Players; q++)
-                foreach (Shot shot in families[q].ToList())
+            for (int side = 0; side < Battle.Players; side++)
+                foreach (Shot shot in families[side].ToList())
                 {
                     // Moving an earlier shot can remove a later one from its list. The snapshot
                     // still holds it, so the Contains check skips it.
-                    if (shot.Dead || !families[q].Contains(shot)) continue;
-                    MoveShot(battle, shot, families[q], ref events);
+                    if (shot.Dead || !families[side].Contains(shot)) continue;
+                    MoveShot(battle, shot, families[side], ref events);
                 }
         }
-        for (int q = 0; q < Battle.Players; q++)
-            foreach (BattleShip ship in battle.Ships[q].ToList()) if (!ship.Dead) MoveShip(battle, ship);
-        for (int q = 0; q < Battle.Players; q++)
-            foreach (Mine mine in battle.Mines[q].ToList()) if (!mine.Dead) MoveMine(battle, mine);
-        for (int q = 0; q < Battle.Players; q++)
-            foreach (Fighter fighter in battle.Fighters[q].ToList())
-                if (!fighter.Dead && battle.Fighters[q].Contains(fighter)) MoveFighter(battle, fighter);
+        for (int side = 0; side < Battle.Players; side++)
+            foreach (BattleShip ship in battle.Ships[side].ToList()) if (!ship.Dead) MoveShip(battle, ship);
+        for (int side = 0; side < Battle.Players; side++)
+            foreach (Mine mine in battle.Mines[side].ToList()) if (!mine.Dead) MoveMine(battle, mine);
+        for (int side = 0; side < Battle.Players; side++)
+            foreach (Fighter fighter in battle.Fighters[side].ToList())
+                if (!fighter.Dead && battle.Fighters[side].Contains(fighter)) MoveFighter(battle, fighter);
         MoveEffects(battle);
 
         // Weapons fire only on substeps 0, 5, 10 and 15.
         if (sub % 5 == 0)
         {
-            for (int q = 0; q < Battle.Players; q++)
+            for (int side = 0; side < Battle.Players; side++)
             {
-                foreach (BattleShip ship in battle.Ships[q].ToList()) FireShip(battle, ship);
-                foreach (Orbital orbital in battle.Orbitals[q].ToList()) FireOrbital(battle, orbital);
-                foreach (Fighter fighter in battle.Fighters[q].ToList())
-                    if (!fighter.Dead && battle.Fighters[q].Contains(fighter)) FireFighter(battle, fighter);
+                foreach (BattleShip ship in battle.Ships[side].ToList()) FireShip(battle, ship);
+                foreach (Orbital orbital in battle.Orbitals[side].ToList()) FireOrbital(battle, orbital);
+                foreach (Fighter fighter in battle.Fighters[side].ToList())
+                    if (!fighter.Dead && battle.Fighters[side].Contains(fighter)) FireFighter(battle, fighter);
             }
         }
 
-        for (int q = 0; q < Battle.Players; q++) foreach (BattleShip ship in battle.Ships[q].ToList()) ResolveShipHits(battle, ship, ref events);
-        for (int q = 0; q < Battle.Players; q++) foreach (Orbital orbital in battle.Orbitals[q].ToList()) ResolveOrbitalHits(battle, orbital, ref events);
-        for (int q = 0; q < Battle.Players; q++) foreach (Shot missile in battle.Missiles[q].ToList()) InterceptMissile(battle, missile);
-        for (int q = 0; q < Battle.Players; q++) foreach (Mine mine in battle.Mines[q].ToList()) ResolveMineHits(battle, mine, ref events);
-        for (int q = 0; q < Battle.Players; q++) foreach (Fighter fighter in battle.Fighters[q].ToList()) ResolveFighterHits(battle, fighter);
+        for (int side = 0; side < Battle.Players; side++) foreach (BattleShip ship in battle.Ships[side].ToList()) ResolveShipHits(battle, ship, ref events);
+        for (int side = 0; side < Battle.Players; side++) foreach (Orbital orbital in battle.Orbitals[side].ToList()) ResolveOrbitalHits(battle, orbital, ref events);
+        for (int side = 0; side < Battle.Players; side++) foreach (Shot missile in battle.Missiles[side].ToList()) InterceptMissile(battle, missile);
+        for (int side = 0; side < Battle.Players; side++) foreach (Mine mine in battle.Mines[side].ToList()) ResolveMineHits(battle, mine, ref events);
+        for (int side = 0; side < Battle.Players; side++) foreach (Fighter fighter in battle.Fighters[side].ToList()) ResolveFighterHits(battle, fighter);
         foreach (PlanetBlock block in battle.Blocks) ResolveBlockHits(battle, block, ref events);
 
         TacticalPostStep(battle);
@@ -72,15 +72,15 @@ public sealed partial class Game
 
     private void TacticalPostStep(Battle battle)
     {
-        for (int q = 0; q < Battle.Players; q++)
+        for (int side = 0; side < Battle.Players; side++)
         {
-            foreach (BattleShip ship in battle.Ships[q].ToList()) PostStepShip(battle, ship);
-            foreach (Orbital orbital in battle.Orbitals[q]) PostStepOrbital(orbital);
-            foreach (Shot shot in battle.Shots[q].ToList()) PostStepShot(battle, shot, battle.Shots[q]);
-            foreach (Shot missile in battle.Missiles[q].ToList()) PostStepShot(battle, missile, battle.Missiles[q]);
-            foreach (Mine mine in battle.Mines[q].ToList()) PostStepMine(mine);
-            foreach (Fighter fighter in battle.Fighters[q].ToList())
-                if (!fighter.Dead && battle.Fighters[q].Contains(fighter)) PostStepFighter(battle, fighter);
+            foreach (BattleShip ship in battle.Ships[side].ToList()) PostStepShip(battle, ship);
+            foreach (Orbital orbital in battle.Orbitals[side]) PostStepOrbital(orbital);
+            foreach (Shot shot in battle.Shots[side].ToList()) PostStepShot(battle, shot, battle.Shots[side]);
+            foreach (Shot missile in battle.Missiles[side].ToList()) PostStepShot(battle, missile, battle.Missiles[side]);
+            foreach (Mine mine in battle.Mines[side].ToList()) PostStepMine(mine);
+            foreach (Fighter fighter in battle.Fighters[side].ToList())
+                if (!fighter.Dead && battle.Fighters[side].Contains(fighter)) PostStepFighter(battle, fighter);
         }
         BlocksFall(battle);
         PostStepEffects(battle);
