@@ -58,13 +58,13 @@ internal sealed class OriginalSaveReader
         int secondaryIds = _in.Int32();
         _in.Int32();
         uint rnd = (uint)_in.Int32();
-        int seed = _in.Int32();
+        int difficulty = _in.Int32();
         // The saved generator state has to be in place before ReadUniverse, because every planet
         // and wormhole draws from it while being read; the same generator is then handed to the
         // Game, so play continues from wherever these draws leave it.
         _random = new GameRandom(rnd);
-        int calendarEvents = _in.Int32();
-        byte calendarElapsed = _in.Byte();
+        int year = _in.Int32();
+        byte step = _in.Byte();
         _in.End();
 
         Universe universe = ReadUniverse();
@@ -93,7 +93,7 @@ internal sealed class OriginalSaveReader
         _in.End();
 
         var game = new Game(new GameSetup(
-            rnd, universe.Stars.Count, players.Count, seed, remembered), _tables, _random)
+            rnd, universe.Stars.Count, players.Count, difficulty, remembered), _tables, _random)
         { ComputerPlayers = _computerPlayers };
         game.Universe = universe;
         game.Players.AddRange(players);
@@ -102,7 +102,7 @@ internal sealed class OriginalSaveReader
         // sets _nextMission.
         foreach (Action link in _relinks) link();
         Settle(game, players, over);
-        game.Calendar.Restore(calendarEvents, calendarElapsed);
+        game.Calendar.Restore(year, step);
         game.ObjectIds.Restore(objectIds);
         game.SecondaryIds.Restore(secondaryIds);
         return game;
@@ -149,26 +149,26 @@ internal sealed class OriginalSaveReader
         int x = _in.Int32();
         int y = _in.Int32();
         SpaceObject head = ReadSpaceObject();
-        int sun = _in.Int32();
+        int type = _in.Int32();
         _in.End();
         var planets = new List<Planet>();
-        int orbits = _in.Int32();
-        for (int i = 0; i < orbits; i++) planets.Add(ReadPlanet());
+        int planetCount = _in.Int32();
+        for (int i = 0; i < planetCount; i++) planets.Add(ReadPlanet());
         var wormholes = new List<(Wormhole, int)>();
         int holes = _in.Int32();
         for (int i = 0; i < holes; i++) wormholes.Add(ReadWormhole());
         var sight = new int[16];
         for (int i = 0; i < sight.Length; i++) sight[i] = _in.Int32();
-        int skill = _in.Int32();
+        int index = _in.Int32();
         _in.End();
 
-        var star = new Star(skill, head.Id, x, y, sun, head.Name);
+        var star = new Star(index, head.Id, x, y, type, head.Name);
         // Stored under the star's id as its centre object, so a fleet orbiting a star resolves to
         // that centre.
         _objects[head.Id] = star.Center;
         // Colonies look their planet up here, which works only because the universe is read before
         // any player.
-        foreach (Planet planet in planets) _planetStars[planet.ObjectId] = skill;
+        foreach (Planet planet in planets) _planetStars[planet.ObjectId] = index;
         star.Planets.AddRange(planets);
         Array.Copy(sight, star.Sight, sight.Length);
         foreach ((Wormhole hole, int partner) in wormholes)
@@ -186,13 +186,13 @@ internal sealed class OriginalSaveReader
         // These draws come before the planet's data and stay in this exact order: Next(20), then
         // eighteen rounds of Next(5), Next(3600) and Next(100), which is 55 draws per planet.
         // Dropping one, even a discarded one, shifts every later value.
-        int satellites = _random.Next(20);
-        var fixedAspects = new double[SatellitesPerPlanet];
+        int animationFrame = _random.Next(20);
+        var angles = new double[SatellitesPerPlanet];
         for (int i = 0; i < SatellitesPerPlanet; i++)
         {
             _random.Next(5);
             // Gives tenths of a degree from 0.0 to 359.9; a draw of 1234 gives 123.4.
-            fixedAspects[i] = _random.Next(3600) * 0.1;
+            angles[i] = _random.Next(3600) * 0.1;
             _random.Next(100);
         }
 
@@ -206,16 +206,16 @@ internal sealed class OriginalSaveReader
         double score = _in.Double();
         // Stored 1-based; a saved 3 becomes slot 2.
         int slot = _in.Int32() - 1;
-        var moonList = new Satellite[SatellitesPerPlanet];
+        var satellites = new Satellite[SatellitesPerPlanet];
         for (int i = 0; i < SatellitesPerPlanet; i++)
         {
-            int downloadShifts = _in.Int32();
-            double angle = _in.Double();
-            moonList[i] = new Satellite(downloadShifts, fixedAspects[i], angle);
+            int radius = _in.Int32();
+            double speed = _in.Double();
+            satellites[i] = new Satellite(radius, angles[i], speed);
         }
         _in.End();
 
-        var planet = new Planet(head.Id, satellites, moonList)
+        var planet = new Planet(head.Id, animationFrame, satellites)
         {
             Name = head.Name, Temperature = temperature, Class = @class, Moons = moons, Size = size,
             Type = type, Rating = rating, Score = score, Slot = slot,
@@ -231,12 +231,12 @@ internal sealed class OriginalSaveReader
     {
         // One draw per wormhole, taken before its data, so it interleaves with the planet draws in
         // file order.
-        int srloc = _random.Next(45);
+        int animationFrame = _random.Next(45);
         SpaceObject head = ReadSpaceObject();
         int partner = _in.Int32();
-        int destination = _in.Int32();
+        int star = _in.Int32();
         _in.End();
-        var wormhole = new Wormhole(head.Id, srloc, destination) { Name = head.Name, X = head.X, Y = head.Y };
+        var wormhole = new Wormhole(head.Id, animationFrame, star) { Name = head.Name, X = head.X, Y = head.Y };
         _objects[head.Id] = wormhole;
         return (wormhole, partner);
     }
@@ -308,69 +308,69 @@ internal sealed class OriginalSaveReader
         bool eliminated = _in.Bool();
         _in.End();
 
-        var dossier = new Player(id, isAi, name, flag, color, ReadSpecies());
+        var player = new Player(id, isAi, name, flag, color, ReadSpecies());
         for (int i = 0; i < 16; i++)
             for (int j = 0; j < 7; j++)
-                dossier.Treaties[i].Restore(j, treaties[i][j]);
-        relationScores.CopyTo(dossier.RelationScores, 0);
-        tradeRamp.CopyTo(dossier.TradeRamp, 0);
-        tradeReceipts.CopyTo(dossier.TradeReceipts, 0);
-        researchRamp.CopyTo(dossier.ResearchRamp, 0);
-        researchReceipts.CopyTo(dossier.ResearchReceipts, 0);
-        spending.CopyTo(dossier.Spending, 0);
-        improvementUpkeep.CopyTo(dossier.ImprovementUpkeep, 0);
-        dossier.Income = income;
-        dossier.Eliminated = eliminated;
+                player.Treaties[i].Restore(j, treaties[i][j]);
+        relationScores.CopyTo(player.RelationScores, 0);
+        tradeRamp.CopyTo(player.TradeRamp, 0);
+        tradeReceipts.CopyTo(player.TradeReceipts, 0);
+        researchRamp.CopyTo(player.ResearchRamp, 0);
+        researchReceipts.CopyTo(player.ResearchReceipts, 0);
+        spending.CopyTo(player.Spending, 0);
+        improvementUpkeep.CopyTo(player.ImprovementUpkeep, 0);
+        player.Income = income;
+        player.Eliminated = eliminated;
 
-        for (int i = 0; i < dossier.DesignCounters.Length; i++) dossier.DesignCounters[i] = _in.Int32();
-        dossier.BestArmor = _in.Int32();
-        dossier.Money = _in.Double();
-        dossier.ResearchPoints = _in.Double();
-        dossier.EspionagePoints = _in.Double();
+        for (int i = 0; i < player.DesignCounters.Length; i++) player.DesignCounters[i] = _in.Int32();
+        player.BestArmor = _in.Int32();
+        player.Money = _in.Double();
+        player.ResearchPoints = _in.Double();
+        player.EspionagePoints = _in.Double();
 
-        ReadPlans(dossier);
+        ReadPlans(player);
 
-        ReadResearch(dossier);
-        ReadMissions(dossier);
+        ReadResearch(player);
+        ReadMissions(player);
 
-        dossier.FleetCounter = _in.Int32();
-        dossier.Upkeep = _in.Double();
-        for (int i = 0; i < 3; i++) dossier.StructureUpkeep[i] = _in.Double();
-        dossier.Support = _in.Double();
-        dossier.Funding = _in.Double();
+        player.FleetCounter = _in.Int32();
+        player.Upkeep = _in.Double();
+        for (int i = 0; i < 3; i++) player.StructureUpkeep[i] = _in.Double();
+        player.Support = _in.Double();
+        player.Funding = _in.Double();
         for (int i = 0; i < 50; i++)
             for (int j = 0; j < 10; j++)
-                dossier.History.Restore(j, i, _in.Int32());
+                player.History.Restore(j, i, _in.Int32());
 
         // Trade packages ride with the player, then the advisors, colonies, fleets and designs.
         int packages = _in.Int32();
-        for (int i = 0; i < packages; i++) ReadPackage(dossier);
+        for (int i = 0; i < packages; i++) ReadPackage(player);
         int advisors = _in.Int32();
-        for (int i = 0; i < advisors; i++) dossier.Advisors.Add(ReadAdvisor());
+        for (int i = 0; i < advisors; i++) player.Advisors.Add(ReadAdvisor());
         int colonies = _in.Int32();
-        for (int i = 0; i < colonies; i++) dossier.Colonies.Add(ReadColony(dossier));
+        for (int i = 0; i < colonies; i++) player.Colonies.Add(ReadColony(player));
         int fleets = _in.Int32();
-        for (int i = 0; i < fleets; i++) dossier.Fleets.Add(ReadFleet(dossier));
-        int blocks = _in.Int32();
-        for (int i = 0; i < blocks; i++)
+        for (int i = 0; i < fleets; i++) player.Fleets.Add(ReadFleet(player));
+        int designs = _in.Int32();
+        for (int i = 0; i < designs; i++)
         {
             int index = _in.Int32();
-            Design design = ReadDesign(dossier);
+            Design design = ReadDesign(player);
             design.Slot = index;
             // The stored index is used directly as the design's position and must fit inside
             // Designs.
-            dossier.Designs[index] = design;
+            player.Designs[index] = design;
         }
         // A trailing design, present unless the marker is -1, is read only to keep the stream
         // aligned and is discarded.
-        if (_in.Int32() != -1) ReadDesign(dossier);
+        if (_in.Int32() != -1) ReadDesign(player);
 
         ReadInterfaceSettings();
         _in.Byte();
-        dossier.Caution = _in.Double();
-        for (int i = 0; i < 16; i++) dossier.Relations[i] = _in.Int32();
+        player.Caution = _in.Double();
+        for (int i = 0; i < 16; i++) player.Relations[i] = _in.Int32();
         _in.End();
-        return dossier;
+        return player;
     }
 
     private Species ReadSpecies()
@@ -379,25 +379,25 @@ internal sealed class OriginalSaveReader
         bool[] Flags(int n) => Enumerable.Range(0, n).Select(_ => _in.Bool()).ToArray();
         sbyte[] Signed(int n) => Enumerable.Range(0, n).Select(_ => _in.SByte()).ToArray();
 
-        int nativeGravity = _in.Int32();
-        string descriptor = _in.String();
+        int raceId = _in.Int32();
+        string name = _in.String();
         _ = _in.String();
-        int size = _in.Int32();
-        int shipTechLevel = _in.Int32();
-        int habitation = _in.Int32();
-        bool[] affinities = Flags(4);
-        bool[] possibilities = Flags(5);
-        bool[] policies = Flags(7);
-        sbyte[] impacts = Signed(5);
-        sbyte[] tolerances = Signed(5);
-        return new Species(nativeGravity, descriptor, size, shipTechLevel, habitation,
-            affinities, possibilities, policies, impacts, tolerances);
+        int picture = _in.Int32();
+        int preferredTemperature = _in.Int32();
+        int temperatureTolerance = _in.Int32();
+        bool[] atmospheres = Flags(4);
+        bool[] physicalTraits = Flags(5);
+        bool[] culturalTraits = Flags(7);
+        sbyte[] rateModifiers = Signed(5);
+        sbyte[] researchLevels = Signed(5);
+        return new Species(raceId, name, picture, preferredTemperature, temperatureTolerance,
+            atmospheres, physicalTraits, culturalTraits, rateModifiers, researchLevels);
     }
 
-    private void ReadPlans(Player dossier)
+    private void ReadPlans(Player player)
     {
-        int nbr = _in.Int32();
-        for (int i = 0; i < nbr; i++)
+        int count = _in.Int32();
+        for (int i = 0; i < count; i++)
         {
             string name = _in.String();
             int[] block = new int[50];
@@ -406,50 +406,50 @@ internal sealed class OriginalSaveReader
             _in.End();
             // Ids of zero or below are dropped, so a block's length is how many of its 50 entries
             // were set.
-            dossier.Plans[i] = block.Where(id => id > 0).ToArray();
+            player.Plans[i] = block.Where(id => id > 0).ToArray();
             // The first six plans take their names from the fixed table; only the stored ones come back.
-            dossier.PlanNames[i] = i < 6 ? null : name;
+            player.PlanNames[i] = i < 6 ? null : name;
         }
         _in.End();
     }
 
-    private void ReadResearch(Player dossier)
+    private void ReadResearch(Player player)
     {
-        int nbr = _in.Int32();
-        for (int i = 0; i < nbr; i++)
+        int count = _in.Int32();
+        for (int i = 0; i < count; i++)
         {
-            int attribute = _in.Int32();
-            int start = _in.Int32();
-            int priority = _in.Int32();
-            double at = _in.Double();
+            int tech = _in.Int32();
+            int cost = _in.Int32();
+            int progress = _in.Int32();
+            double fraction = _in.Double();
             _in.End();
             // Entries past the available slots are still read so the stream stays aligned, then
             // dropped.
-            if (i < dossier.ResearchSlots.Length)
-                (dossier.ResearchSlots[i].Tech, dossier.ResearchSlots[i].Cost,
-                    dossier.ResearchSlots[i].Progress, dossier.ResearchSlots[i].Fraction) = (attribute, start, priority, at);
+            if (i < player.ResearchSlots.Length)
+                (player.ResearchSlots[i].Tech, player.ResearchSlots[i].Cost,
+                    player.ResearchSlots[i].Progress, player.ResearchSlots[i].Fraction) = (tech, cost, progress, fraction);
         }
-        int studies = _in.Int32();
-        for (int i = 0; i < studies; i++)
+        int savedCount = _in.Int32();
+        for (int i = 0; i < savedCount; i++)
         {
-            int at = _in.Int32();
+            int progress = _in.Int32();
             // Zero entries leave the existing value in place; the stored count must not exceed
             // SavedProgress.
-            if (at != 0) dossier.SavedProgress[i] = at;
+            if (progress != 0) player.SavedProgress[i] = progress;
         }
         // 113 bytes hold 904 bits, of which only the first 900 are tested. Tech id 10 sits in byte
         // 1, bit 2.
         byte[] known = _in.Bytes(113);
         for (int id = 0; id < KnownTechBits; id++)
-            if ((known[id >> 3] & (1 << (id & 7))) != 0) dossier.KnownTechs.Add(id);
-        for (int i = 0; i < dossier.Research.Length; i++) dossier.Research[i] = _in.Int32();
-        dossier.KnownCount = _in.Int32();
-        dossier.ResearchTotal = _in.Int32();
-        dossier.AutoResearch = _in.Bool();
+            if ((known[id >> 3] & (1 << (id & 7))) != 0) player.KnownTechs.Add(id);
+        for (int i = 0; i < player.Research.Length; i++) player.Research[i] = _in.Int32();
+        player.KnownCount = _in.Int32();
+        player.ResearchTotal = _in.Int32();
+        player.AutoResearch = _in.Bool();
         _in.End();
     }
 
-    private void ReadMissions(Player dossier)
+    private void ReadMissions(Player player)
     {
         int count = _in.Int32();
         for (int i = 0; i < count; i++)
@@ -464,7 +464,7 @@ internal sealed class OriginalSaveReader
             _in.End();
             _ = (end, duration);
             // The victim may sit later in the file, so the mission is added once every player is read.
-            _relinks.Add(() => dossier.Missions.Add(new SpyMission(id, dossier, PlayerAt(target), kind, level) { Progress = paid }));
+            _relinks.Add(() => player.Missions.Add(new SpyMission(id, player, PlayerAt(target), kind, level) { Progress = paid }));
         }
         int next = _in.Int32();
         // Each player's missions section queues one of these, and relinks run in file order, so
@@ -527,7 +527,7 @@ internal sealed class OriginalSaveReader
 
     private Advisor ReadAdvisor()
     {
-        double[] priorities =
+        double[] skills =
         [
             _in.Double(),
             _in.Double(),
@@ -535,14 +535,14 @@ internal sealed class OriginalSaveReader
             _in.Double(),
         ];
         int star = _in.Int32();
-        int destination = _in.Int32();
-        int endWorld = _in.Int32();
+        int role = _in.Int32();
+        int portrait = _in.Int32();
         int turnedBy = _in.Int32();
-        int era = _in.Int32();
+        int id = _in.Int32();
         _in.End();
 
         // Any negative star is stored as -1.
-        var advisor = new Advisor(era, destination, endWorld, priorities) { Star = star < 0 ? -1 : star };
+        var advisor = new Advisor(id, role, portrait, skills) { Star = star < 0 ? -1 : star };
         // A negative value means no player turned this advisor.
         if (turnedBy >= 0) _relinks.Add(() => advisor.TurnedBy = PlayerAt(turnedBy));
         return advisor;
@@ -556,7 +556,7 @@ internal sealed class OriginalSaveReader
         double impacted = _in.Double();
         double techBoost = _in.Double();
         double demand = _in.Double();
-        double taxCollected = _in.Double();
+        double structureUpkeep = _in.Double();
         double growth = _in.Double();
         double[] resources = Five();
         double[] perPopulation = Five();
@@ -580,11 +580,11 @@ internal sealed class OriginalSaveReader
         int plan = _in.Int32();
         // The planet must already have been read from the universe; an unknown or negative id
         // rejects the file.
-        Planet planetRef = (Planet)(Find(_in.Int32()) ?? throw new InvalidDataException("Not a PellaDex saved game."));
+        Planet planet = (Planet)(Find(_in.Int32()) ?? throw new InvalidDataException("Not a PellaDex saved game."));
 
-        var colony = new Colony(owner, planetRef, _planetStars[planetRef.ObjectId], 50)
+        var colony = new Colony(owner, planet, _planetStars[planet.ObjectId], 50)
         {
-            MaxPopulation = maxPopulation, StructureUpkeep = taxCollected, Growth = growth,
+            MaxPopulation = maxPopulation, StructureUpkeep = structureUpkeep, Growth = growth,
             Funding = funding, ConstructionPoints = points, Plan = plan,
         };
         // The three values read at the top go into slots 2, 1 and 3, not in the order they were
@@ -596,11 +596,11 @@ internal sealed class OriginalSaveReader
         perPopulation.CopyTo(colony.PerPopulation, 0);
         flat.CopyTo(colony.Flat, 0);
         foreach ((int index, Improvement improvement) in improvements) colony.Improvements[index] = improvement;
-        int plants = _in.Int32();
-        for (int i = 0; i < plants; i++) colony.Structures.Add(ReadStructure(colony));
+        int structureCount = _in.Int32();
+        for (int i = 0; i < structureCount; i++) colony.Structures.Add(ReadStructure(colony));
         _in.End();
-        planetRef.Colony = colony;
-        planetRef.Owner = owner;
+        planet.Colony = colony;
+        planet.Owner = owner;
         return colony;
     }
 
@@ -617,12 +617,12 @@ internal sealed class OriginalSaveReader
         int count = _in.Int32();
         // A structure without a known plant tech rejects the file, while the other tech slots
         // simply become null.
-        TechInfo plant = TechOrNone(_in.Int32()) ?? throw new InvalidDataException("Not a PellaDex saved game.");
+        TechInfo tech = TechOrNone(_in.Int32()) ?? throw new InvalidDataException("Not a PellaDex saved game.");
         _in.Int32();
         // Object initializer assignments run in the order written, so Progress, Total and
         // UnderWork are read from the stream in that sequence; reordering them here changes what
         // is read.
-        var structure = new Structure(plant, colony)
+        var structure = new Structure(tech, colony)
         {
             Count = count, HitPoints = hitPoints,
             ShieldAbsorbed = parts[2], ShieldTech = techs[0], EcmTech = techs[1], SensorTech = techs[2],
@@ -662,14 +662,14 @@ internal sealed class OriginalSaveReader
         _ = _in.Int32();
         bool intercept = _in.Bool();
         int mode = _in.Int32();
-        int verbatim = _in.Int32();
+        int star = _in.Int32();
         _ = _in.Double();
         _ = _in.Int32();
         _ = _in.Int32();
         _ = _in.Int32();
         _in.End();
 
-        var fleet = new Fleet(head.Id, head.Name, owner, verbatim)
+        var fleet = new Fleet(head.Id, head.Name, owner, star)
         {
             Intercepting = intercept, Mode = (FleetMode)mode,
         };
@@ -699,29 +699,29 @@ internal sealed class OriginalSaveReader
         string name = _in.String();
         string className = _in.String();
         int quality = _in.Int32();
-        byte experience = _in.Byte();
-        int battles = _in.Int32();
+        byte experienceLevel = _in.Byte();
+        int experiencePoints = _in.Int32();
         _in.Int32();
-        int keeping = _in.Int32();
+        int structure = _in.Int32();
         int enemiesInFight = _in.Int32();
         int playersInFight = _in.Int32();
         int mode = _in.Int32();
         int shipId = _in.Int32();
         int slot = _in.Int32();
-        int number = _in.Int32();
+        int id = _in.Int32();
         int jumps = _in.Int32();
         _in.Byte();
         _in.Int32();
         _ = (enemiesInFight, playersInFight, mode);
         _in.Int32();
         _in.Int32();
-        int badLevel = _in.Int32();
+        int hull = _in.Int32();
 
         // The stored level indexes Hulls directly and must be within its range.
-        var design = new Design(_tables.Hulls[badLevel])
+        var design = new Design(_tables.Hulls[hull])
         {
             Owner = owner, Name = name, ClassName = className,
-            ShipId = shipId, Slot = slot, Id = number, JumpsSinceSupply = jumps,
+            ShipId = shipId, Slot = slot, Id = id, JumpsSinceSupply = jumps,
         };
         design.SetQuality(quality);
         int componentCount = _in.Int32();
@@ -729,11 +729,11 @@ internal sealed class OriginalSaveReader
         {
             TechInfo? tech = TechOrNone(_in.Int32());
             int damage = _in.Int32();
-            int n = _in.Int32();
+            int componentMode = _in.Int32();
             int count = _in.Int32();
             _in.End();
             // Components with an unknown tech are still read through, then left out of the design.
-            if (tech is not null) design.AddLoaded(new Component(tech, n) { Count = count, Damage = damage });
+            if (tech is not null) design.AddLoaded(new Component(tech, componentMode) { Count = count, Damage = damage });
         }
 
         // A refit is another full design read recursively; -1 means there is none.
@@ -741,8 +741,8 @@ internal sealed class OriginalSaveReader
         if (hasRefit) design.Refit = ReadDesign(owner);
 
         _in.End();
-        design.RecalculateKeeping(keeping);
-        design.RestoreExperience(experience, battles);
+        design.RecalculateKeeping(structure);
+        design.RestoreExperience(experienceLevel, experiencePoints);
         return design;
     }
 
