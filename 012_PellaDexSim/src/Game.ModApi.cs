@@ -89,37 +89,37 @@ public sealed partial class Game
     {
         // Each series is truncated to int before it is stored. Research and espionage are kept at
         // ten times their points.
-        int wealth = X87.ToInt(p.Money), nations = p.Colonies.Count,
-            knowledge = p.Fleets.Sum(f => f.Strength),
+        int wealth = X87.ToInt(p.Money), colonies = p.Colonies.Count,
+            fleetStrength = p.Fleets.Sum(f => f.Strength),
             research = X87.ToInt(p.ResearchPoints * 10D),
-            shipyards = p.Colonies.Sum(c => X87.ToInt(c.Resources[3])),
-            labs = 0;
-        // Only colonies with a kind-5 structure add to labs, fed with ten times their third
+            construction = p.Colonies.Sum(c => X87.ToInt(c.Resources[3])),
+            yardWork = 0;
+        // Only colonies with a kind-5 structure add to yardWork, fed with ten times their third
         // resource.
         foreach (Colony c in p.Colonies)
-            if (c.FirstOfKind(5) is { } shipyard) labs += X87.ToInt(YardWork(shipyard, c.Resources[3] * 10D));
-        int espionage = X87.ToInt(p.EspionagePoints * 10D), meetings = p.KnownCount,
-            score = p.Colonies.Sum(c => X87.ToInt(c.Resources[4]));
+            if (c.FirstOfKind(5) is { } shipyard) yardWork += X87.ToInt(YardWork(shipyard, c.Resources[3] * 10D));
+        int espionage = X87.ToInt(p.EspionagePoints * 10D), techsKnown = p.KnownCount,
+            population = p.Colonies.Sum(c => X87.ToInt(c.Resources[4]));
 
         // The game's formula: each term as a C cast, so each one truncates on its own.
-        int total = X87.ToInt(wealth / 20000) + nations + X87.ToInt(score / 5)
-            + X87.ToInt(research * 0.01) + X87.ToInt(knowledge / 100)
-            + X87.ToInt(shipyards * 0.01) + X87.ToInt(labs * 0.01)
-            + X87.ToInt(espionage * 0.01) + X87.ToInt(meetings * 0.2);
+        int score = X87.ToInt(wealth / 20000) + colonies + X87.ToInt(population / 5)
+            + X87.ToInt(research * 0.01) + X87.ToInt(fleetStrength / 100)
+            + X87.ToInt(construction * 0.01) + X87.ToInt(yardWork * 0.01)
+            + X87.ToInt(espionage * 0.01) + X87.ToInt(techsKnown * 0.2);
 
-        // The series index is fixed: readers find each figure by slot, with the total always last
+        // The series index is fixed: readers find each figure by slot, with the score always last
         // in slot 9.
         EmpireHistory history = p.History;
         history.Append(0, wealth);
-        history.Append(1, nations);
-        history.Append(2, knowledge);
-        history.Append(3, score);
+        history.Append(1, colonies);
+        history.Append(2, fleetStrength);
+        history.Append(3, population);
         history.Append(4, research);
-        history.Append(5, shipyards);
-        history.Append(6, labs);
+        history.Append(5, construction);
+        history.Append(6, yardWork);
         history.Append(7, espionage);
-        history.Append(8, meetings);
-        history.Append(9, total);
+        history.Append(8, techsKnown);
+        history.Append(9, score);
     }
 
     private int TurnAdvisors(Player owner, Player target, bool governors)
