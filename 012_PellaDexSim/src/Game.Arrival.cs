@@ -222,11 +222,11 @@ public sealed partial class Game
             Component? part = ship.Specials.FirstOrDefault(c => c.Tech.Kind == 2);
             if (part == null) continue;
             // One-based, so the first part of its kind gives 1.
-            int shipId = Tables.IndexInKind(Tables.Tech(part.Tech.LookId)) + 1;
+            int generation = Tables.IndexInKind(Tables.Tech(part.Tech.LookId)) + 1;
             fleet.RemoveShip(ship, Tables.Tech);
             // Returning right after RemoveShip stops the foreach from going on over the changed
             // list.
-            return shipId;
+            return generation;
         }
         return null;
     }

@@ -527,8 +527,8 @@ public sealed partial class Game
         if (planet.Colony is null)
         {
             // -1 is passed when no colony ship was used.
-            int ship = UseColonyShip(fleet) ?? -1;
-            Colonize(player, planet, ship, ref events);
+            int generation = UseColonyShip(fleet) ?? -1;
+            Colonize(player, planet, generation, ref events);
         }
         return events;
     }
