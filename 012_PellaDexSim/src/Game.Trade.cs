@@ -314,7 +314,7 @@ public sealed partial class Game {
         var defenses = new[] { 5, 6, 7, 8, 9, HitFlash };
         (Int32 Count, Double Percent)[] standing = defenses.Select(kind => (colony.Census(kind), colony.DefensePercent(kind))).ToArray();
         Double popReceiving = colony.CurrentPopulation;
-        var ShipImprovements = Tables.OfKind(-2)
+        var improvements = Tables.OfKind(-2)
             .Select(info => (Info: info, Percent: colony.ImprovementPercent(info)))
             .Where(i => i.Percent is > 0) // ignore zero percent improvements
             .ToList();
@@ -325,7 +325,7 @@ public sealed partial class Game {
         Colony taken = Colonize(receiver, planet, 1, ref events);
         _handingOver = false;
         Happen(new ModEvent(ModEventKind.ColonyChangedHands, receiver, giver, planet));
-        foreach (var item in ShipImprovements) {
+        foreach (var item in improvements) {
             TechInfo info = item.Info;
             var percent = item.Percent.GetValueOrDefault();
             var slot = ImprovementSlot(info);
