@@ -143,8 +143,8 @@ public sealed partial class Game
             SetColonyResource(colony, 4, generation == 2 ? 3 : 5, ref events);
             if (generation == 3)
             {
-                var mine = PlayerCreation.BestKnown(player, Tables, 7);
-                AddStructure(colony, Tables.Tech(mine));
+                var missileBase = PlayerCreation.BestKnown(player, Tables, 7);
+                AddStructure(colony, Tables.Tech(missileBase));
                 var structure = colony.FirstOfKind(7);
                 if (structure is not null)
                 {

@@ -21,10 +21,10 @@ internal static class StartingAssets
 
         var none = StepEvents.None; // these founding calls log nothing
         var colony = game.Colonize(player, planet, 1, ref none);
-        TechInfo armor = tables.Tech(PlayerCreation.BestKnown(player, tables, 5));
-        TechInfo robotics = tables.Tech(PlayerCreation.BestKnown(player, tables, 7));
-        game.AddStructure(colony, armor);
-        game.AddStructure(colony, robotics);
+        TechInfo shipyard = tables.Tech(PlayerCreation.BestKnown(player, tables, 5));
+        TechInfo missileBase = tables.Tech(PlayerCreation.BestKnown(player, tables, 7));
+        game.AddStructure(colony, shipyard);
+        game.AddStructure(colony, missileBase);
 
         if (player.IsAi)
         {
