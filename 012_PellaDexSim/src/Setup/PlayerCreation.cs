@@ -32,7 +32,7 @@ internal static class PlayerCreation
             usedColors[human.FleetColor] = true;
         }
 
-        var aiPlayers = new List<HumanPlayerSetup>(setup.Humans);
+        var playerSetups = new List<HumanPlayerSetup>(setup.Humans);
         for (int k = setup.Humans.Count; k < setup.TotalPlayers; k++)
         {
             var race = tables.Species[random.Next(SpeciesChoices)];
@@ -49,13 +49,13 @@ internal static class PlayerCreation
             while (usedColors[fleetColor])
                 fleetColor = random.Next(FleetColorCount);
             usedColors[fleetColor] = true;
-            aiPlayers.Add(new(tables.AiNames[name], flag, fleetColor, race));
+            playerSetups.Add(new(tables.AiNames[name], flag, fleetColor, race));
         }
-        for (int index = 0; index < aiPlayers.Count; index++)
+        for (int index = 0; index < playerSetups.Count; index++)
         {
             bool ai = index >= setup.Humans.Count;
-            var split = aiPlayers[index];
-            var player = new Player(index, ai, split.Name, split.Flag, split.FleetColor, split.Species);
+            var playerSetup = playerSetups[index];
+            var player = new Player(index, ai, playerSetup.Name, playerSetup.Flag, playerSetup.FleetColor, playerSetup.Species);
             if (ai)
                 for (int d = 0; d < AiStartingDesigns; d++)
                     player.Designs[d] = new(tables.Hulls[d]) { Slot = d };
