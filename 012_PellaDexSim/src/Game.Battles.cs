@@ -144,8 +144,8 @@ public sealed partial class Game
             case 1: if (Turn(ship)) ship.State = 0; break;
             case 2: if (MoveToGoal(battle, ship)) ship.State = 0; break;
             case 3:
-                var targetPoint = ship.Target; if (targetPoint is null) { ship.State = 0; return; }
-                ship.WantedHeading = X87.ToInt(Direction(ship.X, ship.Y, targetPoint.X, targetPoint.Y) + 0.5);
+                var aimed = ship.Target; if (aimed is null) { ship.State = 0; return; }
+                ship.WantedHeading = X87.ToInt(Direction(ship.X, ship.Y, aimed.X, aimed.Y) + 0.5);
                 if (ship.Facing != ship.WantedHeading) Turn(ship); break;
             case 4:
                 var target = ship.Target; if (target is null) { ship.State = 0; return; }
@@ -291,19 +291,19 @@ public sealed partial class Game
         TechInfo? first = structure.WeaponTechs[0], second = structure.WeaponTechs[1];
         bool firstReady = first is not null && structure.Reload[0] <= 0;
         bool secondReady = second is not null && structure.Reload[1] <= 0;
-        BattleObject? targetOrbital = null;
+        BattleObject? weaponTarget = null;
         if (firstReady || secondReady)
         {
             var ordered = orbital.Ordered;
             if (ordered is not null && DistanceD(orbital.PosX, orbital.PosY, ordered.PosX, ordered.PosY) <= FireRange)
-                targetOrbital = ordered;
+                weaponTarget = ordered;
             else
             {
                 int best = -500;
                 foreach (var target in orbital.Tracked)
                 {
                     var score = OrbitalTargetScore(orbital, target);
-                    if (score > best) { best = score; targetOrbital = target; }
+                    if (score > best) { best = score; weaponTarget = target; }
                 }
             }
         }
@@ -311,12 +311,12 @@ public sealed partial class Game
         {
             bool ready = slot == 0 ? firstReady : secondReady;
             if (!ready) structure.Reload[slot]--;
-            else if (targetOrbital is not null)
+            else if (weaponTarget is not null)
             {
-                OrbitalShot(battle, orbital, structure.WeaponTechs[slot]!, targetOrbital, rounds, false);
+                OrbitalShot(battle, orbital, structure.WeaponTechs[slot]!, weaponTarget, rounds, false);
                 structure.TakeVolley(slot);
                 orbital.TargetBefore = orbital.LastTarget;
-                orbital.LastTarget = targetOrbital;
+                orbital.LastTarget = weaponTarget;
             }
         }
         if (orbital.AutoLaunch)
