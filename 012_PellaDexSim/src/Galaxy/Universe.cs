@@ -176,7 +176,7 @@ public static class UniverseGenerator
         var (xs, ys, types) = PlaceStars(seed, starCount, random);
 
         // Star names are drawn without repetition from the 102-name table.
-        var d = new int[starCount];
+        var nameIndices = new int[starCount];
         // The table holds 102 names and at most 100 stars draw from it, so the rejection loop
         // below always finds a free name.
         var withdrawn = new bool[102];
@@ -189,7 +189,7 @@ public static class UniverseGenerator
             } while (withdrawn[star]);
 
             withdrawn[star] = true;
-            d[i] = star;
+            nameIndices[i] = star;
         }
 
         var stars = new Star[starCount];
@@ -197,7 +197,7 @@ public static class UniverseGenerator
         {
             // Star ids are taken here, before any planet id, so stars get consecutive ids.
             stars[i] = new Star(i, ids.Take(), xs[i], ys[i], types[i],
-                names.StarNames[d[i]]);
+                names.StarNames[nameIndices[i]]);
         }
 
         foreach (var star in stars)
@@ -278,10 +278,10 @@ public static class UniverseGenerator
 
         // Each new planet becomes the list's head, so the first-drawn is
         // placed in the highest used slot.
-        var List = new List<Planet>(planetCount);
+        var planets = new List<Planet>(planetCount);
         for (var i = 0; i < planetCount; i++)
         {
-            List.Insert(0, NewPlanet(random, ids));
+            planets.Insert(0, NewPlanet(random, ids));
         }
 
         var used = new bool[OrbitSlots];
@@ -307,7 +307,7 @@ public static class UniverseGenerator
                 continue;
             }
 
-            var planet = List[listed++];
+            var planet = planets[listed++];
             var isLastSlot = force && listed == planetCount;
             InitPlanet(planet, star, slot, isLastSlot, names, random, kinds);
             if (planet.Class != GasGiantClass)
