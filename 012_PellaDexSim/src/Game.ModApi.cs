@@ -255,14 +255,14 @@ public sealed partial class Game
             spare = amount - hull;
             ship.Structure = Math.Min(ship.MaxStructure, ship.Structure + X87.ToInt(hull));
         }
-        foreach (Component weapon in ship.Components)
+        foreach (Component component in ship.Components)
         {
             // Stops only when spare is exactly zero.
             if (spare == 0) return;
             // Components at condition 100 or more take none of the spare.
-            if (weapon.Condition >= /* HPCONDITION */ 100) continue;
-            int extra = Math.Min(X87.ToInt(spare), weapon.Damage);
-            weapon.Damage -= extra;
+            if (component.Condition >= /* HPCONDITION */ 100) continue;
+            int extra = Math.Min(X87.ToInt(spare), component.Damage);
+            component.Damage -= extra;
             spare -= extra;
         }
     }
