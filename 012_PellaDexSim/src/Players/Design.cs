@@ -372,7 +372,7 @@ public sealed class Design
 			// Weapons of WeaponType 1 contribute nothing. Each other weapon in the mode adds its
 			// damage in the given band times its count, scaled by condition.
 			if (weapon.Mode == mode && weapon.Tech.WeaponType != 1)
-				value += (weapon.Condition / 100.0) * (double)weapon.Tech.Damage[band] * weapon.Count;
+				value += (weapon.Condition / 100.0) * weapon.Tech.Damage[band] * weapon.Count;
 		}
 		return X87.ToInt(value);
 	}
@@ -533,7 +533,7 @@ public sealed class Design
 	{
 		double speed = 0;
 		if (TacticalDrive is { } drive)
-			speed = (drive.Condition / 100.0) * (double)drive.Tech.CombatSpeed;
+			speed = (drive.Condition / 100.0) * drive.Tech.CombatSpeed;
 		// Example: a drive speed of 10 at full condition becomes 12.0 with the bonus.
 		if (Owner?.Species.Has(Scope.Stealth) == true)
 			speed = (speed * 0.2) + speed;
@@ -723,7 +723,7 @@ public sealed class Design
 				{
 					if (weapon.Mode == mode && weapon.Tech.WeaponType != 1)
 						value += (weapon.Condition / 100.0)
-							* (double)weapon.Tech.Damage[band] * weapon.Count;
+							* weapon.Tech.Damage[band] * weapon.Count;
 				}
 
 				modeDamage = Math.Max(modeDamage, (int)value);
@@ -737,7 +737,7 @@ public sealed class Design
 		{
 			// Only fighter bays carry weapons, and a weapon id of 0 means none. Each bay counts
 			// the sum of all damage bands of its weapons.
-			if (fighter.Tech.Kind != (int)TechKind.FighterBay)
+			if (fighter.Tech.Kind != TechKind.FighterBay)
 				continue;
 			int bays = 0;
 			foreach (int weaponId in new[]
@@ -866,7 +866,7 @@ public sealed class Design
 			{
 				if (weapon.Mode == mode && weapon.Tech.WeaponType != 1)
 					shots += (weapon.Condition / 100.0)
-						* (double)weapon.Tech.Damage[mode] * weapon.Count;
+						* weapon.Tech.Damage[mode] * weapon.Count;
 			}
 
 			firePower += X87.ToInt(shots);
@@ -875,7 +875,7 @@ public sealed class Design
 		foreach (var fighter in Fighters)
 		{
 			int bays = 0;
-			if (fighter.Tech.Kind == (int)TechKind.FighterBay)
+			if (fighter.Tech.Kind == TechKind.FighterBay)
 				foreach (int weaponId in new[]
 				{
 					fighter.Tech.FighterWeapon1, fighter.Tech.FighterWeapon2

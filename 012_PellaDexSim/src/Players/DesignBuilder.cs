@@ -35,7 +35,7 @@ internal static class DesignBuilder
 
 		// teDesignFill per drive rating: the last known drive the hull
 		// type supports by rating.
-		if (LastKnown(tables, player, (int)TechKind.Drive,
+		if (LastKnown(tables, player, TechKind.Drive,
 			t => DriveFits(t, type)) is { } drive)
 		{
 			design.Add(drive, -1);
@@ -45,11 +45,11 @@ internal static class DesignBuilder
 
 		// Budgets are fractions of the whole hull capacity, not of the space left. Example:
 		// capacity 200 and Tactical 0.30 give a budget of 60.
-		space -= AddLastFitting(design, tables, player, (int)TechKind.Tactical,
+		space -= AddLastFitting(design, tables, player, TechKind.Tactical,
 			Budget(freeCap, Tactical[type]));
-		space -= AddLastFitting(design, tables, player, (int)TechKind.Sensor,
+		space -= AddLastFitting(design, tables, player, TechKind.Sensor,
 			Budget(freeCap, Sensor[type]));
-		space -= AddLastFitting(design, tables, player, (int)TechKind.Ecm,
+		space -= AddLastFitting(design, tables, player, TechKind.Ecm,
 			Budget(freeCap, Ecm[type]));
 
 		int shieldBudget = Budget(freeCap, Shield[type]);
@@ -57,9 +57,9 @@ internal static class DesignBuilder
 		// and the rest are skipped.
 		foreach (int kind in new[]
 		{
-			(int)TechKind.Shield,
-			(int)TechKind.PersonalShield,
-			(int)TechKind.HeavyShield
+			TechKind.Shield,
+			TechKind.PersonalShield,
+			TechKind.HeavyShield
 		})
 		{
 			if (LastFitting(tables, player, kind, shieldBudget) is { } shield)
@@ -81,14 +81,14 @@ internal static class DesignBuilder
 			&& (type is 4 or 5 || game.Random.Next(100) + 1 < 31))
 		{
 			space -= AddLastFitting(design, tables, player,
-				(int)TechKind.Armor, NoSizeLimit);
+				TechKind.Armor, NoSizeLimit);
 		}
 
 		// Fighters.
 		int fightersBudget = Budget(freeCap, Fighters[type]);
 		// The same bay is added again while it still fits, and Add merges the repeats into one
 		// entry's Count.
-		while (LastFitting(tables, player, (int)TechKind.FighterBay,
+		while (LastFitting(tables, player, TechKind.FighterBay,
 			fightersBudget) is { } fighter)
 		{
 			design.Add(fighter, -1);
@@ -99,7 +99,7 @@ internal static class DesignBuilder
 
 		if (type == ColonyShipType)
 		{
-			if (LastKnown(tables, player, (int)TechKind.Fuel,
+			if (LastKnown(tables, player, TechKind.Fuel,
 				_ => true) is { } fuel)
 			{
 				design.Add(fuel, -1);
@@ -110,7 +110,7 @@ internal static class DesignBuilder
 		// Bombs.
 		int bombsBudget = Budget(freeCap, Bombs[type]);
 		while (BestScoring(tables, player,
-			new[] { (int)TechKind.Bomb }, bombsBudget) is { } bomb)
+			new[] { TechKind.Bomb }, bombsBudget) is { } bomb)
 		{
 			design.Add(bomb, 0);
 			int used = TechLevels.Size(bomb, player);
@@ -123,7 +123,7 @@ internal static class DesignBuilder
 		// The weapon budgets are fractions of the space left after the earlier parts. Only the
 		// first beam tech in the table is used here, installed in mode 3.
 		int energyBudget = Budget(rem, FirstEnergy[type]);
-		if (tables.OfKind((int)TechKind.WeaponBeam).FirstOrDefault()
+		if (tables.OfKind(TechKind.WeaponBeam).FirstOrDefault()
 			is { } firstBeam && player.KnownTechs.Contains(firstBeam.Id))
 		{
 			while (firstBeam is not null
@@ -230,7 +230,7 @@ internal static class DesignBuilder
 				double score = (tech.Damage[3] + (double)tech.Damage[2]
 					+ tech.Damage[1] + tech.Damage[0])
 					/ tech.Reload / size
-					* (kind == (int)TechKind.WeaponFireControl ? 1.3 : 0.5);
+					* (kind == TechKind.WeaponFireControl ? 1.3 : 0.5);
 				// With <= a later tech wins ties, and even a score of zero beats the starting
 				// value. Example: bands 4, 4, 4, 4, reload 2 and size 8 give 16 / 2 / 8 = 1, times
 				// 0.5 for 0.5. The same fire-control tech would score 1.3.
@@ -285,9 +285,9 @@ internal static class DesignBuilder
 	};
 	private static readonly int[] WeaponKinds =
 	[
-		(int)TechKind.WeaponBeam,
-		(int)TechKind.WeaponMissiles,
-		(int)TechKind.WeaponFireControl,
-		(int)TechKind.WeaponPointDefense
+		TechKind.WeaponBeam,
+		TechKind.WeaponMissiles,
+		TechKind.WeaponFireControl,
+		TechKind.WeaponPointDefense
 	];
 }
