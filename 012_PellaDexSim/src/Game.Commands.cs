@@ -165,7 +165,7 @@ public sealed partial class Game
         player.Designs.OfType<Design>().Where(d => d.Type == ship.Type && ship.Id < d.Id);
 
     public static int FleetCondition(Fleet fleet) =>
-        fleet.Ships.Count == 0 ? 0 : (int)(fleet.Ships.Sum(s => s.ConditionPercent()) / fleet.Ships.Count);
+        fleet.Ships.Count == 0 ? 0 : fleet.Ships.Sum(s => s.ConditionPercent()) / fleet.Ships.Count;
 
     internal Fleet CreateFleet(Player player, Star star, Planet planet)
     {
