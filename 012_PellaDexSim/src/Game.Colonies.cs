@@ -237,11 +237,10 @@ public sealed partial class Game
             }
         }
 
-        var units = existing;
         // Upkeep is charged at the cost current when the unit is added. RemoveStructureUnit takes
         // back the cost current at removal.
-        var price = TechLevels.Cost(units.Tech, colony.Owner);
-        colony.Owner.StructureUpkeep[StructureBucket(units.Tech.Kind)] += price;
+        var price = TechLevels.Cost(existing.Tech, colony.Owner);
+        colony.Owner.StructureUpkeep[StructureBucket(existing.Tech.Kind)] += price;
         colony.StructureUpkeep += price;
     }
 
@@ -641,13 +640,12 @@ public sealed partial class Game
 
         var battle = new Battle(target.Star) { Id = NextBattleId++ };
         var taken = new bool[8];
-        var points = _points;
         var first = Slot(Direction(target.X, target.Y, attacker.X, attacker.Y));
         // The attacker stands at its bearing's slot facing point 8, and the target stands at point
         // 8 facing back. So _points holds at least nine entries, and index 8 is the centre.
-        AddFleet(battle, attacker, points[first], X87.ToInt(Direction(points[first].Item1, points[first].Item2, points[8].Item1, points[8].Item2)));
+        AddFleet(battle, attacker, _points[first], X87.ToInt(Direction(_points[first].Item1, _points[first].Item2, _points[8].Item1, _points[8].Item2)));
         taken[first] = true;
-        AddFleet(battle, target, points[8], X87.ToInt(Direction(points[8].Item1, points[8].Item2, points[first].Item1, points[first].Item2)));
+        AddFleet(battle, target, _points[8], X87.ToInt(Direction(_points[8].Item1, _points[8].Item2, _points[first].Item1, _points[first].Item2)));
 
         foreach (var pass in new[] { 1, 2 })
         {
@@ -706,7 +704,7 @@ public sealed partial class Game
                     continue;
                 }
                 taken[slot] = true;
-                AddFleet(battle, fleet, points[slot], X87.ToInt(Direction(points[slot].Item1, points[slot].Item2, target.X, target.Y)));
+                AddFleet(battle, fleet, _points[slot], X87.ToInt(Direction(_points[slot].Item1, _points[slot].Item2, target.X, target.Y)));
             }
         }
 
