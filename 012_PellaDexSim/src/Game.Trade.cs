@@ -252,14 +252,12 @@ public sealed partial class Game {
         Planet stand;
         // A receiver with no colonies rallies at the first planet of the first star.
         if (receiver.Colonies.Count < 1) {
-            Star star = Universe.Stars[0];
             stand = Universe.Stars[0].Planets.FirstOrDefault();
-            rally = star;
+            rally = Universe.Stars[0];
         }
         else {
-            Star star = Universe.Stars[receiver.Colonies[0].Star];
             stand = receiver.Colonies[0].Planet;
-            rally = star;
+            rally = Universe.Stars[receiver.Colonies[0].Star];
         }
 
         // Returning here happens before any ship is taken from its fleet, so the giver keeps all
@@ -397,11 +395,10 @@ public sealed partial class Game {
             }
 
             remaining -= 1;
-            Int32 reach = remaining;
             // Each unsupplied hop must leave range to reach some supplied star. For example, with
             // 2 jumps left and two unsupplied hops, the first leaves 1 and the second leaves 0,
             // which fails.
-            if (reach <= 0 || !Universe.Stars.Any(s => Universe.Hops(next, s.Index) <= reach && Supplies(s, fleet.Owner))) return false;
+            if (remaining <= 0 || !Universe.Stars.Any(s => Universe.Hops(next, s.Index) <= remaining && Supplies(s, fleet.Owner))) return false;
         }
 
         return true;
