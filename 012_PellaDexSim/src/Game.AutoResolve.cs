@@ -22,16 +22,16 @@ public sealed partial class Game
 		switch (kind)
 		{
 			case BattleOrderKind.Face when point is { } to:
-				ship.State = 1; // facing
+				ship.State = BattleShip.Turning; // facing
 				// The half is added before ToInt, so a heading of 89.6 is passed as 90.1.
 				ship.WantedHeading = X87.ToInt(Direction(ship.X, ship.Y, to.X, to.Y) - -0.5);
 				break;
 			case BattleOrderKind.Target when target is not null:
-				ship.State = 3; // fire
+				ship.State = BattleShip.Attacking; // fire
 				ship.Target = target;
 				break;
 			case BattleOrderKind.Attack or BattleOrderKind.Suicide when target is not null:
-				ship.State = 4; // kill — chase it until it is destroyed
+				ship.State = BattleShip.Pursuing; // kill — chase it until it is destroyed
 				ship.Target = target;
 				// Go firing directly at it rather than at the spot it is standing on when the
 				// order is given.
@@ -64,7 +64,7 @@ public sealed partial class Game
 
 	private static void SendTo(BattleShip ship, (int X, int Y) point)
 	{
-		ship.State = 2; // traveling
+		ship.State = BattleShip.Moving; // traveling
 		ship.Detour = null;
 		ship.Goal = BattleGoal.At(point.X, point.Y);
 	}
@@ -78,7 +78,7 @@ public sealed partial class Game
 		if (!on)
 		{
 			foreach (var ship in battle.Ships[commander.Player])
-				ship.State = 0;
+				ship.State = BattleShip.Idle;
 		}
 		else
 			ForceThink(battle, commander);
@@ -178,7 +178,7 @@ public sealed partial class Game
 					if (ship.Dead)
 						continue;
 					// A retreating ship leaves once the first rounds are over.
-					if (ship.State == 8 && step > 3)
+					if (ship.State == BattleShip.Leaving && step > 3)
 						Leave(battle, ship);
 					else
 						ShipStep(battle, ship, ref events);
@@ -226,7 +226,7 @@ public sealed partial class Game
 				var computer = commander is not null && commander.Computer && !commander.Done;
 				// A retreating ship, or an idle ship of an active computer side that can still
 				// find a target, keeps the fight going.
-				if (ship.State == 8 || (ship.State == 0 && computer && PickTarget(battle, p, ship) is not null))
+				if (ship.State == BattleShip.Leaving || (ship.State == BattleShip.Idle && computer && PickTarget(battle, p, ship) is not null))
 					return false;
 				if (ship.Target is { Dead: false } target
 					&& ship.Ship.AutoDamage(Tables.Tech) > 0 && CanBeHurt(battle, target))
@@ -512,7 +512,7 @@ public sealed partial class Game
 				{
 					// A chase ends with its target, but a ship told only to fire keeps its state
 					// and just loses the target.
-					if (ship.State == 4) ship.State = 0;
+					if (ship.State == BattleShip.Pursuing) ship.State = BattleShip.Idle;
 					ship.Target = null;
 				}
 			foreach (var orbital in battle.Orbitals[i])

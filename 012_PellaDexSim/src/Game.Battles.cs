@@ -45,7 +45,7 @@ public sealed partial class Game
         bool detour = ship.Detour is not null;
         var point = goal.Point;
         ship.WantedHeading = X87.ToInt(DirectionD(ship.PosX, ship.PosY, point.X, point.Y) + 0.5);
-        if (ship.State == 4)
+        if (ship.State == BattleShip.Pursuing)
         {
             double diff = ship.WantedHeading - ship.Facing;
             if (diff > 10 || diff < -10) { Turn(ship); return false; }
@@ -141,16 +141,16 @@ public sealed partial class Game
         MineStop(battle, ship);
         switch (ship.State)
         {
-            case 1: if (Turn(ship)) ship.State = 0; break;
-            case 2: if (MoveToGoal(battle, ship)) ship.State = 0; break;
-            case 3:
-                var aimed = ship.Target; if (aimed is null) { ship.State = 0; return; }
+            case BattleShip.Turning: if (Turn(ship)) ship.State = BattleShip.Idle; break;
+            case BattleShip.Moving: if (MoveToGoal(battle, ship)) ship.State = BattleShip.Idle; break;
+            case BattleShip.Attacking:
+                var aimed = ship.Target; if (aimed is null) { ship.State = BattleShip.Idle; return; }
                 ship.WantedHeading = X87.ToInt(Direction(ship.X, ship.Y, aimed.X, aimed.Y) + 0.5);
                 if (ship.Facing != ship.WantedHeading) Turn(ship); break;
-            case 4:
-                var target = ship.Target; if (target is null) { ship.State = 0; return; }
+            case BattleShip.Pursuing:
+                var target = ship.Target; if (target is null) { ship.State = BattleShip.Idle; return; }
                 Pursue(battle, ship, target); break;
-            case 8:
+            case BattleShip.Leaving:
                 if (AtEdge(ship)) { LeaveField(battle, ship); return; }
                 LeaveCounter++;
                 if (LeaveCounter > 100) { LeaveCounter = 0; PickRetreat(battle, ship); }
@@ -183,7 +183,7 @@ public sealed partial class Game
 
     internal void PickRetreat(Battle battle, BattleShip ship)
     {
-        ship.State = 8;
+        ship.State = BattleShip.Leaving;
         int[] opinions = new int[12];
 
         void Spread(int center, int main, int first, int second, int third)

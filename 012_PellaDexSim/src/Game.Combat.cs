@@ -144,7 +144,7 @@ public sealed partial class Game
             {
                 f.Carrier = null; // the fighter outlives its base
             }
-            else if (c is BattleShip { State: 8 } && !f.Docked)
+            else if (c is BattleShip { State: BattleShip.Leaving } && !f.Docked)
             {
                 f.State = 1; // the fighter returns
             }
@@ -533,7 +533,7 @@ public sealed partial class Game
     private void MineStop(Battle battle, BattleShip ship)
     {
         // Only computer commanders with Counter of 7 or more halt, and only ships that are moving.
-        if (battle.Commanders[ship.Owner] is not { Computer: true, Counter: >= 7 } || ship.State == 0)
+        if (battle.Commanders[ship.Owner] is not { Computer: true, Counter: >= 7 } || ship.State == BattleShip.Idle)
         {
             return;
         }
@@ -548,7 +548,7 @@ public sealed partial class Game
             if (battle.Mines[p].Any(m =>
                     !m.Dead && (DistanceD(ship.PosX, ship.PosY, m.PosX, m.PosY) - -0.5).ToInt() < 240))
             {
-                ship.State = 0;
+                ship.State = BattleShip.Idle;
             }
         }
     }

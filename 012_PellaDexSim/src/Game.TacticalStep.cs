@@ -108,7 +108,7 @@ public sealed partial class Game
             ship.Detour = null;
             ship.Goal = null;
             ship.Speed = 0;
-            ship.State = 0;
+            ship.State = BattleShip.Idle;
         }
         ship.Ship.ShieldRegain();
     }
@@ -240,9 +240,9 @@ public sealed partial class Game
         {
             // Counter keeps rising after 7, so retreat is rolled on every second acting think. It
             // is never rolled while this player owns the planet.
-            if (c.Counter % 2 == 1 && planetOwner != player && ship.State != 8 &&
+            if (c.Counter % 2 == 1 && planetOwner != player && ship.State != BattleShip.Leaving &&
                 Players[player].IsAi && RollsRetreat(ship, threshold)) PickRetreat(battle, ship);
-            if (ship.State != 0) continue;
+            if (ship.State != BattleShip.Idle) continue;
             BattleObject? target = PickTarget(battle, player, ship);
             if (target is not null)
             {
@@ -409,7 +409,7 @@ public sealed partial class Game
             // Reload counts down once per firing pass, not once per substep.
             if (weapon.ReloadLeft != 0) weapon.ReloadLeft--;
         }
-        if (ship.AutoLaunch && ship.State != 8)
+        if (ship.AutoLaunch && ship.State != BattleShip.Leaving)
         {
             if (ship.LaunchCountdown == 0)
             {
