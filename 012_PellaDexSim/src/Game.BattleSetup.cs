@@ -484,7 +484,7 @@ public sealed partial class Game
         {
             switch (f.State)
             {
-                case 1:
+                case Fighter.Returning:
                     BattleObject? carrier = f.Carrier;
                     if (carrier is { Dead: false })
                     {
@@ -494,11 +494,11 @@ public sealed partial class Game
                     }
                     // With no live carrier, the fighter switches to state 4 and is re-evaluated in
                     // the same call. There it must find a target or die.
-                    f.State = 4;
+                    f.State = Fighter.Orphan;
                     f.Carrier = null;
                     continue;
-                case 2:
-                case 3:
+                case Fighter.Attacking:
+                case Fighter.Escorting:
                     BattleObject? target = f.Link;
                     if (target != null && !target.Dead)
                         return;
@@ -508,9 +508,9 @@ public sealed partial class Game
                     // When no new target is found, the fighter heads home. If the carrier is also
                     // gone, the next pass reaches state 4.
                     f.WaypointX = f.WaypointY = 0;
-                    f.State = 1;
+                    f.State = Fighter.Returning;
                     continue;
-                case 4:
+                case Fighter.Orphan:
                     BattleObject? link = f.Link;
                     if ((link != null && !link.Dead) || FighterRetarget(battle, f))
                         return;
@@ -528,7 +528,7 @@ public sealed partial class Game
         f.Docked = true;
         f.HitPoints = f.MaxHitPoints;
         f.Link = null;
-        f.State = 0;
+        f.State = Fighter.DockedState;
         f.WaypointX = f.WaypointY = 0;
     }
     private bool FighterRetarget(Battle battle, Fighter f)
@@ -577,7 +577,7 @@ public sealed partial class Game
             f.SetPosition(carrier.X, carrier.Y);
             if (carrier is BattleShip) f.Straight = 50;
         }
-        f.State = 2; f.Docked = false;
+        f.State = Fighter.Attacking; f.Docked = false;
         FighterThink(battle, f);
         FighterTurn(f);
     }
@@ -587,7 +587,7 @@ public sealed partial class Game
         f.Link = friend;
         if (f.Docked && f.Carrier is { Dead: false } carrier)
             f.SetPosition(carrier.X, carrier.Y);
-        f.State = 3; f.Docked = false; f.Straight = 0;
+        f.State = Fighter.Escorting; f.Docked = false; f.Straight = 0;
         FighterThink(battle, f);
         FighterTurn(f);
     }
@@ -601,7 +601,7 @@ public sealed partial class Game
         // reached, or, in states 2 to 4, when it has drifted more than FighterReach from the link.
         bool empty = f.WaypointX == 0 && f.WaypointY == 0;
         bool reached = f.WaypointX == f.X && f.WaypointY == f.Y;
-        bool escortTooFar = f.State is >= 2 and <= 4 &&
+        bool escortTooFar = f.State is >= Fighter.Attacking and <= Fighter.Orphan &&
             Distance(f.WaypointX, f.WaypointY, link.X, link.Y) > FighterReach;
         if (!empty && !reached && !escortTooFar)
             return;
@@ -623,9 +623,9 @@ public sealed partial class Game
     }
     private (double X, double Y)? FighterGoal(Fighter f)
     {
-        if (f.State == 1)
+        if (f.State == Fighter.Returning)
             return f.Carrier is { } carrier ? (carrier.X, carrier.Y) : default((double, double)?);
-        if (f.State == 4 && f.Link is not { Dead: false })
+        if (f.State == Fighter.Orphan && f.Link is not { Dead: false })
             return default((double, double)?);
         FighterWaypoint(f);
         return (f.WaypointX, f.WaypointY);
@@ -651,7 +651,7 @@ public sealed partial class Game
     private void MoveFighter(Battle battle, Fighter f)
     {
         FighterThink(battle, f);
-        if (f.Docked || f.State == 0) return;
+        if (f.Docked || f.State == Fighter.DockedState) return;
         FighterTurn(f);
         f.Speed = f.TopSpeed;
         if (FighterGoal(f) is not var (gx, gy)) return;
@@ -670,8 +670,8 @@ public sealed partial class Game
     {
         FighterThink(battle, f);
         BattleObject? target = null;
-        if (f.State == 2) target = f.Link;
-        else if (f.State == 3 && f.Link is { } escorted)
+        if (f.State == Fighter.Attacking) target = f.Link;
+        else if (f.State == Fighter.Escorting && f.Link is { } escorted)
         {
             // An escort picks the enemy ship or fighter nearest the escorted object, with no range
             // limit. It fires only when that target is within FighterReach of the fighter itself.

@@ -146,7 +146,7 @@ public sealed partial class Game
             }
             else if (c is BattleShip { State: BattleShip.Leaving } && !f.Docked)
             {
-                f.State = 1; // the fighter returns
+                f.State = Fighter.Returning; // the fighter returns
             }
         }
 
@@ -246,10 +246,10 @@ public sealed partial class Game
     {
         Fighter? fighter = battle.Fighters[owner]
             .FirstOrDefault(f => f.Carrier == carrier && !f.Docked &&
-                (!skipReturning || f.State != 1));
+                (!skipReturning || f.State != Fighter.Returning));
         if (fighter != null)
         {
-            fighter.State = 1;
+            fighter.State = Fighter.Returning;
         }
     }
 

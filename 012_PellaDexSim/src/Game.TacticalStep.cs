@@ -135,7 +135,7 @@ public sealed partial class Game
         {
             foreach (BattleShip ship in ships)
                 if (ship.TopSpeed > CanMove || battle.Steps < battle.LastShot + StillSteps) return false;
-            return !battle.Fighters.Any(list => list.Any(f => f.State != 0));
+            return !battle.Fighters.Any(list => list.Any(f => f.State != Fighter.DockedState));
         }
         return ships.All(s => s.Speed <= 0);
     }
