@@ -98,7 +98,7 @@ public sealed partial class Game
     {
         // Fleets are capped at 21 ships. If the target holds 18, at most 3 ships move and the rest
         // stay behind. A target already at 21 or more takes none.
-        int room = 21 - target.Ships.Count;
+        int room = Fleet.MaxShips - target.Ships.Count;
         while (room > 0 && fleet.Ships.Count > 0)
         {
             Design ship = fleet.Ships[0];

@@ -564,7 +564,7 @@ public sealed partial class Game
         // while it has fewer than 21 ships.
         var existing = player.IsAi
             ? null
-            : star.Fleets.FirstOrDefault(f => f.Owner == player && f.OrbitCenter == colony.Planet && f.Ships.Count < 21);
+            : star.Fleets.FirstOrDefault(f => f.Owner == player && f.OrbitCenter == colony.Planet && f.Ships.Count < Fleet.MaxShips);
         return existing ?? CreateFleet(player, star, colony.Planet);
     }
 

@@ -573,7 +573,7 @@ public sealed partial class Game
         Fleet fleet = CreateFleet(player, star, planet);
         // Ships are capped at 21 in the fleet, and any surplus is dropped. A count of 0 or less
         // gives an empty fleet.
-        for (int n = 0; n < count && fleet.Ships.Count < 21; ++n)
+        for (int n = 0; n < count && fleet.Ships.Count < Fleet.MaxShips; ++n)
         {
             Design ship = NewShip(design);
             ship.Owner = player;

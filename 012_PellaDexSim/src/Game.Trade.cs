@@ -276,11 +276,11 @@ public sealed partial class Game {
             // With this fix a traded fleet holds at most 21 ships, and a new one is started when
             // it fills.
             if (Fixed(Fixes.TradeKeepsAllShips)) {
-                if (rallied.Ships.Count >= 21) {
+                if (rallied.Ships.Count >= Fleet.MaxShips) {
                     rallied = TradedFleet(receiver, rally, stand);
                 }
             }
-            else if (j > 0 && j % 21 == 0) {
+            else if (j > 0 && j % Fleet.MaxShips == 0) {
                 TradedFleet(receiver, rally, stand);
             }
 
