@@ -58,7 +58,7 @@ public sealed partial class Game
         // The double modulo keeps a negative step in range: slot 0 with step -1 gives (-1 % 10 +
         // 10) % 10 = 9. The loop needs at least one filled plan slot, and step 0 from an empty
         // slot never ends.
-        do next = ((next + step) % 10 + 10) % 10;
+        do next = ((next + step) % Player.PlanSlots + Player.PlanSlots) % Player.PlanSlots;
         while (player.Plans[next] == null);
         return next;
     }
@@ -68,7 +68,7 @@ public sealed partial class Game
     {
         // The uint cast rejects negative plans and plans of 10 or more in one comparison.
         if (planet.Colony is not { } colony || planet.InCombat
-            || (uint)plan >= 10 || colony.Owner.Plans[plan] is null) return;
+            || (uint)plan >= Player.PlanSlots || colony.Owner.Plans[plan] is null) return;
         colony.Plan = plan;
     }
 

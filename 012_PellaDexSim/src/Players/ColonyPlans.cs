@@ -18,7 +18,7 @@ internal static class ColonyPlans
     public static int[][] Build(GameTables tables, Player player)
     {
         // Only the first Count slots are filled; the remaining four stay null.
-        var result = new int[10][];
+        var result = new int[Player.PlanSlots][];
 
         for (int plan = 0; plan < Count; plan++)
         {
