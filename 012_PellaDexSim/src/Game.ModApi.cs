@@ -110,16 +110,16 @@ public sealed partial class Game
         // The series index is fixed: readers find each figure by slot, with the score always last
         // in slot 9.
         EmpireHistory history = p.History;
-        history.Append(0, wealth);
-        history.Append(1, colonies);
-        history.Append(2, fleetStrength);
-        history.Append(3, population);
-        history.Append(4, research);
-        history.Append(5, construction);
-        history.Append(6, yardWork);
-        history.Append(7, espionage);
-        history.Append(8, techsKnown);
-        history.Append(9, score);
+        history.Append(EmpireHistory.Money, wealth);
+        history.Append(EmpireHistory.Colonies, colonies);
+        history.Append(EmpireHistory.FleetStrength, fleetStrength);
+        history.Append(EmpireHistory.Population, population);
+        history.Append(EmpireHistory.Research, research);
+        history.Append(EmpireHistory.Construction, construction);
+        history.Append(EmpireHistory.YardWork, yardWork);
+        history.Append(EmpireHistory.Espionage, espionage);
+        history.Append(EmpireHistory.TechsKnown, techsKnown);
+        history.Append(EmpireHistory.Score, score);
     }
 
     private int TurnAdvisors(Player owner, Player target, bool governors)
