@@ -363,9 +363,9 @@ public sealed partial class Game
             // The file offset by shot n is 0, -100, 100, -200, 200, then 0 again for the next
             // rank. Side keeps alternating across ranks, so the second rank's files come out
             // mirrored: n = 6 gives 100 and n = 7 gives -100.
-            double sideways = (n % 5 + 1) / 2 * side * 100.0;
-            int depth = (n / 5 * -100 * Tables.Cos[h] - Tables.Sin[h] * sideways - -0.5).ToInt();
-            int across = (n / 5 * -100 * Tables.Sin[h] + Tables.Cos[h] * sideways - -0.5).ToInt();
+            double sideways = (n % 5 + 1) / 2 * side * FormationSpacing;
+            int depth = (n / 5 * -FormationSpacing * Tables.Cos[h] - Tables.Sin[h] * sideways - -0.5).ToInt();
+            int across = (n / 5 * -FormationSpacing * Tables.Sin[h] + Tables.Cos[h] * sideways - -0.5).ToInt();
             // Slots are clamped to 100 to 3500 on both axes.
             slots[n] = (Math.Min(Math.Max(point.X + depth, 100), 3500),
                 Math.Min(Math.Max(point.Y + across, 100), 3500));
@@ -385,7 +385,7 @@ public sealed partial class Game
     /// <summary>
     /// Half the length of a line of <paramref name="n"/> ships; the count wraps at a byte.
     /// </summary>
-    private static int HalfLine(int n) => (byte)(n + 1) * 100 / 2;
+    private static int HalfLine(int n) => (byte)(n + 1) * FormationSpacing / 2;
 
     /// <summary>
     /// One row, ships a hundred apart, alternating to either side of the point.
@@ -403,7 +403,7 @@ public sealed partial class Game
         {
             // The offsets run 0, -100, 100, -200, 200, so the widest reaches n / 2 * 100, which
             // stays inside half.
-            slots[i] = (x + (i + 1) / 2 * side * 100, y);
+            slots[i] = (x + (i + 1) / 2 * side * FormationSpacing, y);
             side = -side;
         }
 
@@ -422,7 +422,7 @@ public sealed partial class Game
         int side = 1;
         for (int i = 0; i < slots.Length; i++)
         {
-            slots[i] = (x, y + (i + 1) / 2 * side * 100);
+            slots[i] = (x, y + (i + 1) / 2 * side * FormationSpacing);
             side = -side;
         }
 
@@ -448,14 +448,14 @@ public sealed partial class Game
             if (left)
             {
                 // Both coordinates move by the same amount, so the line runs along x = y.
-                int d = (step * side * 100 * DiagonalStep - -0.5).ToInt();
+                int d = (step * side * FormationSpacing * DiagonalStep - -0.5).ToInt();
                 slots[i - 1] = (x + d, y + d);
             }
             else
             {
                 // Here ahead is the negative of across, so the line runs along x = -y.
-                int ahead = (-step * side * 100 * DiagonalStep - -0.5).ToInt();
-                int across = (step * side * 100 * DiagonalStep - -0.5).ToInt();
+                int ahead = (-step * side * FormationSpacing * DiagonalStep - -0.5).ToInt();
+                int across = (step * side * FormationSpacing * DiagonalStep - -0.5).ToInt();
                 slots[i - 1] = (x + across, y + ahead);
             }
 
