@@ -52,7 +52,7 @@ public sealed partial class Game
         // A fleet on the owner's side, free to fight, at the planet or within 50 of it: one the
         // passes below would draw in to defend it.
         bool Ace(Fleet f) => !f.InCombat && Rel(owner, f) == 4
-            && (f.OrbitCenter == planet || f.OrbitCenter == null && Distance(f.X, f.Y, planet.X, planet.Y) <= 50);
+            && (f.OrbitCenter == planet || f.OrbitCenter == null && Distance(f.X, f.Y, planet.X, planet.Y) <= JoinDistance);
         var battle = new Battle(colony.Star) { Id = NextBattleId++ };
         AddPlanet(battle, planet);
         Hold(attacker);
@@ -98,7 +98,7 @@ public sealed partial class Game
         {
             if (defenders >= 4 && attackers >= 4)
                 break;
-            if (!fleet.InCombat && fleet.OrbitCenter == null && Distance(fleet.X, fleet.Y, planet.X, planet.Y) <= 50)
+            if (!fleet.InCombat && fleet.OrbitCenter == null && Distance(fleet.X, fleet.Y, planet.X, planet.Y) <= JoinDistance)
             {
                 if (Rel(owner, fleet) == 4 && defenders < 4)
                     JoinDefenders(fleet);
@@ -110,7 +110,7 @@ public sealed partial class Game
         {
             if (defenders >= 4 && attackers >= 4)
                 break;
-            if (!fleet.InCombat && fleet.OrbitCenter == null && Distance(fleet.X, fleet.Y, planet.X, planet.Y) <= 50)
+            if (!fleet.InCombat && fleet.OrbitCenter == null && Distance(fleet.X, fleet.Y, planet.X, planet.Y) <= JoinDistance)
             {
                 int defenderRelation = Rel(owner, fleet);
                 int attackerRelation = Rel(attacker.Owner, fleet);

@@ -643,9 +643,9 @@ public sealed partial class Game
         var first = Slot(Direction(target.X, target.Y, attacker.X, attacker.Y));
         // The attacker stands at its bearing's slot facing point 8, and the target stands at point
         // 8 facing back. So _points holds at least nine entries, and index 8 is the centre.
-        AddFleet(battle, attacker, _points[first], X87.ToInt(Direction(_points[first].Item1, _points[first].Item2, _points[8].Item1, _points[8].Item2)));
+        AddFleet(battle, attacker, _points[first], X87.ToInt(Direction(_points[first].Item1, _points[first].Item2, _points[Center].Item1, _points[Center].Item2)));
         taken[first] = true;
-        AddFleet(battle, target, _points[8], X87.ToInt(Direction(_points[8].Item1, _points[8].Item2, _points[first].Item1, _points[first].Item2)));
+        AddFleet(battle, target, _points[Center], X87.ToInt(Direction(_points[Center].Item1, _points[Center].Item2, _points[first].Item1, _points[first].Item2)));
 
         foreach (var pass in new[] { 1, 2 })
         {
@@ -653,7 +653,7 @@ public sealed partial class Game
             {
                 // Only fleets within 50 units of the target that are not already fighting and not
                 // orbiting a planet can be drawn in.
-                if (fleet.InCombat || Distance(fleet.X, fleet.Y, target.X, target.Y) > 50 ||
+                if (fleet.InCombat || Distance(fleet.X, fleet.Y, target.X, target.Y) > JoinDistance ||
                     fleet.OrbitCenter is Planet)
                 {
                     continue;
