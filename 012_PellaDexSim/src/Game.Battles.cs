@@ -438,7 +438,7 @@ public sealed partial class Game
             foreach (int id in order.ShipIds)
             {
                 var ship = FindBattleShip(battle, id);
-                if (ship is not null && ships.Count < 150)
+                if (ship is not null && ships.Count < SelectionLimit)
                     ships.Insert(0, ship);
             }
         if (order.Kind is BattleOrderKind.Horizontal && ships.Count == 0)
