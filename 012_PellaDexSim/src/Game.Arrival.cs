@@ -447,7 +447,7 @@ public sealed partial class Game
 
     private void Research(Player p)
     {
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < ResearchFields; i++)
         {
             ResearchSlot slot = p.ResearchSlots[i];
             // -1 marks an empty slot.

@@ -93,7 +93,7 @@ public sealed partial class Game
         while (leftover != 0)
         {
             var converted = false;
-            for (var f = 0; f < 5 && leftover != 0; f++)
+            for (var f = 0; f < ResearchFields && leftover != 0; f++)
             {
                 if (p.ResearchSlots[f].Tech == -1 || f == field) continue;
                 leftover--;
