@@ -382,7 +382,7 @@ public sealed partial class Game
         // TIMING 253/278/295), charged per sub-step; what cannot be paid
         // cuts support instead.
         var im = (p.StructureUpkeep[2] + p.StructureUpkeep[1] + p.StructureUpkeep[0] + p.Upkeep) * 0.10; // INVTYPE_MFCTRY/FARM/BANK = 2/1/0
-        // FORMULAS.md: shortfall/100 support -- full payment is 100.
+        // Shortfall/100 support -- full payment is 100.
         if (im <= p.Money) { p.Money = Math.Max(0, p.Money - im); p.Support = 100; }
         else { p.Support = (p.Money / im) * 100; p.Money = 0; }
 
@@ -399,7 +399,7 @@ public sealed partial class Game
             // 40 × 1 × 0.10 = 2. The money line's "- -1" is the same +1 offset.
             var factor = HabitabilityFactor(c);
 
-            // FORMULAS.md: the production term is base (flat grant plus per-population output) times the sector's score times the empire's matching rate divided by ten -- a ten-percent treasury output. Money per turn keeps the old exemplar's leftover ten-times scaling.
+            // The production term is base (flat grant plus per-population output) times the sector's score times the empire's matching rate divided by ten -- a ten-percent treasury output. Money per turn keeps the old exemplar's leftover ten-times scaling.
             // MONEY.C:1141: money output is ten times the colony's DESIRED/FUNDING amount for that sector - here the sector's base resource (money from footprint quality and people, factories from their own yield) scaled by the allocation, so spending that sector more money puts more money into it. Science and espionage stay quality-independent (plain base product, spending-weighted and advisor-scaled), and the leftover food pool grants bonus factories.
             var moneyPool = p.Spending[0] * 0.01 * Output(c, 1)
                             * (AdvisorSum(p, c.Star, 0) - -1) * Rate(p, 0) * 0.10;

@@ -403,7 +403,7 @@ public sealed partial class Game
         return fights;
     }
 
-    // ------------------------- mod: weapon and battle system (WEAPON_AND_BATTLE.md) ---
+    // ------------------------- mod: weapon and battle system ---
 
     /// <summary>
     /// Step of a field: one row of the <c>frameworktemplate</c> each

@@ -649,7 +649,7 @@ public sealed class Design
 		if (condition == 0)
 			return damage;
 		// Original guards: FPU exceptions are masked, so these are
-		// the hardware C2 conversions (docs/x87-emulation.md).
+		// the hardware C2 conversions.
 		int capacity = X87.ToInt(shield.Tech.ShieldCapacity * condition);
 		double percent = shield.Tech.ShieldPercent * condition;
 		// The percentage cut comes before the capacity soak. Example: damage 40 with ShieldPercent
