@@ -4,7 +4,7 @@ using PellaDex.Sim.Numerics;
 using PellaDex.Sim.Setup;
 
 /// <summary>
-/// The universe (<c>galaxy.cpp</c>): up to 100 star systems, each with planets
+/// The universe: up to 100 star systems, each with planets
 /// and wormhole gates, generated from a seed.
 /// </summary>
 public sealed class Universe(IReadOnlyList<Star> stars)
@@ -93,7 +93,7 @@ public sealed class Universe(IReadOnlyList<Star> stars)
                 // XML kind therefore hashes the same fields as when no kinds are supplied.
                 if (planet.Kind != 0 || planet.Breathing != 0)
                 {
-                    // Class-variant suffix (planet.cpp writeData).
+                    // Class-variant suffix.
                     hash.Add(planet.Kind).Add(planet.Breathing);
                 }
 
@@ -268,7 +268,7 @@ public static class UniverseGenerator
         return true;
     }
 
-    // ---- Planets (planet.cpp StarPlanet::generate) ----
+    // ---- Planets ----
 
     private static void CreatePlanets(Star star, NameTables names,
         GameRandom random, ObjectIds ids, IReadOnlyList<PlanetKind> kinds)

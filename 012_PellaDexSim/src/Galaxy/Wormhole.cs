@@ -1,7 +1,7 @@
 namespace PellaDex.Sim.Galaxy;
 
 /// <summary>
-/// A wormhole gate (<c>galaxy.cpp</c> <c>class Wormhole</c>) — one end of a
+/// A wormhole gate — one end of a
 /// wormhole, shown in a star's system view. Linked ends lead to the
 /// wormhole's partner gate in another system.
 /// </summary>

@@ -58,7 +58,7 @@ public sealed class Player(int index, bool isAi, string name, int flag, int flee
     public double Support { get; internal set; } = 100;
     public double Funding { get; internal set; }  // made available, for the gauge
 
-    /// <summary>Trade ramp per player, diplomacy.cpp's trade_with[x]</summary>
+    /// <summary>Trade ramp per player</summary>
     public double[] TradeRamp { get; } = new double[MaxPlayers];
     public double[] TradeReceipts { get; } = new double[MaxPlayers];  // the running mean the ramp is reset from
     /// <summary>The ramp's twin for beakers: raise our spending on science and a partner's trade falls back against what they know their own science is worth</summary>
