@@ -73,9 +73,11 @@ public static class ExecutableIcon {
             // Palette quads are stored blue, green, red, reserved.
             palette[i] = new Rgb(quad[2], quad[1], quad[0]);
         }
-        // The indexed format has no mask channel, so a masked pixel takes the extra, fully transparent palette entry.
-        byte forced = (byte)entries;
-        byte[] alpha = Enumerable.Repeat<byte>(255, entries).Append<byte>(0).ToArray();
+        // The indexed format has no mask channel, so a masked pixel takes a fully transparent entry:
+        // the extra one past the palette, or at 8 bits, where no byte reaches it, the last index
+        // that no unmasked pixel uses.
+        var used = new bool[Math.Min(entries + 1, 256)];
+        var maskedPixels = new List<int>();
 
         // Rows pad to 4 bytes: a 32-wide 4-bit image has 16-byte colour rows and 4-byte mask rows.
         int xorRow = (width * depth + 31) / 32 * 4;
@@ -92,9 +94,15 @@ public static class ExecutableIcon {
                 int index = (dib[infoSize + 4 * entries + source * xorRow + bit / 8] >> (8 - depth - bit % 8)) & (entries - 1);
                 // A set mask bit marks a transparent pixel.
                 bool masked = (dib[andOffset + source * andRow + x / 8] >> (7 - x % 8) & 1) != 0;
-                pixels[y * width + x] = masked ? forced : (byte)index;
+                pixels[y * width + x] = (byte)index;
+                if (masked) maskedPixels.Add(y * width + x); else used[index] = true;
             }
         }
+        byte forced = (byte)Array.LastIndexOf(used, false);
+        foreach (int pixel in maskedPixels)
+            pixels[pixel] = forced;
+        byte[] alpha = Enumerable.Repeat<byte>(255, entries + 1).ToArray();
+        alpha[forced] = 0;
         return new IndexedImage(width, height, pixels, palette, alpha);
     }
 

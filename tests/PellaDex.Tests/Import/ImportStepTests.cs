@@ -123,6 +123,16 @@ public sealed class ImportStepTests(StandInGame game) : IClassFixture<StandInGam
 			}
 		Assert.Equal(0, icon.Alpha[16]);
 		Assert.Equal(255, icon.Alpha[5]);
+
+		// Listed as 48x48, the 8-bit image is taken. No index reaches past its 256 colours, so a
+		// masked pixel takes an entry that no unmasked pixel uses.
+		int entry = exe.AsSpan().IndexOf(new byte[] { 0, 0, 1, 0, 3, 0, 16, 16 }) + 6;
+		exe[entry] = exe[entry + 1] = 48;
+		var eightBit = ExecutableIcon.Read(exe);
+		Assert.Equal((16, 16), (eightBit.Width, eightBit.Height));
+		for (int y = 0; y < 16; y++)
+			for (int x = 0; x < 16; x++)
+				Assert.Equal(Executable.IconPixel(2 * x, 2 * y) < 0 ? 0 : 255, eightBit.Alpha[eightBit.Pixels[y * 16 + x]]);
 	}
 
 	[Fact]
