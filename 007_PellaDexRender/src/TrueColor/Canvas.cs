@@ -273,7 +273,9 @@ public readonly record struct Color(uint Packed)
             !uint.TryParse(text.AsSpan(1), System.Globalization.NumberStyles.HexNumber,
                            System.Globalization.CultureInfo.InvariantCulture, out uint value))
             return false;
-        var alpha = text.Length == 9 ? (byte)(value >> 24) : (byte)255;
+        var alpha = text.Length == 9 ? (byte)value : (byte)255;
+        // The alpha digits come last, after blue.
+        if (text.Length == 9) value >>= 8;
         color = Rgb((byte)(value >> 16), (byte)(value >> 8), (byte)value, alpha);
         return true;
     }

@@ -44,7 +44,7 @@ public class FormTests
         var form = Read("""
             <Form>
               <DockPanel>
-                <Border DockPanel.Dock="Top" Height="20" Background="#ff0000" />
+                <Border DockPanel.Dock="Top" Height="20" Background="#ff0000ff" />
                 <Grid DockPanel.Dock="Left" Width="60" ColumnDefinitions="20,*" RowDefinitions="Auto,*">
                   <TextBlock Text="AB" />
                   <Border Name="Cell" Grid.Column="1" Grid.Row="1" Background="#00ff00" />
