@@ -48,13 +48,13 @@ public static class WideDraw
     }
 
     private static void Smooth(Framebuffer target, Sprite picture, int x, int y,
-        List<(int src, int width, int dst, int dwidth)> across, IReadOnlyList<(int start, int end)> smooth,
+        List<(int src, int width, int dst, int dwidth)> across, IReadOnlyList<(int start, int width)> smooth,
         int sy, int sh, int dy, int dh)
     {
         // Pixels are used as palette indices, one counter per byte value.
         int[] counts = new int[256];
-        foreach ((int start, int end) in smooth)
-            for (int column = System.Math.Max(0, start); column <= System.Math.Min(end, picture.Width - 1); column++)
+        foreach ((int start, int width) in smooth)
+            for (int column = System.Math.Max(0, start); column < System.Math.Min(start + width, picture.Width); column++)
             {
                 // Only columns in pieces drawn at their own width are filled; stretched pieces are
                 // left as drawn.

@@ -1,6 +1,7 @@
 using PellaDex.Data.Art;
 using PellaDex.Data.Png;
 using PellaDex.Render;
+using PellaDex.Ui;
 
 namespace PellaDex.Tests.Render;
 
@@ -53,5 +54,16 @@ public class PictureTests
         // Taller: bars top and bottom. Smaller than the surface: scale stays one.
         Assert.Equal(new ClassicPlacement(0, 60, 640, 480, 1), ClassicPlacement.For(640, 600, 640, 480));
         Assert.Equal(new ClassicPlacement(0, 0, 320, 240, 1), ClassicPlacement.For(320, 240, 640, 480));
+    }
+
+    [Fact]
+    public void RepeatedRowsFillTheSmoothColumnsWithTheirCommonestColour()
+    {
+        // Four columns over two rows, repeated to four rows; column 2 alone (one wide) is smoothed.
+        var sprite = new Sprite(4, 2, [20, 30, 50, 70, 20, 30, 60, 80]);
+        var layout = new WideLayout([], [], [(0, 2)], RepeatRows: true, SmoothColumns: [(2, 1)]);
+        var frame = new Framebuffer(4, 4);
+        WideDraw.Draw(frame, sprite, 0, 0, layout, 0, 2);
+        Assert.Equal(new byte[] { 20, 30, 50, 70, 20, 30, 50, 80, 20, 30, 50, 70, 20, 30, 50, 80 }, frame.Pixels);
     }
 }
