@@ -306,7 +306,7 @@ public sealed partial class Game
     /// range 0 and never fires.
     /// </summary>
     private static int WeaponRange(TechInfo tech) =>
-        tech.Damage[3] > 0 ? QuietSteps : tech.Damage[2] > 0 ? 750 : tech.Damage[1] > 0 ? 500 : tech.Damage[0] > 0 ? 300 : 0;
+        tech.Damage[3] > 0 ? 1500 : tech.Damage[2] > 0 ? 750 : tech.Damage[1] > 0 ? 500 : tech.Damage[0] > 0 ? 300 : 0;
 
     /// <summary>
     /// How badly a point defence wants to shoot an object — higher fires first.
