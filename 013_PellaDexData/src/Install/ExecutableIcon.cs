@@ -75,8 +75,8 @@ public static class ExecutableIcon {
         }
         // The indexed format has no mask channel, so a masked pixel takes a fully transparent entry:
         // the extra one past the palette, or at 8 bits, where no byte reaches it, the last index
-        // that no unmasked pixel uses.
-        var used = new bool[Math.Min(entries + 1, 256)];
+        // that no unmasked pixel uses. With all 256 in use the extra entry stays the choice.
+        var used = new bool[entries + 1];
         var maskedPixels = new List<int>();
 
         // Rows pad to 4 bytes: a 32-wide 4-bit image has 16-byte colour rows and 4-byte mask rows.
@@ -98,10 +98,12 @@ public static class ExecutableIcon {
                 if (masked) maskedPixels.Add(y * width + x); else used[index] = true;
             }
         }
-        byte forced = (byte)Array.LastIndexOf(used, false);
+        int forced = Array.LastIndexOf(used, false, Math.Min(entries, byte.MaxValue));
+        if (forced < 0)
+            forced = entries;
         foreach (int pixel in maskedPixels)
-            pixels[pixel] = forced;
-        byte[] alpha = Enumerable.Repeat<byte>(255, entries + 1).ToArray();
+            pixels[pixel] = (byte)forced;
+        byte[] alpha = Enumerable.Repeat<byte>(255, entries).Append<byte>(0).ToArray();
         alpha[forced] = 0;
         return new IndexedImage(width, height, pixels, palette, alpha);
     }
